@@ -54,7 +54,7 @@ namespace MySwarm.Sim
 
         private static readonly HeroGrowth Damage = new HeroGrowth(Stat.DamagePct, 0.02f, "dégâts", true);
 
-        private static HeroGrowth Hp(float v) => new HeroGrowth(Stat.MaxHp, v, "PV", integer: false);
+        private static HeroGrowth Hp(float v) => new HeroGrowth(Stat.MaxHp, v, "PV", share: false);
 
         /// <summary>
         /// Damage must stay declared above this array, because static initializers run in text
@@ -64,12 +64,12 @@ namespace MySwarm.Sim
         private static readonly HeroGrowth[][] ByHero =
         {
             new[] { Damage, Hp(3), new HeroGrowth(Stat.FireRatePct, 0.01f, "vitesse d'attaque", true) },
-            new[] { Damage, Hp(5), new HeroGrowth(Stat.Armor, 1f, "armure", integer: false) },
+            new[] { Damage, Hp(5), new HeroGrowth(Stat.Armor, 1f, "armure", share: false) },
             new[] { Damage, Hp(3), new HeroGrowth(Stat.AreaPct, 0.01f, "taille des zones", true) },
             new[] { Damage, Hp(3), new HeroGrowth(Stat.DurationPct, 0.01f, "durée des effets", true) },
             new[] { Damage, Hp(3), new HeroGrowth(Stat.MoveSpeedPct, 0.01f, "vitesse", true) },
-            new[] { Damage, Hp(3), new HeroGrowth(Stat.Haste, 1f, "hâte", integer: false) },
-            new[] { Damage, Hp(3), new HeroGrowth(Stat.Regen, 0.1f, "PV par seconde", integer: false) },
+            new[] { Damage, Hp(3), new HeroGrowth(Stat.Haste, 1f, "hâte", share: false) },
+            new[] { Damage, Hp(3), new HeroGrowth(Stat.Regen, 0.1f, "PV par seconde", share: false) },
             new[] { Damage, Hp(3), new HeroGrowth(Stat.FireRatePct, 0.01f, "vitesse d'attaque", true) },
         };
 

@@ -813,7 +813,7 @@ public sealed partial class World
                 Shape pool = Shape.Circle(target, Sized(4f));
                 int duration = Lasting(150);
                 Hit hit = Hit.Spell(18f * power, DamageType.Zone, Element.None, 0, DamageSource.SortR);
-                AddZone(ZoneKind.Vortex, in pool, duration, in hit);
+                AddZone(ZoneKind.InkVortex, in pool, duration, in hit);
                 break;
             }
             default:
@@ -823,7 +823,7 @@ public sealed partial class World
                 Shape wall = Shape.Lane(target - side * BlinkRingRadius, side, 9f, TwinStage2Speed);
                 int duration = Lasting(240);
                 Hit hit = Hit.Spell(10f * power, DamageType.Zone, Element.None, 0, DamageSource.SortR);
-                AddZone(ZoneKind.Wall, in wall, duration, in hit);
+                AddZone(ZoneKind.InkWall, in wall, duration, in hit);
                 break;
             }
         }

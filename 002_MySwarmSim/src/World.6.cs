@@ -690,7 +690,7 @@ public sealed partial class World
         if (rail)
         {
             var trail = Hit.Spell(dmg * 0.1f, DamageType.Zone, Element.Feu, 1, DamageSource.SortA);
-            AddZone(ZoneKind.RailTrail, in line, Lasting(180), in trail);
+            AddZone(ZoneKind.Rail, in line, Lasting(180), in trail);
         }
         Emit(SimEventKind.SpellCast, Player.Pos, share < 1f ? 1f : 0f, 0, Player.AimDir);
     }
@@ -908,7 +908,7 @@ public sealed partial class World
                     // The carrier dies whether or not it sits inside the circle.
                     if (EnemyId[i] == owner)
                     {
-                        KillEnemy(i, spawnGem: false);
+                        KillEnemy(i, reward: false);
                         continue;
                     }
                     var pos = new Vec2(EnemyX[i], EnemyY[i]);

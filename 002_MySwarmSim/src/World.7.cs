@@ -1,5 +1,4 @@
 using System;
-using MySwarm.Content;
 using MySwarm.Core;
 
 namespace MySwarm.Sim;
@@ -168,7 +167,7 @@ public sealed partial class World
             var at = new Vec2(EnemyX[i], EnemyY[i]);
             if ((at - p.Pos).LengthSq > reach * reach) continue;
             HitEnemy(i, rammed, at, at - p.Pos);
-            Emit(SimEventKind.RuneCast, at, 0, (byte)UnitSummon.Halo, (at - p.Pos).NormalizedOr(p.AimDir));
+            Emit(SimEventKind.RuneCast, at, 0, (byte)RuneKind.Halo, (at - p.Pos).NormalizedOr(p.AimDir));
         }
         return worst * 0.5f;
     }
@@ -180,7 +179,7 @@ public sealed partial class World
         p.TurretPos = p.Pos;
         p.TurretUntil = Tick + Lasting(480);
         p.TurretTimer = 0;
-        Emit(SimEventKind.RuneCast, p.Pos, p.TurretUntil - Tick, (byte)DropKind.Tourelle, default);
+        Emit(SimEventKind.RuneCast, p.Pos, p.TurretUntil - Tick, (byte)RuneKind.Tourelle, default);
     }
 
     private void UpdateTurret()
@@ -259,7 +258,7 @@ public sealed partial class World
             Vec2 markAt = ClampToArena(center + along * ((i - 1) * 3.2f), 0);
             Hit hit = Hit.Spell(51.000004f * share, DamageType.Zone, Element.None, 0, DamageSource.SortA);
             hit.Knockback = 1f;
-            AddPlayerStrike((StrikeKind)TwinVolleyGap, Shape.Circle(markAt, radius), OraclePauseStage2 + i * 8, hit, StrikeLingerTicks);
+            AddPlayerStrike(StrikeKind.Meteor, Shape.Circle(markAt, radius), OraclePauseStage2 + i * 8, hit, StrikeLingerTicks);
         }
         return center;
     }
@@ -280,8 +279,8 @@ public sealed partial class World
         p.PrevPos = origin;
         p.GuardUntil = Tick + 15;
         BlinkBurst(origin, 1);
-        Emit(SimEventKind.HeroAction, apex, Sized(2.6f), (byte)HeroAction.BlinkReturn, origin);
-        Emit(SimEventKind.RuneCast, origin, Sized(2.6f), (byte)SortB.ReturnKind, default);
+        Emit(SimEventKind.HeroAction, apex, Sized(2.6f), (byte)HeroActionKind.BlinkReturn, origin);
+        Emit(SimEventKind.RuneCast, origin, Sized(2.6f), (byte)RuneKind.ReturnKind, default);
     }
 
     /// <summary>The fox's firing rate: faster under the Horlogerie, and doubled under the Lien
@@ -378,7 +377,7 @@ public sealed partial class World
         // FindEnemy would miss it. Type 13 is the fire twin, tracked by BossId.
         if (type == 13) { BossId = EnemyId[index]; BossCurrent = BossAttack.None; }
         else { TwinId = EnemyId[index]; TwinCurrent = BossAttack.None; }
-        Emit((SimEventKind)OraclePauseStage2, TwinDownPos, 0, type, default);
+        Emit(SimEventKind.TwinRevived, TwinDownPos, 0, type, default);
     }
 
     /// <summary>Breaks a twin's armor for a while, announcing it when it wasn't already broken.</summary>

@@ -416,5 +416,5 @@ public sealed partial class World {
     }
 
     /// <summary>Vrai si l'ennemi porte un affixe d'élite.</summary>
-    public bool IsElite(int i) => EnemyAffix[i] != EliteAffix.None;
+    public bool IsElite(int i) => EnemyAffix[i] != Affix.None;
 }

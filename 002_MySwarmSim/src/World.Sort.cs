@@ -36,7 +36,7 @@ public sealed partial class World
                 1, DamageSource.SortA);
             // The burn covers the same lane as the cut and deals a tenth of its damage, 5.6 for a
             // 56 cut.
-            AddZone(ZoneKind.Burn, lane, Lasting(180), burn);
+            AddZone(ZoneKind.Flame, lane, Lasting(180), burn);
         }
 
         // Worked out from the position before the leap; the leap itself plays out over the
@@ -115,7 +115,7 @@ public sealed partial class World
         Shape ring = Shape.Circle(blast.Center, blast.Radius * MaxEnemyStep);
         Hit burn = Hit.Spell(10.2f, DamageType.Zone,
             Element.Feu, 1, DamageSource.SortA);
-        AddZone(ZoneKind.Crater, ring, Lasting(180), burn);
+        AddZone(ZoneKind.Flame, ring, Lasting(180), burn);
     }
 
     /// <summary>Danseuse's E. A burst under the feet that slows what it hits.</summary>

@@ -330,7 +330,7 @@ namespace MySwarm.Sim
             // Each capsule starts where the previous one ended, so segments join without gaps.
             Vec2 to = Player.PrevPos;
             bool blue = Has(Card.TerreBrulee);
-            ZoneKind kind = ZoneKind.Trail;
+            ZoneKind kind = ZoneKind.Flame;
             Shape shape = Shape.Capsule(TrailFrom, to, Sized(Arsenal.TrailRadius[level]));
             int ticks = Lasting(TrailTicksNow(level));
             Hit hit = Hit.Weapon(Arsenal.TrailDamage[level], DamageType.Zone, Element.Feu,
@@ -361,7 +361,7 @@ namespace MySwarm.Sim
             p.ReviveShieldUntil = Tick + 120;
             p.InvulnerableThisTick = true;
 
-            ZoneKind kind = ZoneKind.Tornado;
+            ZoneKind kind = ZoneKind.Flame;
             Shape shape = Shape.Circle(p.Pos, Sized(4f));
             int ticks = Lasting(180);
             Hit hit = Hit.Weapon(Arsenal.TrailDamage[level] * 3f, DamageType.Zone,
@@ -381,7 +381,7 @@ namespace MySwarm.Sim
             {
                 return;
             }
-            ZoneKind kind = ZoneKind.Tornado;
+            ZoneKind kind = ZoneKind.Wake;
             Shape shape = Shape.Capsule(from, to, Sized(1.8f));
             int ticks = Lasting(240);
             Hit hit = Hit.Weapon(Arsenal.TrailDamage[level] * 2f,

@@ -1,0 +1,17 @@
+namespace MySwarm.Sim
+{
+    /// <summary>Un élément du décor posé par MapLayout.</summary>
+    public struct Obstacle
+    {
+        public float X, Y, Radius;
+        /// <summary>Rotation, en degrés.</summary>
+        public float Yaw;
+        public ObstacleKind Kind;
+        public byte Variant;
+    }
+
+    public enum ObstacleKind
+    {
+        Rocher, Lanterne, Bassin, Arbuste, Stele, Brasero, Jarre,
+    }
+}
