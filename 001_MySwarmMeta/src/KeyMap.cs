@@ -3,19 +3,6 @@ using System;
 
 namespace MySwarm.Meta;
 
-public enum KeyAction : byte
-{
-    Up,
-    Down,
-    Left,
-    Right,
-    Dash,
-    Bolt,
-    Grenade,
-    HotMode,
-    Revive,
-}
-
 
 
 /// <summary>

@@ -5,6 +5,7 @@ using MySwarm.Sim;
 
 namespace MySwarm.Meta;
 
+/// <summary>Ce que compte une mission.</summary>
 public enum MissionKind : byte
 {
     Kills,
@@ -15,8 +16,18 @@ public enum MissionKind : byte
     Level,
     WeaponLevel,
     Minutes,
+    // Les noms que lit l'accueil (Menus.2), un par glyphe.
+    Hero = HeroWave,
+    SurviveWave = Wave,
+    ReachTier2 = Elites,
+    LootKeywords = WeaponLevel,
+    Opals = Level,
+    DailyRun = Minutes,
 }
 
+/// <summary>
+/// The save never stores these. Missions are rebuilt from the day number.
+/// </summary>
 public enum MissionTier : byte { Easy, Medium, Hard }
 
 

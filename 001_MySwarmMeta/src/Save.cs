@@ -11,7 +11,10 @@ namespace MySwarm.Meta
     /// least one file existed but none could be read, so a new profile is returned. New means
     /// neither file existed.
     /// </summary>
-    public enum LoadStatus : byte { Ok, New, FromBackup, Lost }
+    public enum LoadStatus : byte { Ok, New, FromBackup, Lost,
+        Missing = New,         // les noms de l'écran titre
+        Restored = FromBackup,
+        Broken = Lost }
 
     /// <summary>Sauvegarde du profil : un JSON lisible et indenté, écrit d'abord à côté puis
     /// renommé (jamais un fichier à mi-écriture).</summary>

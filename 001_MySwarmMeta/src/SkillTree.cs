@@ -8,12 +8,16 @@ namespace MySwarm.Meta
     /// Each effect is turned into run settings in Apply.
     /// </summary>
     public enum NodeEffect : byte { Stat, Luck, Unlock, StartWeapon, DashCooldown,
-                                    DashCharge, Revive, Reroll, Banish, FourthCard }
+                                    DashCharge, Revive, Reroll, Banish, FourthCard,
+                                    UnlockCard = Unlock } // le nom de la bibliothèque
     public enum Branch : byte { Assaut, Rempart, Ingeniosite }
     /// <summary>
     /// Check returns the first failing rule in this order: Maxed, then Locked, then TooExpensive.
     /// </summary>
-    public enum BuyCheck : byte { Ok, Maxed, Locked, TooExpensive }
+    public enum BuyCheck : byte { Ok, Maxed, Locked, TooExpensive,
+        Yes = Ok, Open = Ok,   // les noms des pages de l'arbre
+        Complete = Maxed,
+        NotEnough = TooExpensive }
 
     public sealed class NodeDef
     {

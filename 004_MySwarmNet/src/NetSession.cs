@@ -9,7 +9,8 @@ namespace MySwarm.Net
 {
     /// <summary>Phase du menu réseau. L'invité reste <see cref="Joining"/>
     /// jusqu'à <see cref="Msg.Welcome"/>.</summary>
-    public enum SessionPhase : byte { Joining, Lobby, Running, Closed }
+    public enum SessionPhase : byte { Joining, Lobby, Running, Closed,
+        Connecting = Joining, InRun = Running, Gone = Closed } // les noms du salon et de GameLoop
 
     /// <summary>Raison d'un refus d'arrivée.</summary>
     public enum RefuseReason : byte
@@ -18,47 +19,8 @@ namespace MySwarm.Net
         Version,
         Running,
         Full,
-    }
-
-    /// <summary>Un emplacement de la table (0 = hôte).</summary>
-    public sealed class Seat
-    {
-        public bool Present;
-        public string Name = "";
-        /// <summary>Somme des rangs.</summary>
-        public int TreeRanks;
-        public int[] Ranks = Array.Empty<int>();
-        public float ViewHalfWidth = 16f;
-        public float ViewHalfHeight = 10f;
-
-        public HeroKind Kind;
-
-        public int HeroLevel;
-
-        // ─ État frais à chaque partie ────────────────────────────────────
-        public int Hero = -1;
-        public bool Greeted;
-        public bool Left;
-        /// <summary>Entrées reçues et pas encore appliquées, dans l'ordre.</summary>
-        public readonly Queue<InputFrame> Inputs = new Queue<InputFrame>();
-        /// <summary>Dernière entrée connue.</summary>
-        public InputFrame Last;
-
-        public void Clear()
-        {
-            Present = false;
-            Name = "";
-            TreeRanks = 0;
-            Ranks = Array.Empty<int>();
-            Kind = default;
-            HeroLevel = 0;
-            ViewHalfWidth = 16f;
-            ViewHalfHeight = 10f;
-            Hero = -1;
-            Greeted = Left = false;
-            Inputs.Clear();
-            Last = default;
-        }
+        BuildMismatch = Version,   // les noms de GameLoop.Describe
+        AlreadyStarted = Running,
     }
 
     /// <summary>

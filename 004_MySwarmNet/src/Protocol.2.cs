@@ -22,11 +22,3 @@ public enum RelayError : byte
     ServerBusy = 8,
     BadRequest = 9,
 }
-
-public enum SessionPhase : byte
-{
-    Joining = 0,
-    Lobby = 1,
-    Running = 2,
-    Closed = 3,
-}

@@ -80,7 +80,7 @@ namespace MySwarm.Net
             if (data.Length > RelayFrame.MaxData) throw new ArgumentException("Envoi trop grand", "data");
             // The host's Send goes as HostData with peer byte 0.
             if (IsHost) { Post(RelayFrame.Encode(FrameType.HostData, 0, data, 0, data.Length)); return; }
-            Post(RelayFrame.Encode(FrameType.PeerData, data, 0, data.Length));
+            Post(RelayFrame.Encode(FrameType.Data, data, 0, data.Length));
         }
 
         public void SendTo(int peer, byte[] data)
@@ -93,12 +93,12 @@ namespace MySwarm.Net
 
         public void Kick(int peer)
         {
-            if (IsHost) Post(RelayFrame.Encode(FrameType.KickPeer, (byte)peer));
+            if (IsHost) Post(RelayFrame.Encode(FrameType.Kick, (byte)peer));
         }
 
         public void SetLocked(bool locked)
         {
-            if (IsHost) Post(RelayFrame.Encode(FrameType.SetLocked, (byte)(locked ? 1 : 0)));
+            if (IsHost) Post(RelayFrame.Encode(FrameType.Lock, (byte)(locked ? 1 : 0)));
         }
 
         //Ferme le lien

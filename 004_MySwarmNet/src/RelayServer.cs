@@ -157,8 +157,8 @@ namespace MySwarm.Net
                 host = room.Host;
             }
             // Both frames are queued after the lock is released, the guest's before the host's.
-            guest.Send(RelayFrame.Encode(FrameType.Accept, (byte)peer));
-            host.Send(RelayFrame.Encode(FrameType.Joined, (byte)peer));
+            guest.Send(RelayFrame.Encode(FrameType.JoinOk, (byte)peer));
+            host.Send(RelayFrame.Encode(FrameType.PeerJoined, (byte)peer));
             return RelayError.None;
         }
 
@@ -407,8 +407,8 @@ namespace MySwarm.Net
                 {
                     string code = RelayFrame.ReadCode(reader.Bytes, reader.Offset);
                     error = code == null ? RelayError.BadRequest : server.OpenRoom(this, code, reader.Bytes[reader.Offset + RoomCode.Length]);
-                    // Opened is sent only once the room exists.
-                    if (error == RelayError.None) Send(RelayFrame.Encode(FrameType.Opened));
+                    // HostOk is sent only once the room exists.
+                    if (error == RelayError.None) Send(RelayFrame.Encode(FrameType.HostOk));
                 }
                 else if (reader.Type == FrameType.Join && reader.Count == RoomCode.Length)
                 {
@@ -451,7 +451,7 @@ namespace MySwarm.Net
                         // from the connection, never from the payload.
                         case FrameType.Data:
                             if (host) { Fail(RelayError.BadRequest); return; }
-                            Room.Host.Send(RelayFrame.Encode(FrameType.RecvFrom, (byte)Peer, bytes, offset, count));
+                            Room.Host.Send(RelayFrame.Encode(FrameType.PeerData, (byte)Peer, bytes, offset, count));
                             break;
 
                         // Host → guests. Byte 0 of the inner payload addresses
@@ -462,7 +462,7 @@ namespace MySwarm.Net
                             int to = bytes[offset];
                             // One encoded array is shared by every recipient, so it must not be
                             // changed after it is queued.
-                            byte[] framed = RelayFrame.Encode(FrameType.Recv, bytes, offset + 1, count - 1);
+                            byte[] framed = RelayFrame.Encode(FrameType.Data, bytes, offset + 1, count - 1);
                             if (to == 0)
                                 foreach (Connection guest in server.Guests(Room)) guest.Send(framed);
                             else

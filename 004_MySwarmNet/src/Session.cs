@@ -39,9 +39,11 @@ namespace MySwarm.Net
         /// so a dropped link must not leave an orphan to fight alone.
         public bool Left;
         /// <summary>
-        /// Not locked; by the type's rule, only the game thread touches a seat.
+        /// Entrées reçues et pas encore appliquées, dans l'ordre. Not locked; by the type's rule,
+        /// only the game thread touches a seat.
         /// </summary>
         internal readonly Queue<InputFrame> Inputs = new Queue<InputFrame>();
+        /// <summary>Dernière entrée connue.</summary>
         internal InputFrame Last;
         internal bool Greeted;
 

@@ -25,6 +25,15 @@ namespace MySwarm.Net
         ServerBusy,
         BadRequest,
         Lost,
+        // Les noms de GameLoop.Describe.
+        UnknownCode = NotFound,
+        RoomFull = Full,
+        AlreadyStarted = Locked,
+        BadProtocol = Version,
+        ServerFull = ServerBusy,
+        ServerLost = Unreachable,
+        HostNameTaken = CodeTaken,
+        Left = Local,              // départ voulu : aucun avis
     }
 
     /// <summary>Résultat du décodage d'un cadre de transport.</summary>
@@ -88,7 +97,8 @@ namespace MySwarm.Net
         void SetLocked(bool locked);
     }
 
-    public enum MatchState : byte { Working, Ready, Failed }
+    public enum MatchState : byte { Working, Ready, Failed,
+        Connecting = Working, Matched = Ready } // les noms de GameLoop et du menu
 
     /// <summary>Un événement remonté par <see cref="INetLink.Poll"/>.</summary>
     public struct LinkEvent
