@@ -13,6 +13,10 @@ namespace MySwarm.Sim
         Swing = SortA,
         /// <summary>L'arme Drone (arme 5).</summary>
         Drone = 10,
+        // Les noms de la présentation : le tir et les trois sorts.
+        Shot = Tir, Fireball = SortA, FireBurst = SortE, Meteor = SortR,
+        /// <summary>Nom de la présentation que la simulation ne produit pas.</summary>
+        Slam = Belier + 1,
     }
 
     /// <summary>
@@ -21,6 +25,9 @@ namespace MySwarm.Sim
     public enum Element : byte
     {
         None = 0, Feu = 1, Givre = 2, Foudre = 3,
+        Fire = Feu, Ice = Givre,
+        /// <summary>Nom de la présentation que la simulation ne produit pas.</summary>
+        Poison = Foudre + 1,
     }
 
     public enum DamageType
@@ -54,6 +61,17 @@ namespace MySwarm.Sim
         DetonatorRing = DetonatorBlast,
         /// <summary>Les mini-grenades de la Fragmentation.</summary>
         Fragment = MiniGrenade,
+        // Les noms de la présentation.
+        Fall = Meteor, Shards = MeteorFall, Seal = SealDrop, Arc = PuppetBlast,
+        Hand = GrenadeBlast, Drone = GrenadeBlast, RedRain = MiniGrenade,
+        Passing = ExplosionEclair, Hard = ChainReaction, BigBoom = EliteExplosion,
+        Blast = DetonatorBlast, Fuse = DetonatorBlast, SniperShot = SniperLine,
+        BossSlam = BossLeap, BossQuake = BossRing, Quake = BossRing, BossTouch = BossCharge,
+        FrostLine = TwinLine, Broadcast = OracleBeam, Sermon = OracleSalvo, Choir = OracleSpiral,
+        // Les frappes que la présentation nomme et que la simulation ne pose pas.
+        BossMark = ExplosionEclair + 1, BossForge, BossStorm, BossVoid, BossWinter, QuakeFlare,
+        FuelProc, FuelRain, FuelSpread, LevinBolt, LevinWave, Mortar, Pincer, Nova, Thunder, Toll,
+        StormCell, Unpainting, Curtain,
     }
 
     public enum StrikeState
@@ -63,6 +81,7 @@ namespace MySwarm.Sim
         Hit,
         Cancelled,
         Shadow = Pending,
+        Forming = Pending, Land = Hit,
     }
 
     /// <summary>L'attaque d'un boss. None = 0 : aucune attaque (ni forcée).</summary>
@@ -75,24 +94,44 @@ namespace MySwarm.Sim
         Spiral, Beams, Salvo,
         // Jumeaux.
         TwinCharge, TwinSlam, TwinVolley, TwinLine,
+        // Les noms de la présentation.
+        Beam = Beams, Dash = Salvo, Slam = TwinSlam, Quake = Rings, Barrage = Spiral,
+        Stampede = TwinCharge,
+        // Les attaques que la présentation nomme et qu'aucun boss ne lance.
+        Burrow = TwinLine + 1, Eruption, Summon, FuelRain,
     }
 
     /// <summary>Le boss d'une vague de boss, dans l'ordre du cycle : vagues 10, 20, 30.</summary>
     public enum BossKind
     {
         Colosse = 0, Oracle = 1, Jumeaux = 2,
+        Reliquary = Oracle, Duo = Jumeaux,
     }
 
     /// <summary>Comportement d'une espèce. Chaser (0) : fonce droit, sans attaque.</summary>
     public enum EnemyBehavior
     {
         Chaser = 0, Spitter, Brute, Detonator, Boss, Charger, Shaman, Shield, Sniper, Static,
+        Ranged = Spitter, Lunge = Brute,
+        /// <summary>Noms de la présentation qu'aucune espèce ne porte.</summary>
+        Stalk = Static + 1, Vacuum, Circling, Splitter,
+    }
+
+    /// <summary>
+    /// Les index de EnemyDefs.All que la présentation nomme : les Jumeaux, Braise puis Givre.
+    /// </summary>
+    public enum EnemyKind
+    {
+        Twin = 13, TwinAlt = 14,
     }
 
     /// <summary>Phase d'attaque d'un ennemi. Chase (0) est la phase neutre.</summary>
     public enum EnemyPhase
     {
         Chase = 0, Windup, Dash, Recover, Stunned, Channel,
+        Act = Dash, Braised = Stunned,
+        /// <summary>Nom de la présentation qu'aucun ennemi ne prend.</summary>
+        Hover = Channel + 1,
     }
 
     /// <summary>
@@ -112,6 +151,8 @@ namespace MySwarm.Sim
     public enum ProjectileStyle
     {
         Bolt = 0, Fan, Star, Note, Ink, Wave, Drone,
+        // Les noms de la présentation.
+        Scatter = Fan, Comet = Star, MarkMissile = Note, Chain = Ink, Swarm = Wave, Curse = Drone,
     }
 
     /// <summary>
@@ -120,12 +161,16 @@ namespace MySwarm.Sim
     public enum BonusKind : byte
     {
         Aimant = 0, Vitesse = 1, Invincible = 2, Rage = 3,
+        // Les noms de la présentation ; Storm à Pulse couvrent les trois bonus à durée.
+        Magnet = Aimant, Speed = Vitesse, Shield = Invincible,
+        Spin = Aimant, Storm = Vitesse, Salt = Invincible, Pulse = Rage,
     }
 
     /// <summary>Ce qui a ouvert le tirage en cours.</summary>
     public enum OfferKind
     {
         Level, Chest, BossChest, Start,
+        LevelUp = Level, EliteChest = Chest,
     }
 
     /// <summary>Formation d'un groupe, débloquée dans cet ordre (vagues 2, 3, 5).</summary>

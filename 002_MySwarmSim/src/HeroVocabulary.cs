@@ -14,6 +14,11 @@ namespace MySwarm.Sim
         Dancer = Danseur, Scribe = Calligraphe, Herald = Harmoniste, Weaver = Marionnettiste,
         /// <summary>La Tireuse, qui porte les techniques (tech_mire).</summary>
         Techno = Tireuse,
+        // Les noms de la présentation, d'après ce qu'elle dessine pour chacun.
+        Gunslinger = Tireuse, Minihero = Tireuse, Frost = Sabreur, Miner = Sabreur,
+        Cinder = Astromancienne, Storm = Invocatrice, Bulwark = Danseur, Champion = Calligraphe,
+        Calligrapher = Calligraphe, Violin = Harmoniste, Technomancer = Harmoniste,
+        Archer = Marionnettiste,
     }
 
     /// <summary>
@@ -39,12 +44,16 @@ namespace MySwarm.Sim
         Pierce = 13, PierceAdd = Pierce,
         AreaPct = 14,
         DurationPct = 15,
+        /// <summary>Le nom de la présentation pour les dégâts.</summary>
+        Power = DamagePct,
     }
 
     /// <summary>La capacité qu'une carte modifie. None (la valeur par défaut) : aucune.</summary>
     public enum Ability
     {
         None, Tir, A, E, R, Dash,
+        // Les noms de la présentation : Spell0 + slot pour les trois sorts, Q pour le premier.
+        Primary = Tir, Secondary = A, Utility = E, Ultimate = R, Spell0 = A, Q = A,
     }
 
     /// <summary>
@@ -54,6 +63,13 @@ namespace MySwarm.Sim
     {
         Passive = 0, Weapon = 1, SpellUpgrade = 2, Mutation = 3, Keystone = 4,
         Evolution = 5, Overflow = 6, Fusion = 7, Technique = 8,
+        // Les noms de la présentation.
+        Stat = Passive, GlobalWeapon = Weapon, FocusBonus = Evolution, EliteFusion = Evolution,
+        Power = SpellUpgrade, Utility = SpellUpgrade, AbilityTrait = SpellUpgrade,
+        Focus = Mutation, Catalyst = Mutation, AbilityShape = Mutation,
+        Synergy = Keystone, GlobalBonus = Keystone,
+        Filler = Overflow, Familiar = Overflow, GlobalCross = Overflow,
+        Mastery = Technique, Focus2 = Technique, StrongAbility = Technique,
     }
 
     /// <summary>Rareté, de la plus courante à la plus rare : les tirages comparent les valeurs.</summary>
@@ -100,6 +116,8 @@ namespace MySwarm.Sim
         Same, Changed, New,
         /// <summary>Ligne de fiche, sans avant.</summary>
         Sheet,
+        /// <summary>Les noms de la présentation pour une ligne qui ne bouge pas.</summary>
+        Static = Same, None = Same,
     }
 
     /// <summary>Une ligne d'une <see cref="StatSheet"/>.</summary>

@@ -34,5 +34,6 @@ namespace MySwarm.Sim
         SpellA = 1 << 1,
         SpellE = 1 << 2,
         SpellR = 1 << 3,
+        Nova = SpellA, Rebond = SpellE, Barriere = SpellR,
     }
 }

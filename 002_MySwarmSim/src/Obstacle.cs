@@ -13,5 +13,8 @@ namespace MySwarm.Sim
     public enum ObstacleKind
     {
         Rocher, Lanterne, Bassin, Arbuste, Stele, Brasero, Jarre,
+        // Les noms du décor de la présentation.
+        Rock = Rocher, Lantern = Lanterne, Basin = Bassin, Pond = Bassin, Foliage = Arbuste,
+        Tree = Arbuste, Brazier = Brasero, Pot = Jarre,
     }
 }

@@ -8,5 +8,7 @@ namespace MySwarm.App
         Title,
         Run,
         Summary,
+        /// <summary>Le nom des menus pour l'écran titre.</summary>
+        Menu = Title,
     }
 }

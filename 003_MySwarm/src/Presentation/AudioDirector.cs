@@ -20,8 +20,9 @@ namespace MySwarm.Presentation
         CrystalBreak, Teleport, FrostLine, ArmorBreak,
         TwinDown, TwinRevive, SecondWind,
         Hover, HeroSwap, HeroPick,
+        AttackLight, AttackMedium, AttackHeavy, MarkHaste, MarkGoldBurst,
         /// <summary>
-        /// Count must stay last. It then equals the number of effects above it (52 here), so add
+        /// Count must stay last. It then equals the number of effects above it (57 here), so add
         /// new effects before it.
         /// </summary>
         Count

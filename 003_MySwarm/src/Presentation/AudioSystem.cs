@@ -2,25 +2,6 @@ using UnityEngine;
 
 namespace MySwarm.Presentation
 {
-    // The identity of every sound the game can make, and the index of its cue in the bank.
-    public enum Sfx
-    {
-        /// <summary>
-        /// The order is the cue index: inserting or reordering a member shifts every later sound
-        /// onto another cue in the bank.
-        /// </summary>
-        Hurt, HeroDown, Echo, Wisp, Level,
-        Shot, Shatter, Puff, KillBig, SpawnBig,
-        Slam, Drone, Lay, Wave, Steps,
-        FireCrack, Thaw, Shock, Discharge, Needle,
-        Horde, Tick, UiClick, UiBack, UpgradeApplied,
-        UiReroll, Seek, Refill, Swap, Dash,
-        Scatter, Bounce, Graze, HammerFire, RailFire,
-        Split, Execute, FreezeBurst, Fracture, HeroRally,
-        HeroVigor, Panic, Solar, Ember, Cry,
-        Toll, Quill, Ward, Storm, Cut, Launch
-    }
-
     // One entry per Sfx, in the same order. Gains, where given, scales the clip at the same index.
     [System.Serializable]
     public sealed class SfxCue
@@ -66,13 +47,9 @@ namespace MySwarm.Presentation
         readonly int[] _voicePriority = new int[VoiceCount];
         readonly float[] _voiceStart = new float[VoiceCount];
         // LastPlay/LastClip/PlayedOf are indexed by (int)Sfx.
-        readonly float[] _lastPlay = new float[52];
-        /// <summary>
-        /// 52 slots. This must stay at least the Sfx count (51), or a later sound indexes past the
-        /// end.
-        /// </summary>
-        readonly int[] _lastClip = new int[52];
-        readonly int[] _playedOf = new int[52];
+        readonly float[] _lastPlay = new float[(int)Sfx.Count];
+        readonly int[] _lastClip = new int[(int)Sfx.Count];
+        readonly int[] _playedOf = new int[(int)Sfx.Count];
         readonly float[] _meter = new float[1024];
         AudioBank _bank;
         AudioSource[] _voices;

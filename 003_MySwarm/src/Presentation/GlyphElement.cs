@@ -1,4 +1,3 @@
-using MySwarm.Game;
 using MySwarm.Sim;
 using UnityEngine;
 using UnityEngine.UIElements;

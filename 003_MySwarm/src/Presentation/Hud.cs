@@ -1314,7 +1314,7 @@ namespace MySwarm.Presentation
                     case SimEventKind.BossSpawned:
                         ShowBanner(BossTitle(w), BossHint(w.BossType), "banner--boss", now);
                         break;
-                    case SimEventKind.BossPhase:
+                    case SimEventKind.BossStage: case SimEventKind.PhaseChange: case SimEventKind.BossIntroStarted:
                         // Only the phase with data 2 gets a banner.
                         if (e.Data != 2) break;
                         ShowBanner(BossPhaseTitle(w.BossType), "", "banner--boss", now);

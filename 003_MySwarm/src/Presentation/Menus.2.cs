@@ -451,7 +451,7 @@ namespace MySwarm.Presentation
             _loop.Save();
             var r = _missionRows[slot];
             if (_sounds != null) _sounds.Play(Sfx.CardChosen, volume: 1f);
-            if (_sparks != null) _sparks.Burst(r.Root.worldBound, Gold, angle: 0f, angular: r.Root.Cut);
+            if (_sparks != null) _sparks.Burst(r.Root.worldBound, Gold, slant: 0f, cut: r.Root.Cut);
             // The amount the reward pays out flies up and away from where it was.
             var at = r.Reward.worldBound;
             _missionFloatFrom = new Vector2(at.xMin, at.yMin - 10f);

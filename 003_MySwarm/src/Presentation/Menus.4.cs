@@ -54,7 +54,7 @@ public sealed partial class Menus : MonoBehaviour
         SetText(_libOrient, "Orientation : " + Cards.OrientationNames[(int)Cards.OrientationOf(def)]);
         SetText(_libLevel, LibLevelText(def));
         var owner = default(HeroKind);
-        var only = def.OnlyFor(ref owner);
+        var only = def.OnlyFor(out owner);
         SetText(_libHeroLine, only ? "Réservée à " + HeroKits.Of(owner).Name : "Tous les héros");
 
         // What this run would actually do with it for the hero you have picked, at every level up
@@ -99,7 +99,7 @@ public sealed partial class Menus : MonoBehaviour
     private HeroKind DemoHero(CardDef def)
     {
         var owner = default(HeroKind);
-        return def.OnlyFor(ref owner) ? owner : _loop.Profile.Hero;
+        return def.OnlyFor(out owner) ? owner : _loop.Profile.Hero;
     }
 
     private static bool LibMatches(CardDef def, int family)
@@ -137,7 +137,7 @@ public sealed partial class Menus : MonoBehaviour
         var owner = default(HeroKind);
         // A reserved card with an unlock level stays locked until its owner reaches that level. An
         // unlock level on a card for every hero doesn't gate it here.
-        if (def.UnlockLevel > 0 && def.OnlyFor(ref owner) && p.HeroLevel(owner) < def.UnlockLevel) return 2;
+        if (def.UnlockLevel > 0 && def.OnlyFor(out owner) && p.HeroLevel(owner) < def.UnlockLevel) return 2;
         if (def.Locked)
         {
             var node = LibNode(def);
@@ -197,7 +197,7 @@ public sealed partial class Menus : MonoBehaviour
                 var owner = default(HeroKind);
                 // The bool result is ignored, so owner keeps its default when the card isn't
                 // reserved.
-                def.OnlyFor(ref owner);
+                def.OnlyFor(out owner);
                 how = "Change la façon de jouer " + AbilityName(owner, def.Ability) + ". " + Odds(def.Rarity);
                 if (def.UnlockLevel > 0)
                     how = "Débloquée au niveau " + def.UnlockLevel + " " + HeroOf(owner) + ". " + how;

@@ -222,7 +222,7 @@ namespace MySwarm.Presentation
                     case SimEventKind.BossArrived:
                         _player.Play(Sfx.BossSpawn);
                         break;
-                    case SimEventKind.BossRaged:
+                    case SimEventKind.BossStage: case SimEventKind.PhaseChange: case SimEventKind.BossIntroStarted:
                         _player.Play(Sfx.BossRage);
                         break;
                     case SimEventKind.PillarDestroyed:

@@ -280,7 +280,7 @@ namespace MySwarm.Presentation
         {
             switch (e.Data)
             {
-                case (int)WeaponId.Pulse:
+                case Weapons.Nova:
                     {
                         var shape = Shape.Circle(e.Pos, e.Value);
                         AddFlash(in shape, 0.30f, true, TintFrost);
@@ -288,7 +288,7 @@ namespace MySwarm.Presentation
                         Burst(e.Pos, e.Value * 0.9f, 12, 0.30f, 0.7f, 0.30f, TintFrost);
                         break;
                     }
-                case (int)WeaponId.Thorns:
+                case Weapons.Epines:
                     {
                         // Resetting the age relights the thorn ward in DrawThorns.
                         ThornAge = 0f;
@@ -302,7 +302,7 @@ namespace MySwarm.Presentation
                         }
                         break;
                     }
-                case (int)WeaponId.Drone:
+                case Weapons.Drone:
                     {
                         // Straight down the shot, at the muzzle the mesh says.
                         var at = GroundMath.ToWorld(e.Pos + e.Aux * (DroneMuzzle.z * DroneScale),
@@ -311,7 +311,7 @@ namespace MySwarm.Presentation
                         _fx.AddFlare(at, 0.9f, 0.1f, TintWhite);
                         break;
                     }
-                case (int)WeaponId.Missiles:
+                case Weapons.Missiles:
                     AddSpark(GroundMath.ToWorld(e.Pos, ShotHeight), 1.1f, 0.12f, TintFire);
                     break;
             }
@@ -599,7 +599,7 @@ namespace MySwarm.Presentation
 
         void DrawBlades(World w, Vec2 hero, float alpha)
         {
-            if (w.WeaponLevel((byte)WeaponId.Blades) == 0) return;
+            if (w.WeaponLevel(Weapons.Lames) == 0) return;
             // Rewinds from this tick's blade angle by the part of a tick not yet shown. Alpha 1
             // shows the current angle and alpha 0 the previous one.
             float angle = w.BladeAngle - (1f - alpha) * 3.4906585f * (1f / 60f) * w.WeaponRate * w.BladeSpin;
@@ -947,9 +947,9 @@ namespace MySwarm.Presentation
         {
             switch (hymn)
             {
-                case (int)Hymn.Courage: return TintFire;
-                case (int)Hymn.Haste: return 11;
-                case (int)Hymn.Pursuit: return 12;
+                case Harmo.HymnWar: return TintFire;
+                case Harmo.HymnGuard: return 11;
+                case Harmo.HymnWind: return 12;
                 default: return TintSong;
             }
         }
@@ -1180,9 +1180,9 @@ namespace MySwarm.Presentation
                     for (int hand = 0; hand < 2; hand++)
                     {
                         int sign = hand == 0 ? p.SignA : p.SignB;
-                        if (sign == (int)Sign.None) continue;
+                        if (sign == 0) continue;
                         Vector3 s = above + new Vector3(hand == 0 ? -0.45f : 0.45f, 0f, 0f);
-                        if (sign == (int)Sign.Circle)
+                        if (sign == Callig.Stroke)
                             _fx.BoltNow(s + Vector3.right * 0.3f, Vector3.right, 0.7f,
                                 0.22f, TintInk, hand * 0.5f);
                         else
@@ -1746,7 +1746,7 @@ namespace MySwarm.Presentation
             int tint = HeroTint(w.Kind);
             // OnCast runs for every kit cast, ultimate or not.
             _hero.OnCast();
-            if (e.Data == (int)Spell.Ultimate)
+            if (e.Data == Spells.R)
             {
                 UltCast(w.Kind, e.Pos, tint);
                 _shake = Mathf.Max(_shake, 0.12f);
@@ -2929,7 +2929,7 @@ namespace MySwarm.Presentation
                 return;
             }
 
-            if (e.Data == (int)Spell.Line)
+            if (e.Data == Spells.A)
             {
                 int i = _beamNext;
                 _beamNext = (_beamNext + 1) % MaxBeams;
@@ -2941,7 +2941,7 @@ namespace MySwarm.Presentation
                 _hero.OnShot();
                 BeamCast(in e, _beamWidth[i]);
             }
-            else if (e.Data == (int)Spell.Grenade)
+            else if (e.Data == Spells.E)
             {
                 int i = _grenadeNext;
                 _grenadeNext = (_grenadeNext + 1) % MaxGrenades;
