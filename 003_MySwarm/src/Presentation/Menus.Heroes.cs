@@ -566,6 +566,7 @@ public sealed partial class Menus
         }
 
         _heroPicked = kind;
+        _loop.PreviewHero(kind);
         PlayHeroSound(Sfx.HeroSwap, Sfx.Menu);
         _sparks?.Burst(_heroItems[k].Root.worldBound, HeroColors[k], 14f);
     }
