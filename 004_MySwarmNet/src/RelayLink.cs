@@ -278,6 +278,7 @@ namespace MySwarm.Net
         private void WriteLoop()
         {
             byte[] ping = RelayFrame.Encode(FrameType.Ping);
+            long pingAt = NetUtil.NowMs + PingEveryMs;
             for (;;)
             {
                 byte[] frame;
@@ -286,7 +287,15 @@ namespace MySwarm.Net
                 SendQueue.Result result = queue.Take(PingEveryMs, out frame);
                 if (result == SendQueue.Result.Aborted || result == SendQueue.Result.Finished) return;
 
-                try { NetUtil.SendAll(socket, result == SendQueue.Result.Idle ? ping : frame); }
+                // A busy link pings on time too: the relay answers only pings, so a host whose
+                // frames reach no guest would otherwise hear nothing for SilenceMs.
+                bool due = result == SendQueue.Result.Idle || NetUtil.NowMs >= pingAt;
+                if (due) pingAt = NetUtil.NowMs + PingEveryMs;
+                try
+                {
+                    if (due) NetUtil.SendAll(socket, ping);
+                    if (result == SendQueue.Result.Frame) NetUtil.SendAll(socket, frame);
+                }
                 catch (SocketException) { Shut(CloseReason.Lost); break; }
                 catch (ObjectDisposedException) { break; }
             }

@@ -13,8 +13,8 @@ namespace Player
 {
     /// <summary>
     /// Les lignes de l'entrée standard, lues sur un fil à part et jouées dans l'ordre sur la boucle
-    /// d'images : wait S, key NAME, down NAME, up NAME, type TEXT, mouse X Y, point TEXT, click,
-    /// screen, quit. Une ligne inconnue est signalée et passée.
+    /// d'images : wait S, key NAME, down NAME, up NAME, type TEXT, copy TEXT, mouse X Y, point TEXT,
+    /// click, screen, quit. Une ligne inconnue est signalée et passée.
     /// </summary>
     sealed class Commands
     {
@@ -76,6 +76,10 @@ namespace Player
                     return Press(arg, false);
                 case "type":
                     InputSystem.QueueText(arg);
+                    return true;
+                case "copy":
+                    // What a person copied elsewhere, for Ctrl+V.
+                    GUIUtility.systemCopyBuffer = arg;
                     return true;
                 case "mouse":
                     string[] xy = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);

@@ -364,6 +364,8 @@ public sealed partial class Menus : MonoBehaviour
         // without one it lands on the multiplayer screen.
         if (_loop.Session != null) { _loop.BackToLobby(); return; }
         _loop.ShowTitle();
+        // The phase change is taken here, or Resolve would drop the page asked for.
+        _phase = _loop.Phase;
         _sub = View.Multi;
     }
 
