@@ -73,12 +73,14 @@ namespace MySwarm.Net
             Connection[] everyone;
             lock (gate)
             {
-                // The snapshot is taken under the lock and the aborts run outside it. The readers
-                // these aborts end call Remove, which takes the same lock.
+                // The snapshot is taken under the lock and the fails run outside it. The readers
+                // these closes end call Remove, which takes the same lock.
                 everyone = new Connection[connections.Count];
                 connections.CopyTo(everyone);
             }
-            for (int i = 0; i < everyone.Length; i++) everyone[i].Abort();
+            // The server is a hosting game's relay: stopping it is its host leaving, and every
+            // peer is told so rather than cut mid-stream.
+            for (int i = 0; i < everyone.Length; i++) everyone[i].Fail(RelayError.HostLeft);
         }
 
         private void AcceptLoop()

@@ -85,6 +85,9 @@ namespace MySwarm.Tests
             _process.StandardInput.Flush();
         }
 
+        /// <summary>Ce que le jeu a écrit jusqu'ici.</summary>
+        internal string Output { get { lock (_output) return _output.ToString(); } }
+
         /// <summary>Attend la fin du jeu, au plus `timeout` ; arrêté au-delà. Rend toute sa sortie.</summary>
         internal string Finish(TimeSpan timeout)
         {

@@ -62,13 +62,14 @@ namespace MySwarm.Tests
             string save = Path.Combine(Game.Home(), "s.json");
             var guest = new Game(Game.Home(), "-sauvegarde", save);
             guest.Send(ToMulti);
-            guest.Send("type Invitée", "wait 0.3", "point 6 lettres", "wait 0.3", "type BCDFGH", "wait 0.3", "point Rejoindre", "click", "wait 2",
-                "point Changer de héros", "click", "wait 1", "key rightArrow", "wait 0.3", "key enter", "wait 2", "screen", "wait 10", "quit");
+            guest.Send("type Invitée", "wait 0.3", "point 6 lettres", "wait 0.3", "type BCDFGH", "wait 0.3", "point Rejoindre", "click");
+            bool found = Until(() => guest.Output.Contains("Multijoueur : partie trouvée"));
+            guest.Send("wait 2", "point Changer de héros", "click", "wait 1", "key rightArrow", "wait 0.3", "key enter", "wait 2", "screen", "wait 10", "quit");
             bool picked = Until(() => { try { return File.ReadAllText(save).Contains("\"sabreur\""); } catch (IOException) { return false; } });
             host.Send("wait 2", "screen", "point Lancer la run", "click", "wait 2", "quit");
             string h = host.Finish(Patience), g = guest.Finish(Patience);
 
-            Assert.True(up && picked);
+            Assert.True(up && found && picked);
 
             foreach (string screen in new[] { Game.Screen(h), Game.Screen(g) })
                 foreach (string line in new[] { "SALON", "2 / 4 JOUEURS", "BCDFGH", "Hôte", "HÔTE", "TOI", "Invitée", "LE SABREUR", "LA TIREUSE" })
@@ -101,16 +102,17 @@ namespace MySwarm.Tests
         {
             var host = new Game(Game.Home(), "-heberger", "-code", "BCDFGH", "-lancer", "2", "-bot");
             bool up = HostIsUp();
-            string started = Path.Combine(Game.Home(), "sonde");
-            var guest = new Game(Game.Home(), "-rejoindre", "BCDFGH", "-bot", "-controle-reseau", started, "-duree", "60");
-            guest.Send("wait 9", "screen", "point Multijoueur", "click", "wait 1", "screen", "quit");
-            bool joined = Until(() => Directory.Exists(started));
-            host.Send("wait 3");
+            var guest = new Game(Game.Home(), "-rejoindre", "BCDFGH", "-bot");
+            bool joined = Until(() => guest.Output.Contains("Multijoueur : run 1 lancée"));
+            host.Send("wait 1");
             host.Send(LeaveRun);
+            bool closed = Until(() => guest.Output.Contains("Multijoueur : partie fermée"));
+            guest.Send("wait 1", "screen", "point Multijoueur", "click", "wait 1", "screen", "quit");
             string h = host.Finish(Patience), g = guest.Finish(Patience);
 
-            Assert.True(up && joined);
-            foreach (string line in new[] { "MENU", "> Reprendre", "  Inventaire", "  Options", "  Quitter la partie" })
+            Assert.True(up && joined && closed);
+            // Reprendre may show unfocused: a menu that first reads the pointer where it rests hides the focus.
+            foreach (string line in new[] { "MENU", " Reprendre", "  Inventaire", "  Options", "  Quitter la partie" })
                 Assert.Contains(line + "\n", h);
             Assert.Contains("  Tu as fermé la partie.\n", Game.Screen(h));
             Assert.Contains("Multijoueur : partie fermée, HostLeft", g);
@@ -125,11 +127,12 @@ namespace MySwarm.Tests
                 "-controle-reseau", Game.Home(), "-duree", "26");
             bool up = HostIsUp();
             var guest = new Game(Game.Home(), "-rejoindre", "BCDFGH");
-            guest.Send("wait 4");
+            bool joined = Until(() => guest.Output.Contains("Multijoueur : run 1 lancée"));
+            guest.Send("wait 1");
             guest.Send(LeaveRun);
             string g = guest.Finish(Patience), h = host.Finish(Patience);
 
-            Assert.True(up);
+            Assert.True(up && joined);
             Assert.Contains("  Tu as quitté la partie.\n", Game.Screen(g));
             // Seul en run bien plus longtemps que les 15 s de silence du lien : toujours là.
             Assert.Matches(@"\[Réseau\] Hote fin du contrôle : écran \w+ \(run à plusieurs\), phase Running, joueurs 1", h);
