@@ -74,7 +74,7 @@ namespace MySwarm.Net
             lock (gate)
             {
                 // The snapshot is taken under the lock and the fails run outside it. The readers
-                // these closes end call Remove, which takes the same lock.
+                // that these fails end call Remove, which takes the same lock.
                 everyone = new Connection[connections.Count];
                 connections.CopyTo(everyone);
             }
