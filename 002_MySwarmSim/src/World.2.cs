@@ -645,7 +645,7 @@ public sealed partial class World
         // Ink runs out lazily: stale ink is cleared only when the enemy is hit again after
         // EnemyInkEnd has passed, never by a timer.
         if (ink[i] > 0 && Tick >= EnemyInkEnd[i]) { ink[i] = 0; }
-        if (hit.Source == HitSource.Sort)
+        if (hit.Source == HitSource.Sort && hit.Origin != DamageSource.SortR)
         {
             // The factor is read before the stack grows, so with TechEncre the first spell hit
             // deals 1.0x, the next 1.1x, and at the cap of 5 every hit deals 1.5x. Without
@@ -658,7 +658,7 @@ public sealed partial class World
         }
         else if (hit.Origin == DamageSource.SortR && ink[i] > 0)
         {
-            // This branch runs only for a hit whose Source is not Sort. The whole stack is
+            // This branch runs only for a seal hit, which stacks no ink. The whole stack is
             // consumed at once, so a second seal hit right after gets no bonus.
             float factor = 1f + MaxSeparationPush * ink[i];
             ink[i] = 0;

@@ -140,6 +140,30 @@ namespace MySwarm.Tests
             Assert.Equal(plain.Hero.MaxHp + 10f, w.Hero.MaxHp, 3);
         }
 
+        /// <summary>The Calligraphe's seal consumes the ink on the enemy it hits for extra damage.</summary>
+        [Fact]
+        public void SealConsumesInkForExtraDamage()
+        {
+            float SealDamage(byte ink, out byte left)
+            {
+                var w = new World(new SimConfig { Kind = HeroKind.Calligraphe, SpawnerEnabled = false, Decor = false, HoldFire = true }, null);
+                Vec2 at = w.Player.Pos + Vec2.UnitX * 4f;
+                int i = w.SpawnEnemy(3, at);
+                w.EnemyInk[i] = ink;
+                w.EnemyInkEnd[i] = w.Tick + 300;
+                w.Player.SignA = w.Player.SignB = Callig.Stroke;
+                float hp = w.EnemyHp[i];
+                Step(w, new InputFrame { Pressed = Buttons.SpellR, AimPoint = at });
+                left = w.EnemyInk[i];
+                return hp - w.EnemyHp[i];
+            }
+            float plain = SealDamage(0, out _);
+            float inked = SealDamage(3, out byte left);
+            Assert.True(plain > 0f);
+            Assert.True(inked > plain * 1.5f);
+            Assert.Equal(0, left);
+        }
+
         /// <summary>The bot walks out of an enemy strike's shadow before it lands.</summary>
         [Fact]
         public void BotStepsOutOfPendingEnemyStrike()
