@@ -41,7 +41,7 @@ public sealed partial class World
             // Crystals still standing are skipped, so summoning again never doubles them.
             if (FindEnemy(CrystalId[k]) >= 0) continue;
             // Every crystal stands 9 units from the arena centre.
-            Vec2 at = ArenaCenter + Vec2.FromAngle((90f + TwinXp * k) * (MathF.PI / 180f))
+            Vec2 at = ArenaCenter + Vec2.FromAngle((90f + 120f * k) * (MathF.PI / 180f))
                 * 9f;
             int i = SpawnEnemy(12, at);
             // A failed spawn stores 0u, which counts as not standing.
