@@ -902,7 +902,7 @@ private void OnContactTaken()
 {
     if (WeaponLevel(7) > 0 && Has(Card.Bastion))
     {
-        StrikeThorns(OracleShieldFactor, burst: true);
+        StrikeThorns(0.2f, burst: true);
     }
 }
 
