@@ -62,6 +62,7 @@ namespace MySwarm.Presentation
             _glyph = new GlyphElement(GlyphKind.Shot);
             Fill(_glyph);
             Add(_glyph);
+            _glyph.visible = false;
 
             _main = new IconElement();
             Fill(_main);
@@ -71,6 +72,7 @@ namespace MySwarm.Presentation
             _badge = new Disc();
             _badge.AddToClassList("card-glyph-badge");
             Add(_badge);
+            _badge.visible = false;
             _badgeIcon = new IconElement();
             _badgeIcon.style.position = Position.Absolute;
             _badgeIcon.style.left = Length.Percent(20);
