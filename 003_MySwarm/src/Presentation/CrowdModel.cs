@@ -23,7 +23,7 @@ namespace MySwarm.Presentation
             // Looping wraps, so time 2.5 on a 1 s clip plays at its middle; otherwise the time
             // holds at the end.
             f = Loop ? f - Mathf.Floor(f) : Mathf.Clamp01(f);
-            return FirstRow + f * Frames;
+            return Loop ? FirstRow + f * Frames : Mathf.Min(FirstRow + f * Frames, FirstRow + Frames - 1);
         }
     }
 
