@@ -262,7 +262,7 @@ namespace MySwarm.Presentation
                 shadowCastingMode = ShadowCastingMode.Off,
                 receiveShadows = false,
             };
-            Graphics.RenderMesh(ref rp, _mesh, 0, Matrix4x4.identity);
+            Graphics.RenderMesh(in rp, _mesh, 0, Matrix4x4.identity);
         }
 
         /// <summary>
