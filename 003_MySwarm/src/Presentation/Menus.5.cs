@@ -450,6 +450,7 @@ public sealed partial class Menus : MonoBehaviour
         // Setting _patchShown to -1 forces the first entry to be filled on the next refresh.
         // Clearing ByKeys keeps the initial SetFocus from counting as a keyboard pick.
         _patchPick = 0;
+        if (_patchShown >= 0) _patchEntries[_patchShown].Root.RemoveFromClassList("pn-entry--picked");
         _patchShown = -1;
         page.ByKeys = false;
         SetFocus(page, 0);
