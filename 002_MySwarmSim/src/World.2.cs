@@ -754,7 +754,7 @@ public sealed partial class World
         for (int i = 0; i < EnemyCount; i++)
         {
             // Airborne enemies take the hit from HitIn but are not slowed by this loop.
-            if (EnemyHp[i] <= 0f || EnemyAirborne[i] || !Collision.Overlaps(ref circle, new Vec2(EnemyX[i], EnemyY[i]), EnemyRadius[i])) { continue; }
+            if (EnemyHp[i] <= 0f || EnemyAirborne[i] || !Collision.Overlaps(in circle, new Vec2(EnemyX[i], EnemyY[i]), EnemyRadius[i])) { continue; }
             // A longer slow already on the enemy is kept. The point only lengthens slows.
             if (EnemySlowTicks[i] >= slow) { continue; }
             EnemySlowTicks[i] = slow;
@@ -838,7 +838,7 @@ public sealed partial class World
         Shape wall = ZoneShape[z];
         for (int i = 0; i < EnemyCount; i++)
         {
-            if (EnemyHp[i] <= 0f || EnemyAirborne[i] || !Collision.Overlaps(ref wall, new Vec2(EnemyX[i], EnemyY[i]), EnemyRadius[i])) { continue; }
+            if (EnemyHp[i] <= 0f || EnemyAirborne[i] || !Collision.Overlaps(in wall, new Vec2(EnemyX[i], EnemyY[i]), EnemyRadius[i])) { continue; }
             // The slow is topped up to 6 ticks while an enemy stays in the wall, so it wears off
             // shortly after the enemy leaves.
             if (EnemySlowTicks[i] < 6) { EnemySlowTicks[i] = 6; }
@@ -859,7 +859,7 @@ public sealed partial class World
         {
             if (EnemyHp[i] <= 0f || EnemyAirborne[i] || EnemyPhaseOf[i] != default || EnemyDefs.All[EnemyType[i]].Steady) { continue; }
             Vec2 pos = new Vec2(EnemyX[i], EnemyY[i]);
-            if (!Collision.Overlaps(ref vortex, pos, EnemyRadius[i])) { continue; }
+            if (!Collision.Overlaps(in vortex, pos, EnemyRadius[i])) { continue; }
             Vec2 toCenter = vortex.Center - pos;
             float distance = toCenter.Length;
             // Enemies within 0.8 of the center stay put. The step never overshoots: at distance
@@ -932,7 +932,7 @@ public sealed partial class World
         for (int t = 0; t < TeamSize; t++)
         {
             // Inactive members and those outside the sector get nothing.
-            if (t != _m.Index && Team[t].Active && Collision.Overlaps(ref sector, Team[t].Player.Pos, Team[t].Hero.Radius))
+            if (t != _m.Index && Team[t].Active && Collision.Overlaps(in sector, Team[t].Player.Pos, Team[t].Hero.Radius))
             {
                 HealHero(t, heal);
             }
@@ -984,7 +984,7 @@ public sealed partial class World
         for (int t = 0; t < TeamSize; t++)
         {
             Member member = Team[t];
-            if (member.Player.Gone || !Collision.Overlaps(ref burst, member.Player.Pos, member.Hero.Radius)) { continue; }
+            if (member.Player.Gone || !Collision.Overlaps(in burst, member.Player.Pos, member.Hero.Radius)) { continue; }
             // A fallen teammate is raised instead of healed. A dead caster falls to the heal
             // branch, which HealPlayer ignores for the dead.
             if (member.Player.Dead && t != self)

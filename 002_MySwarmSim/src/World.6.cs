@@ -677,7 +677,7 @@ public sealed partial class World
                 continue;
             }
             var pos = new Vec2(EnemyX[i], EnemyY[i]);
-            if (Collision.Overlaps(ref line, pos, EnemyRadius[i]))
+            if (Collision.Overlaps(in line, pos, EnemyRadius[i]))
             {
                 HitEnemy(i, in hit, pos, Player.AimDir);
                 // Only enemies alive before the hit are tested, so each kill is counted once.
@@ -840,7 +840,7 @@ public sealed partial class World
                     continue;
                 }
                 var pos = new Vec2(EnemyX[i], EnemyY[i]);
-                if (Collision.Overlaps(ref shape, pos, EnemyRadius[i]))
+                if (Collision.Overlaps(in shape, pos, EnemyRadius[i]))
                 {
                     HitEnemy(i, in StrikeHit[s], pos, pos - shape.Center);
                     if (grenade)
@@ -877,7 +877,7 @@ public sealed partial class World
                         continue;
                     }
                     Use(seat);
-                    if (Collision.Overlaps(ref shape, Player.Pos, Hero.Radius) && DamagePlayer(damage))
+                    if (Collision.Overlaps(in shape, Player.Pos, Hero.Radius) && DamagePlayer(damage))
                     {
                         // One bit per seat hit. EnemyDealtDamage fires once per strike however
                         // many seats were hit.
@@ -912,7 +912,7 @@ public sealed partial class World
                         continue;
                     }
                     var pos = new Vec2(EnemyX[i], EnemyY[i]);
-                    if (Collision.Overlaps(ref shape, pos, EnemyRadius[i]))
+                    if (Collision.Overlaps(in shape, pos, EnemyRadius[i]))
                     {
                         DamageEnemy(i, bust, false, pos, Element.None, false, DamageSource.None);
                     }

@@ -177,7 +177,7 @@ public sealed partial class World
                         for (int k = 0; k < 4; k++)
                         {
                             Shape beam = BeamShape(k);
-                            if (!Collision.Overlaps(ref beam, Player.Pos, Hero.Radius)) continue;
+                            if (!Collision.Overlaps(in beam, Player.Pos, Hero.Radius)) continue;
                             // A false return breaks without setting BeamHitReady, so that hero is
                             // checked again next tick.
                             if (!DamagePlayer(BeamDamage * s)) break;

@@ -131,7 +131,7 @@ public sealed partial class World
             if (EnemyHp[i] <= 0f) continue;
             if (EnemyAirborne[i]) continue;
             Vec2 epos = new(EnemyX[i], EnemyY[i]);
-            if (!Collision.Overlaps(ref slam, epos, EnemyRadius[i])) continue;
+            if (!Collision.Overlaps(in slam, epos, EnemyRadius[i])) continue;
             HitEnemy(i, hit, epos, epos - center);
             // A slow only lengthens, so a longer slow already on the enemy is kept.
             if (EnemySlowTicks[i] < slowTicks) EnemySlowTicks[i] = slowTicks;
@@ -322,7 +322,7 @@ public sealed partial class World
             // Steady kinds hold their ground.
             if (EnemyDefs.All[EnemyType[i]].Steady) continue;
             Vec2 epos = new(EnemyX[i], EnemyY[i]);
-            if (!Collision.Overlaps(ref disc, epos, EnemyRadius[i])) continue;
+            if (!Collision.Overlaps(in disc, epos, EnemyRadius[i])) continue;
             Vec2 d = disc.Center - epos;
             float dist = d.Length;
             if (dist <= 0.8f) continue;
@@ -378,14 +378,14 @@ public sealed partial class World
         {
             ref PlayerState m = ref Team[i].Player;
             if (m.Dead || m.Gone) continue;
-            if (!Collision.Overlaps(ref disc, m.Pos, Team[i].Hero.Radius)) continue;
+            if (!Collision.Overlaps(in disc, m.Pos, Team[i].Hero.Radius)) continue;
             // Each call heals every living, present hero inside by 2.5.
             HealHero(i, 2.5000002f);
         }
         for (int i = 0; i < EnemyCount; i++)
         {
             if (EnemyHp[i] <= 0f || EnemyAirborne[i]) continue;
-            if (!Collision.Overlaps(ref disc, new Vec2(EnemyX[i], EnemyY[i]), EnemyRadius[i])) continue;
+            if (!Collision.Overlaps(in disc, new Vec2(EnemyX[i], EnemyY[i]), EnemyRadius[i])) continue;
             // Enemies inside are kept at 32 slow ticks or more; a longer slow is kept.
             if (EnemySlowTicks[i] < 32) EnemySlowTicks[i] = 32;
         }

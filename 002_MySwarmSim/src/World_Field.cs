@@ -50,7 +50,7 @@ namespace MySwarm.Sim
                         continue;
                     }
                     Vec2 center = new Vec2(EnemyX[e], EnemyY[e]);
-                    if (!Collision.Overlaps(ref crown, center, EnemyRadius[e]))
+                    if (!Collision.Overlaps(in crown, center, EnemyRadius[e]))
                     {
                         continue;
                     }
@@ -807,7 +807,7 @@ private void UpdateDiscs()
                 continue;
             }
             Vec2 p = new Vec2(EnemyX[e], EnemyY[e]);
-            if (!Collision.Overlaps(ref swept, p, EnemyRadius[e]))
+            if (!Collision.Overlaps(in swept, p, EnemyRadius[e]))
             {
                 continue;
             }
@@ -982,7 +982,7 @@ private void UpdateZones()
                 continue;
             }
             Vec2 p = new Vec2(EnemyX[e], EnemyY[e]);
-            if (Collision.Overlaps(ref shape, p, EnemyRadius[e]))
+            if (Collision.Overlaps(in shape, p, EnemyRadius[e]))
             {
                 EnemyZoneTick[e] = Tick;            // Stamped before the hit, whether or not it kills.
                 HitEnemy(e, ZoneHit[i], p);

@@ -792,7 +792,7 @@ namespace MySwarm.App
                     // never applied twice when a slow frame runs several ticks.
                     frame.Pressed = i == 0 ? _latched : 0; // a latched press fires once, on the first tick it offers
                 }
-                World.Step(ref frame);
+                World.Step(in frame);
             }
             // Presses are cleared only once a tick has consumed them. A frame shorter than one
             // fixed step runs zero ticks and keeps them for the next frame.
@@ -839,7 +839,7 @@ namespace MySwarm.App
             if (frame.Reroll && World.RerollsLeft <= 0) return;
             if (frame.Pick > World.OfferCount) return;          // a number with no card behind it
             if (frame.Pick == 0 && frame.Banish == 0 && !frame.Reroll) return;
-            World.Step(ref frame);
+            World.Step(in frame);
             // Restarts the lock after each answer, so a reroll or a following offer is not picked
             // by the same held key.
             _offerShownAt = Time.unscaledTime;

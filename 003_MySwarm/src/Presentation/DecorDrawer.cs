@@ -170,7 +170,7 @@ namespace MySwarm.Presentation
                     shadowCastingMode = shadows && (_shadows == null || mi >= _shadows.Length || _shadows[mi]) ? ShadowCastingMode.On : ShadowCastingMode.Off,
                     receiveShadows = true,
                 };
-                Graphics.RenderMesh(ref rp, _meshes[i], 0, Matrix4x4.identity);
+                Graphics.RenderMesh(in rp, _meshes[i], 0, Matrix4x4.identity);
             }
         }
 
