@@ -62,7 +62,7 @@ namespace MySwarm.Sim
     }
 
     /// <summary>
-    /// Un coup [1.3.49] : son type, son élément, sa source et son origine.
+    /// Un coup : son type, son élément, sa source et son origine.
     /// </summary>
     public struct Hit
     {
@@ -100,7 +100,7 @@ namespace MySwarm.Sim
         };
 
         /// <summary>
-        /// Un COUP D'ARME [1.3.49]. L'ordinal <paramref name="weapon"/> ne sert qu'à l'origine.
+        /// Un COUP D'ARME. L'ordinal <paramref name="weapon"/> ne sert qu'à l'origine.
         /// </summary>
         public static Hit Weapon(float damage, DamageType type, Element element = Element.None,
             int stacks = 0, CritMode crit = CritMode.Never, int weapon = -1) => new Hit
@@ -110,7 +110,7 @@ namespace MySwarm.Sim
         };
 
         /// <summary>
-        /// Un effet dérivé [1.3.55] : brut, inerte, sans critique.
+        /// Un effet dérivé : brut, inerte, sans critique.
         /// </summary>
         public static Hit Effect(float damage, DamageType type, Element element = Element.None,
             int stacks = 0, DamageSource origin = DamageSource.None) => new Hit
@@ -174,7 +174,7 @@ namespace MySwarm.Sim
     {
     }
 
-    /// <summary>L'état propre à UN joueur : ses choix, ses compteurs [1.3.5].</summary>
+    /// <summary>L'état propre à UN joueur : ses choix, ses compteurs.</summary>
     public sealed class Member
     {
         public readonly int Index;
@@ -190,7 +190,7 @@ namespace MySwarm.Sim
             BaseHero = baseHero ?? HeroKits.Stats(Setup.Kind);
         }
 
-        /// <summary>État du héros (positions, PV, cooldowns, durées de buffs) [1.3.5].</summary>
+        /// <summary>État du héros (positions, PV, cooldowns, durées de buffs).</summary>
         public PlayerState Player;
 
         public readonly HeroStats Hero = new HeroStats();
@@ -217,7 +217,7 @@ namespace MySwarm.Sim
         [Transient] public Tag TagsBefore;
         [Transient] public int PreviewCard = -1;
 
-        // Timers par arme de l'arsenal fixé par le choix de départ [1.3.86].
+        // Timers par arme de l'arsenal fixé par le choix de départ.
         public readonly float[] WeaponTimer = new float[8];
         /// <summary>
         /// Per-enemy arrays are indexed by enemy slot, so they are sized by World.MaxEnemies.

@@ -3,7 +3,7 @@ using MySwarm.Core;
 namespace MySwarm.Sim
 {
     /// <summary>
-    /// L'état du héros d'un joueur : positions, PV, cooldowns, durées [1.3.5]. A value type, held in
+    /// L'état du héros d'un joueur : positions, PV, cooldowns, durées. A value type, held in
     /// Member.Player and worked on through <c>ref</c>. Fields named …Until, …Ready, …End or …Since
     /// are absolute world ticks; …Ticks and …Left count down.
     /// </summary>

@@ -10,7 +10,7 @@ namespace MySwarm.Sim
     /// </summary>
     public sealed partial class World
     {
-        // Terrain [1.3.34].
+        // Terrain.
         public readonly float[] PillarX = new float[6];
         public readonly float[] PillarY = new float[6];
         public readonly bool[] PillarAlive = new bool[6];
@@ -43,7 +43,7 @@ namespace MySwarm.Sim
         [Transient] private readonly int[] _arcTargets = new int[3];
         [Transient] private readonly float[] _arcDistances = new float[3];
 
-        // ==== CAISSES [1.3.49] ===============================================================
+        // ==== CAISSES ===============================================================
         // Pré-alloué, jamais de List : 3 emplacements.
 
         public readonly float[] CrateX = new float[3];
@@ -84,7 +84,7 @@ namespace MySwarm.Sim
         public readonly float[] EnemyDirX = new float[MaxEnemies];
         public readonly float[] EnemyDirY = new float[MaxEnemies];
         public readonly bool[] EnemyAirborne = new bool[MaxEnemies];
-        // AFFIXES [1.3.45-49]. None est la valeur de chaque espèce de base.
+        // AFFIXES. None est la valeur de chaque espèce de base.
         public readonly Affix[] EnemyAffix = new Affix[MaxEnemies];
         public readonly bool[] EnemyBlocked = new bool[MaxEnemies];
         public readonly bool[] EnemyHasted = new bool[MaxEnemies];
@@ -94,7 +94,7 @@ namespace MySwarm.Sim
         public readonly float[] EnemyToY = new float[MaxEnemies];
         // Contact déjà imputé par ce coup, pour ne pas le marteler chaque tick.
         public readonly byte[] EnemyAttackHit = new byte[MaxEnemies];
-        // À QUI foncer [1.3.70] : index DANS l'équipe.
+        // À QUI foncer : index DANS l'équipe.
         public readonly byte[] EnemyTarget = new byte[MaxEnemies];
         /// <summary>
         /// Ids start at 1, so 0 never names a live enemy. FoxTarget relies on 0 meaning no target.
@@ -107,7 +107,7 @@ namespace MySwarm.Sim
         [Transient] private readonly float[] _newY = new float[MaxEnemies];
         [Transient] private float _killXp = 1f;
 
-        // Tirs ennemis [1.3.68], tableau à part des projectiles des joueurs.
+        // Tirs ennemis, tableau à part des projectiles des joueurs.
         public readonly float[] ShotX = new float[512];
         public readonly float[] ShotY = new float[512];
         public readonly float[] ShotPrevX = new float[512];
@@ -119,7 +119,7 @@ namespace MySwarm.Sim
         public readonly float[] ShotRangeLeft = new float[512];
         public readonly uint[] ShotOwner = new uint[512]; // EnemyId du tireur
 
-        // Renards [1.3.86] : un tableau à part.
+        // Renards : un tableau à part.
         public readonly float[] FoxX = new float[48];
         public readonly float[] FoxY = new float[48];
         public readonly float[] FoxPrevX = new float[48];
@@ -143,10 +143,10 @@ namespace MySwarm.Sim
         public readonly bool[] GemAttracted = new bool[4096];
         public readonly byte[] GemOwner = new byte[4096];
 
-        // Dangers du terrain [1.3.49], tableaux pré-alloués.
+        // Dangers du terrain, tableaux pré-alloués.
         public readonly Shape[] HazardShape = new Shape[24];
         public readonly HazardKind[] HazardKinds = new HazardKind[24];
-        // Début et fin de vie, en ticks du monde [1.3.69].
+        // Début et fin de vie, en ticks du monde.
         public readonly int[] HazardStart = new int[24];
         public readonly int[] HazardEnd = new int[24];
         public readonly float[] HazardDamage = new float[24];
@@ -181,7 +181,7 @@ namespace MySwarm.Sim
         [Transient] private readonly LineKind[] _lineKinds = new LineKind[24];
         [Transient] private readonly int[] _lineBefore = new int[24];
 
-        // ==== STRIKES [1.3.49] ===========================================================
+        // ==== STRIKES ===========================================================
         // Capacité fixe, aucune allocation.
         public readonly Shape[] StrikeShape = new Shape[256];
         public readonly StrikeKind[] StrikeKinds = new StrikeKind[256];
@@ -202,7 +202,7 @@ namespace MySwarm.Sim
         private int _nextType = -1;
         [Transient] private readonly uint[] _chain = new uint[24];
 
-        // ==== ZONES [1.3.49] =============================================================
+        // ==== ZONES =============================================================
         //
         // Une ZONE est un élément qui PERSISTE plusieurs ticks.
         [Transient] private readonly int[] _missileTargets = new int[6];
@@ -333,7 +333,7 @@ namespace MySwarm.Sim
                 return;
             }
 
-            // La mort d'un joueur n'arrête pas le monde [1.3.57].
+            // La mort d'un joueur n'arrête pas le monde.
             for (int i = 0; i < TeamSize; i++)
                 if (Team[i].Active) { Use(i); UpdatePlayer(in _inputs[i]); }
 

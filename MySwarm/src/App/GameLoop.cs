@@ -41,7 +41,7 @@ namespace MySwarm.App
         /// </summary>
         private int _pauseAtTick = -1;
 
-        // The match over the network, host and joiner alike (issue #135).
+        // The match over the network, host and joiner alike.
         public string NetNotice { get; private set; } = "";
         public string NetEnd { get; private set; } = "";
 
@@ -72,7 +72,7 @@ namespace MySwarm.App
         private int _pauseDelay;
         /// <summary>True when the run stopped itself for the debug tools, not at the player's pause menu.</summary>
         public bool DebugFrozen { get; private set; }
-        /// <summary>Tests: send input to the run as the player would (issue #133). <paramref name="buttons"/>
+        /// <summary>Tests: send input to the run as the player would. <paramref name="buttons"/>
         /// are held until consumed by the next fixed tick; the sim sees them exactly as a keypress.</summary>
         public void DebugPress(Buttons buttons)
         {
@@ -138,7 +138,7 @@ namespace MySwarm.App
             if (Launch.Screen == "bilan") EndRun();
 
             // The matchmaker runs itself, but only once the main menu exists to show its progress and to
-            // take the result back (issue #135).
+            // take the result back.
             if (Launch.AutoHost) HostGame();
             else if (!string.IsNullOrEmpty(Launch.AutoJoin)) JoinGame(Launch.AutoJoin);
         }
@@ -330,7 +330,7 @@ namespace MySwarm.App
         public static string BuildId => Application.version + "/" + Cards.All.Length + "/" + SkillTree.All.Length + "/" + EnemyDefs.All.Length;
 
         /// <summary>The host runs the LAN server first, so a game on this machine, a phone on the same Wi-Fi
-        /// and a friend elsewhere all find the same seat (issue #135).</summary>
+        /// and a friend elsewhere all find the same seat.</summary>
         private NetConfig MakeNetConfig()
         {
             var config = new NetConfig
@@ -357,7 +357,7 @@ namespace MySwarm.App
                 ViewHalfHeight = view.Y,
             };
         }
-        /// <summary>The name this player goes by, in the lobby and on every other seat (issue #135), never an
+        /// <summary>The name this player goes by, in the lobby and on every other seat, never an
         /// empty label.</summary>
         public string PlayerName
         {
@@ -416,7 +416,7 @@ namespace MySwarm.App
             _sentProfile = ProfileStamp();
             Session.StartRun(NextSeed++);
         }
-        /// <summary>A finished run has no way back on its own (issue #135,2): the host's button takes the
+        /// <summary>A finished run has no way back on its own: the host's button takes the
         /// table back to the lobby, a joiner's just closes the summary.</summary>
         public void BackToLobby()
         {
@@ -846,9 +846,9 @@ namespace MySwarm.App
         }
 
         /// <summary>The camera size the world was last measured at: the sim is sized from one fact, the
-        /// ground the screen edge reaches, and only re-derived when that fact might have moved. Issue #91
-        /// ran the sim from nine hand-written bounds copies instead, and the hero was free to walk past
-        /// where the player could see him.</summary>
+        /// ground the screen edge reaches, and only re-derived when that fact might have moved. Nine
+        /// hand-written bounds copies would leave the hero free to walk past where the player could see
+        /// him.</summary>
         private int _viewWidth, _viewHeight;
 
         /// <summary>Re-measure only when it could have changed and was not a call that failed.</summary>
@@ -870,7 +870,7 @@ namespace MySwarm.App
         /// <summary>
         /// How far from the hero's ground point the visible ground reaches, in metres: the walk bound and the
         /// spawn ring follow the actual camera. False when the ground cannot be measured, so the caller keeps
-        /// the value it has instead of collapsing to zero (issue #91).
+        /// the value it has instead of collapsing to zero.
         /// </summary>
         /// <remarks>
         /// The camera is put at its rig pose over the origin for the measurement, then restored.
