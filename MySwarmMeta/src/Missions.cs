@@ -16,7 +16,7 @@ public enum MissionKind : byte
     Level,
     WeaponLevel,
     Minutes,
-    // Les noms que lit l'accueil (Menus.2), un par glyphe.
+    // Les noms que lit l'accueil (Menus.Home), un par glyphe.
     Hero = HeroWave,
     SurviveWave = Wave,
     ReachTier2 = Elites,
