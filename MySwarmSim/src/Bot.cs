@@ -91,10 +91,10 @@ public static class Bot
             if (w.EnemyAirborne[i]) continue;
             Vec2 ep = new(w.EnemyX[i], w.EnemyY[i]);
             float gap = Vec2.Distance(p, ep) - w.EnemyRadius[i] - r;
-            // Ranged gunners (enemy type 12) are neither the nearest foe nor a push.
-            bool gun = w.EnemyType[i] == 12;
-            if (gap < nearestGap && !gun) { nearestGap = gap; nearest = i; }
-            if (gap < threat && !gun)
+            // The Oracle's crystals (enemy type 12) are neither the nearest foe nor a push.
+            bool crystal = w.EnemyType[i] == 12;
+            if (gap < nearestGap && !crystal) { nearestGap = gap; nearest = i; }
+            if (gap < threat && !crystal)
             {
                 // Inverse-square push away from close enemies.
                 float f = (saber ? 0.4f : 1f) / MathF.Max(0.25f, gap);
@@ -414,8 +414,8 @@ public static class Bot
     private static bool IsBossPart(World w, int i) => i >= 0 && (w.EnemyId[i] == w.BossId || w.EnemyId[i] == w.TwinId);
 
     /// <summary>
-    /// Where to walk when nothing presses: the nearest chest or crate, else a ranged gunner out
-    /// of reach, else the nearest gem.
+    /// Where to walk when nothing presses: the nearest chest or crate, else a crystal out of
+    /// reach, else the nearest gem.
     /// </summary>
     private static bool Goal(World w, Vec2 p, int target, out Vec2 goal)
     {
@@ -436,14 +436,14 @@ public static class Bot
             float gap = Vec2.Distance(p, crate);
             if (gap < best && gap < 30f) { best = gap; goal = crate; }
         }
-        // Any chest or crate found means gunners and gems are skipped.
+        // Any chest or crate found means crystals and gems are skipped.
         if (best < float.MaxValue) return true;
-        // A ranged gunner (enemy type 12) beyond the hero's reach is hunted.
+        // A crystal (enemy type 12) beyond the hero's reach is hunted.
         if (target >= 0 && w.EnemyType[target] == 12)
         {
-            Vec2 gun = new(w.EnemyX[target], w.EnemyY[target]);
-            // The gunner is chased only past 70% of the hero's range.
-            if (Vec2.Distance(p, gun) > w.Hero.Range * 0.7f) { goal = gun; return true; }
+            Vec2 crystal = new(w.EnemyX[target], w.EnemyY[target]);
+            // The crystal is chased only past 70% of the hero's range.
+            if (Vec2.Distance(p, crystal) > w.Hero.Range * 0.7f) { goal = crystal; return true; }
         }
         for (int i = 0; i < w.GemCount; i++)
         {
