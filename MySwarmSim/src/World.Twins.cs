@@ -78,7 +78,7 @@ public sealed partial class World
 
             // Helpers count only after the hero has been down EnrageStepTicks, the same rule
             // CanBeRevived uses.
-            if (Tick - m.Player.DownSince >= EnrageStepTicks)
+            if (Tick - m.Player.DownSince >= Coop.ReviveDelayTicks)
                 for (int j = 0; j < TeamSize && !help; j++)
                 {
                     if (j == i || !Team[j].Active || !_inputs[j].Revive) continue;
@@ -88,7 +88,7 @@ public sealed partial class World
 
             // Progress is not kept: a single tick without a helper starts the 60 ticks over.
             if (!help) { m.Player.ReviveTicks = 0; continue; }
-            if (++m.Player.ReviveTicks >= 60)
+            if (++m.Player.ReviveTicks >= Coop.ReviveHoldTicks)
             {
                 // Raise works through Player rather than an index, so hero i is selected first.
                 Use(i);
@@ -104,8 +104,8 @@ public sealed partial class World
         ref PlayerState p = ref Player;
         p.Dead = false;
         p.ReviveTicks = 0;
-        p.Hp = Hero.MaxHp * 0.5f;
-        p.ReviveShieldUntil = Tick + 120;
+        p.Hp = Hero.MaxHp * Synergy.ReviveHpShare;
+        p.ReviveShieldUntil = Tick + Synergy.ReviveShieldTicks;
         p.InvulnerableThisTick = true;
         p.DashTicksLeft = 0;
         p.DashCharges = Hero.DashMaxCharges;
@@ -119,7 +119,7 @@ public sealed partial class World
     public bool CanBeRevived(int hero)
     {
         PlayerState p = Team[hero].Player;
-        return p.Dead && !p.Gone && (Tick - p.DownSince) >= EnrageStepTicks;
+        return p.Dead && !p.Gone && (Tick - p.DownSince) >= Coop.ReviveDelayTicks;
     }
 
     /// <summary>The revivable hero within the circle of <paramref name="hero"/>, or −1.</summary>
@@ -337,7 +337,7 @@ public sealed partial class World
         EnemyArmor[fi] = TwinArmor;
         // The different cooldowns, 120 and 153 ticks, keep the twins from opening their attacks
         // together.
-        EnemyCooldown[bi] = 120;
+        EnemyCooldown[bi] = BossIntroTicks;
         EnemyCooldown[fi] = 153;
         TwinCurrent = BossAttack.None;
         // −1 means no twin is waiting to reform.
@@ -370,7 +370,7 @@ public sealed partial class World
         int index = SpawnEnemy(type, TwinDownPos);
         if (index < 0) return;
         // The twin returns at 40% of its max HP: 400 out of 1000.
-        EnemyHp[index] = EnemyMaxHp[index] * 0.4f;
+        EnemyHp[index] = EnemyMaxHp[index] * TwinReviveHp;
         EnemyArmor[index] = TwinArmor;
         EnemyCooldown[index] = 120;
         // The reformed twin is a new enemy with a new id, so the tracked id must be replaced or
@@ -388,14 +388,14 @@ public sealed partial class World
         bool was = !IsArmorBroken(j);
         // Max keeps a longer break that is already running from being shortened.
         EnemyArmorBreakEnd[j] = Math.Max(EnemyArmorBreakEnd[j], Tick + TwinBreakTicks);
-        if (was) Emit(SimEventKind.ArmorBroken, new Vec2(EnemyX[j], EnemyY[j]), 360, EnemyType[j], default);
+        if (was) Emit(SimEventKind.ArmorBroken, new Vec2(EnemyX[j], EnemyY[j]), TwinBreakTicks, EnemyType[j], default);
     }
 
     /// <summary>Back to chasing, with a shorter gap between attacks in the second stage.</summary>
     private void EndTwinAttack(int i, bool fire)
     {
         SetPhase(i, EnemyPhase.Chase, 0);
-        EnemyCooldown[i] = Paced(BossStage == 2 ? 42 : 66);
+        EnemyCooldown[i] = Paced(BossStage == 2 ? TwinPauseStage2 : TwinPauseStage1);
         if (fire) BossCurrent = BossAttack.None; else TwinCurrent = BossAttack.None;
     }
 
@@ -420,10 +420,10 @@ public sealed partial class World
                 {
                     Vec2 start = new(EnemyFromX[i], EnemyFromY[i]);
                     Vec2 end = new(EnemyToX[i], EnemyToY[i]);
-                    SetPhase(i, EnemyPhase.Dash, TravelTicks(Vec2.Distance(start, end), 26f));
+                    SetPhase(i, EnemyPhase.Dash, TravelTicks(Vec2.Distance(start, end), TwinChargeSpeed));
                     Emit(SimEventKind.EnemyDash, pos, 0, EnemyType[i], new Vec2(EnemyDirX[i], EnemyDirY[i]));
                 }
-                else SetPhase(i, EnemyPhase.Recover, 36);
+                else SetPhase(i, EnemyPhase.Recover, TwinSlamRecover);
                 Emit(SimEventKind.BossAttackStarted, pos, 0, (byte)BossCurrent, default);
                 return pos;
             case EnemyPhase.Dash:
@@ -434,7 +434,7 @@ public sealed partial class World
                 // to 120, tick 110 gives 0.5.
                 float t = MathUtil.Clamp01((float)(tick - EnemyPhaseStart[i]) / (EnemyPhaseEnd[i] - EnemyPhaseStart[i]));
                 Vec2 next = Vec2.Lerp(start, end, t);
-                ChargeHits(i, pos, next, radius, 26f * BossDamageScale());
+                ChargeHits(i, pos, next, radius, TwinChargeDamage * BossDamageScale());
 
                 // Charging through the other twin breaks its armor, once per charge.
                 int twin = FindEnemy(TwinId);
@@ -452,8 +452,8 @@ public sealed partial class World
                 {
                     // The fire trail is laid once, when the dash ends, and covers the whole path
                     // from start to end.
-                    AddHazard(HazardKind.Fire, Shape.Capsule(start, end, radius), 300, 8f * BossDamageScale());
-                    SetPhase(i, EnemyPhase.Recover, 48);
+                    AddHazard(HazardKind.Fire, Shape.Capsule(start, end, radius), TwinTrailTicks, TwinTrailDamage * BossDamageScale());
+                    SetPhase(i, EnemyPhase.Recover, TwinChargeRecover);
                 }
                 return next;
             }
@@ -495,15 +495,15 @@ public sealed partial class World
 
         if (attack == BossAttack.TwinCharge)
         {
-            int lead = 54;
-            float length = ChargeLength(pos, dir, radius, 18f, out _);
+            int lead = TwinChargeWindup;
+            float length = ChargeLength(pos, dir, radius, TwinChargeMaxLength, out _);
             Vec2 end = pos + dir * length;
             EnemyFromX[i] = pos.X; EnemyFromY[i] = pos.Y;
             EnemyToX[i] = end.X; EnemyToY[i] = end.Y;
             EnemyAttackHit[i] = 0;
             EnemyBlocked[i] = false;
             SetPhase(i, EnemyPhase.Windup, lead);
-            int travel = TravelTicks(length, 26f);
+            int travel = TravelTicks(length, TwinChargeSpeed);
             // The warning shows during the 54-tick lead and stays for the whole travel plus the
             // linger, so it covers the entire dash.
             AddStrike(StrikeKind.RuinCharge, Shape.Capsule(pos, end, radius), lead, 0,
@@ -512,11 +512,11 @@ public sealed partial class World
         }
         else
         {
-            int lead = 48;
+            int lead = TwinSlamWindup;
             Vec2 facing = dir;
             SetPhase(i, EnemyPhase.Windup, lead);
-            AddStrike(StrikeKind.RuinSlam, Shape.Sector(pos, facing, 6f, TwinSlamHalfAngle), lead,
-                22f * scale, false, me, StrikeLingerTicks);
+            AddStrike(StrikeKind.RuinSlam, Shape.Sector(pos, facing, TwinSlamRadius, TwinSlamHalfAngle), lead,
+                TwinSlamDamage * scale, false, me, StrikeLingerTicks);
             Emit(SimEventKind.BossWindup, pos, lead, (byte)attack, default);
         }
     }
@@ -534,7 +534,7 @@ public sealed partial class World
                 if (EnemyCooldown[i] == 0) { BeginFrostAttack(i, pos, toHero, dist); return pos; }
                 // The frost twin closes in beyond TwinKeepFar, backs away inside 7, and holds
                 // still in between. A negative radial moves it away from the hero.
-                float radial = dist > TwinKeepFar ? 1f : dist < 7f ? -1f : 0f;
+                float radial = dist > TwinKeepFar ? 1f : dist < TwinKeepNear ? -1f : 0f;
                 float step = speed * (BossStage == 2 ? TwinStage2Speed : 1f) * Dt;
                 return ClampToBossArena(pos + toHero * (radial * step), radius);
             }
@@ -547,7 +547,7 @@ public sealed partial class World
                     _frostVolleys = 0; _frostNext = tick + 1;
                     SetPhase(i, EnemyPhase.Channel, FrostVolleys * TwinVolleyGap);
                 }
-                else SetPhase(i, EnemyPhase.Recover, 36);
+                else SetPhase(i, EnemyPhase.Recover, TwinLineRecover);
                 Emit(SimEventKind.BossAttackStarted, pos, 0, (byte)TwinCurrent, default);
                 return pos;
             case EnemyPhase.Channel:
@@ -560,18 +560,18 @@ public sealed partial class World
                     _frostVolleys++;
                     Vec2 dir = dist > 1e-6f ? toHero : new Vec2(EnemyDirX[i], EnemyDirY[i]);
                     EnemyDirX[i] = dir.X; EnemyDirY[i] = dir.Y;
-                    float damage = 12f * BossDamageScale();
-                    for (int k = 0; k < 5; k++)
+                    float damage = TwinVolleyDamage * BossDamageScale();
+                    for (int k = 0; k < TwinVolleyShots; k++)
                     {
                         // Five shots go out at offsets −2 to +2 spreads, with the middle shot
                         // aimed straight at the hero.
                         Vec2 spreadDir = dir.Rotated((k - 2f) * TwinVolleySpread);
-                        int spawned = SpawnEnemyShot(pos + spreadDir * radius, spreadDir * 9f, SpiralShotRadius, damage, SpiralShotRange);
+                        int spawned = SpawnEnemyShot(pos + spreadDir * radius, spreadDir * TwinVolleySpeed, SpiralShotRadius, damage, SpiralShotRange);
                         if (spawned >= 0) ShotOwner[spawned] = EnemyId[i];
                     }
                     Emit(SimEventKind.EnemyShotFired, pos, 0, EnemyType[i], dir);
                 }
-                if (tick >= EnemyPhaseEnd[i]) SetPhase(i, EnemyPhase.Recover, 36);
+                if (tick >= EnemyPhaseEnd[i]) SetPhase(i, EnemyPhase.Recover, TwinVolleyRecover);
                 return pos;
             }
             default:
@@ -608,19 +608,19 @@ public sealed partial class World
 
         if (attack == BossAttack.TwinVolley)
         {
-            SetPhase(i, EnemyPhase.Windup, 36);
-            AddStrike(StrikeKind.TwinVolley, Shape.Circle(pos, radius + 0.6f), 36, 0, false, me, StrikeLingerTicks);
-            Emit(SimEventKind.BossWindup, pos, 36, (byte)attack, default);
+            SetPhase(i, EnemyPhase.Windup, TwinVolleyWindup);
+            AddStrike(StrikeKind.TwinVolley, Shape.Circle(pos, radius + 0.6f), TwinVolleyWindup, 0, false, me, StrikeLingerTicks);
+            Emit(SimEventKind.BossWindup, pos, TwinVolleyWindup, (byte)attack, default);
             return;
         }
 
         // The line runs to the arena edge along the aim, or 20 units with no arena. The Max keeps
         // the capsule's length positive when the edge is closer than the body.
-        float reach = ArenaActive ? RayCircleExit(pos, dir, ArenaCenter, ArenaRadius) : 20f;
-        Shape line = Shape.Capsule(pos + dir * radius, pos + dir * MathF.Max(reach, radius + 0.1f), 1f);
-        SetPhase(i, EnemyPhase.Windup, 60);
-        AddStrike(StrikeKind.TwinLine, line, 60, 24f * BossDamageScale(), false, me, StrikeLingerTicks);
-        Emit(SimEventKind.BossWindup, pos, 60, (byte)attack, default);
+        float reach = ArenaActive ? RayCircleExit(pos, dir, ArenaCenter, ArenaRadius) : TwinLineLength;
+        Shape line = Shape.Capsule(pos + dir * radius, pos + dir * MathF.Max(reach, radius + 0.1f), TwinLineHalfWidth);
+        SetPhase(i, EnemyPhase.Windup, TwinLineWindup);
+        AddStrike(StrikeKind.TwinLine, line, TwinLineWindup, TwinLineDamage * BossDamageScale(), false, me, StrikeLingerTicks);
+        Emit(SimEventKind.BossWindup, pos, TwinLineWindup, (byte)attack, default);
     }
 
     /// <summary>The frost line breaks the fire twin's armor if it crosses it, and leaves frost behind.</summary>
@@ -630,7 +630,7 @@ public sealed partial class World
         if (boss >= 0 && !EnemyAirborne[boss]
             && Collision.Overlaps(line, new Vec2(EnemyX[boss], EnemyY[boss]), EnemyRadius[boss]))
             BreakArmor(boss);
-        AddHazard(HazardKind.Frost, line, 240, 0);
+        AddHazard(HazardKind.Frost, line, TwinFrostTicks, 0);
     }
 
     /// <summary>A twin falling while the other still stands is scheduled to reform after
@@ -642,22 +642,22 @@ public sealed partial class World
         if (FindEnemy(fire ? TwinId : BossId) < 0) return false;
         TwinDownType = EnemyType[i];
         TwinDownPos = pos;
-        TwinReviveAt = Now + 600;
+        TwinReviveAt = Now + TwinReviveTicks;
         if (fire) BossCurrent = BossAttack.None; else TwinCurrent = BossAttack.None;
-        Emit(SimEventKind.TwinDown, pos, 600, EnemyType[i], default);
+        Emit(SimEventKind.TwinDown, pos, TwinReviveTicks, EnemyType[i], default);
         return true;
     }
 
-    public float WeaponRate => (UltActive && Has(Card.Surcadence) ? WallSpacing : 1f) * (Has(Card.FusionHorlogerie) ? 1.35f : 1f);
+    public float WeaponRate => (UltActive && Has(Card.Surcadence) ? Synergy.OvercadenceRate : 1f) * (Has(Card.FusionHorlogerie) ? 1.35f : 1f);
 
     /// <summary>
     /// The Couronne replaces the blades with its ring, so the count is 0. The Valse fixes it at 6.
     /// Otherwise the count comes from the table by level − 1.
     /// </summary>
-    public int BladeCountNow => WeaponLevel(0) == 0 || Has(Card.Couronne) ? 0 : Has(Card.Valse) ? 6 : Arsenal.BladeCount[WeaponLevel(0) - 1];
-    public float BladeSpin => Has(Card.Furie) ? 2f : 1;
-    public float BladeOrbitNow => Sized(2.2f);
-    public float BladeRadiusNow => Sized(BeamHalfWidth);
+    public int BladeCountNow => WeaponLevel(0) == 0 || Has(Card.Couronne) ? 0 : Has(Card.Valse) ? Arsenal.ValseBlades : Arsenal.BladeCount[WeaponLevel(0) - 1];
+    public float BladeSpin => Has(Card.Furie) ? Arsenal.FurieRate : 1;
+    public float BladeOrbitNow => Sized(Arsenal.BladeOrbit);
+    public float BladeRadiusNow => Sized(Arsenal.BladeRadius);
     /// <summary>
     /// Blades are spaced evenly: four blades sit 90° apart. Max(1, …) avoids a division by zero
     /// when the count is 0.
@@ -668,18 +668,18 @@ public sealed partial class World
     /// <summary>The Couronne's ring: the blade orbit itself, widened to both sides.</summary>
     public Shape CrownShape(Vec2 center)
     {
-        float half = Sized(0.5f);
+        float half = Sized(Arsenal.CrownHalfWidth);
         return Shape.Ring(center, BladeOrbitNow - half, BladeOrbitNow + half);
     }
 
-    public int DroneCountNow => WeaponLevel(5) == 0 ? 0 : Has(Card.Escadrille) ? 3 : 1;
+    public int DroneCountNow => WeaponLevel(5) == 0 ? 0 : Has(Card.Escadrille) ? Arsenal.SquadronDrones : 1;
 
     public float DiscRadiusNow
     {
         get
         {
             int level = WeaponLevel(6);
-            return level == 0 ? 0 : Arsenal.DiscRadius[level - 1] * (Has(Card.Guillotine) ? 2f : 1f);
+            return level == 0 ? 0 : Arsenal.DiscRadius[level - 1] * (Has(Card.Guillotine) ? Arsenal.GuillotineRadius : 1f);
         }
     }
 
@@ -722,7 +722,7 @@ public sealed partial class World
     /// staggered timers.</summary>
     private void PlaceDrones(int from)
     {
-        for (int i = from; i < 3; i++)
+        for (int i = from; i < MaxDrones; i++)
         {
             DroneX[i] = Player.Pos.X; DroneY[i] = Player.Pos.Y;
             DronePrevX[i] = Player.Pos.X; DronePrevY[i] = Player.Pos.Y;
