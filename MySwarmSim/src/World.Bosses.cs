@@ -27,7 +27,7 @@ public sealed partial class World
         // radius 1.
         float src = (bi >= 0 ? EnemyRadius[bi] : 1f) + BeamHalfWidth;
         float till = ArenaActive
-            ? RayCircleExit(c, dir, ArenaCenter, ArenaRadius) : 30f;
+            ? RayCircleExit(c, dir, ArenaCenter, ArenaRadius) : BeamLength;
         // Max keeps each capsule at least 0.1 long even when the arena edge is nearer than the
         // start.
         return Shape.Capsule(c + dir * src, c + dir * MathF.Max(till, src + 0.1f), BeamHalfWidth);
@@ -36,13 +36,13 @@ public sealed partial class World
     /// <summary>Raises any crystal not already up. Called when stage two begins.</summary>
     private void SummonCrystals()
     {
-        for (int k = 0; k < 3; k++)
+        for (int k = 0; k < CrystalCount; k++)
         {
             // Crystals still standing are skipped, so summoning again never doubles them.
             if (FindEnemy(CrystalId[k]) >= 0) continue;
             // Every crystal stands 9 units from the arena centre.
             Vec2 at = ArenaCenter + Vec2.FromAngle((90f + 120f * k) * (MathF.PI / 180f))
-                * 9f;
+                * CrystalRingRadius;
             int i = SpawnEnemy(12, at);
             // A failed spawn stores 0u, which counts as not standing.
             CrystalId[k] = i >= 0 ? EnemyId[i] : 0u;
@@ -55,7 +55,7 @@ public sealed partial class World
     private void CountCrystals()
     {
         int n = 0;
-        for (int k = 0; k < 3; k++)
+        for (int k = 0; k < CrystalCount; k++)
             if (FindEnemy(CrystalId[k]) >= 0) n++;
         CrystalsAlive = n;
     }
@@ -79,7 +79,7 @@ public sealed partial class World
         BossCurrent = BossAttack.None;
         // Stunned for 300 ticks; the default branch of UpdateOracle ends it through
         // EndOracleAttack.
-        SetPhase(bi, EnemyPhase.Stunned, 300);
+        SetPhase(bi, EnemyPhase.Stunned, OracleStunTicks);
         Emit(SimEventKind.BossStunned, new Vec2(EnemyX[bi], EnemyY[bi]), 300f, 0);
     }
 
@@ -112,7 +112,7 @@ public sealed partial class World
                 if (dist > 1e-6f) { EnemyDirX[i] = toHero.X; EnemyDirY[i] = toHero.Y; }
                 if (EnemyCooldown[i] == 0) return BeginOracleAttack(i, pos, toHero, dist);
                 // Keep at distance rather than rolling onto her.
-                float sgn = dist > 10f ? 1f : dist < 6f ? -1f : 0f;
+                float sgn = dist > OracleKeepFar ? 1f : dist < OracleKeepNear ? -1f : 0f;
                 return ClampToBossArena(pos + toHero * (sgn * speed * Dt), r);
             }
             case EnemyPhase.Windup:
@@ -134,7 +134,7 @@ public sealed partial class World
                     default:
                         EnemyAirborne[i] = false;
                         _oracleVolleys = 0;
-                        _oracleNext = now + 12;
+                        _oracleNext = now + SalvoDelay;
                         // Volleys come at +12, +36 and +60, all within the 84-tick channel.
                         SetPhase(i, EnemyPhase.Channel, 84);
                         break;
@@ -151,12 +151,12 @@ public sealed partial class World
                     {
                         // A volley every 8 ticks, its arms spread evenly, turning by _spiralTurn
                         // each time.
-                        _oracleNext += 8;
-                        int n = BossStage == 2 ? 4 : 3;
+                        _oracleNext += SpiralInterval;
+                        int n = BossStage == 2 ? SpiralArmsStage2 : SpiralArmsStage1;
                         for (int k = 0; k < n; k++)
                         {
                             Vec2 d = Vec2.FromAngle(_spiralAngle + MathF.PI * 2f * k / n);
-                            OracleShot(i, pos + d * r, d * SpiralShotSpeed, 10f * s);
+                            OracleShot(i, pos + d * r, d * SpiralShotSpeed, SpiralDamage * s);
                         }
                         Emit(SimEventKind.EnemyShotFired, pos, 0f, EnemyType[i],
                             Vec2.FromAngle(_spiralAngle));
@@ -174,7 +174,7 @@ public sealed partial class World
                         if (!Team[ti].Active) continue;
                         Use(ti);
                         if (now < Player.BeamHitReady) continue;
-                        for (int k = 0; k < 4; k++)
+                        for (int k = 0; k < BeamCount; k++)
                         {
                             Shape beam = BeamShape(k);
                             if (!Collision.Overlaps(in beam, Player.Pos, Hero.Radius)) continue;
@@ -191,17 +191,17 @@ public sealed partial class World
                 }
                 else
                 {
-                    if (_oracleVolleys < 3 && now >= _oracleNext)
+                    if (_oracleVolleys < SalvoVolleys && now >= _oracleNext)
                     {
-                        _oracleNext += 24;
+                        _oracleNext += SalvoGap;
                         _oracleVolleys++;
                         Vec2 f = dist > 1e-6f
                             ? toHero : new Vec2(EnemyDirX[i], EnemyDirY[i]);
                         EnemyDirX[i] = f.X; EnemyDirY[i] = f.Y;
-                        for (int k = 0; k < 5; k++)
+                        for (int k = 0; k < SalvoShots; k++)
                         {
                             Vec2 d = f.Rotated((k - 2f) * SalvoSpread);
-                            OracleShot(i, pos + d * r, d * 9f, 10f * s);
+                            OracleShot(i, pos + d * r, d * SalvoShotSpeed, SalvoDamage * s);
                         }
                         Emit(SimEventKind.EnemyShotFired, pos, 0f, EnemyType[i], f);
                     }
@@ -209,7 +209,7 @@ public sealed partial class World
                 if (now >= EnemyPhaseEnd[i])
                 {
                     BeamsActive = false;
-                    SetPhase(i, EnemyPhase.Recover, 36);
+                    SetPhase(i, EnemyPhase.Recover, OracleRecover);
                 }
                 return pos;
             }
@@ -224,7 +224,7 @@ public sealed partial class World
     private void EndOracleAttack(int i)
     {
         SetPhase(i, EnemyPhase.Chase, 0);
-        EnemyCooldown[i] = Paced(BossStage == 2 ? OraclePauseStage2 : 60);
+        EnemyCooldown[i] = Paced(BossStage == 2 ? OraclePauseStage2 : OraclePauseStage1);
         BossCurrent = BossAttack.None;
         BeamsActive = false;
     }
@@ -268,13 +268,13 @@ public sealed partial class World
         {
             case BossAttack.Spiral:
             {
-                int arms = BossStage == 2 ? 4 : 3;
+                int arms = BossStage == 2 ? SpiralArmsStage2 : SpiralArmsStage1;
                 // Half an arm gap off the facing, 60 degrees for three arms and 45 for four, so no
                 // arm starts straight at the hero.
                 _spiralAngle = facing + MathF.PI / arms;
                 _spiralTurn = (Rng.Chance(0.5f) ? 1f : -1f) * SpiralStep;
-                SetPhase(i, EnemyPhase.Windup, 42);
-                AddStrike(StrikeKind.OracleSpiral, Shape.Circle(pos, r + 0.6f), 42, 0f, false, id,
+                SetPhase(i, EnemyPhase.Windup, SpiralWindup);
+                AddStrike(StrikeKind.OracleSpiral, Shape.Circle(pos, r + OracleCastMargin), SpiralWindup, 0f, false, id,
                     StrikeLingerTicks);
                 Emit(SimEventKind.BossAttackStart, pos, 42f, (byte)pick);
                 return pos;
@@ -287,9 +287,9 @@ public sealed partial class World
                 _beamTurn = (Rng.Chance(0.5f) ? 1f : -1f)
                     * (BossStage == 2 ? BeamTurnStage2 : BeamTurnStage1);
                 // Windup and telegraph both last 66 ticks, as the spiral's both last 42.
-                SetPhase(i, EnemyPhase.Windup, 66);
-                for (int k = 0; k < 4; k++)
-                    AddStrike(StrikeKind.OracleBeam, BeamShape(k), 66, 0f, false, id, StrikeLingerTicks);
+                SetPhase(i, EnemyPhase.Windup, BeamWindup);
+                for (int k = 0; k < BeamCount; k++)
+                    AddStrike(StrikeKind.OracleBeam, BeamShape(k), BeamWindup, 0f, false, id, StrikeLingerTicks);
                 Emit(SimEventKind.BossAttackStart, pos, 66f, (byte)pick);
                 return pos;
             }
@@ -302,8 +302,8 @@ public sealed partial class World
                 Emit(SimEventKind.BossAttackStart, pos, 48f, (byte)pick, landing);
                 // While airborne, the spells that skip airborne enemies pass her by.
                 EnemyAirborne[i] = true;
-                SetPhase(i, EnemyPhase.Windup, 48);
-                AddStrike(StrikeKind.OracleSalvo, Shape.Circle(landing, r + 0.6f), 48, 0f, false, id,
+                SetPhase(i, EnemyPhase.Windup, BlinkWindup);
+                AddStrike(StrikeKind.OracleSalvo, Shape.Circle(landing, r + OracleCastMargin), BlinkWindup, 0f, false, id,
                     StrikeLingerTicks);
                 // The landing is returned as her new position, so the move happens at once.
                 return landing;
