@@ -143,7 +143,7 @@ public sealed partial class World
     {
         // When all 16 slots are full, no ChestDropped event is emitted; the chest is granted on
         // the spot.
-        if (ChestCount >= 16)
+        if (ChestCount >= MaxChests)
         {
             GrantChest(boss);
             return;
@@ -151,8 +151,8 @@ public sealed partial class World
         float x = pos.X;
         float y = pos.Y;
         // Pushed out of decor first, then clamped, so the arena bounds have the last word.
-        Decor.PushOut(ref x, ref y, 0.6f);
-        Vec2 inside = ClampToArena(new Vec2(x, y), 0.6f);
+        Decor.PushOut(ref x, ref y, ChestRadius);
+        Vec2 inside = ClampToArena(new Vec2(x, y), ChestRadius);
         int k = ChestCount++;
         ChestX[k] = inside.X;
         ChestY[k] = inside.Y;
@@ -197,7 +197,7 @@ public sealed partial class World
                 {
                     continue;
                 }
-                float reach = m.Hero.Radius + 0.6f;
+                float reach = m.Hero.Radius + ChestRadius;
                 float dx = ChestX[c] - m.Player.Pos.X;
                 float dy = ChestY[c] - m.Player.Pos.Y;
                 if (dx * dx + dy * dy <= reach * reach)
@@ -505,7 +505,7 @@ public sealed partial class World
             // as a slow, and EnemyChill 10 leaves 20% of the speed.
             float chill = MathF.Max(EnemyChill[i] * 0.08f, slowed ? 0.4f : 0f);
             float speed0 = EnemySpeed[i] * (1f - chill)
-                * (EnemyHasted[i] ? WallSpacing : 1f);
+                * (EnemyHasted[i] ? EnemyDefs.ShamanHaste : 1f);
 
             // Bosses and dashing chargers skip steering, separation, the hero fence and the clamp
             // below.
@@ -552,7 +552,7 @@ public sealed partial class World
                 // intent.
                 float gait = intent > 0f ? 1f : -1f;
                 Vec2 steered = Decor.Steer(px, py, radius, new Vec2(nx * gait, ny * gait),
-                    2.5f, (EnemyId[i] & 1) == 0 ? 1f : -1f);
+                    DecorLook, (EnemyId[i] & 1) == 0 ? 1f : -1f);
                 steeredX = steered.X * MathF.Abs(intent);
                 steeredY = steered.Y * MathF.Abs(intent);
             }
@@ -654,7 +654,7 @@ public sealed partial class World
                         : (EnemyId[i] & 1) == 0 ? 1f : -1f;
                     // A blocked mover slides sideways at 60% of its step, perpendicular to the
                     // line to its target rather than along the steered route.
-                    float travel = stepLen * 0.6f * dir;
+                    float travel = stepLen * SlideFactor * dir;
                     stepX = -ny * travel;
                     stepY = nx * travel;
                 }
@@ -843,7 +843,7 @@ public sealed partial class World
             if (EnemyBlocked[i])
             {
                 // An obstacle cut it short: a brief daze.
-                SetPhase(i, EnemyPhase.Stunned, 120);
+                SetPhase(i, EnemyPhase.Stunned, EnemyDefs.ChargerStunTicks);
             }
             else
             {
@@ -897,7 +897,7 @@ public sealed partial class World
                     case EnemyPhase.Chase:
                         // The attack needs the enemy at least half a unit inside the view.
                         if (dist <= def.AttackRange && EnemyCooldown[i] == 0
-                            && OutOfViewDistance(pos) < -0.5f)
+                            && OutOfViewDistance(pos) < -ShotViewMargin)
                         {
                             SetPhase(i, EnemyPhase.Windup, def.WindupTicks);
                             return 0f;
@@ -908,7 +908,7 @@ public sealed partial class World
                         {
                             return 1f;
                         }
-                        return dist < def.RetreatRange ? -0.7f : 0f;
+                        return dist < def.RetreatRange ? -RetreatFactor : 0f;
                     case EnemyPhase.Windup:
                         // Aim follows the hero until the shot leaves.
                         EnemyDirX[i] = toHero.X;
@@ -1039,13 +1039,13 @@ public sealed partial class World
                 {
                     return 1f;
                 }
-                return dist < def.RetreatRange ? -0.7f : 0f;
+                return dist < def.RetreatRange ? -RetreatFactor : 0f;
             case EnemyBehavior.Sniper:
                 switch (EnemyPhaseOf[i])
                 {
                     case EnemyPhase.Chase:
                     {
-                        bool inView = OutOfViewDistance(pos) < -0.5f;
+                        bool inView = OutOfViewDistance(pos) < -ShotViewMargin;
                         if (dist <= def.AttackRange && dist > 1e-6f && EnemyCooldown[i] == 0
                             && inView)
                         {
@@ -1064,11 +1064,11 @@ public sealed partial class World
                         {
                             return 1f;
                         }
-                        return dist < def.RetreatRange ? -0.7f : 0f;
+                        return dist < def.RetreatRange ? -RetreatFactor : 0f;
                     }
                     case EnemyPhase.Windup:
                         // Aim refreshes each tick until the last 24 ticks, then freezes.
-                        if (now < EnemyPhaseEnd[i] - 24 && dist > 1e-6f)
+                        if (now < EnemyPhaseEnd[i] - EnemyDefs.SniperLockTicks && dist > 1e-6f)
                         {
                             EnemyDirX[i] = toHero.X;
                             EnemyDirY[i] = toHero.Y;

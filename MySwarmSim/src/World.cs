@@ -959,7 +959,7 @@ public sealed partial class World
     {
         // Only weapon indices 0 to 7 are scanned, and the first evolution whose stat matches is
         // returned.
-        for (int weapon = 0; weapon < 8; weapon++)
+        for (int weapon = 0; weapon < Weapons.Count; weapon++)
         {
             int evolution = EvolutionOf(weapon);
             if (evolution >= 0 && Card.StatOf(evolution) == stat)
