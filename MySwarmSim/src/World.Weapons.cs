@@ -9,7 +9,7 @@ namespace MySwarm.Sim
 
         private void UpdateBlades(float rate)
         {
-            int level = WeaponLevel(0) - 1;
+            int level = WeaponLevel(Weapons.Lames) - 1;
             // BladeSpin turns the orbit faster: rotation and re-hit credit together.
             rate *= BladeSpin;
             // 0.058177646 rad per tick makes a full turn in 108 ticks at rate 1.
@@ -32,10 +32,10 @@ namespace MySwarm.Sim
                 // Couronne: one continuous ring of blade in place of the separate blades.
                 Shape crown = CrownShape(origin);
                 Hit crownHit = Hit.Weapon(
-                    Arsenal.BladeDamage[level] * 1.5f, DamageType.Invocation, Element.None, 0, CritMode.Never, 0);
-                crownHit.Knockback = 0.8f;
+                    Arsenal.BladeDamage[level] * Arsenal.CrownDamageFactor, DamageType.Invocation, Element.None, 0, CritMode.Never, Weapons.Lames);
+                crownHit.Knockback = Arsenal.CrownPush;
                 // Each creature can be struck again after 24 ticks, stretched by a slower rate.
-                int crownCredit = (int)(24f / rate);
+                int crownCredit = (int)(Arsenal.CrownHitTicks / rate);
                 // Padding with the widest enemy radius lets the grid return bodies whose centre
                 // lies outside the crown but whose edge overlaps it. Overlaps then makes the exact
                 // test.
@@ -62,12 +62,12 @@ namespace MySwarm.Sim
 
             // Valse makes every blade hit a crit.
             Hit hit = Hit.Weapon(Arsenal.BladeDamage[level], DamageType.Invocation, Element.None, 0,
-                Has(Card.Valse) ? CritMode.Always : CritMode.Never, 0);
+                Has(Card.Valse) ? CritMode.Always : CritMode.Never, Weapons.Lames);
             int count = BladeCountNow;
             float radius = BladeRadiusNow;
             // This gives 30 ticks at rate 1 and 15 at rate 2, with BladeSpin included. The cast
             // truncates, so rate 1.3 gives 23.
-            int credit = (int)(30f / rate);
+            int credit = (int)(Arsenal.BladeHitTicks / rate);
             for (int i = 0; i < count; i++)
             {
                 Vec2 center = BladePos(i, origin, BladeAngle);
@@ -98,24 +98,24 @@ namespace MySwarm.Sim
 
         private void UpdateArc(float rate)
         {
-            int level = WeaponLevel(1) - 1;
-            if (!WeaponReady(1, Hasted(Arsenal.ArcCooldown[level]), rate))
+            int level = WeaponLevel(Weapons.Arc) - 1;
+            if (!WeaponReady(Weapons.Arc, Hasted(Arsenal.ArcCooldown[level]), rate))
             {
                 return;
             }
-            int target = NearestEnemy(Player.Pos, 9f);
+            int target = NearestEnemy(Player.Pos, Arsenal.ArcRange);
             if (target < 0)
             {
                 return;                                              // No target, no shot.
             }
             // The timer resets only once a target exists, so a ready arc fires at once when an
             // enemy comes within 9.
-            WeaponTimer[1] = 0;
+            WeaponTimer[Weapons.Arc] = 0;
 
             bool wrath = Has(Card.Jugement);
             bool judgment = Has(Card.Colere);
             Hit hit = Hit.Weapon(Arsenal.ArcDamage[level], DamageType.Zone, Element.Foudre,
-                wrath ? 3 : 1, wrath ? CritMode.Always : CritMode.Never, 1);
+                wrath ? Arsenal.JudgementStacks : 1, wrath ? CritMode.Always : CritMode.Never, Weapons.Arc);
             // This counts the first strike plus the bounces, so 2 bounces allow 3 hits.
             int limit = 1 + Arsenal.ArcBounces[level];
             bool storm = Has(Card.Tempete);
@@ -135,7 +135,7 @@ namespace MySwarm.Sim
                 HitEnemy(target, hit, p);
                 if (judgment)
                 {
-                    Wrath(p, Arsenal.ArcDamage[level] * 0.6f);
+                    Wrath(p, Arsenal.ArcDamage[level] * Arsenal.WrathShare);
                 }
                 from = p;
 
@@ -148,14 +148,14 @@ namespace MySwarm.Sim
                 }
                 target = NextInChain(p, hits, shockedOnly: spent);
             }
-            Emit(SimEventKind.WeaponFired, Player.Pos, hits, 1);
+            Emit(SimEventKind.WeaponFired, Player.Pos, hits, Weapons.Arc);
         }
 
         // Colere: a small lightning burst around each victim of the chain.
         private void Wrath(Vec2 center, float damage)
         {
-            float r = Sized(2f);
-            Hit hit = Hit.Weapon(damage, DamageType.Zone, Element.Foudre, 1, CritMode.Never, 1);
+            float r = Sized(Arsenal.WrathRadius);
+            Hit hit = Hit.Weapon(damage, DamageType.Zone, Element.Foudre, 1, CritMode.Never, Weapons.Arc);
 
             int n = _grid.Query(center.X, center.Y, r + _maxEnemyRadius, _scratch);
             for (int k = 0; k < n; k++)
@@ -172,7 +172,7 @@ namespace MySwarm.Sim
                 }
                 HitEnemy(e, hit, p, p - center);
             }
-            Emit(SimEventKind.ZonePopped, center, r, 1);
+            Emit(SimEventKind.ZonePopped, center, r, Weapons.Arc);
         }
 
         /// <summary>Nearest living, grounded enemy within the chain reach. Already-struck ids
@@ -182,7 +182,7 @@ namespace MySwarm.Sim
             int best = -1;
             // A negative distance means from lies inside the enemy's body, and such an enemy still
             // qualifies.
-            float bestDist = 5f;                // Chain reach, measured to the enemy's edge.
+            float bestDist = Arsenal.ArcBounceRange;                // Chain reach, measured to the enemy's edge.
             for (int e = 0; e < EnemyCount; e++)
             {
                 if (EnemyHp[e] <= 0 || EnemyAirborne[e] || shockedOnly && EnemyShock[e] == 0)
@@ -252,8 +252,8 @@ namespace MySwarm.Sim
 
         private void UpdateNova(float rate)
         {
-            int level = WeaponLevel(2) - 1;
-            if (!WeaponReady(2, Hasted(NovaCooldownNow), rate))
+            int level = WeaponLevel(Weapons.Nova) - 1;
+            if (!WeaponReady(Weapons.Nova, Hasted(NovaCooldownNow), rate))
             {
                 return;
             }
@@ -264,10 +264,10 @@ namespace MySwarm.Sim
                 return;                                              // silence, as with every weapon.
             }
             // As with the arc, the cooldown resets only when an enemy is in range.
-            WeaponTimer[2] = 0;
+            WeaponTimer[Weapons.Nova] = 0;
 
             Hit hit = Hit.Weapon(Arsenal.NovaDamage[level], DamageType.Zone, Element.Givre,
-                Arsenal.NovaStacks[level], CritMode.Never, 2);
+                Arsenal.NovaStacks[level], CritMode.Never, Weapons.Nova);
             // ZeroAbsolu freezes everything the nova touches.
             bool absolute = Has(Card.ZeroAbsolu);
             // This is 90 ticks before Lasting adjusts it.
@@ -293,23 +293,23 @@ namespace MySwarm.Sim
             {
                 // Max keeps a larger existing shield; the nova only tops it up to 15% of maximum
                 // health, e.g. 15 for 100.
-                Player.Shield = MathF.Max(Player.Shield, Hero.MaxHp * 0.15f);
+                Player.Shield = MathF.Max(Player.Shield, Hero.MaxHp * Arsenal.CarapaceShield);
             }
-            Emit(SimEventKind.WeaponFired, origin, range, 2);
+            Emit(SimEventKind.WeaponFired, origin, range, Weapons.Nova);
         }
 
         /// <summary>
         /// Hiver halves the cooldown to 120 ticks and widens the radius by 1.6.
         /// </summary>
-        public int NovaCooldownNow => Has(Card.Hiver) ? 240 / 2 : 240;
+        public int NovaCooldownNow => Has(Card.Hiver) ? Arsenal.NovaCooldown / 2 : Arsenal.NovaCooldown;
         public float NovaRadiusNow
         {
             get
             {
-                int level = WeaponLevel(2);
+                int level = WeaponLevel(Weapons.Nova);
                 // Level 0 gives a radius of 0.
                 return level == 0 ? 0 : Sized(Arsenal.NovaRadius[level - 1])
-                    * (Has(Card.Hiver) ? 1.6f : 1f);
+                    * (Has(Card.Hiver) ? Arsenal.WinterRadius : 1f);
             }
         }
 
@@ -317,11 +317,11 @@ namespace MySwarm.Sim
 
         private void UpdateTrail()
         {
-            int level = WeaponLevel(3) - 1;
+            int level = WeaponLevel(Weapons.Trainee) - 1;
             TrailDistance += Vec2.Distance(Player.Pos, Player.PrevPos);
             // A segment is laid every 0.8 units travelled. Resetting to 0 drops the overshoot, so
             // a 1.5-unit step still lays only one.
-            if (TrailDistance < 0.8f)
+            if (TrailDistance < Arsenal.TrailSpacing)
             {
                 return;
             }
@@ -334,13 +334,13 @@ namespace MySwarm.Sim
             Shape shape = Shape.Capsule(TrailFrom, to, Sized(Arsenal.TrailRadius[level]));
             int ticks = Lasting(TrailTicksNow(level));
             Hit hit = Hit.Weapon(Arsenal.TrailDamage[level], DamageType.Zone, Element.Feu,
-                blue ? 2 : 1, CritMode.Never, 3);
+                blue ? Arsenal.ScorchedStacks : 1, CritMode.Never, Weapons.Trainee);
             AddZone(kind, shape, ticks, hit);
             TrailFrom = to;
         }
 
         private int TrailTicksNow(int level) => Arsenal.TrailTicks[level]
-            * (Has(Card.TerreBrulee) ? 2 : 1);
+            * (Has(Card.TerreBrulee) ? Arsenal.ScorchedTicksFactor : 1);
 
         /// <summary>
         /// Phenix: the first time the player would die, the trail erupts where they stand and
@@ -349,25 +349,25 @@ namespace MySwarm.Sim
         private bool RiseFromAshes()
         {
             ref PlayerState p = ref Player;
-            int level = WeaponLevel(3) - 1;
+            int level = WeaponLevel(Weapons.Trainee) - 1;
             // The trail weapon itself must be owned, not just the card.
             if (level < 0 || !Has(Card.Phenix) || Tick < p.PhoenixReady)
             {
                 return false;
             }
             // 3600 ticks is the 60 s re-arm; the protection lasts 120 ticks.
-            p.PhoenixReady = Tick + 3600;
-            p.Hp = Hero.MaxHp * 0.5f;
-            p.ReviveShieldUntil = Tick + 120;
+            p.PhoenixReady = Tick + Arsenal.PhoenixCooldown;
+            p.Hp = Hero.MaxHp * Arsenal.PhoenixHp;
+            p.ReviveShieldUntil = Tick + Arsenal.PhoenixShieldTicks;
             p.InvulnerableThisTick = true;
 
             ZoneKind kind = ZoneKind.Flame;
-            Shape shape = Shape.Circle(p.Pos, Sized(4f));
-            int ticks = Lasting(180);
-            Hit hit = Hit.Weapon(Arsenal.TrailDamage[level] * 3f, DamageType.Zone,
-                Element.Feu, 2, CritMode.Never, 3);
+            Shape shape = Shape.Circle(p.Pos, Sized(Arsenal.PhoenixRadius));
+            int ticks = Lasting(Arsenal.PhoenixFireTicks);
+            Hit hit = Hit.Weapon(Arsenal.TrailDamage[level] * Arsenal.PhoenixDamageFactor, DamageType.Zone,
+                Element.Feu, 2, CritMode.Never, Weapons.Trainee);
             AddZone(kind, shape, ticks, hit);
-            Emit(SimEventKind.PhoenixRise, p.Pos, 120f, 0);
+            Emit(SimEventKind.PhoenixRise, p.Pos, Arsenal.PhoenixShieldTicks, 0);
             return true;
         }
 
@@ -376,18 +376,18 @@ namespace MySwarm.Sim
         /// </summary>
         private void LayWake(Vec2 from, Vec2 to)
         {
-            int level = WeaponLevel(3) - 1;
+            int level = WeaponLevel(Weapons.Trainee) - 1;
             if (level < 0 || !Has(Card.Sillage))
             {
                 return;
             }
             ZoneKind kind = ZoneKind.Wake;
-            Shape shape = Shape.Capsule(from, to, Sized(1.8f));
-            int ticks = Lasting(240);
-            Hit hit = Hit.Weapon(Arsenal.TrailDamage[level] * 2f,
-                DamageType.Zone, Element.Feu, 1, CritMode.Never, 3);
+            Shape shape = Shape.Capsule(from, to, Sized(Arsenal.WakeRadius));
+            int ticks = Lasting(Arsenal.WakeTicks);
+            Hit hit = Hit.Weapon(Arsenal.TrailDamage[level] * Arsenal.WakeDamageFactor,
+                DamageType.Zone, Element.Feu, 1, CritMode.Never, Weapons.Trainee);
             AddZone(kind, shape, ticks, hit);
-            Emit(SimEventKind.WeaponFired, from, 0f, 3, to);
+            Emit(SimEventKind.WeaponFired, from, 0f, Weapons.Trainee, to);
         }
 
         // ---------- Weapons: missiles (slot 4) ----------
@@ -397,45 +397,45 @@ namespace MySwarm.Sim
         /// </summary>
         private void UpdateMissileLauncher(float rate)
         {
-            if (!WeaponReady(4, Hasted(MissileCooldownNow), rate))
+            if (!WeaponReady(Weapons.Missiles, Hasted(MissileCooldownNow), rate))
             {
                 return;
             }
-            int acquired = NearestEnemies(Player.Pos, 14f, -1, _missileTargets, _missileDistances);
+            int acquired = NearestEnemies(Player.Pos, Arsenal.MissileRange, -1, _missileTargets, _missileDistances);
             if (acquired == 0)
             {
                 return;
             }
-            WeaponTimer[4] = 0;
+            WeaponTimer[Weapons.Missiles] = 0;
 
             int count = MissileSalvoNow;
             int launched = 0;
             // A single missile alternates sides from one salvo to the next.
             int sides = count == 1 ? Player.MissileSalvos++ & 1 : 0;
             // The 16-missile cap can cut a salvo short; launched reports how many actually left.
-            for (int k = 0; k < count && MissileCount < 16; k++)
+            for (int k = 0; k < count && MissileCount < MaxMissiles; k++)
             {
                 // With fewer targets than missiles the targets repeat in order: 6 missiles and 2
                 // targets aim at 0, 1, 0, 1, 0, 1.
                 LaunchMissile(k + sides, EnemyId[_missileTargets[k % acquired]]);
                 launched++;
             }
-            Emit(SimEventKind.WeaponFired, Player.Pos, launched, 4);
+            Emit(SimEventKind.WeaponFired, Player.Pos, launched, Weapons.Missiles);
         }
 
-        public int MissileCooldownNow => Has(Card.Barrage) ? 18 : 180;
+        public int MissileCooldownNow => Has(Card.Barrage) ? Arsenal.BarrageTicks : Arsenal.MissileCooldown;
         public int MissileSalvoNow
         {
             get
             {
-                int level = WeaponLevel(4);
+                int level = WeaponLevel(Weapons.Missiles);
                 if (level == 0)
                 {
                     return 0;
                 }
                 if (Has(Card.Essaim))
                 {
-                    return 6;
+                    return Arsenal.SwarmMissiles;
                 }
                 return Has(Card.Barrage) ? 1 : Arsenal.MissileCount[level - 1];
             }
@@ -457,7 +457,7 @@ namespace MySwarm.Sim
             MissileDirX[i] = dir.X;
             MissileDirY[i] = dir.Y;
             MissileTarget[i] = target;
-            MissileLife[i] = 240;                                    // Self-destruct after 4 s.
+            MissileLife[i] = Arsenal.MissileLifeTicks;                                    // Self-destruct after 4 s.
         }
 
         /// <summary>
@@ -465,20 +465,20 @@ namespace MySwarm.Sim
         /// </summary>
         private void GleanMissile()
         {
-            if (!Has(Card.Glaneurs) || Player.Dead || Tick < Player.GleanReady || MissileCount >= 16)
+            if (!Has(Card.Glaneurs) || Player.Dead || Tick < Player.GleanReady || MissileCount >= MaxMissiles)
             {
                 return;
             }
-            int target = NearestEnemy(Player.Pos, 14f);
+            int target = NearestEnemy(Player.Pos, Arsenal.MissileRange);
             if (target < 0)
             {
                 return;
             }
-            Player.GleanReady = Tick + 6;
+            Player.GleanReady = Tick + Arsenal.GleanTicks;
             // This shares the MissileSalvos counter, so glean shots also alternate sides,
             // interleaved with single salvos.
             LaunchMissile(Player.MissileSalvos++, EnemyId[target]);
-            Emit(SimEventKind.WeaponFired, Player.Pos, 1f, 4);
+            Emit(SimEventKind.WeaponFired, Player.Pos, 1f, Weapons.Missiles);
         }
 
         private void UpdateMissiles()
@@ -501,7 +501,7 @@ namespace MySwarm.Sim
                 int index = FindEnemy(MissileTarget[i]);
                 if (index < 0)
                 {
-                    index = NearestEnemy(pos, 14f);
+                    index = NearestEnemy(pos, Arsenal.MissileRange);
                     MissileTarget[i] = index >= 0 ? EnemyId[index] : 0u;
                 }
                 if (index >= 0)
@@ -523,7 +523,7 @@ namespace MySwarm.Sim
 
                 // First contact along the step, against pillars and enemy bodies.
                 float best = 2f;
-                if (SweepPillars(pos, nextPos, 0.25f, out float t))
+                if (SweepPillars(pos, nextPos, Arsenal.MissileRadius, out float t))
                 {
                     best = t;
                 }
@@ -531,7 +531,7 @@ namespace MySwarm.Sim
                 // missile radius plus the widest enemy, so it returns every body the swept circle
                 // could touch. No grid query is made when there are no enemies.
                 int n = EnemyCount > 0 ? _grid.Query((pos.X + nextPos.X) * 0.5f, (pos.Y + nextPos.Y) * 0.5f,
-                    step * 0.5f + 0.25f + _maxEnemyRadius, _scratch) : 0;
+                    step * 0.5f + Arsenal.MissileRadius + _maxEnemyRadius, _scratch) : 0;
                 for (int k = 0; k < n; k++)
                 {
                     int e = _scratch[k];
@@ -542,7 +542,7 @@ namespace MySwarm.Sim
                     Vec2 p = new Vec2(EnemyX[e], EnemyY[e]);
                     // Enemies are treated as standing still during the sweep, with the same start
                     // and end point.
-                    if (Collision.SweepCircles(pos, nextPos, 0.25f, p, p, EnemyRadius[e], out t) && t < best)
+                    if (Collision.SweepCircles(pos, nextPos, Arsenal.MissileRadius, p, p, EnemyRadius[e], out t) && t < best)
                     {
                         best = t;
                     }
@@ -576,14 +576,14 @@ namespace MySwarm.Sim
         /// </summary>
         private void ExplodeMissile(Vec2 pos)
         {
-            int level = WeaponLevel(4) - 1;
+            int level = WeaponLevel(Weapons.Missiles) - 1;
             if (level < 0)
             {
                 return;
             }
-            float radius = Sized(1.6f);
+            float radius = Sized(Arsenal.MissileBlast);
             Hit hit = Hit.Weapon(Arsenal.MissileDamage[level], DamageType.Zone, Element.Feu, 1,
-                CritMode.Never, 4);
+                CritMode.Never, Weapons.Missiles);
             for (int e = 0; e < EnemyCount; e++)
             {
                 if (EnemyHp[e] <= 0 || EnemyAirborne[e])
@@ -596,13 +596,13 @@ namespace MySwarm.Sim
                     HitEnemy(e, hit, p, p - pos);
                 }
             }
-            Emit(SimEventKind.ZonePopped, pos, radius, 4);
+            Emit(SimEventKind.ZonePopped, pos, radius, Weapons.Missiles);
 
             if (Has(Card.Essaim))
             {
                 Shape mark = Shape.Circle(pos, radius);
                 AddPlayerStrike(StrikeKind.ExplosionEclair, mark,
-                    15, hit, StrikeLingerTicks);
+                    Arsenal.SwarmEchoTicks, hit, StrikeLingerTicks);
             }
         }
 
@@ -627,7 +627,7 @@ namespace MySwarm.Sim
 
 private void UpdateDrones(float rate)
 {
-    int level = WeaponLevel(5) - 1;
+    int level = WeaponLevel(Weapons.Drone) - 1;
     int count = DroneCountNow;
 
     // 0.015 rad per tick makes a full orbit in about 419 ticks.
@@ -641,7 +641,7 @@ private void UpdateDrones(float rate)
     float cadence = rate * DroneRateNow;
     float interval = Arsenal.DroneInterval[level];
     Hit hit = Hit.Weapon(Arsenal.DroneDamage[level] * AngelFactor, DamageType.Invocation,
-        Element.None, 0, CritMode.Never, 5);
+        Element.None, 0, CritMode.Never, Weapons.Drone);
 
     for (int i = 0; i < count; i++)
     {
@@ -650,7 +650,7 @@ private void UpdateDrones(float rate)
         DronePrevY[i] = pos.Y;
 
         // Drones share the orbit evenly and chase their slot at a capped speed.
-        Vec2 slot = Player.Pos + Vec2.FromAngle(DronePhase + i * 6.2831855f / count) * 1.7f;
+        Vec2 slot = Player.Pos + Vec2.FromAngle(DronePhase + i * 6.2831855f / count) * Arsenal.DroneOrbit;
         // The speed cap of 14 units/s makes a drone lag behind its slot whenever the slot moves
         // faster than that.
         pos += (slot - pos).ClampLength(maxStep);
@@ -662,7 +662,7 @@ private void UpdateDrones(float rate)
         {
             continue;
         }
-        int target = NearestEnemy(pos, 10f);
+        int target = NearestEnemy(pos, Arsenal.DroneRange);
         if (target < 0)
         {
             continue; // The shot stays banked for the first enemy in range.
@@ -672,32 +672,32 @@ private void UpdateDrones(float rate)
         Vec2 aim = (new Vec2(EnemyX[target], EnemyY[target]) - pos).NormalizedOr(Player.AimDir);
         DroneAimX[i] = aim.X;
         DroneAimY[i] = aim.Y;
-        int shot = SpawnProjectile(pos, aim * 26f, 0.15f, hit,
-            12f, Arsenal.DronePierce[level]);
+        int shot = SpawnProjectile(pos, aim * Arsenal.DroneShotSpeed, Arsenal.DroneShotRadius, hit,
+            Arsenal.DroneShotRange, Arsenal.DronePierce[level]);
         if (shot >= 0)
         {
             ProjStyle[shot] = ProjectileStyle.Drone;
         }
-        Emit(SimEventKind.WeaponFired, pos, 0f, 5, aim);
+        Emit(SimEventKind.WeaponFired, pos, 0f, Weapons.Drone, aim);
     }
 }
 
 /// <summary>
 /// For example, FireRatePct 0.25 with Prospecteur gives 2.5.
 /// </summary>
-public float DroneRateNow => (1f + Get(Stat.FireRatePct)) * (Has(Card.Prospecteur) ? 2f : 1f);
+public float DroneRateNow => (1f + Get(Stat.FireRatePct)) * (Has(Card.Prospecteur) ? Arsenal.ProspectorRate : 1f);
 /// <summary>
 /// This adds one percent per whole 5 of maximum health: 250 gives ×1.5 and 249 gives ×1.49.
 /// </summary>
-public float AngelFactor => Has(Card.Ange) ? 1f + MathF.Floor(Hero.MaxHp / 5f) * 0.01f : 1f;
+public float AngelFactor => Has(Card.Ange) ? 1f + MathF.Floor(Hero.MaxHp / Arsenal.AngelHpStep) * Arsenal.AngelPerStep : 1f;
 
         // ---------- Weapons: discs (slot 6) ----------
 
         private void UpdateDiscLauncher(float rate)
 {
-    int level = WeaponLevel(6) - 1;
+    int level = WeaponLevel(Weapons.Chakram) - 1;
     // Moulinet skips WeaponReady, so the only gate left is a disc still in flight.
-    if (!Has(Card.Moulinet) && !WeaponReady(6, Hasted(Arsenal.DiscCooldown[level]), rate))
+    if (!Has(Card.Moulinet) && !WeaponReady(Weapons.Chakram, Hasted(Arsenal.DiscCooldown[level]), rate))
     {
         return;
     }
@@ -706,14 +706,14 @@ public float AngelFactor => Has(Card.Ange) ? 1f + MathF.Floor(Hero.MaxHp / 5f) *
     {
         return;                                                  // No new throw while a disc is out.
     }
-    WeaponTimer[6] = 0;
+    WeaponTimer[Weapons.Chakram] = 0;
 
     bool twin = Has(Card.Jumeaux);
     int count = twin ? 2 : 1;
     for (int i = 0; i < count; i++)
     {
         Vec2 dir = twin ? Player.AimDir.Rotated(
-            i == 0 ? 0.20943952f : -0.20943952f) : Player.AimDir; // ±12°.
+            i == 0 ? Arsenal.TwinSpread : -Arsenal.TwinSpread) : Player.AimDir; // ±12°.
         DiscActive[i] = true;
         DiscReturning[i] = false;
         DiscX[i] = Player.Pos.X;
@@ -727,15 +727,15 @@ public float AngelFactor => Has(Card.Ange) ? 1f + MathF.Floor(Hero.MaxHp / 5f) *
         // throws never equal the new stamp, and the per-enemy array needs no clearing.
         _m.DiscStamp[i] = ++_m.DiscSerial;                          // Fresh hit registry for this run.
     }
-    Emit(SimEventKind.WeaponFired, Player.Pos, count, 6, Player.AimDir);
+    Emit(SimEventKind.WeaponFired, Player.Pos, count, Weapons.Chakram, Player.AimDir);
 }
 
 private void UpdateDiscs()
 {
-    int level = WeaponLevel(6) - 1;
+    int level = WeaponLevel(Weapons.Chakram) - 1;
     bool jumeaux = Has(Card.Jumeaux);
 
-    for (int i = 0; i < 2; i++)
+    for (int i = 0; i < MaxDiscs; i++)
     {
         if (!DiscActive[i])
         {
@@ -751,12 +751,12 @@ private void UpdateDiscs()
         DiscPrevX[i] = from.X;
         DiscPrevY[i] = from.Y;
         float radius = DiscRadiusNow;
-        float scale = Has(Card.Moulinet) ? 1.4f : 1f;
+        float scale = Has(Card.Moulinet) ? Arsenal.MoulinetSpeed : 1f;
 
         Vec2 next;
         if (!DiscReturning[i])
         {
-            float outbound = GemFlySpeed * scale * Dt;
+            float outbound = Arsenal.DiscSpeedOut * scale * Dt;
             next = from + new Vec2(_m.DiscDirX[i], _m.DiscDirY[i]) * outbound;
             _m.DiscTravel[i] += outbound;
 
@@ -777,10 +777,10 @@ private void UpdateDiscs()
         {
             Vec2 toPlayer = Player.Pos - from;
             // The return speed is 18 units per second, or 25.2 with Moulinet.
-            float backStep = 18f * scale * Dt;
+            float backStep = Arsenal.DiscSpeedBack * scale * Dt;
             // Catching within one step plus 0.6 keeps the disc from stepping past the player and
             // turning back.
-            if (toPlayer.Length <= backStep + 0.6f)
+            if (toPlayer.Length <= backStep + Arsenal.DiscCatchDistance)
             {
                 DiscActive[i] = false;                                   // Caught by the player.
                 continue;
@@ -791,7 +791,7 @@ private void UpdateDiscs()
         // With Jumeaux only the return leg is a guaranteed crit; Guillotine makes both legs crit.
         bool guillotine = Has(Card.Guillotine) || (DiscReturning[i] && jumeaux);
         Hit hit = Hit.Weapon(Arsenal.DiscDamage[level], DamageType.Disc, Element.None, 0,
-            guillotine ? CritMode.Always : CritMode.Roll, 6);
+            guillotine ? CritMode.Always : CritMode.Roll, Weapons.Chakram);
 
         Shape swept = Shape.Capsule(from, next, radius);
         // Each disc has its own stamp array, so with Jumeaux both discs can strike the same enemy.
@@ -824,15 +824,15 @@ private void UpdateDiscs()
 
         private void UpdateThorns(float rate)
 {
-    int level = WeaponLevel(7) - 1;
+    int level = WeaponLevel(Weapons.Epines) - 1;
     // rate scales the count, so at rate 1.5 thorns strike every 20 ticks. Resetting to 0 drops any
     // remainder.
-    WeaponTimer[7] += rate;                                 // Strikes every 30 ticks.
-    if (WeaponTimer[7] < 30f)
+    WeaponTimer[Weapons.Epines] += rate;                                 // Strikes every 30 ticks.
+    if (WeaponTimer[Weapons.Epines] < Arsenal.ThornTicks)
     {
         return;
     }
-    WeaponTimer[7] = 0;
+    WeaponTimer[Weapons.Epines] = 0;
 
     StrikeThorns(Arsenal.ThornShare[level], burst: false);
 }
@@ -856,7 +856,7 @@ private int StrikeThorns(float share, bool burst)
 
     // For example, share 0.05 and maximum health 200 give 10, plus armour with Herisson.
     Hit hit = Hit.Weapon(share * Hero.MaxHp + extra, DamageType.Zone, Element.None, 0,
-        CritMode.Never, 7);
+        CritMode.Never, Weapons.Epines);
     if (Has(Card.EpinesVives))
     {
         hit.Crit = CritMode.Roll;
@@ -883,13 +883,13 @@ private int StrikeThorns(float share, bool burst)
     if (struck > 0 && Has(Card.Ronces))
     {
         // This heals 0.4 per enemy struck, capped at 8, which is reached at 20 enemies.
-        HealPlayer(MathF.Min(struck * 0.4f, 8f));
+        HealPlayer(MathF.Min(struck * Arsenal.BrambleHeal, Arsenal.BrambleMaxHeal));
     }
 
     if (struck > 0 || burst)
     {
         // An x of 1 marks a burst.
-        Emit(SimEventKind.WeaponFired, center, radius, 7, new Vec2(burst ? 1f : 0f, 0f));
+        Emit(SimEventKind.WeaponFired, center, radius, Weapons.Epines, new Vec2(burst ? 1f : 0f, 0f));
     }
     return struck;
 }
@@ -900,9 +900,9 @@ private int StrikeThorns(float share, bool burst)
 /// </summary>
 private void OnContactTaken()
 {
-    if (WeaponLevel(7) > 0 && Has(Card.Bastion))
+    if (WeaponLevel(Weapons.Epines) > 0 && Has(Card.Bastion))
     {
-        StrikeThorns(0.2f, burst: true);
+        StrikeThorns(Arsenal.BastionShare, burst: true);
     }
 }
 
@@ -961,7 +961,7 @@ private void UpdateZones()
         }
 
         // Zones strike every 30 ticks of their life.
-        if ((Tick - ZoneStart[i]) % 30 != 0)
+        if ((Tick - ZoneStart[i]) % ZoneIntervalTicks != 0)
         {
             continue;
         }
@@ -977,7 +977,7 @@ private void UpdateZones()
             // EnemyZoneTick is one stamp per enemy shared by every zone, so an enemy inside two
             // overlapping zones takes only one zone hit per 30 ticks, and with the descending loop
             // the higher-indexed zone gets it.
-            if (EnemyHp[e] <= 0 || EnemyAirborne[e] || Tick - EnemyZoneTick[e] < 30)
+            if (EnemyHp[e] <= 0 || EnemyAirborne[e] || Tick - EnemyZoneTick[e] < ZoneIntervalTicks)
             {
                 continue;
             }
