@@ -11,9 +11,9 @@ namespace MySwarm.Sim
             LayWake(Player.DashFrom, Player.Pos);
             if (!Has(Card.OndeDeChoc)) return;
             Vec2 center = Player.Pos;
-            float radius = Sized(3f);
-            var wave = Hit.Spell(40f, DamageType.Zone, Element.None, 0, DamageSource.Dash);
-            wave.Knockback = 1.2f;
+            float radius = Sized(Synergy.ShockwaveRadius);
+            var wave = Hit.Spell(Synergy.ShockwaveDamage, DamageType.Zone, Element.None, 0, DamageSource.Dash);
+            wave.Knockback = Synergy.ShockwavePush;
             for (int e = 0; e < EnemyCount; e++)
             {
                 if (EnemyHp[e] <= 0f || EnemyAirborne[e]) continue;
@@ -30,10 +30,10 @@ namespace MySwarm.Sim
             var hit = Hit.Shot(Hero.Damage);
             // Every third shot carries frost, keyed to the shot's own counter — the
             // same shot decides and damages, in ticks and on a replay alike.
-            if (Has(Card.CryoMunitions) && counter % 3 == 0)
+            if (Has(Card.CryoMunitions) && counter % Synergy.CryoEvery == 0)
             {
                 hit.Element = Element.Givre;
-                hit.Stacks = 2;
+                hit.Stacks = Synergy.CryoStacks;
             }
             // The trail follows the shot that can follow through — the shallow
             // angles; the others stay plain.
@@ -43,7 +43,7 @@ namespace MySwarm.Sim
                 hit.Element = Element.Feu;
                 hit.Stacks = 1;
             }
-            if (Has(Card.BallesLourdes)) hit.Knockback = 0.5f;
+            if (Has(Card.BallesLourdes)) hit.Knockback = Synergy.HeavyKnockback;
             KitShotElement(ref hit);
             return hit;
         }
@@ -53,9 +53,9 @@ namespace MySwarm.Sim
             ref var p = ref Player;
             Vec2 muzzle = p.Pos + p.AimDir * Hero.MuzzleOffset;
             bool wideFan = Overdrive && Has(Card.Eventail);
-            int count = Hero.Projectiles + (wideFan ? 2 : 0)
+            int count = Hero.Projectiles + (wideFan ? Synergy.FanProjectiles : 0)
                 + (style == ProjectileStyle.Fan && UltActive ? 1 : 0);
-            float spread = (wideFan ? 12f : Hero.ShotSpread) * 0.017453292f;
+            float spread = (wideFan ? FanSpread : Hero.ShotSpread) * 0.017453292f;
             // Fans pierce 999, which always passes the pierce > 0 test for the tracer trail.
             int pierce = style == ProjectileStyle.Fan ? 999 : PierceNow;
             // One hit serves the whole volley. The pre-increment counts volleys from 1, so frost
@@ -67,7 +67,7 @@ namespace MySwarm.Sim
                 hit.Crit = CritMode.Always;
                 p.TempoShots--;
             }
-            int bounces = (Has(Card.Ricochet) ? 2 : 0) + (style == ProjectileStyle.Note ? 1 : 0);
+            int bounces = (Has(Card.Ricochet) ? Synergy.RicochetBounces : 0) + (style == ProjectileStyle.Note ? 1 : 0);
             for (int n = 0; n < count; n++)
             {
                 // Projectiles spread symmetrically around the aim. For example, a count of 3 with
@@ -129,20 +129,20 @@ namespace MySwarm.Sim
                 }
             }
             // This is set whenever some enemy was in reach, even if DamagePlayer refused the hit.
-            p.ContactImmunityTicks = 24;
+            p.ContactImmunityTicks = Difficulty.ContactImmunityTicks;
         }
 
         private void Revive()
         {
             RevivesLeft--;
-            Player.Hp = Hero.MaxHp * 0.5f;
-            Player.ReviveShieldUntil = Tick + 120;
+            Player.Hp = Hero.MaxHp * Synergy.ReviveHpShare;
+            Player.ReviveShieldUntil = Tick + Synergy.ReviveShieldTicks;
             // This makes DamagePlayer ignore further hits in this tick, and ReviveShieldUntil
             // covers the 120 ticks after.
             Player.InvulnerableThisTick = true;
             Player.DashCharges = Hero.DashMaxCharges;
             Player.DashRechargeTicks = 0;
-            Emit(SimEventKind.Revive, Player.Pos, 120f, 0, default);
+            Emit(SimEventKind.Revive, Player.Pos, Synergy.ReviveShieldTicks, 0, default);
         }
 
         public bool DamagePlayer(float rawDamage)
@@ -164,7 +164,7 @@ namespace MySwarm.Sim
             p.Hp -= taken;
             // Any damage, not only contact, grants at least 24 ticks of contact immunity, and a
             // longer one already running is kept.
-            if (p.ContactImmunityTicks < 24) p.ContactImmunityTicks = 24;
+            if (p.ContactImmunityTicks < Difficulty.ContactImmunityTicks) p.ContactImmunityTicks = Difficulty.ContactImmunityTicks;
             Emit(SimEventKind.PlayerHit, p.Pos, taken, 0, default);
 
             if (p.Hp <= 0f)
@@ -191,13 +191,13 @@ namespace MySwarm.Sim
 
             // Second wind triggers only on a hit the player survives, below 30% of max HP, and at
             // most once per 1800 ticks. It lasts 180 ticks.
-            if (Has(Card.SecondSouffle) && p.Hp < Hero.MaxHp * 0.3f && Tick >= p.SecondWindReady)
+            if (Has(Card.SecondSouffle) && p.Hp < Hero.MaxHp * Synergy.SecondWindThreshold && Tick >= p.SecondWindReady)
             {
-                p.SecondWindReady = Tick + 1800;
-                p.SecondWindUntil = Tick + 180;
+                p.SecondWindReady = Tick + Synergy.SecondWindCooldownTicks;
+                p.SecondWindUntil = Tick + Synergy.SecondWindTicks;
                 p.DashCharges = Hero.DashMaxCharges;
                 p.DashRechargeTicks = 0;
-                Emit(SimEventKind.SecondWind, p.Pos, 180f, 0, default);
+                Emit(SimEventKind.SecondWind, p.Pos, Synergy.SecondWindTicks, 0, default);
             }
             return true;
         }
@@ -260,14 +260,14 @@ namespace MySwarm.Sim
                     }
                     return Aura(dst);
                 case HeroKind.Calligraphe:
-                    if (spell == 0) { range = 0f; dst[0] = Shape.Lane(u, facing, 9f, TwinStage2Speed); return 1; }
-                    if (spell == 1) { dst[0] = Shape.Circle(Reach(aim, 10f), PointRadiusNow); return 1; }
+                    if (spell == 0) { range = 0f; dst[0] = Shape.Lane(u, facing, Callig.TraitLength, Callig.TraitWidth); return 1; }
+                    if (spell == 1) { dst[0] = Shape.Circle(Reach(aim, Callig.PointRange), PointRadiusNow); return 1; }
                     return SealPreview(aim, u, facing, dst, ref range);
                 case HeroKind.Harmoniste:
                     range = 0f;
                     // 0.61086524 is 35 degrees in radians.
-                    if (spell == 0) { dst[0] = Shape.Sector(u, facing, Sized(7f), 0.61086524f); return 1; }
-                    dst[0] = Shape.Circle(u, spell == 1 ? AuraRadiusNow : Sized(7f)); return 1;
+                    if (spell == 0) { dst[0] = Shape.Sector(u, facing, Sized(Harmo.ChordRange), Harmo.ChordHalfAngle); return 1; }
+                    dst[0] = Shape.Circle(u, spell == 1 ? AuraRadiusNow : Sized(Harmo.CrescendoRadius)); return 1;
                 case HeroKind.Marionnettiste:
                     range = 0f;
                     if (spell == 0) { dst[0] = Shape.Capsule(Player.PuppetPos, u, 0.8f); return 1; }
@@ -288,15 +288,15 @@ namespace MySwarm.Sim
 
         private int SealPreview(Vec2 aim, Vec2 pos, Vec2 dir, Shape[] dst, ref float range)
         {
-            var target = Reach(aim, 10f);
+            var target = Reach(aim, Callig.PointRange);
             switch (PendingSeal)
             {
-                case 0: range = 0f; dst[0] = Shape.Lane(pos, dir, GemFlySpeed, 2.4f); return 1;
-                case 1: dst[0] = Shape.Circle(target, 4f + Sized(1.8f)); return 1;
-                case 2: dst[0] = Shape.Circle(target, Sized(4f)); return 1;
+                case 0: range = 0f; dst[0] = Shape.Lane(pos, dir, Callig.BladeLength, Callig.BladeWidth); return 1;
+                case 1: dst[0] = Shape.Circle(target, Callig.RainSpread + Sized(Callig.RainRadius)); return 1;
+                case 2: dst[0] = Shape.Circle(target, Sized(Callig.VortexRadius)); return 1;
                 case 3:
                     var across = dir.Perp;
-                    dst[0] = Shape.Lane(target - across * BlinkRingRadius, across, 9f, TwinStage2Speed);
+                    dst[0] = Shape.Lane(target - across * BlinkRingRadius, across, Callig.WallLength, Callig.WallWidth);
                     return 1;
                 // Any other PendingSeal value gives no shapes and no range.
                 default: range = 0f; return 0;
@@ -341,9 +341,9 @@ namespace MySwarm.Sim
 
         private bool AlreadyHit(int proj, uint enemyId)
         {
-            int base_ = proj * 16;
+            int base_ = proj * HitMemory;
             // Below 16 hits only the first count slots are filled; from 16 on, every slot is live.
-            int n = Math.Min(_projHitCount[proj], 16);
+            int n = Math.Min(_projHitCount[proj], HitMemory);
             for (int k = 0; k < n; k++)
                 if (_projHits[base_ + k] == enemyId) return true;
             return false;
@@ -353,7 +353,7 @@ namespace MySwarm.Sim
         {
             // Each projectile keeps a ring of 16 enemy ids. The 17th hit overwrites slot 0, so
             // after 16 distinct hits the oldest enemy can be struck again.
-            _projHits[proj * 16 + (_projHitCount[proj] % 16)] = enemyId;
+            _projHits[proj * HitMemory + (_projHitCount[proj] % HitMemory)] = enemyId;
             _projHitCount[proj]++;
         }
 
@@ -490,7 +490,7 @@ namespace MySwarm.Sim
                         var toward = (new Vec2(EnemyX[next], EnemyY[next]) - impact).NormalizedOr(dir) * speed;
                         ProjVelX[i] = toward.X; ProjVelY[i] = toward.Y;
                         // A ricochet must be able to reach its next target.
-                        ProjRangeLeft[i] = MathF.Max(ProjRangeLeft[i], 7f + travel + 1f);
+                        ProjRangeLeft[i] = MathF.Max(ProjRangeLeft[i], Synergy.RicochetRange + travel + 1f);
                         redirected = true;
                         break;
                     }
@@ -571,7 +571,7 @@ namespace MySwarm.Sim
         private int RicochetTarget(int proj, Vec2 from)
         {
             int best = -1;
-            float bestD = 7f;
+            float bestD = Synergy.RicochetRange;
             for (int k = 0; k < EnemyCount; k++)
             {
                 if (EnemyHp[k] <= 0f) continue;
@@ -614,7 +614,7 @@ namespace MySwarm.Sim
             ProjOwner[i] = ProjOwner[last];
             _projHitCount[i] = _projHitCount[last];
             // The whole 16-slot hit ring moves with the projectile.
-            Array.Copy(_projHits, last * 16, _projHits, i * 16, 16);
+            Array.Copy(_projHits, last * HitMemory, _projHits, i * HitMemory, HitMemory);
         }
 
         /// <summary>
@@ -641,7 +641,7 @@ namespace MySwarm.Sim
             s.Add("Chance", Setup.Luck, StatUnit.Bonus);
             s.Add("Relances par run", Setup.Rerolls, StatUnit.Number);
             s.Add("Bannissements par run", Setup.Banishes, StatUnit.Number);
-            s.Add("Cartes par tirage", Setup.FourthCard ? 4 : 3, StatUnit.Number);
+            s.Add("Cartes par tirage", Setup.FourthCard ? MaxOfferSize : OfferSize, StatUnit.Number);
             s.Add("Armes au départ", Setup.StartWeaponChoice ? 1 : 0, StatUnit.Number);
             s.Add("Secondes chances", Setup.Revives, StatUnit.Number);
         }
@@ -661,8 +661,8 @@ namespace MySwarm.Sim
             s.Add("Dégâts", SheetFactor(HitSource.Effet) - 1f, StatUnit.Bonus);
             if (Has(Card.ArsenalLie))
             {
-                s.Add("Dégâts des sorts", 0.06f * WeaponCount, StatUnit.Bonus);
-                s.Add("Dégâts des armes", 0.06f * SpellCardCount, StatUnit.Bonus);
+                s.Add("Dégâts des sorts", Synergy.ArsenalShare * WeaponCount, StatUnit.Bonus);
+                s.Add("Dégâts des armes", Synergy.ArsenalShare * SpellCardCount, StatUnit.Bonus);
             }
             // Read through the source that is being filled.
             s.Add("Dégâts du tir", h.Damage * SheetFactor(HitSource.Tir), StatUnit.Number);
@@ -672,7 +672,7 @@ namespace MySwarm.Sim
             s.Add("Critique", h.CritChance, StatUnit.Percent);
             s.Add("Dégâts critiques", h.CritMultiplier, StatUnit.Percent);
             if (Has(Card.BrisDeGlace))
-                s.Add("Critique sur gelé", h.CritMultiplier + 1f, StatUnit.Percent);
+                s.Add("Critique sur gelé", h.CritMultiplier + Synergy.ShatterCritBonus, StatUnit.Percent);
             s.Add("Hâte", h.Haste, StatUnit.Number);
             // This is the cooldown multiplier minus one. For example, 25 haste gives 100/125 − 1 =
             // −0.2, so recharges are 20% shorter.
@@ -690,13 +690,13 @@ namespace MySwarm.Sim
             if (Has(Card.FusionMoisson) && (++Player.MoissonGems) >= 40)
             {
                 Player.MoissonGems = 0;
-                for (int k = 0; k < 8; k++) WeaponTimer[k] = 1e9f;
+                for (int k = 0; k < Weapons.Count; k++) WeaponTimer[k] = 1e9f;
                 Emit(SimEventKind.TouchDetente, Player.Pos, 0f, 25, default);
             }
             if (!Has(Card.Collecteur)) return;
             // Stacks cap at 30, and each gem also moves the window to 300 ticks from now.
-            Player.CollectorStacks = Math.Min(30, Player.CollectorStacks + 1);
-            Player.CollectorEnd = Tick + 300;
+            Player.CollectorStacks = Math.Min(Synergy.CollectorMaxStacks, Player.CollectorStacks + 1);
+            Player.CollectorEnd = Tick + Synergy.CollectorTicks;
         }
 
         private void GainXp(float amount)
