@@ -10,7 +10,7 @@ public sealed partial class World
     /// more while the ultimate runs, capped at 12.
     /// </summary>
     public int FoxesWanted => Kind == HeroKind.Invocatrice && !Player.Dead && !Player.Gone
-        ? System.Math.Min(12, System.Math.Max(0, Hero.Projectiles + (UltActive ? 4 + (Has(Card.InvocMeuteTaille) ? 2 : 0) : 0)))
+        ? System.Math.Min(12, System.Math.Max(0, Hero.Projectiles + (UltActive ? 4 + (Has(Card.InvocMeuteTaille) ? Synergy.PackExtraFoxes : 0) : 0)))
         : 0;
 
     /// <summary>
@@ -46,7 +46,7 @@ public sealed partial class World
 
         // The 48-fox cap is shared by the whole team, so one hero's pack can end up short of
         // FoxesWanted.
-        while (mine < target && FoxCount < 48)
+        while (mine < target && FoxCount < MaxFoxes)
         {
             int i = FoxCount++;
             // A new fox appears around the hero, its first bite staggered.
@@ -244,7 +244,7 @@ public sealed partial class World
         // The frost card turns the rush to frost.
         bool frost = Has(Card.InvocRueeGivre);
         // An Echo at share 0.6 deals 30 × 0.6 = 18, or 25.2 with the damage card.
-        var hit = Hit.Spell(30f * (Has(Card.InvocRueeDegats) ? 1.4f : 1f) * share,
+        var hit = Hit.Spell(30f * (Has(Card.InvocRueeDegats) ? Synergy.KitDamageBonus : 1f) * share,
             DamageType.Invocation, frost ? Element.Givre : Element.None, frost ? 2 : 0, DamageSource.SortA);
 
         for (int i = 0; i < FoxCount; i++)

@@ -11,7 +11,7 @@ public sealed partial class World
     public void SpawnGem(Vec2 pos, float value)
     {
         // At the cap, the value joins the last gem.
-        if (GemCount >= 4096)
+        if (GemCount >= MaxGems)
         {
             GemValue[GemCount - 1] += value;
             return;
@@ -65,7 +65,7 @@ public sealed partial class World
             float distance = MathF.Sqrt(dx * dx + dy * dy);
             // Collected when within 0.4 plus one step, so it never overshoots: a gem 0.6 away is
             // taken.
-            if (distance <= 0.4f + speed)
+            if (distance <= GemCollectDistance + speed)
             {
                 // Read before removal, because removal overwrites slot i.
                 float value = GemValue[i];
@@ -136,7 +136,7 @@ public sealed partial class World
     {
         // Drops the oldest, at index 0; removal shifts rather than swaps, so the list stays in age
         // order.
-        if (HazardCount >= 24)
+        if (HazardCount >= MaxHazards)
         {
             RemoveHazardAt(0);
         }
@@ -194,7 +194,7 @@ public sealed partial class World
                     {
                         // One hazard hit per 30 ticks per hero, shared by all damaging hazards.
                         // Only a hit that lands starts the wait; a refused one retries next tick.
-                        Player.HazardHitReady = tick + 30;
+                        Player.HazardHitReady = tick + HazardHitDelayTicks;
                     }
                 }
             }
