@@ -122,27 +122,27 @@ public sealed partial class World {
     }
 
     /// <summary>+1% dégâts tous les dix points de vie max au-delà du seuil ; zéro sans Colosse.</summary>
-    public float ColossusBonus => !Has(Card.Colosse) || Hero.MaxHp <= TwinArmor ? 0
-        : MathF.Floor((Hero.MaxHp - TwinArmor) / 10f) * 0.01f;
+    public float ColossusBonus => !Has(Card.Colosse) || Hero.MaxHp <= Synergy.ColossusFrom ? 0
+        : MathF.Floor((Hero.MaxHp - Synergy.ColossusFrom) / Synergy.ColossusStep) * Synergy.ColossusPerStep;
 
     /// <summary>Multiplicateur de dégâts du build ; un hit brut n'en reçoit pas.</summary>
     public float BuildMultiplier(in Hit hit) {
         if (hit.Raw) return 1;
         // Bonuses are summed first, then multiplied. Example: DamagePct 0.2 plus 10 collector
         // stacks gives 1.3. VerreTrempe makes that 1.755, and Rage doubles it to 3.51.
-        var m = 1f + Get(Stat.DamagePct) + Player.CollectorStacks * 0.01f + ColossusBonus;
-        if (Has(Card.VerreTrempe)) m *= 1.35f;
-        if (Tick < Player.RageUntil) m *= 2f;
+        var m = 1f + Get(Stat.DamagePct) + Player.CollectorStacks * Synergy.CollectorPerGem + ColossusBonus;
+        if (Has(Card.VerreTrempe)) m *= Synergy.GlassDamage;
+        if (Tick < Player.RageUntil) m *= BonusRules.RageFactor;
         switch (hit.Source) {
-            case HitSource.Tir: if (Has(Card.BallesLourdes)) m *= 1.8f; break;
+            case HitSource.Tir: if (Has(Card.BallesLourdes)) m *= Synergy.HeavyDamage; break;
             // Spells gain 6% per weapon and weapons gain 6% per spell card. For example, 3 weapons
             // give ×1.18.
-            case HitSource.Sort: if (Has(Card.ArsenalLie)) m *= 1f + 0.06f * WeaponCount; break;
+            case HitSource.Sort: if (Has(Card.ArsenalLie)) m *= 1f + Synergy.ArsenalShare * WeaponCount; break;
             case HitSource.Arme:
-                if (Has(Card.ArsenalLie)) m *= 1f + 0.06f * SpellCardCount;
+                if (Has(Card.ArsenalLie)) m *= 1f + Synergy.ArsenalShare * SpellCardCount;
                 var w = DamageSources.WeaponOf(hit.Origin);
                 // w is below 0 when the origin maps to no weapon.
-                if (w >= 0 && Evolved(w)) m *= 1.5f; // +50% pour son arme évoluée
+                if (w >= 0 && Evolved(w)) m *= Arsenal.EvolvedDamage; // +50% pour son arme évoluée
                 break;
         }
         m *= KitMultiplier(in hit);
@@ -159,7 +159,7 @@ public sealed partial class World {
         if (crit && hit.Source == HitSource.Tir) OnShotCrit();
         // With BrisDeGlace, a brittle target adds 1 to the crit multiplier, for example 1.5
         // becomes 2.5.
-        if (crit) cand *= Hero.CritMultiplier + (IsBrittle(i) && Has(Card.BrisDeGlace) ? 1f : 0f);
+        if (crit) cand *= Hero.CritMultiplier + (IsBrittle(i) && Has(Card.BrisDeGlace) ? Synergy.ShatterCritBonus : 0f);
         int stacks = hit.Stacks * (Overdrive && Has(Card.Catalyseur) ? 2 : 1); // l'overdrive avec Catalyseur double les doses
         // Prisme : la réaction se produit avant les doses du coup et consomme les statuts de l'ennemi.
         bool prisme = false, cascade = false; int prismeStructure = 0; float prismeCandidate = 0;
@@ -197,7 +197,7 @@ public sealed partial class World {
         // Other elements apply after the damage, so this hit's own shock stacks do not raise its
         // own damage in DamageEnemy.
         if (!isFire && stacks > 0 && hit.Element != Element.None) ApplyStatus(i, hit.Element, stacks, cand);
-        if (hit.Origin == DamageSource.Drone && hit.Source == HitSource.Arme && Has(Card.Ange)) HealPlayer(Hero.MaxHp * 0.01f);
+        if (hit.Origin == DamageSource.Drone && hit.Source == HitSource.Arme && Has(Card.Ange)) HealPlayer(Hero.MaxHp * Arsenal.AngelHeal);
         // When pushDir is left at its default, the direction normalizes to zero and the enemy does
         // not move.
         if (hit.Knockback > 0) Knockback(i, pushDir, hit.Knockback);
@@ -206,9 +206,9 @@ public sealed partial class World {
         // same enemy if it is in range.
         if (prisme) Overload(center, prismeStructure * 0.5f * prismeCandidate);
         if (cascade) ArcFrom(i, center, cand * 0.5f, true, DamageSource.Reaction);
-        if (crit && hit.Source == HitSource.Tir && Has(Card.Conducteur) && Tick >= Player.ConductorReady) { Player.ConductorReady = Tick + 24; ArcFrom(i, center, cand * 0.5f, false, DamageSource.Conducteur); }
+        if (crit && hit.Source == HitSource.Tir && Has(Card.Conducteur) && Tick >= Player.ConductorReady) { Player.ConductorReady = Tick + Synergy.ConductorDelayTicks; ArcFrom(i, center, cand * Synergy.ConductorShare, false, DamageSource.Conducteur); }
         // Projectile sous protocole d'essaim : transfert secondaire.
-        if (hit.Type == DamageType.Invocation && hit.Source == HitSource.Arme && Has(Card.ProtocoleEssaim) && EnemyHp[i] > 0) { var sh = ShotHit(PierceNow, ++Player.SwarmCount); sh.Base *= MaxSeparationPush; sh.Knockback = 0; sh.Origin = hit.Origin; HitEnemy(i, in sh, hitPos); }
+        if (hit.Type == DamageType.Invocation && hit.Source == HitSource.Arme && Has(Card.ProtocoleEssaim) && EnemyHp[i] > 0) { var sh = ShotHit(PierceNow, ++Player.SwarmCount); sh.Base *= Synergy.SwarmShare; sh.Knockback = 0; sh.Origin = hit.Origin; HitEnemy(i, in sh, hitPos); }
         return dealt;
     }
 
@@ -221,7 +221,7 @@ public sealed partial class World {
         // skipped while armor is broken.
         amount *= 1 + EnemyShock[i] * 0.03f + (broken ? SpiralShotRadius : 0); // +3% par dose de foudre
         if (!broken) amount *= Difficulty.ArmorFactor(EnemyArmor[i]);
-        if (BossVulnerable && EnemyId[i] == BossId) amount *= 2f;
+        if (BossVulnerable && EnemyId[i] == BossId) amount *= BossStunDamageTaken;
         if (CrystalsAlive > 0 && EnemyId[i] == BossId && OracleShielded) amount *= OracleShieldFactor;
         // Credited damage is capped at the remaining HP, so overkill is not counted. The returned
         // amount is uncapped.
@@ -231,10 +231,10 @@ public sealed partial class World {
         if (!fromStatus) EnemyHitTick[i] = Tick;
         Emit(SimEventKind.HitFlash, hitPos, amount, HitData.Pack(crit, element, fromStatus));
         if (EnemyHp[i] <= 0) {
-            if (EnemyType[i] != 12) KillsBy[(int)source]++;
+            if (EnemyType[i] != EnemyDefs.Cristal) KillsBy[(int)source]++;
             // The XP factor applies only for this one KillEnemy call and is reset to 1 right
             // after.
-            _killXp = source == DamageSource.Drone && Has(Card.Prospecteur) ? 2f : 1f;
+            _killXp = source == DamageSource.Drone && Has(Card.Prospecteur) ? Arsenal.ProspectorXp : 1f;
             KillEnemy(i, true);
             _killXp = 1f;
         }
@@ -283,10 +283,10 @@ public sealed partial class World {
     /// <summary>Effets de kill : Recyclage, prolongation de l'overdrive, réaction en chaîne.</summary>
     private void OnKill(int i, Vec2 pos) {
         ref var h = ref Player;
-        if (Has(Card.Recyclage)) { if (++h.RecycleKills >= 25) { h.RecycleKills = 0; RefundSpells(60); } }
-        if (Overdrive && Has(Card.RProlongation) && h.OverdriveBonusLeft > 0) { var b = Math.Min(6, h.OverdriveBonusLeft); h.OverdriveTicks += b; h.OverdriveBonusLeft -= b; }
+        if (Has(Card.Recyclage)) { if (++h.RecycleKills >= Synergy.RecycleKills) { h.RecycleKills = 0; RefundSpells(Synergy.RecycleRefundTicks); } }
+        if (Overdrive && Has(Card.RProlongation) && h.OverdriveBonusLeft > 0) { var b = Math.Min(Synergy.KillExtendTicks, h.OverdriveBonusLeft); h.OverdriveTicks += b; h.OverdriveBonusLeft -= b; }
         // Un ennemi en feu éclabousse ses voisins.
-        if (EnemyBurn[i] > 0 && Has(Card.ReactionEnChaine)) { var m = Shape.Circle(pos, Sized(2.5f)); AddPlayerStrike(StrikeKind.ChainReaction, in m, 9, Hit.Effect(SpiralShotRadius * EnemyMaxHp[i], DamageType.Zone, Element.Feu, 0, DamageSource.ReactionEnChaine), StrikeLingerTicks); }
+        if (EnemyBurn[i] > 0 && Has(Card.ReactionEnChaine)) { var m = Shape.Circle(pos, Sized(Synergy.ChainBlastRadius)); AddPlayerStrike(StrikeKind.ChainReaction, in m, Synergy.ChainBlastDelayTicks, Hit.Effect(Synergy.ChainBlastShare * EnemyMaxHp[i], DamageType.Zone, Element.Feu, 0, DamageSource.ReactionEnChaine), StrikeLingerTicks); }
     }
 
     private int NearestEnemies(Vec2 center, float range, int except, int[] results, float[] distances) {
@@ -309,7 +309,7 @@ public sealed partial class World {
         for (var i = CrateCount - 1; i >= 0; i--) for (var m = 0; m < TeamSize; m++) {
             var t = Team[m];
             if (!t.Active) continue;
-            var reach = t.Hero.Radius + 0.6f + ContactSlack;
+            var reach = t.Hero.Radius + CrateRadius + ContactSlack;
             var ex = CrateX[i] - t.Player.Pos.X; var ez = CrateY[i] - t.Player.Pos.Y;
             if (ex * ex + ez * ez <= reach * reach) { OpenCrate(i, m); break; }
         }
@@ -317,7 +317,7 @@ public sealed partial class World {
         // The next spawn time is rescheduled even when nothing spawns: during an arena, at 3
         // crates, or when placement fails.
         _nextCrateTick = Tick + CrateEveryMinTicks + _crateRng.NextInt(1201);
-        if (!ArenaActive && CrateCount < 3) SpawnCrate();
+        if (!ArenaActive && CrateCount < MaxCrates) SpawnCrate();
     }
 
     /// <summary>Pose à 10-24 m d'un joueur actif pris au hasard, sur terrain libre et loin des autres caisses. Faux si rien ne convient.</summary>
@@ -334,7 +334,7 @@ public sealed partial class World {
         // within 2.1, or lies within 3 of a crate or chest.
         for (var t = 0; t < 16; t++) {
             var angle = _crateRng.NextFloat() * MathF.PI * 2;
-            var d = 10f + _crateRng.NextFloat() * 14f;
+            var d = CrateNear + _crateRng.NextFloat() * 14f;
             var c = p + Vec2.FromAngle(angle) * d;
             if (MathF.Abs(c.X) > limit || MathF.Abs(c.Y) > limit || Decor.Overlaps(c, 2.1f) || NearCrateOrChest(c, 3f)) continue;
             PlaceCrate(c, kind); return true;
@@ -344,7 +344,7 @@ public sealed partial class World {
 
     public void PlaceCrate(Vec2 p, BonusKind kind) {
         // Never more than 3 crates. Extra placements are silently dropped.
-        if (CrateCount >= 3) return;
+        if (CrateCount >= MaxCrates) return;
         var i = CrateCount++; CrateX[i] = p.X; CrateY[i] = p.Y; CrateBonus[i] = kind; CrateTick[i] = Tick;
         Emit(SimEventKind.CrateSpawn, p, 0, (byte)kind);
     }
@@ -376,9 +376,9 @@ public sealed partial class World {
                 break;
             // Timers are overwritten, not extended, so a second pickup restarts from the full
             // duration.
-            case BonusKind.Vitesse: h.SpeedUntil = Tick + 900; break;
-            case BonusKind.Invincible: h.ShieldUntil = Tick + 600; break;
-            case BonusKind.Rage: h.RageUntil = Tick + 1800; break;
+            case BonusKind.Vitesse: h.SpeedUntil = Tick + BonusRules.SpeedTicks; break;
+            case BonusKind.Invincible: h.ShieldUntil = Tick + BonusRules.ShieldTicks; break;
+            case BonusKind.Rage: h.RageUntil = Tick + BonusRules.RageTicks; break;
         }
     }
 
@@ -393,7 +393,7 @@ public sealed partial class World {
         var moved = false;
         for (var i = 0; i < CrateCount; i++) {
             var dx = x - CrateX[i]; var dz = y - CrateY[i];
-            var reach = 0.6f + radius; var d2 = dx * dx + dz * dz;
+            var reach = CrateRadius + radius; var d2 = dx * dx + dz * dz;
             if (d2 >= reach * reach) continue;
             // When the centres coincide, the point is pushed along +X.
             if (d2 < 1e-8f) { x = CrateX[i] + reach; moved = true; continue; } // centres confondus : poussée selon X
@@ -410,7 +410,7 @@ public sealed partial class World {
         t = 2; var hit = -1;
         for (var i = 0; i < CrateCount; i++) {
             var c = new Vec2(CrateX[i], CrateY[i]);
-            if (Collision.SweepCircles(p0, p1, radius, c, c, 0.6f, out var cand) && cand < t) { t = cand; hit = i; }
+            if (Collision.SweepCircles(p0, p1, radius, c, c, CrateRadius, out var cand) && cand < t) { t = cand; hit = i; }
         }
         return hit;
     }
