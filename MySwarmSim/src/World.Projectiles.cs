@@ -214,16 +214,16 @@ namespace MySwarm.Sim
             switch (Kind)
             {
                 case HeroKind.Tireuse:
-                    if (spell == 0) { range = 0f; dst[0] = LineShape(u, facing); return 1; }
-                    if (spell == 1) { dst[0] = Shape.Circle(GrenadeTarget(aim), GrenadeRadiusNow); return 1; }
+                    if (spell == Spells.A) { range = 0f; dst[0] = LineShape(u, facing); return 1; }
+                    if (spell == Spells.E) { dst[0] = Shape.Circle(GrenadeTarget(aim), GrenadeRadiusNow); return 1; }
                     return Aura(dst);
                 case HeroKind.Sabreur:
-                    if (spell == 0) { dst[0] = Shape.Lane(u, facing, Leap(aim, 7f) + 1f, 2f); return 1; }
-                    if (spell == 1) { dst[0] = Shape.Circle(u, SpinRadius); return 1; }
+                    if (spell == Spells.A) { dst[0] = Shape.Lane(u, facing, Leap(aim, 7f) + 1f, 2f); return 1; }
+                    if (spell == Spells.E) { dst[0] = Shape.Circle(u, SpinRadius); return 1; }
                     return Aura(dst);
                 case HeroKind.Astromancienne:
-                    if (spell == 0) { dst[0] = Shape.Circle(Reach(aim, 12f), MeteorRadiusNow); return 1; }
-                    if (spell == 1)
+                    if (spell == Spells.A) { dst[0] = Shape.Circle(Reach(aim, 12f), MeteorRadiusNow); return 1; }
+                    if (spell == Spells.E)
                     {
                         float re = Sized(2.6f);
                         var land = ConstrainHero(Reach(aim, 8f), false);
@@ -233,7 +233,7 @@ namespace MySwarm.Sim
                     }
                     range = 0f; dst[0] = Shape.Circle(ClampToArena(aim, 0f), 6f + RainRadiusNow); return 1;
                 case HeroKind.Invocatrice:
-                    if (spell == 0)
+                    if (spell == Spells.A)
                     {
                         var aimed = Reach(aim, 9f);
                         byte owned = (byte)_m.Index;
@@ -251,7 +251,7 @@ namespace MySwarm.Sim
                         if (m == 0) dst[m++] = Shape.Circle(aimed, Hero.Radius);
                         return m;
                     }
-                    if (spell == 1)
+                    if (spell == Spells.E)
                     {
                         var mobile = Has(Card.InvocSanctMobile);
                         if (mobile) range = 0f;
@@ -260,18 +260,18 @@ namespace MySwarm.Sim
                     }
                     return Aura(dst);
                 case HeroKind.Calligraphe:
-                    if (spell == 0) { range = 0f; dst[0] = Shape.Lane(u, facing, Callig.TraitLength, Callig.TraitWidth); return 1; }
-                    if (spell == 1) { dst[0] = Shape.Circle(Reach(aim, Callig.PointRange), PointRadiusNow); return 1; }
+                    if (spell == Spells.A) { range = 0f; dst[0] = Shape.Lane(u, facing, Callig.TraitLength, Callig.TraitWidth); return 1; }
+                    if (spell == Spells.E) { dst[0] = Shape.Circle(Reach(aim, Callig.PointRange), PointRadiusNow); return 1; }
                     return SealPreview(aim, u, facing, dst, ref range);
                 case HeroKind.Harmoniste:
                     range = 0f;
                     // 0.61086524 is 35 degrees in radians.
-                    if (spell == 0) { dst[0] = Shape.Sector(u, facing, Sized(Harmo.ChordRange), Harmo.ChordHalfAngle); return 1; }
-                    dst[0] = Shape.Circle(u, spell == 1 ? AuraRadiusNow : Sized(Harmo.CrescendoRadius)); return 1;
+                    if (spell == Spells.A) { dst[0] = Shape.Sector(u, facing, Sized(Harmo.ChordRange), Harmo.ChordHalfAngle); return 1; }
+                    dst[0] = Shape.Circle(u, spell == Spells.E ? AuraRadiusNow : Sized(Harmo.CrescendoRadius)); return 1;
                 case HeroKind.Marionnettiste:
                     range = 0f;
-                    if (spell == 0) { dst[0] = Shape.Capsule(Player.PuppetPos, u, 0.8f); return 1; }
-                    if (spell == 1)
+                    if (spell == Spells.A) { dst[0] = Shape.Capsule(Player.PuppetPos, u, 0.8f); return 1; }
+                    if (spell == Spells.E)
                     {
                         float rs = Sized(2.5f);
                         dst[0] = Shape.Circle(u, rs);
@@ -280,8 +280,8 @@ namespace MySwarm.Sim
                     }
                     return Aura(dst);
                 default:
-                    if (spell == 0) { dst[0] = Shape.Lane(u, facing, Leap(aim, 7f) + 1f, 1.6f); return 1; }
-                    if (spell == 1) { dst[0] = Shape.Circle(Reach(aim, 10f), TornadoRadiusNow); return 1; }
+                    if (spell == Spells.A) { dst[0] = Shape.Lane(u, facing, Leap(aim, 7f) + 1f, 1.6f); return 1; }
+                    if (spell == Spells.E) { dst[0] = Shape.Circle(Reach(aim, 10f), TornadoRadiusNow); return 1; }
                     dst[0] = Shape.Circle(u, Sized(2.4f)); return 1;
             }
         }
@@ -291,10 +291,10 @@ namespace MySwarm.Sim
             var target = Reach(aim, Callig.PointRange);
             switch (PendingSeal)
             {
-                case 0: range = 0f; dst[0] = Shape.Lane(pos, dir, Callig.BladeLength, Callig.BladeWidth); return 1;
-                case 1: dst[0] = Shape.Circle(target, Callig.RainSpread + Sized(Callig.RainRadius)); return 1;
-                case 2: dst[0] = Shape.Circle(target, Sized(Callig.VortexRadius)); return 1;
-                case 3:
+                case Callig.SealLame: range = 0f; dst[0] = Shape.Lane(pos, dir, Callig.BladeLength, Callig.BladeWidth); return 1;
+                case Callig.SealAverse: dst[0] = Shape.Circle(target, Callig.RainSpread + Sized(Callig.RainRadius)); return 1;
+                case Callig.SealTourbillon: dst[0] = Shape.Circle(target, Sized(Callig.VortexRadius)); return 1;
+                case Callig.SealRempart:
                     var across = dir.Perp;
                     dst[0] = Shape.Lane(target - across * BlinkRingRadius, across, Callig.WallLength, Callig.WallWidth);
                     return 1;
