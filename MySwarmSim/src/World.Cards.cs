@@ -97,10 +97,10 @@ public sealed partial class World
         {
             case CardFamily.Passive:
                 // Six passive slots. A card already owned can always level up.
-                return CardLevel[card] > 0 || PassiveCount < 6;
+                return CardLevel[card] > 0 || PassiveCount < MaxPassives;
             case CardFamily.Weapon:
                 // Four weapon slots, with the same exception for owned weapons.
-                return CardLevel[card] > 0 || WeaponCount < 4;
+                return CardLevel[card] > 0 || WeaponCount < Weapons.MaxOwned;
             case CardFamily.Mutation:
                 // One mutation per ability.
                 for (int i = 0; i < Cards.All.Length; i++)
@@ -176,7 +176,7 @@ public sealed partial class World
 
     /// <summary>The weight of a card in the pool: by rarity (<see cref="Cards.RarityWeight"/>), more for the build's tags, and, for a Rare or better, what luck adds.</summary>
     private float Weight(CardDef def) => Cards.RarityWeight(def.Rarity)
-        * ((def.Tags & BuildTags) != 0 ? 2.5f : 1f) * (def.Rarity >= Rarity.Rare ? 1f + Setup.Luck : 1f);
+        * ((def.Tags & BuildTags) != 0 ? AffinityWeight : 1f) * (def.Rarity >= Rarity.Rare ? 1f + Setup.Luck : 1f);
 
     /// <summary>The starting choice: up to three eligible weapons drawn at random.</summary>
     private void RollStartOffer()
@@ -190,7 +190,7 @@ public sealed partial class World
         }
         // Swap-remove draws without repeats. The offer holds fewer than three when fewer weapons
         // are eligible.
-        while (OfferCount < 3 && pool > 0)
+        while (OfferCount < OfferSize && pool > 0)
         {
             int at = Rng.NextInt(pool);
             Offer[OfferCount++] = _candidates[at];
@@ -332,7 +332,7 @@ public sealed partial class World
         // skipping is needed.
         RerollsLeft--;
         OfferKind kind = OfferSource;
-        int want = kind == OfferKind.Start ? 3 : OfferLimit;
+        int want = kind == OfferKind.Start ? OfferSize : OfferLimit;
         _m.SkipCount = OfferCount; // the cards it replaces stay out of the reroll
         for (int i = 0; i < OfferCount; i++) { _m.Skip[i] = Offer[i]; }
         // A level-up's reroll replays the unlucky count of the draw it replaces.
@@ -533,11 +533,11 @@ public sealed partial class World
         HeroStats b = BaseHero;
         HeroStats h = Hero;
         h.CopyFrom(b);
-        h.FireRate = b.FireRate * (1f + Get(Stat.FireRatePct)) * (Has(Card.BallesLourdes) ? RetreatFactor : 1f);
+        h.FireRate = b.FireRate * (1f + Get(Stat.FireRatePct)) * (Has(Card.BallesLourdes) ? Synergy.HeavyFireRate : 1f);
         h.CritChance = b.CritChance + Get(Stat.CritChance);
         h.CritMultiplier = b.CritMultiplier + Get(Stat.CritDamage);
         h.MoveSpeed = b.MoveSpeed * (1f + Get(Stat.MoveSpeedPct));
-        h.MaxHp = (b.MaxHp + Get(Stat.MaxHp)) * (1f + Get(Stat.MaxHpPct)) * (Has(Card.VerreTrempe) ? RetreatFactor : 1f);
+        h.MaxHp = (b.MaxHp + Get(Stat.MaxHp)) * (1f + Get(Stat.MaxHpPct)) * (Has(Card.VerreTrempe) ? Synergy.GlassMaxHp : 1f);
         h.Armor = b.Armor + Get(Stat.Armor);
         h.Regen = b.Regen + Get(Stat.Regen);
         h.PickupRadius = b.PickupRadius * (1f + Get(Stat.PickupPct));
@@ -548,7 +548,7 @@ public sealed partial class World
         h.Pierce = b.Pierce + (int)MathF.Round(Get(Stat.Pierce));
         // The setup's cut, the recharge card and the haste all shorten the dash cooldown.
         int baseDashCd = b.DashCooldownTicks - Setup.DashCooldownCut
-            - (Has(Card.DashRecharge) ? 120 : 0);
+            - (Has(Card.DashRecharge) ? Synergy.DashRechargeCut : 0);
         h.DashCooldownTicks = Hasted(baseDashCd);
         // Setup charges and the card add to the cap only. ApplyCard also hands out the DashCharge
         // charge at once.
@@ -628,7 +628,7 @@ public sealed partial class World
         {
             // Example: aura damage 0.2, resonance 5 and 3 litany stacks give 1.2 * 1.3 * 1.36 ≈
             // 2.12 for a spell.
-            if (Kind == HeroKind.Harmoniste) { multiplier *= 1f + 0.06f * p.Resonance; }
+            if (Kind == HeroKind.Harmoniste) { multiplier *= 1f + Harmo.ResonanceSpell * p.Resonance; }
             if (Tick < p.LitanieUntil) { multiplier *= 1f + 0.12f * p.LitanieStacks; }
         }
         return multiplier;
@@ -650,17 +650,17 @@ public sealed partial class World
             // The factor is read before the stack grows, so with TechEncre the first spell hit
             // deals 1.0x, the next 1.1x, and at the cap of 5 every hit deals 1.5x. Without
             // TechEncre the factor stays 1, but ink still builds up to 3 for the seal to consume.
-            float factor = Has(Card.TechEncre) ? 1f + 0.1f * ink[i] : 1f;
-            int cap = Has(Card.TechEncre) ? 5 : 3;
+            float factor = Has(Card.TechEncre) ? 1f + Callig.InkShotBonus * ink[i] : 1f;
+            int cap = Has(Card.TechEncre) ? Callig.InkMaxDeep : Callig.InkMax;
             if (ink[i] < cap) { ink[i]++; }
-            EnemyInkEnd[i] = Tick + 300;
+            EnemyInkEnd[i] = Tick + Callig.InkTicks;
             return factor;
         }
         else if (hit.Origin == DamageSource.SortR && ink[i] > 0)
         {
             // This branch runs only for a seal hit, which stacks no ink. The whole stack is
             // consumed at once, so a second seal hit right after gets no bonus.
-            float factor = 1f + MaxSeparationPush * ink[i];
+            float factor = 1f + Callig.InkBonus * ink[i];
             ink[i] = 0;
             return factor;
         }
@@ -723,19 +723,19 @@ public sealed partial class World
     {
         ref PlayerState p = ref Player;
         Vec2 dir = (aim - p.Pos).NormalizedOr(p.AimDir);
-        float damage = 30f * (Has(Card.CalTrait) ? 1.4f : 1f) * share;
+        float damage = Callig.TraitDamage * (Has(Card.CalTrait) ? Synergy.KitDamageBonus : 1f) * share;
         const float Reach = 9f;
-        Shape lane = Shape.Lane(p.Pos, dir, Reach, TwinStage2Speed);
+        Shape lane = Shape.Lane(p.Pos, dir, Reach, Callig.TraitWidth);
         Hit hit = Hit.Spell(damage, DamageType.Zone, Element.None, 0, DamageSource.SortA);
         HitIn(in lane, in hit, p.Pos);
         Vec2 end = p.Pos + dir * Reach;
-        Emit(SimEventKind.HeroAction, p.Pos, TwinStage2Speed, 12, end);
-        if (inscribe) { Inscribe(1); }
+        Emit(SimEventKind.HeroAction, p.Pos, Callig.TraitWidth, 12, end);
+        if (inscribe) { Inscribe(Callig.Stroke); }
         return end;
     }
 
     /// <summary>The point's radius in this world's terms, wider with <see cref="Card.CalPoint"/> (<see cref="Sized"/>).</summary>
-    public float PointRadiusNow => Sized(2.4f * (Has(Card.CalPoint) ? WallSpacing : 1f));
+    public float PointRadiusNow => Sized(Callig.PointRadius * (Has(Card.CalPoint) ? Synergy.KitAreaBonus : 1f));
 
     /// <summary>
     /// The point: a circle where it lands that hits and slows the grounded enemies inside for 2 s;
@@ -745,7 +745,7 @@ public sealed partial class World
     {
         const int Linger = 120;
         const float BaseDamage = 30f;
-        Vec2 center = Reach(aim, 10f);
+        Vec2 center = Reach(aim, Callig.PointRange);
         float radius = PointRadiusNow;
         Shape circle = Shape.Circle(center, radius);
         int slow = Lasting(Linger);
@@ -760,7 +760,7 @@ public sealed partial class World
             EnemySlowTicks[i] = slow;
         }
         Emit(SimEventKind.HeroAction, center, radius, 13);
-        Inscribe(2);
+        Inscribe(Callig.Dot);
         return center;
     }
 
@@ -774,45 +774,45 @@ public sealed partial class World
         ref PlayerState p = ref Player;
         int seal = PendingSeal;
         // Perfect means the two signs were entered at most 60 ticks apart.
-        bool perfect = Has(Card.TechParfaite) && p.SignTick - p.PrevSignTick <= 60;
-        float power = share * (Has(Card.CalSceau) ? WallSpacing : 1f) * (perfect ? 1.6f : 1f);
+        bool perfect = Has(Card.TechParfaite) && p.SignTick - p.PrevSignTick <= Callig.PerfectGapTicks;
+        float power = share * (Has(Card.CalSceau) ? Callig.SealUpgrade : 1f) * (perfect ? Callig.PerfectBonus : 1f);
         // The signs are cleared after the seal was read, so the next R needs two fresh signs
         // (CanCastR).
         p.SignA = 0;
         p.SignB = 0;
         Vec2 dir = (aim - p.Pos).NormalizedOr(p.AimDir);
-        Vec2 target = Reach(aim, 10f);
+        Vec2 target = Reach(aim, Callig.PointRange);
         switch (seal)
         {
-            case 0:
+            case Callig.SealLame:
             {
-                Hit hit = Hit.Spell(80f * power, DamageType.Zone, Element.None, 0, DamageSource.SortR);
+                Hit hit = Hit.Spell(Callig.BladeDamage * power, DamageType.Zone, Element.None, 0, DamageSource.SortR);
                 hit.Knockback = 0.6f;
-                Shape lane = Shape.Lane(p.Pos, dir, GemFlySpeed, 2.4f);
+                Shape lane = Shape.Lane(p.Pos, dir, Callig.BladeLength, Callig.BladeWidth);
                 HitIn(in lane, in hit, p.Pos);
-                target = p.Pos + dir * GemFlySpeed;
+                target = p.Pos + dir * Callig.BladeLength;
                 break;
             }
-            case 1:
+            case Callig.SealAverse:
             {
-                Hit hit = Hit.Spell(35f * power, DamageType.Zone, Element.None, 0, DamageSource.SortR);
-                for (int k = 0; k < 6; k++)
+                Hit hit = Hit.Spell(Callig.RainDamage * power, DamageType.Zone, Element.None, 0, DamageSource.SortR);
+                for (int k = 0; k < Callig.RainDrops; k++)
                 {
                     // The first strike lands on the target and the other five spiral outward at
                     // angle k * 2.4 rad, their distance growing with k.
-                    Vec2 at = k == 0 ? target : target + Vec2.FromAngle(k * 2.4f) * (4f * (BossReinforcement + 0.13f * k));
-                    Shape circle = Shape.Circle(ClampToArena(at, 0f), Sized(1.8f));
+                    Vec2 at = k == 0 ? target : target + Vec2.FromAngle(k * 2.4f) * (Callig.RainSpread * (BossReinforcement + 0.13f * k));
+                    Shape circle = Shape.Circle(ClampToArena(at, 0f), Sized(Callig.RainRadius));
                     // Strikes land one after another, 12 ticks apart, from 12 to 72 ticks after
                     // the cast.
-                    AddPlayerStrike(StrikeKind.SealDrop, in circle, 12 + k * 12, in hit, StrikeLingerTicks);
+                    AddPlayerStrike(StrikeKind.SealDrop, in circle, Callig.RainEvery + k * Callig.RainEvery, in hit, StrikeLingerTicks);
                 }
                 break;
             }
-            case 2:
+            case Callig.SealTourbillon:
             {
-                Shape pool = Shape.Circle(target, Sized(4f));
-                int duration = Lasting(150);
-                Hit hit = Hit.Spell(18f * power, DamageType.Zone, Element.None, 0, DamageSource.SortR);
+                Shape pool = Shape.Circle(target, Sized(Callig.VortexRadius));
+                int duration = Lasting(Callig.VortexTicks);
+                Hit hit = Hit.Spell(Callig.VortexDamage * power, DamageType.Zone, Element.None, 0, DamageSource.SortR);
                 AddZone(ZoneKind.InkVortex, in pool, duration, in hit);
                 break;
             }
@@ -820,9 +820,9 @@ public sealed partial class World
             {
                 // Seal 3 and any other value raise the wall.
                 Vec2 side = dir.Perp;
-                Shape wall = Shape.Lane(target - side * BlinkRingRadius, side, 9f, TwinStage2Speed);
-                int duration = Lasting(240);
-                Hit hit = Hit.Spell(10f * power, DamageType.Zone, Element.None, 0, DamageSource.SortR);
+                Shape wall = Shape.Lane(target - side * BlinkRingRadius, side, Callig.WallLength, Callig.WallWidth);
+                int duration = Lasting(Callig.WallTicks);
+                Hit hit = Hit.Spell(Callig.WallDamage * power, DamageType.Zone, Element.None, 0, DamageSource.SortR);
                 AddZone(ZoneKind.InkWall, in wall, duration, in hit);
                 break;
             }
@@ -845,8 +845,8 @@ public sealed partial class World
             Vec2 back = new Vec2(EnemyPrevX[i] - EnemyX[i], EnemyPrevY[i] - EnemyY[i]);
             // Pushing back a share of the enemy's last step slows it in proportion to how fast it
             // moves into the wall.
-            EnemyX[i] += back.X * RetreatFactor;
-            EnemyY[i] += back.Y * RetreatFactor;
+            EnemyX[i] += back.X * Callig.WallSlow;
+            EnemyY[i] += back.Y * Callig.WallSlow;
         }
     }
 
@@ -878,8 +878,8 @@ public sealed partial class World
         {
             // A 13-tick window around every beat. Tick 90 (phase 0) and tick 40 (phase 40) are on
             // it; tick 38 (phase 38) is not.
-            int phase = Tick % 45;
-            return phase <= 6 || 45 - phase <= 6;
+            int phase = Tick % Harmo.BeatTicks;
+            return phase <= Harmo.PerfectTicks || Harmo.BeatTicks - phase <= Harmo.PerfectTicks;
         }
     }
 
@@ -889,7 +889,7 @@ public sealed partial class World
         ref PlayerState p = ref Player;
         bool onBeat = OnBeat;
         // Resonance stays within 0..5: on the beat it climbs one, off the beat it drops one.
-        p.Resonance = onBeat ? Math.Min(5, p.Resonance + 1) : Math.Max(0, p.Resonance - 1);
+        p.Resonance = onBeat ? Math.Min(Harmo.MaxResonance, p.Resonance + 1) : Math.Max(0, p.Resonance - 1);
         Emit(SimEventKind.HeroAction, p.Pos, p.Resonance, onBeat ? 22 : 23);
         return onBeat;
     }
@@ -910,22 +910,22 @@ public sealed partial class World
             p.CanonLeft = 2;
             p.CanonDir = dir;
         }
-        Chord(dir, share * (onBeat ? 1.5f : 1f));
-        return p.Pos + dir * 7f;
+        Chord(dir, share * (onBeat ? Harmo.PerfectBonus : 1f));
+        return p.Pos + dir * Harmo.ChordRange;
     }
 
     /// <summary>A chord: a sector that hits and knocks back the enemies, and heals the hero and the teammates in it.</summary>
     private void Chord(Vec2 dir, float share)
     {
         ref PlayerState p = ref Player;
-        float boost = Has(Card.HarmAccord) ? 1.4f : 1f;
-        float arc = Sized(7f);
-        Shape sector = Shape.Sector(p.Pos, dir, arc, 0.61086524f);
-        Hit hit = Hit.Spell(35f * boost * share, DamageType.Zone, Element.None, 0, DamageSource.SortA);
-        hit.Knockback = 1.5f;
+        float boost = Has(Card.HarmAccord) ? Synergy.KitDamageBonus : 1f;
+        float arc = Sized(Harmo.ChordRange);
+        Shape sector = Shape.Sector(p.Pos, dir, arc, Harmo.ChordHalfAngle);
+        Hit hit = Hit.Spell(Harmo.ChordDamage * boost * share, DamageType.Zone, Element.None, 0, DamageSource.SortA);
+        hit.Knockback = Harmo.ChordPush;
         HitIn(in sector, in hit, p.Pos);
         // The heal goes to the hero and to every active teammate in the sector (<see cref="HealHero"/>).
-        float heal = 8f * boost * share;
+        float heal = Harmo.ChordHeal * boost * share;
         // The caster is healed through HealPlayer. The loop below skips the caster's own index so
         // no one is healed twice.
         HealPlayer(heal);
@@ -941,7 +941,7 @@ public sealed partial class World
     }
 
     /// <summary>The radius of the hymn aura in this world's terms, wider with <see cref="Card.HarmHymne"/> (<see cref="Sized"/>).</summary>
-    public float AuraRadiusNow => Sized(9f * (Has(Card.HarmHymne) ? WallSpacing : 1f));
+    public float AuraRadiusNow => Sized(Harmo.AuraRadius * (Has(Card.HarmHymne) ? Synergy.KitAreaBonus : 1f));
 
     /// <summary>
     /// The hymn: reads the beat, moves on to the next of the three hymns, and on the beat doubles the
@@ -953,8 +953,8 @@ public sealed partial class World
         bool onBeat = BeatCast();
         p.PrevHymn = p.Hymn;
         // Hymns cycle 1, 2, 3, 1. A hymn of 0 moves on to 1.
-        p.Hymn = p.Hymn >= 3 ? 1 : p.Hymn + 1;
-        if (onBeat) { p.HymnDoubleUntil = Tick + Lasting(240); }
+        p.Hymn = p.Hymn >= Harmo.HymnWind ? Harmo.HymnWar : p.Hymn + 1;
+        if (onBeat) { p.HymnDoubleUntil = Tick + Lasting(Harmo.DoubleTicks); }
         Emit(SimEventKind.HeroAction, p.Pos, p.Hymn, 16);
         return p.Pos;
     }
@@ -969,16 +969,16 @@ public sealed partial class World
         // BeatCast runs before the resonance is read, so an on-beat cast adds its own charge
         // first. With resonance 2 on the beat, charges is 3 and, without HarmCrescendo and with
         // share 1, damage is (60 + 25*3) * 1.5 = 202.5.
-        float rate = BeatCast() ? 1.5f : 1f;
+        float rate = BeatCast() ? Harmo.PerfectBonus : 1f;
         int charges = p.Resonance;
-        float perCharge = 25f + (Has(Card.HarmCrescendo) ? BossArenaRadius : 0f);
-        float damage = (60f + perCharge * charges) * share * rate;
-        float radius = Sized(7f);
+        float perCharge = Harmo.CrescendoPerRes + (Has(Card.HarmCrescendo) ? Harmo.FortissimoPerRes : 0f);
+        float damage = (Harmo.CrescendoDamage + perCharge * charges) * share * rate;
+        float radius = Sized(Harmo.CrescendoRadius);
         Shape burst = Shape.Circle(p.Pos, radius);
         Hit hit = Hit.Spell(damage, DamageType.Zone, Element.None, 0, DamageSource.SortR);
         hit.Knockback = 1f;
         HitIn(in burst, in hit, p.Pos);
-        float heal = BossCrowdShare + ContactSlack * charges;
+        float heal = Harmo.CrescendoHeal + Harmo.CrescendoHealPerRes * charges;
         // Every team member in the burst is healed, and a fallen teammate in it is raised.
         int self = _m.Index;
         for (int t = 0; t < TeamSize; t++)
