@@ -51,11 +51,11 @@ public sealed partial class World
             p.DashTicksLeft = Hero.DashTicks;
             p.DashDir = move.NormalizedOr(p.AimDir);
             p.DashFrom = p.Pos;
-            if (Has(Card.Tempo)) p.TempoShots = 3;
+            if (Has(Card.Tempo)) p.TempoShots = Synergy.TempoShots;
             if (Has(Card.Leurre))
             {
                 p.DecoyPos = p.Pos;
-                p.DecoyUntil = Tick + Lasting(120);
+                p.DecoyUntil = Tick + Lasting(Synergy.DecoyTicks);
                 Emit(SimEventKind.HeroAction, p.Pos, p.DecoyUntil - Tick,(byte)HeroActionKind.Decoy);
             }
             Emit(SimEventKind.Dash, p.Pos, 0f, 0);

@@ -6,7 +6,7 @@ namespace MySwarm.Sim;
 public sealed partial class World
 {
     /// <summary>The Echo's share of a spell, overdrive included.</summary>
-    private float EchoShare => 0.6f;
+    private float EchoShare => Synergy.EchoShare;
 
     private void UpdateKit(in InputFrame input, int maxCharges)
     {
@@ -25,16 +25,16 @@ public sealed partial class World
             && player.LeapTicks == 0)
         {
             // The cooldown is set before the cast.
-            player.CooldownA = SpellCooldownTotal(0);
-            bool echo = CountSpell(0);
+            player.CooldownA = SpellCooldownTotal(Spells.A);
+            bool echo = CountSpell(Spells.A);
             var landing = CastKitA(input.AimPoint, 1f);
             if (echo)
             {
                 // The Echo repeats the spell at the landing the cast returned.
-                ScheduleEcho(0, landing);
+                ScheduleEcho(Spells.A, landing);
             }
 
-            Emit(SimEventKind.KitSpell, player.Pos, echo ? 1f : 0f, 0, landing);
+            Emit(SimEventKind.KitSpell, player.Pos, echo ? 1f : 0f, Spells.A, landing);
         }
 
         // While the return window is open, the Astromancienne's E blinks back and spends no
@@ -52,24 +52,24 @@ public sealed partial class World
             // first use starts it and the second doesn't restart it.
             if (player.ChargesE >= maxCharges)
             {
-                player.CooldownE = SpellCooldownTotal(1);
+                player.CooldownE = SpellCooldownTotal(Spells.E);
             }
 
             player.ChargesE--;
-            bool echo = CountSpell(1);
+            bool echo = CountSpell(Spells.E);
             var eAim = CastKitE(input.AimPoint, echo);
-            Emit(SimEventKind.KitSpell, player.Pos, echo ? 1f : 0f, 1, eAim);
+            Emit(SimEventKind.KitSpell, player.Pos, echo ? 1f : 0f, Spells.E, eAim);
         }
 
         if ((input.Pressed & Buttons.SpellR) != 0 && player.CooldownR == 0 && CanCastR())
         {
-            player.CooldownR = SpellCooldownTotal(2);
-            bool echo = CountSpell(2);
+            player.CooldownR = SpellCooldownTotal(Spells.R);
+            bool echo = CountSpell(Spells.R);
             // True when the kit handles the ultimate itself, so no overdrive window opens.
             if (CastKitR(input.AimPoint, echo))
             {
                 // The cast itself stands in for the overdrive window.
-                Emit(SimEventKind.KitSpell, player.Pos, echo ? 1f : 0f, 2, player.AimDir);
+                Emit(SimEventKind.KitSpell, player.Pos, echo ? 1f : 0f, Spells.R, player.AimDir);
             }
             else
             {
@@ -84,7 +84,7 @@ public sealed partial class World
                 player.OverdriveTicks = ticks;
                 player.UltAim = ClampToArena(input.AimPoint, 0f);
                 player.GustDistance = 0f;
-                Emit(SimEventKind.KitSpell, player.Pos, echo ? 1f : 0f, 2, player.AimDir);
+                Emit(SimEventKind.KitSpell, player.Pos, echo ? 1f : 0f, Spells.R, player.AimDir);
             }
         }
     }
@@ -92,10 +92,10 @@ public sealed partial class World
     /// <summary>The extra overdrive ticks a kit's duration card grants.</summary>
     private int UltExtraTicks() => Kind switch
     {
-        HeroKind.Sabreur when Has(Card.SabLameDuree) => 120,
-        HeroKind.Astromancienne when Has(Card.AstroPluieDuree) => 120,
-        HeroKind.Danseur when Has(Card.DanseBalDuree) => 120,
-        HeroKind.Marionnettiste when Has(Card.MarAcier) => 120,
+        HeroKind.Sabreur when Has(Card.SabLameDuree) => Synergy.OverdriveExtraTicks,
+        HeroKind.Astromancienne when Has(Card.AstroPluieDuree) => Synergy.OverdriveExtraTicks,
+        HeroKind.Danseur when Has(Card.DanseBalDuree) => Synergy.OverdriveExtraTicks,
+        HeroKind.Marionnettiste when Has(Card.MarAcier) => Synergy.OverdriveExtraTicks,
         _ => 0,
     };
 
@@ -129,7 +129,7 @@ public sealed partial class World
     {
         ref var player = ref Player;
         // Only a stored Sort A is echoed.
-        if (player.EchoSpell != 0)
+        if (player.EchoSpell != Spells.A)
         {
             // …else a buffered E would play as another A at no cost.
             return;
@@ -242,7 +242,7 @@ public sealed partial class World
     }
 
     /// <summary>The slash's reach: the hero's range, longer with the card.</summary>
-    public float SlashReach => Hero.Range * (Has(Card.SabAllonge) ? TwinStage2Speed : 1f);
+    public float SlashReach => Hero.Range * (Has(Card.SabAllonge) ? Synergy.KitReachBonus : 1f);
 
     /// <summary>The auto-attack's sweep: a 65° cone, every third swing a
     /// wider circle with more damage and knockback, healing per foe and
