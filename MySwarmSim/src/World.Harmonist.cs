@@ -9,14 +9,14 @@ namespace MySwarm.Sim {
             if (h.Dead) return;
             // The canon runs before the hymn check, so its charges still fire every 45 ticks when
             // no hymn is active. Each chord spends one charge.
-            if (h.CanonLeft > 0 && Tick % 45 == 0) { h.CanonLeft--; Chord(h.CanonDir, 0.5f); }
-            if (h.Hymn == 0) return;
+            if (h.CanonLeft > 0 && Tick % Harmo.BeatTicks == 0) { h.CanonLeft--; Chord(h.CanonDir, Harmo.CanonShare); }
+            if (h.Hymn == Harmo.HymnNone) return;
             var k = Tick < h.HymnDoubleUntil ? 2f : 1f;
             float damage = 0, armor = 0, regen = 0, speed = 0, haste = 0;
             AddHymn(h.Hymn, k, ref damage, ref armor, ref regen, ref speed, ref haste);
             // The previous hymn is added only when it differs from the current one, so a hymn is
             // never counted twice.
-            if (Has(Card.TechChoeur) && h.PrevHymn != 0 && h.PrevHymn != h.Hymn) AddHymn(h.PrevHymn, k, ref damage, ref armor, ref regen, ref speed, ref haste);
+            if (Has(Card.TechChoeur) && h.PrevHymn != Harmo.HymnNone && h.PrevHymn != h.Hymn) AddHymn(h.PrevHymn, k, ref damage, ref armor, ref regen, ref speed, ref haste);
             var be = AuraRadiusNow;
             for (var i = 0; i < TeamSize; i++) {
                 var m = Team[i];
@@ -33,9 +33,9 @@ namespace MySwarm.Sim {
         /// </summary>
         private static void AddHymn(int hymn, float k, ref float damage, ref float armor, ref float regen, ref float speed, ref float haste) {
             switch (hymn) {
-                case 1: damage += OracleShieldFactor * k; break;
-                case 2: armor += 25f * k; regen += 2f * k; break;
-                case 3: speed += BossCrowdShare * k; haste += 20f * k; break;
+                case Harmo.HymnWar: damage += Harmo.WarDamage * k; break;
+                case Harmo.HymnGuard: armor += Harmo.GuardArmor * k; regen += Harmo.GuardRegen * k; break;
+                case Harmo.HymnWind: speed += Harmo.WindSpeed * k; haste += Harmo.WindHaste * k; break;
             }
         }
 
@@ -85,7 +85,7 @@ namespace MySwarm.Sim {
 
         private Vec2 CastRecall(float share, bool move) {
             ref var h = ref Player; var origin = h.PuppetPos; var w = h.Pos - origin;
-            var damage = 45f * (Has(Card.MarRappel) ? 1.4f : 1f) * share;
+            var damage = 45f * (Has(Card.MarRappel) ? Synergy.KitDamageBonus : 1f) * share;
             if (w.Length > OracleShieldFactor) { var t = Shape.Capsule(origin, h.Pos, 0.8f); var hit = Hit.Spell(damage, DamageType.Zone, Element.None, 0, DamageSource.SortA); HitIn(in t, in hit, origin); }
             // With move false the line still deals damage, but the puppet stays where it is.
             // During the ultimate, CooldownA is capped at 60.

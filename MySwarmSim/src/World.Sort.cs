@@ -17,7 +17,7 @@ public sealed partial class World
         // 7.
         float danglerReach = MathUtil.Clamp(Vec2.Distance(aim, p.Pos), 2.8f, 7f);
         // With the card and a full share, 40 * 1.4 = 56.
-        float damage = 40f * (Has(Card.SabFenteDegats) ? 1.4f : 1f) * share;
+        float damage = 40f * (Has(Card.SabFenteDegats) ? Synergy.KitDamageBonus : 1f) * share;
 
         // The cut lane runs one unit past the landing point.
         Shape lane = Shape.Lane(p.Pos, dir, danglerReach + 1f, 2f);
@@ -94,7 +94,7 @@ public sealed partial class World
 
     /// <summary>Astromancienne's meteor radius under the Ray card.</summary>
     public float MeteorRadiusNow => Sized(3.2f
-        * (Has(Card.AstroMeteoreRayon) ? WallSpacing : 1f));
+        * (Has(Card.AstroMeteoreRayon) ? Synergy.KitAreaBonus : 1f));
 
     /// <summary>Astromancienne's E. Marking before the fall.</summary>
     private Vec2 CastMeteor(Vec2 aim, float share)
@@ -265,7 +265,7 @@ public sealed partial class World
         Vec2 dir = (aim - p.Pos).NormalizedOr(p.AimDir);
         float glideReach = MathUtil.Clamp(Vec2.Distance(aim, p.Pos), 2.8f, 7f);
         // With the card and a full share, 35 * 1.4 = 49.
-        float damage = 35f * (Has(Card.DanseGlisseDegats) ? 1.4f : 1f) * share;
+        float damage = 35f * (Has(Card.DanseGlisseDegats) ? Synergy.KitDamageBonus : 1f) * share;
 
         Shape lane = Shape.Lane(p.Pos, dir, glideReach + 1f, 1.6f);
         Hit hit = Hit.Spell(damage, DamageType.Zone, Element.None, 0, DamageSource.SortA);
@@ -292,7 +292,7 @@ public sealed partial class World
 
     /// <summary>Danseuse's Dance E ring, under the Storm card.</summary>
     public float TornadoRadiusNow => Sized(4f
-        * (Has(Card.DanseOuragan) ? WallSpacing : 1f));
+        * (Has(Card.DanseOuragan) ? Synergy.KitAreaBonus : 1f));
 
     /// <summary>Danseuse's Dance E. A slow vortex at the aim.</summary>
     private Vec2 CastTornado(Vec2 aim, bool echo)
@@ -357,7 +357,7 @@ public sealed partial class World
 
     /// <summary>Invocatrice's E radius under the Zone card.</summary>
     public float SanctuaryRadiusNow => Sized(3.2f
-        * (Has(Card.InvocSanctRayon) ? WallSpacing : 1f));
+        * (Has(Card.InvocSanctRayon) ? Synergy.KitAreaBonus : 1f));
 
     private Vec2 CastSanctuary(Vec2 aim, bool echo)
     {
