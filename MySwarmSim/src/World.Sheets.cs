@@ -22,10 +22,10 @@ public sealed partial class World
         float budget = Difficulty.SpawnBudget(Wave) * (boss ? BossReinforcement : 1f)
             * Coop.CountFactor(Players);
         // Spread so that one full wave of ticks adds up to the whole budget.
-        float budgetPerTick = budget / CrateFirstTicks;
+        float budgetPerTick = budget / Difficulty.WaveTicks;
         // Dès la vague 2, hors boss : la moitié du budget va aux formations.
-        bool formations = Wave >= 2 && !boss;
-        if (formations) { _formationBudget += budgetPerTick * 0.5f; budgetPerTick *= 0.5f; }
+        bool formations = Wave >= FormationFromWave && !boss;
+        if (formations) { _formationBudget += budgetPerTick * FormationShare; budgetPerTick *= 0.5f; }
         // Carry-over is capped at one whole wave's budget, not at the halved share, so unspent
         // budget can pile up to at most that. Example: a budget of 120 over 1200 ticks adds 0.1 a
         // tick, or 0.05 to each pool once formations start.
@@ -35,15 +35,15 @@ public sealed partial class World
         if (!boss && Wave % 5 == 0 && WaveTick == 300) _eliteOwed = true;
         // Boss waves never reset WaveTick, so the modulo makes the formation and group cadence
         // repeat every CrateFirstTicks. In ordinary waves tick equals WaveTick.
-        int tick = WaveTick % CrateFirstTicks;
+        int tick = WaveTick % Difficulty.WaveTicks;
         // A formation tick replaces that tick's group spawn, since 600 is a multiple of 60. Tick 0
         // always spawns a group.
-        if (formations && tick > 0 && tick % 600 == 0) SpawnFormation();
-        else if (tick % 60 == 0) SpawnGroup();
+        if (formations && tick > 0 && tick % FormationIntervalTicks == 0) SpawnFormation();
+        else if (tick % GroupIntervalTicks == 0) SpawnGroup();
 
         WaveTick++;
         // Only ordinary waves advance here; a boss wave keeps its number and its running WaveTick.
-        if (!boss && WaveTick >= CrateFirstTicks)
+        if (!boss && WaveTick >= Difficulty.WaveTicks)
         {
             WaveTick = 0;
             Wave++;
@@ -70,28 +70,28 @@ public sealed partial class World
                 s.Add("Tirs par seconde", Hero.FireRate, StatUnit.Number);
                 s.Add("Projectiles", Hero.Projectiles, StatUnit.Number);
                 s.Add("Ennemis traversés", Hero.Pierce, StatUnit.Number);
-                if (Has(Card.Ricochet)) s.Add("Rebonds", 2, StatUnit.Number);
-                if (Has(Card.BallesLourdes)) s.Add("Recul", 0.5f, StatUnit.Meters);
+                if (Has(Card.Ricochet)) s.Add("Rebonds", Synergy.RicochetBounces, StatUnit.Number);
+                if (Has(Card.BallesLourdes)) s.Add("Recul", Synergy.HeavyKnockback, StatUnit.Meters);
                 break;
             case Ability.A:
-                float aDmg = 60f * (Has(Card.ADegats) ? 1.4f : 1f);
+                float aDmg = Spells.LineDamage * (Has(Card.ADegats) ? Synergy.LineDamageBonus : 1f);
                 s.Add("Dégâts", aDmg * spell, StatUnit.Number);
                 s.Add("Largeur", LineWidthNow, StatUnit.Meters);
-                s.Add("Recharge", Seconds(SpellCooldownTotal(0)), StatUnit.Seconds);
+                s.Add("Recharge", Seconds(SpellCooldownTotal(Spells.A)), StatUnit.Seconds);
                 if (Has(Card.Rail))
                 {
                     // 10% of the A damage, doubled for the per-second label. Example: with ADegats
                     // and a factor of 1, 60 × 1.4 × 0.1 × 2 = 16.8.
-                    s.Add("Feu : dégâts par seconde", aDmg * 0.1f * spell * 2f, StatUnit.Number);
-                    s.Add("Feu : durée", Seconds(Lasting(180)), StatUnit.Seconds);
+                    s.Add("Feu : dégâts par seconde", aDmg * Synergy.RailShare * spell * ZoneHitsPerSecond, StatUnit.Number);
+                    s.Add("Feu : durée", Seconds(Lasting(Synergy.RailTicks)), StatUnit.Seconds);
                 }
-                if (Has(Card.Execution)) s.Add("Rendu par ennemi tué", Seconds(HazardGraceTicks), StatUnit.Seconds);
+                if (Has(Card.Execution)) s.Add("Rendu par ennemi tué", Seconds(Synergy.ExecutionRefundTicks), StatUnit.Seconds);
                 break;
             case Ability.E:
-                s.Add("Dégâts", 50f * spell, StatUnit.Number);
+                s.Add("Dégâts", Spells.GrenadeDamage * spell, StatUnit.Number);
                 s.Add("Rayon", GrenadeRadiusNow, StatUnit.Meters);
                 s.Add("Charges", MaxChargesE, StatUnit.Number);
-                s.Add("Recharge", Seconds(SpellCooldownTotal(1)), StatUnit.Seconds);
+                s.Add("Recharge", Seconds(SpellCooldownTotal(Spells.E)), StatUnit.Seconds);
                 if (Has(Card.Cryo)) s.Add("Gel", Seconds(Lasting(90)), StatUnit.Seconds);
                 if (Has(Card.Fragmentation))
                 {
@@ -101,13 +101,13 @@ public sealed partial class World
                 break;
             case Ability.R:
                 // RDuree adds 120 ticks to the base 300 before Lasting applies, for 420 in all.
-                s.Add("Durée", Seconds(Lasting(300 + (Has(Card.RDuree) ? 120 : 0))), StatUnit.Seconds);
-                s.Add("Cadence du tir", 2f, StatUnit.Factor);
-                s.Add("Recharge", Seconds(SpellCooldownTotal(2)), StatUnit.Seconds);
+                s.Add("Durée", Seconds(Lasting(Spells.OverdriveTicks + (Has(Card.RDuree) ? Synergy.OverdriveExtraTicks : 0))), StatUnit.Seconds);
+                s.Add("Cadence du tir", Spells.OverdriveFireRate, StatUnit.Factor);
+                s.Add("Recharge", Seconds(SpellCooldownTotal(Spells.R)), StatUnit.Seconds);
                 if (Has(Card.RProlongation))
                 {
-                    s.Add("Gain par ennemi tué", Seconds(6), StatUnit.Seconds);
-                    s.Add("Gain maximal", Seconds(240), StatUnit.Seconds);
+                    s.Add("Gain par ennemi tué", Seconds(Synergy.KillExtendTicks), StatUnit.Seconds);
+                    s.Add("Gain maximal", Seconds(Synergy.KillExtendMaxTicks), StatUnit.Seconds);
                 }
                 if (Has(Card.Eventail)) s.Add("Projectiles en plus", 2f, StatUnit.Number);
                 if (Has(Card.Catalyseur)) s.Add("Cumuls de statut", 2f, StatUnit.Factor);
@@ -119,10 +119,10 @@ public sealed partial class World
                 s.Add("Distance", Hero.DashDistance, StatUnit.Meters);
                 if (Has(Card.OndeDeChoc))
                 {
-                    s.Add("Onde : dégâts", 40f * spell, StatUnit.Number);
-                    s.Add("Onde : rayon", Sized(3f), StatUnit.Meters);
+                    s.Add("Onde : dégâts", Synergy.ShockwaveDamage * spell, StatUnit.Number);
+                    s.Add("Onde : rayon", Sized(Synergy.ShockwaveRadius), StatUnit.Meters);
                 }
-                if (Has(Card.Leurre)) s.Add("Leurre", Seconds(120), StatUnit.Seconds);
+                if (Has(Card.Leurre)) s.Add("Leurre", Seconds(Synergy.DecoyTicks), StatUnit.Seconds);
                 break;
         }
     }
@@ -131,7 +131,7 @@ public sealed partial class World
     private void FillKitSheet(Ability ability, StatSheet s, float spell, float shot)
     {
         // Tir also maps to slot 2, but Tir never gets a recharge row.
-        int slot = ability == Ability.A ? 0 : ability == Ability.E ? 1 : 2;
+        int slot = ability == Ability.A ? Spells.A : ability == Ability.E ? Spells.E : Spells.R;
         // Built up front for every ability, though only the ult rows use it.
         float ult = Seconds(Lasting(HeroKits.UltTicks(Kind) + UltExtraTicks()));
         switch (Kind)
@@ -148,7 +148,7 @@ public sealed partial class World
                 }
                 else if (ability == Ability.A)
                 {
-                    s.Add("Dégâts", 40f * (Has(Card.SabFenteDegats) ? 1.4f : 1f) * spell, StatUnit.Number);
+                    s.Add("Dégâts", 40f * (Has(Card.SabFenteDegats) ? Synergy.KitDamageBonus : 1f) * spell, StatUnit.Number);
                     s.Add("Distance", 7f, StatUnit.Meters);
                 }
                 else if (ability == Ability.E)
@@ -202,19 +202,19 @@ public sealed partial class World
                 }
                 else if (ability == Ability.A)
                 {
-                    s.Add("Dégâts par renard", 30f * (Has(Card.InvocRueeDegats) ? 1.4f : 1f) * spell, StatUnit.Number);
+                    s.Add("Dégâts par renard", 30f * (Has(Card.InvocRueeDegats) ? Synergy.KitDamageBonus : 1f) * spell, StatUnit.Number);
                 }
                 else if (ability == Ability.E)
                 {
                     s.Add("Soin par seconde", 5f, StatUnit.Number);
-                    s.Add("Dégâts par seconde", 7f * spell * 2f, StatUnit.Number);
+                    s.Add("Dégâts par seconde", 7f * spell * ZoneHitsPerSecond, StatUnit.Number);
                     s.Add("Rayon", SanctuaryRadiusNow, StatUnit.Meters);
                     s.Add("Durée", Seconds(Lasting(360)), StatUnit.Seconds);
                 }
                 else
                 {
                     s.Add("Durée", ult, StatUnit.Seconds);
-                    s.Add("Renards en plus", 4 + (Has(Card.InvocMeuteTaille) ? 2 : 0), StatUnit.Number);
+                    s.Add("Renards en plus", 4 + (Has(Card.InvocMeuteTaille) ? Synergy.PackExtraFoxes : 0), StatUnit.Number);
                     s.Add("Morsures", 1.3f, StatUnit.Factor);
                 }
                 break;
@@ -228,12 +228,12 @@ public sealed partial class World
                 }
                 else if (ability == Ability.A)
                 {
-                    s.Add("Dégâts", 35f * (Has(Card.DanseGlisseDegats) ? 1.4f : 1f) * spell, StatUnit.Number);
+                    s.Add("Dégâts", 35f * (Has(Card.DanseGlisseDegats) ? Synergy.KitDamageBonus : 1f) * spell, StatUnit.Number);
                     s.Add("Distance", 7f, StatUnit.Meters);
                 }
                 else if (ability == Ability.E)
                 {
-                    s.Add("Dégâts par seconde", 14f * spell * 2f, StatUnit.Number);
+                    s.Add("Dégâts par seconde", 14f * spell * ZoneHitsPerSecond, StatUnit.Number);
                     s.Add("Rayon", TornadoRadiusNow, StatUnit.Meters);
                     s.Add("Durée", Seconds(Lasting(150 + (Has(Card.DanseOuragan) ? 60 : 0))), StatUnit.Seconds);
                 }
@@ -250,30 +250,30 @@ public sealed partial class World
                     s.Add("Dégâts par goutte", Hero.Damage * shot, StatUnit.Number);
                     s.Add("Gouttes par seconde", Hero.FireRate, StatUnit.Number);
                     s.Add("Gouttes", Hero.Projectiles, StatUnit.Number);
-                    s.Add("Marques d'Encre", Has(Card.TechEncre) ? 5 : 3, StatUnit.Number);
-                    if (Has(Card.TechEncre)) s.Add("Attaque par marque", 0.1f, StatUnit.Bonus);
+                    s.Add("Marques d'Encre", Has(Card.TechEncre) ? Callig.InkMaxDeep : Callig.InkMax, StatUnit.Number);
+                    if (Has(Card.TechEncre)) s.Add("Attaque par marque", Callig.InkShotBonus, StatUnit.Bonus);
                 }
                 else if (ability == Ability.A)
                 {
-                    s.Add("Dégâts", 30f * (Has(Card.CalTrait) ? 1.4f : 1f) * spell, StatUnit.Number);
-                    s.Add("Longueur", 9f, StatUnit.Meters);
+                    s.Add("Dégâts", Callig.TraitDamage * (Has(Card.CalTrait) ? Synergy.KitDamageBonus : 1f) * spell, StatUnit.Number);
+                    s.Add("Longueur", Callig.TraitLength, StatUnit.Meters);
                 }
                 else if (ability == Ability.E)
                 {
-                    s.Add("Dégâts", 30f * spell, StatUnit.Number);
+                    s.Add("Dégâts", Callig.PointDamage * spell, StatUnit.Number);
                     s.Add("Rayon", PointRadiusNow, StatUnit.Meters);
                 }
                 else
                 {
                     // CalSceau raises every ult row built on magnitude by 30%, but not the rampart
                     // duration or the ink bonus.
-                    float magnitude = spell * (Has(Card.CalSceau) ? 1.3f : 1f);
-                    s.Add("Lame : dégâts", 80f * magnitude, StatUnit.Number);
-                    s.Add("Averse : par goutte", 35f * magnitude, StatUnit.Number);
-                    s.Add("Tourbillon : par seconde", 18f * magnitude * 2f, StatUnit.Number);
-                    s.Add("Rempart : durée", Seconds(Lasting(240)), StatUnit.Seconds);
-                    s.Add("Encre : par marque", 0.25f, StatUnit.Bonus);
-                    if (Has(Card.TechParfaite)) s.Add("Geste parfait", 1.6f, StatUnit.Factor);
+                    float magnitude = spell * (Has(Card.CalSceau) ? Callig.SealUpgrade : 1f);
+                    s.Add("Lame : dégâts", Callig.BladeDamage * magnitude, StatUnit.Number);
+                    s.Add("Averse : par goutte", Callig.RainDamage * magnitude, StatUnit.Number);
+                    s.Add("Tourbillon : par seconde", Callig.VortexDamage * magnitude * ZoneHitsPerSecond, StatUnit.Number);
+                    s.Add("Rempart : durée", Seconds(Lasting(Callig.WallTicks)), StatUnit.Seconds);
+                    s.Add("Encre : par marque", Callig.InkBonus, StatUnit.Bonus);
+                    if (Has(Card.TechParfaite)) s.Add("Geste parfait", Callig.PerfectBonus, StatUnit.Factor);
                 }
                 break;
             case HeroKind.Harmoniste:
@@ -283,29 +283,29 @@ public sealed partial class World
                     s.Add("Notes par seconde", Hero.FireRate, StatUnit.Number);
                     s.Add("Notes", Hero.Projectiles, StatUnit.Number);
                     // Ricochet adds two bounces to the base one, for 3 in all.
-                    s.Add("Rebonds", 1 + (Has(Card.Ricochet) ? 2 : 0), StatUnit.Number);
+                    s.Add("Rebonds", Harmo.NoteBounces + (Has(Card.Ricochet) ? Synergy.RicochetBounces : 0), StatUnit.Number);
                 }
                 else if (ability == Ability.A)
                 {
-                    float buff = Has(Card.HarmAccord) ? 1.4f : 1f;
-                    s.Add("Dégâts", 35f * buff * spell, StatUnit.Number);
-                    s.Add("Soin", 8f * buff, StatUnit.Number);
-                    s.Add("Portée", Sized(7f), StatUnit.Meters);
-                    s.Add("Sur le temps", 1.5f, StatUnit.Factor);
+                    float buff = Has(Card.HarmAccord) ? Synergy.KitDamageBonus : 1f;
+                    s.Add("Dégâts", Harmo.ChordDamage * buff * spell, StatUnit.Number);
+                    s.Add("Soin", Harmo.ChordHeal * buff, StatUnit.Number);
+                    s.Add("Portée", Sized(Harmo.ChordRange), StatUnit.Meters);
+                    s.Add("Sur le temps", Harmo.PerfectBonus, StatUnit.Factor);
                 }
                 else if (ability == Ability.E)
                 {
                     s.Add("Rayon de l'aura", AuraRadiusNow, StatUnit.Meters);
-                    s.Add("Guerre : dégâts", 0.2f, StatUnit.Bonus);
-                    s.Add("Garde : armure", 25f, StatUnit.Number);
-                    s.Add("Vent : vitesse", 0.15f, StatUnit.Bonus);
+                    s.Add("Guerre : dégâts", Harmo.WarDamage, StatUnit.Bonus);
+                    s.Add("Garde : armure", Harmo.GuardArmor, StatUnit.Number);
+                    s.Add("Vent : vitesse", Harmo.WindSpeed, StatUnit.Bonus);
                 }
                 else
                 {
-                    s.Add("Dégâts", 60f * spell, StatUnit.Number);
-                    s.Add("Par Résonance", (25f + (Has(Card.HarmCrescendo) ? 15f : 0f)) * spell, StatUnit.Number);
-                    s.Add("Soin des PV max", 0.15f, StatUnit.Percent);
-                    s.Add("Rayon", Sized(7f), StatUnit.Meters);
+                    s.Add("Dégâts", Harmo.CrescendoDamage * spell, StatUnit.Number);
+                    s.Add("Par Résonance", (Harmo.CrescendoPerRes + (Has(Card.HarmCrescendo) ? Harmo.FortissimoPerRes : 0f)) * spell, StatUnit.Number);
+                    s.Add("Soin des PV max", Harmo.CrescendoHeal, StatUnit.Percent);
+                    s.Add("Rayon", Sized(Harmo.CrescendoRadius), StatUnit.Meters);
                 }
                 break;
             case HeroKind.Marionnettiste:
@@ -320,7 +320,7 @@ public sealed partial class World
                 }
                 else if (ability == Ability.A)
                 {
-                    s.Add("Dégâts", 45f * (Has(Card.MarRappel) ? 1.4f : 1f) * spell, StatUnit.Number);
+                    s.Add("Dégâts", 45f * (Has(Card.MarRappel) ? Synergy.KitDamageBonus : 1f) * spell, StatUnit.Number);
                     s.Add("Largeur", 1.6f, StatUnit.Meters);
                 }
                 else if (ability == Ability.E)
@@ -356,11 +356,11 @@ public sealed partial class World
         float build_ = BuildMultiplier(build);
         switch (weapon)
         {
-            case 0: // Lames
+            case Weapons.Lames: // Lames
                 // Couronne replaces the orbit layout: 1.5× damage at a fixed 2.5 hits a second.
                 if (Has(Card.Couronne))
                 {
-                    s.Add("Dégâts par coup", Arsenal.BladeDamage[level] * 1.5f * build_, StatUnit.Number);
+                    s.Add("Dégâts par coup", Arsenal.BladeDamage[level] * Arsenal.CrownDamageFactor * build_, StatUnit.Number);
                     s.Add("Coups par seconde", 2.5f, StatUnit.Number);
                     s.Add("Rayon de l'anneau", BladeOrbitNow, StatUnit.Meters);
                 }
@@ -373,73 +373,73 @@ public sealed partial class World
                     else s.Add("Rayon de l'orbite", BladeOrbitNow, StatUnit.Meters);
                 }
                 break;
-            case 1: // Arc
+            case Weapons.Arc: // Arc
                 s.Add("Dégâts par éclair", Arsenal.ArcDamage[level] * build_, StatUnit.Number);
                 s.Add("Rebonds", Arsenal.ArcBounces[level], StatUnit.Number);
                 s.Add("Recharge", Seconds(Hasted(Arsenal.ArcCooldown[level])), StatUnit.Seconds);
                 if (Has(Card.Jugement)) s.Add("Cumuls de Choc", 3f, StatUnit.Number);
-                if (Has(Card.Colere)) s.Add("Explosion", Arsenal.ArcDamage[level] * 0.6f * build_, StatUnit.Number);
+                if (Has(Card.Colere)) s.Add("Explosion", Arsenal.ArcDamage[level] * Arsenal.WrathShare * build_, StatUnit.Number);
                 break;
-            case 2: // Nova
+            case Weapons.Nova: // Nova
                 s.Add("Dégâts", Arsenal.NovaDamage[level] * build_, StatUnit.Number);
                 s.Add("Rayon", NovaRadiusNow, StatUnit.Meters);
                 s.Add("Recharge", Seconds(Hasted(NovaCooldownNow)), StatUnit.Seconds);
                 // These branches exclude each other in this order of precedence; the default stack
                 // row appears only when neither card is owned.
                 if (Has(Card.ZeroAbsolu)) s.Add("Gel", Seconds(Lasting(90)), StatUnit.Seconds);
-                else if (Has(Card.Carapace)) s.Add("Bouclier", Hero.MaxHp * 0.15f, StatUnit.Number);
+                else if (Has(Card.Carapace)) s.Add("Bouclier", Hero.MaxHp * Arsenal.CarapaceShield, StatUnit.Number);
                 else s.Add("Cumuls de Froid", Arsenal.NovaStacks[level], StatUnit.Number);
                 break;
-            case 3: // Brasier
-                s.Add("Dégâts par seconde", Arsenal.TrailDamage[level] * build_ * 2f, StatUnit.Number);
+            case Weapons.Trainee: // Brasier
+                s.Add("Dégâts par seconde", Arsenal.TrailDamage[level] * build_ * ZoneHitsPerSecond, StatUnit.Number);
                 s.Add("Durée du feu", Seconds(Lasting(TrailTicksNow(level))), StatUnit.Seconds);
                 s.Add("Largeur", 2f * Sized(Arsenal.TrailRadius[level]), StatUnit.Meters);
                 if (Has(Card.Sillage))
                 {
                     // Double the trail damage, then doubled again for the per-second label, so
                     // four times the table value before the build multiplier.
-                    s.Add("Sillage par seconde", Arsenal.TrailDamage[level] * 2f * build_ * 2f, StatUnit.Number);
-                    s.Add("Durée du sillage", Seconds(Lasting(240)), StatUnit.Seconds);
+                    s.Add("Sillage par seconde", Arsenal.TrailDamage[level] * Arsenal.WakeDamageFactor * build_ * ZoneHitsPerSecond, StatUnit.Number);
+                    s.Add("Durée du sillage", Seconds(Lasting(Arsenal.WakeTicks)), StatUnit.Seconds);
                 }
                 else if (Has(Card.TerreBrulee)) s.Add("Cumuls de Brûlure", 2f, StatUnit.Number);
-                else if (Has(Card.Phenix)) s.Add("Phénix : recharge", Seconds(3600), StatUnit.Seconds);
+                else if (Has(Card.Phenix)) s.Add("Phénix : recharge", Seconds(Arsenal.PhoenixCooldown), StatUnit.Seconds);
                 break;
-            case 4: // Missiles
+            case Weapons.Missiles: // Missiles
                 s.Add("Dégâts par missile", Arsenal.MissileDamage[level] * build_, StatUnit.Number);
                 s.Add("Missiles", MissileSalvoNow, StatUnit.Number);
                 s.Add("Recharge", Seconds(Hasted(MissileCooldownNow)), StatUnit.Seconds);
-                s.Add("Rayon d'explosion", Sized(1.6f), StatUnit.Meters);
+                s.Add("Rayon d'explosion", Sized(Arsenal.MissileBlast), StatUnit.Meters);
                 if (Has(Card.Essaim)) s.Add("Explosions par missile", 2f, StatUnit.Number);
                 break;
-            case 5: // Drone
+            case Weapons.Drone: // Drone
                 s.Add("Dégâts par tir", Arsenal.DroneDamage[level] * AngelFactor * build_, StatUnit.Number);
                 // The interval is in ticks at 60 a second: an interval of 30 at rate 1 gives 2
                 // shots a second.
                 s.Add("Tirs par seconde", 60f / Arsenal.DroneInterval[level] * DroneRateNow, StatUnit.Number);
                 s.Add("Drones", DroneCountNow, StatUnit.Number);
-                if (Has(Card.Prospecteur)) s.Add("XP des victimes", 2f, StatUnit.Factor);
-                else if (Has(Card.Ange)) s.Add("Soin par coup", Hero.MaxHp * 0.01f, StatUnit.Number);
+                if (Has(Card.Prospecteur)) s.Add("XP des victimes", Arsenal.ProspectorXp, StatUnit.Factor);
+                else if (Has(Card.Ange)) s.Add("Soin par coup", Hero.MaxHp * Arsenal.AngelHeal, StatUnit.Number);
                 else s.Add("Ennemis traversés", Arsenal.DronePierce[level], StatUnit.Number);
                 break;
-            case 6: // Disque
+            case Weapons.Chakram: // Disque
                 s.Add("Dégâts par passage", Arsenal.DiscDamage[level] * build_, StatUnit.Number);
                 s.Add("Portée", Arsenal.DiscRange[level], StatUnit.Meters);
                 s.Add("Largeur", 2f * DiscRadiusNow, StatUnit.Meters);
                 // Moulinet swaps the recharge row for a speed row.
                 if (!Has(Card.Moulinet)) s.Add("Recharge", Seconds(Hasted(Arsenal.DiscCooldown[level])), StatUnit.Seconds);
-                else s.Add("Vitesse du disque", 1.4f, StatUnit.Factor);
+                else s.Add("Vitesse du disque", Arsenal.MoulinetSpeed, StatUnit.Factor);
                 if (Has(Card.Jumeaux)) s.Add("Disques", 2f, StatUnit.Number);
                 if (Has(Card.Guillotine)) s.Add("Critique", 1f, StatUnit.Percent);
                 break;
-            case 7: // Barrière
+            case Weapons.Epines: // Barrière
                 // Armor counts toward this damage only with Herisson.
                 float amor = Has(Card.Herisson) ? Hero.Armor + AuraArmorNow : 0f;
                 // Example: share 0.05, MaxHp 200, an armor total of 10 and a multiplier of 1 give
                 // (10 + 10) × 2 = 40.
                 s.Add("Dégâts par seconde", (Arsenal.ThornShare[level] * Hero.MaxHp + amor) * build_ * 2f, StatUnit.Number);
                 s.Add("Rayon", ThornRadiusNow, StatUnit.Meters);
-                if (Has(Card.Bastion)) s.Add("Salve au contact", 0.2f * Hero.MaxHp * build_, StatUnit.Number);
-                if (Has(Card.Ronces)) s.Add("Soin par ennemi", 0.4f, StatUnit.Number);
+                if (Has(Card.Bastion)) s.Add("Salve au contact", Arsenal.BastionShare * Hero.MaxHp * build_, StatUnit.Number);
+                if (Has(Card.Ronces)) s.Add("Soin par ennemi", Arsenal.BrambleHeal, StatUnit.Number);
                 break;
         }
     }
@@ -471,27 +471,27 @@ public sealed partial class World
         // already has a row with the same label, in which case they are compared with that row.
         if (card == Card.Conducteur)
         {
-            s.Add("Arc : part du coup", 0.5f, StatUnit.Percent);
+            s.Add("Arc : part du coup", Synergy.ConductorShare, StatUnit.Percent);
             s.Add("Arc : cibles", 3f, StatUnit.Number);
         }
         else if (card == Card.Echo)
-            s.Add("Second lancer", 0.6f, StatUnit.Percent);
+            s.Add("Second lancer", Synergy.EchoShare, StatUnit.Percent);
         else if (card == Card.ProtocoleEssaim)
-            s.Add("Dégâts ajoutés par coup", 0.25f * Hero.Damage * SheetFactor(HitSource.Tir), StatUnit.Number);
+            s.Add("Dégâts ajoutés par coup", Synergy.SwarmShare * Hero.Damage * SheetFactor(HitSource.Tir), StatUnit.Number);
         else if (card == Card.ReactionEnChaine)
         {
-            s.Add("Part des PV max", 0.3f, StatUnit.Percent);
-            s.Add("Rayon", Sized(2.5f), StatUnit.Meters);
+            s.Add("Part des PV max", Synergy.ChainBlastShare, StatUnit.Percent);
+            s.Add("Rayon", Sized(Synergy.ChainBlastRadius), StatUnit.Meters);
         }
         else if (card == Card.SecondSouffle)
         {
-            s.Add("Durée", Seconds(180), StatUnit.Seconds);
-            s.Add("Recharge", Seconds(1800), StatUnit.Seconds);
+            s.Add("Durée", Seconds(Synergy.SecondWindTicks), StatUnit.Seconds);
+            s.Add("Recharge", Seconds(Synergy.SecondWindCooldownTicks), StatUnit.Seconds);
         }
         else if (card == Card.Collecteur)
         {
-            s.Add("Dégâts par gemme", 0.01f, StatUnit.Bonus);
-            s.Add("Durée", Seconds(300), StatUnit.Seconds);
+            s.Add("Dégâts par gemme", Synergy.CollectorPerGem, StatUnit.Bonus);
+            s.Add("Durée", Seconds(Synergy.CollectorTicks), StatUnit.Seconds);
             s.Add("Cumul maximal", 0.29999998f, StatUnit.Bonus);
         }
         else if (card == Card.CryoMunitions)
@@ -508,14 +508,14 @@ public sealed partial class World
             s.Add("Critiques garantis", 3f, StatUnit.Number);
         else if (card == Card.Flux)
         {
-            s.Add("Cadence par sort", 0.12f, StatUnit.Bonus);
+            s.Add("Cadence par sort", Synergy.FluxFireRate, StatUnit.Bonus);
             s.Add("Cumul maximal", 0.35999998f, StatUnit.Bonus);
-            s.Add("Durée", Seconds(240), StatUnit.Seconds);
+            s.Add("Durée", Seconds(Synergy.FluxTicks), StatUnit.Seconds);
         }
         else if (card == Card.Recyclage)
         {
             s.Add("Ennemis à tuer", 25f, StatUnit.Number);
-            s.Add("Recharge rendue", Seconds(60), StatUnit.Seconds);
+            s.Add("Recharge rendue", Seconds(Synergy.RecycleRefundTicks), StatUnit.Seconds);
         }
         else if (card == Card.Surcadence)
             s.Add("Armes pendant R", 0.29999995f, StatUnit.Bonus);
@@ -527,7 +527,7 @@ public sealed partial class World
             s.Add("Dégâts subis par Choc", 0.03f, StatUnit.Bonus);
         }
         else if (card == Card.Colosse)
-            s.Add("Dégâts par 10 PV max", 0.01f, StatUnit.Bonus);
+            s.Add("Dégâts par 10 PV max", Synergy.ColossusPerStep, StatUnit.Bonus);
         else if (card == Card.FusionRafale)
         {
             s.Add("Cadence par critique", 0.03f, StatUnit.Bonus);
@@ -598,13 +598,13 @@ public sealed partial class World
             s.Add("Vitesse", 4f, StatUnit.Speed);
         else if (card == Card.TechParfaite)
         {
-            s.Add("Sceau", 1.6f, StatUnit.Factor);
-            s.Add("Écart maximal", Seconds(60), StatUnit.Seconds);
+            s.Add("Sceau", Callig.PerfectBonus, StatUnit.Factor);
+            s.Add("Écart maximal", Seconds(Callig.PerfectGapTicks), StatUnit.Seconds);
         }
         else if (card == Card.TechCanon)
         {
             s.Add("Reprises", 2f, StatUnit.Number);
-            s.Add("Part de l'accord", 0.5f, StatUnit.Percent);
+            s.Add("Part de l'accord", Harmo.CanonShare, StatUnit.Percent);
         }
         else if (card == Card.TechChoeur)
             s.Add("Hymnes actifs", 2f, StatUnit.Number);
