@@ -231,7 +231,7 @@ namespace MySwarm.Sim
                             + "double " + S(Harmo.DoubleTicks) + " s.",
                         "Onde de " + N(Harmo.CrescendoRadius) + " m : " + N(Harmo.CrescendoDamage)
                             + " dégâts +" + N(Harmo.CrescendoPerRes) + " par Résonance, qu'elle "
-                            + "dépense. Soigne " + P(0.15f) + " % des PV +"
+                            + "dépense. Soigne " + P(Harmo.CrescendoHeal) + " % des PV +"
                             + P(Harmo.CrescendoHealPerRes) + " % par Résonance et relève les "
                             + "alliés à terre dans l'onde.",
                     },
