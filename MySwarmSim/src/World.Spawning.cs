@@ -81,11 +81,11 @@ public sealed partial class World
             for (int i = 0; i < def.PackSize && EnemyCount < AliveCap; i++)
             {
                 // Two Rng draws per member: a direction and a distance of up to 1.5.
-                Vec2 offset = Rng.NextDirection() * (Rng.NextFloat() * 1.5f);
+                Vec2 offset = Rng.NextDirection() * (Rng.NextFloat() * GroupSpread);
                 Vec2 p = OutOfDecor(ClampToArena(anchor + offset, 1f), 1f);
                 // A member that would land in sight spawns on the anchor instead,
                 // which the pick already found out of sight.
-                if (OutOfSight(p) < 1.5f)
+                if (OutOfSight(p) < SpawnClearance)
                 {
                     p = anchor;
                 }
@@ -242,7 +242,7 @@ public sealed partial class World
             return false;
         }
         Vec2 p = OutOfDecor(ClampToArena(pos, 1f), 1f);
-        if (OutOfSight(p) < 1.5f)
+        if (OutOfSight(p) < SpawnClearance)
         {
             return false;
         }
@@ -342,7 +342,7 @@ public sealed partial class World
         for (int tries = 0; tries < 8; tries++)
         {
             Vec2 p = OutOfDecor(ClampToArena(Player.Pos + PerimeterPoint(Rng.NextFloat() * perimeter, hw, hh), 1f), 1f);
-            if (OutOfSight(p) >= 1.5f)
+            if (OutOfSight(p) >= SpawnClearance)
             {
                 point = p;
                 return true;
@@ -421,10 +421,10 @@ public sealed partial class World
     public float FireRateNow => Hero.FireRate
                                 * (UltActive
                                     ? (Kind == HeroKind.Tireuse
-                                        ? 2f
+                                        ? Spells.OverdriveFireRate
                                         : Kind == HeroKind.Sabreur ? BossStage2Speed : 1f)
                                     : 1f)
-                                * (1f + 0.12f * Player.FluxStacks)
+                                * (1f + Synergy.FluxFireRate * Player.FluxStacks)
                                 * (Tick < Player.RafaleUntil ? 1f + 0.03f * Player.RafaleStacks : 1f);
 
     /// <summary>
@@ -433,16 +433,16 @@ public sealed partial class World
     public float MoveSpeedNow => Hero.MoveSpeed
                                  * (UltActive
                                     ? (Kind == HeroKind.Tireuse
-                                        ? TwinStage2Speed
+                                        ? Spells.OverdriveSpeed
                                         : Kind == HeroKind.Danseur ? 1.35f : 1f)
                                     : 1f)
-                                 * (Tick < Player.SecondWindUntil ? 1.4f : 1f)
+                                 * (Tick < Player.SecondWindUntil ? Synergy.SecondWindSpeed : 1f)
                                  * (1f + AuraSpeedNow)
-                                 * (Tick < Player.SlowUntil ? 0.6f : 1f)
-                                 * (Tick < Player.SpeedUntil ? 1.5f : 1f);
+                                 * (Tick < Player.SlowUntil ? FrostSlow : 1f)
+                                 * (Tick < Player.SpeedUntil ? BonusRules.SpeedFactor : 1f);
 
     // --- Kit ---
-    public int PierceNow => Hero.Pierce + (Overdrive ? 2 : 0);
+    public int PierceNow => Hero.Pierce + (Overdrive ? Spells.OverdrivePierce : 0);
 
     public int MaxChargesE => Kind switch
     {
@@ -452,8 +452,8 @@ public sealed partial class World
         _ => 1 + (Kind == HeroKind.Tireuse && Has(Card.ECharges) ? 1 : 0),
     };
 
-    public float GrenadeRadiusNow => Sized(3f * (Has(Card.ERayon) ? BossStage2Speed : 1f));
-    public float LineWidthNow => 0.8f * (Has(Card.ALargeur) ? 1.5f : 1f);
+    public float GrenadeRadiusNow => Sized(Spells.GrenadeRadius * (Has(Card.ERayon) ? Synergy.GrenadeRadiusBonus : 1f));
+    public float LineWidthNow => Spells.LineWidth * (Has(Card.ALargeur) ? Synergy.LineWidthBonus : 1f);
 
     // Cooldown in ticks for a spell key: the body, the counters and the HUD
     // read the same value.
@@ -548,15 +548,15 @@ public sealed partial class World
         {
             p.CooldownR = SpellCooldownTotal(2);
             bool echo = CountSpell(2);
-            int ticks = Lasting(300 + (Has(Card.RDuree) ? 120 : 0));
+            int ticks = Lasting(Spells.OverdriveTicks + (Has(Card.RDuree) ? Synergy.OverdriveExtraTicks : 0));
             if (echo)
             {
                 // R's echo is applied at once as a longer Overdrive instead of being scheduled:
                 // 300 ticks become 300 + 180 = 480.
-                ticks += (int)MathF.Round(ticks * 0.6f);
+                ticks += (int)MathF.Round(ticks * Synergy.EchoShare);
             }
             p.OverdriveTicks = ticks;
-            p.OverdriveBonusLeft = 240;
+            p.OverdriveBonusLeft = Synergy.KillExtendMaxTicks;
             if (Has(Card.TechTourelle))
             {
                 PlaceTurret();
@@ -599,8 +599,8 @@ public sealed partial class World
         if (Has(Card.Flux))
         {
             // Capped at 3, so the flux factor in FireRateNow peaks at 1 + 0.12 × 3 = 1.36.
-            p.FluxStacks = Math.Min(3, p.FluxStacks + 1);
-            p.FluxEnd = Tick + 240;
+            p.FluxStacks = Math.Min(Synergy.FluxMaxStacks, p.FluxStacks + 1);
+            p.FluxEnd = Tick + Synergy.FluxTicks;
         }
         if (!Has(Card.Echo))
         {
@@ -608,7 +608,7 @@ public sealed partial class World
         }
         // True on every fifth counted cast: four casts take the counter from 0 to 4, and the fifth
         // resets it.
-        if (p.SpellCasts >= 4)
+        if (p.SpellCasts >= Synergy.EchoEvery)
         {
             p.SpellCasts = 0;
             return true;
@@ -621,7 +621,7 @@ public sealed partial class World
     {
         Player.EchoSpell = spell;
         Player.EchoAim = aim;
-        Player.EchoTicksLeft = HazardGraceTicks;
+        Player.EchoTicksLeft = Synergy.EchoDelayTicks;
     }
 
     /// <summary>
@@ -639,11 +639,11 @@ public sealed partial class World
         // the current position and aim; the grenade uses the stored target.
         if (Player.EchoSpell == 0)
         {
-            CastLine(0.6f);
+            CastLine(Synergy.EchoShare);
         }
         else if (Player.EchoSpell == 1)
         {
-            CastGrenade(Player.EchoAim, 0.6f);
+            CastGrenade(Player.EchoAim, Synergy.EchoShare);
         }
     }
 
@@ -661,13 +661,13 @@ public sealed partial class World
 
     /// <summary>Spell A's line: <see cref="CastLine"/> and the kit
     /// evaluate the same shape.</summary>
-    public Shape LineShape(Vec2 origin, Vec2 dir) => Shape.Lane(origin, dir, GemFlySpeed, LineWidthNow);
+    public Shape LineShape(Vec2 origin, Vec2 dir) => Shape.Lane(origin, dir, Spells.LineLength, LineWidthNow);
 
     private void CastLine(float share)
     {
         Shape line = LineShape(Player.Pos, Player.AimDir);
         bool rail = Has(Card.Rail);
-        float dmg = 60f * (Has(Card.ADegats) ? 1.4f : 1f) * share;
+        float dmg = Spells.LineDamage * (Has(Card.ADegats) ? Synergy.LineDamageBonus : 1f) * share;
         var hit = Hit.Spell(dmg, DamageType.Single, rail ? Element.Feu : Element.None, rail ? 1 : 0, DamageSource.SortA);
         int kills = 0;
         for (int i = 0; i < EnemyCount; i++)
@@ -685,12 +685,12 @@ public sealed partial class World
             }
         }
         // Execution: each kill takes ticks off the A cooldown.
-        if (Has(Card.Execution)) Player.CooldownA = Math.Max(0, Player.CooldownA - kills * HazardGraceTicks);
+        if (Has(Card.Execution)) Player.CooldownA = Math.Max(0, Player.CooldownA - kills * Synergy.ExecutionRefundTicks);
         // The trail reuses the line's shape at a tenth of the damage.
         if (rail)
         {
-            var trail = Hit.Spell(dmg * 0.1f, DamageType.Zone, Element.Feu, 1, DamageSource.SortA);
-            AddZone(ZoneKind.Rail, in line, Lasting(180), in trail);
+            var trail = Hit.Spell(dmg * Synergy.RailShare, DamageType.Zone, Element.Feu, 1, DamageSource.SortA);
+            AddZone(ZoneKind.Rail, in line, Lasting(Synergy.RailTicks), in trail);
         }
         Emit(SimEventKind.SpellCast, Player.Pos, share < 1f ? 1f : 0f, 0, Player.AimDir);
     }
@@ -703,7 +703,7 @@ public sealed partial class World
     {
         // An aim 20 units away lands 10 units out in the same direction, then is clamped into the
         // arena.
-        Vec2 target = Player.Pos + (aimPoint - Player.Pos).ClampLength(10f);
+        Vec2 target = Player.Pos + (aimPoint - Player.Pos).ClampLength(Spells.GrenadeRange);
         return ClampToArena(target, 0f);
     }
 
@@ -711,11 +711,11 @@ public sealed partial class World
     private Vec2 CastGrenade(Vec2 aimPoint, float share)
     {
         Vec2 target = GrenadeTarget(aimPoint);
-        var hit = Hit.Spell(50f * share, DamageType.Zone, Has(Card.Cryo) ? Element.Givre : Element.None, 0, DamageSource.SortE);
+        var hit = Hit.Spell(Spells.GrenadeDamage * share, DamageType.Zone, Has(Card.Cryo) ? Element.Givre : Element.None, 0, DamageSource.SortE);
         // Damage and element are fixed now. Slow, freeze and fragments are decided when the strike
         // resolves 24 ticks later, from the owner's cards.
         AddPlayerStrike(StrikeKind.GrenadeBlast, Shape.Circle(target, GrenadeRadiusNow),
-                        24, in hit, StrikeLingerTicks);
+                        Spells.GrenadeFuseTicks, in hit, StrikeLingerTicks);
         Emit(SimEventKind.SpellCast, Player.Pos, share < 1f ? 1f : 0f, 1, target);
         return target;
     }
@@ -728,14 +728,14 @@ public sealed partial class World
         // coincide, then sit 120° apart.
         Vec2 dir = (blast.Center - Player.Pos).NormalizedOr(Vec2.UnitY);
         Hit fraghit = hit;
-        fraghit.Base *= 0.5f;
-        for (int i = 0; i < 3; i++)
+        fraghit.Base *= Synergy.FragmentShare;
+        for (int i = 0; i < Synergy.FragmentCount; i++)
         {
             // Each sits at 0.9 of the blast radius, is 0.6 as wide, and deals half damage.
             // Fragment is not GrenadeBlast, so fragments never split again.
-            Vec2 at = ClampToArena(blast.Center + dir.Rotated(i * step) * (blast.Radius * 0.9f), 0f);
-            var fragment = Shape.Circle(at, blast.Radius * 0.6f);
-            AddPlayerStrike(StrikeKind.Fragment, in fragment, 24,
+            Vec2 at = ClampToArena(blast.Center + dir.Rotated(i * step) * (blast.Radius * Synergy.FragmentDistance), 0f);
+            var fragment = Shape.Circle(at, blast.Radius * Synergy.FragmentRadius);
+            AddPlayerStrike(StrikeKind.Fragment, in fragment, Synergy.FragmentDelayTicks,
                             in fraghit, StrikeLingerTicks);
         }
     }
@@ -747,7 +747,7 @@ public sealed partial class World
     /// <see cref="Hit"/>, applied when the strike resolves.
     /// </summary>
     public int AddPlayerStrike(StrikeKind kind, in Shape shape, int delayTicks,
-                               in Hit hit, int lingerTicks = 10)
+                               in Hit hit, int lingerTicks = StrikeLingerTicks)
     {
         // Player strikes use source 0 and no flat damage, and the Hit replaces the default only
         // when a slot was taken. With the list full, nothing is posted and -1 is returned.
@@ -765,7 +765,7 @@ public sealed partial class World
     /// strikes can be cancelled.
     /// </summary>
     public int AddStrike(StrikeKind kind, in Shape shape, int delayTicks, float damage,
-                         bool fromPlayer, uint source, int lingerTicks = 10)
+                         bool fromPlayer, uint source, int lingerTicks = StrikeLingerTicks)
     {
         if (StrikeCount >= MaxStrikes)
         {
@@ -832,7 +832,7 @@ public sealed partial class World
             bool cryo = grenade && Has(Card.Cryo);
             // Durations are computed once for the whole blast.
             int freezeTicks = Lasting(90);
-            int slowTicks = Lasting(120);
+            int slowTicks = Lasting(Spells.GrenadeSlowTicks);
             for (int i = 0; i < EnemyCount; i++)
             {
                 if (EnemyHp[i] <= 0f || EnemyAirborne[i]) // airborne: out of the strike's reach
@@ -897,7 +897,7 @@ public sealed partial class World
             {
                 // Detonator burst: every other foe caught in the circle takes the
                 // burst damage; the carrier itself dies without dropping a gem.
-                float bust = 45f * Difficulty.HpMultiplier(Wave);
+                float bust = EnemyDefs.DetonatorFriendlyDamage * Difficulty.HpMultiplier(Wave);
                 uint owner = StrikeSource[s];
                 for (int i = 0; i < EnemyCount; i++)
                 {
