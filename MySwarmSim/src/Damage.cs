@@ -19,7 +19,7 @@ namespace MySwarm.Sim
             // This is the inverse of OfWeapon. Anything below 5, or from 13 up past the 8 weapons,
             // gives -1.
             int weapon = (byte)source - FirstWeaponSource;
-            return weapon < 0 || weapon >= 8 ? -1 : weapon;
+            return weapon < 0 || weapon >= Weapons.Count ? -1 : weapon;
         }
 
         public static string Name(DamageSource source, HeroKind kind)
@@ -203,13 +203,13 @@ namespace MySwarm.Sim
         /// Only the first OfferCount entries count. A non-zero OfferCount is what freezes
         /// World.Advance.
         /// </summary>
-        public readonly int[] Offer = new int[4];
+        public readonly int[] Offer = new int[World.MaxOfferSize];
         public int OfferCount;
         public OfferKind OfferSource;
         public int DrawsWithoutRare;
         public int DrawsBeforeOffer;
         public readonly bool[] Banished = new bool[Cards.All.Length];
-        public readonly int[] Skip = new int[4];
+        public readonly int[] Skip = new int[World.MaxOfferSize];
         public int RerollsLeft, BanishesLeft, RevivesLeft, SkipCount;
 
         [Transient] public readonly HeroStats HeroBefore = new HeroStats();
@@ -218,7 +218,7 @@ namespace MySwarm.Sim
         [Transient] public int PreviewCard = -1;
 
         // Timers par arme de l'arsenal fixé par le choix de départ.
-        public readonly float[] WeaponTimer = new float[8];
+        public readonly float[] WeaponTimer = new float[Weapons.Count];
         /// <summary>
         /// Per-enemy arrays are indexed by enemy slot, so they are sized by World.MaxEnemies.
         /// </summary>
@@ -227,33 +227,33 @@ namespace MySwarm.Sim
         public float TrailDistance;
         public Vec2 TrailFrom;
         public readonly int[] EnemyZoneTick = new int[World.MaxEnemies];
-        public readonly float[] MissileX = new float[16];
-        public readonly float[] MissileY = new float[16];
-        public readonly float[] MissilePrevX = new float[16];
-        public readonly float[] MissilePrevY = new float[16];
-        public readonly float[] MissileDirX = new float[16];
-        public readonly float[] MissileDirY = new float[16];
-        public readonly uint[] MissileTarget = new uint[16];
-        public readonly int[] MissileLife = new int[16];
+        public readonly float[] MissileX = new float[World.MaxMissiles];
+        public readonly float[] MissileY = new float[World.MaxMissiles];
+        public readonly float[] MissilePrevX = new float[World.MaxMissiles];
+        public readonly float[] MissilePrevY = new float[World.MaxMissiles];
+        public readonly float[] MissileDirX = new float[World.MaxMissiles];
+        public readonly float[] MissileDirY = new float[World.MaxMissiles];
+        public readonly uint[] MissileTarget = new uint[World.MaxMissiles];
+        public readonly int[] MissileLife = new int[World.MaxMissiles];
         public int MissileCount;
         public float DronePhase;
-        public readonly float[] DroneX = new float[3];
-        public readonly float[] DroneY = new float[3];
-        public readonly float[] DronePrevX = new float[3];
-        public readonly float[] DronePrevY = new float[3];
-        public readonly float[] DroneAimX = new float[3];
-        public readonly float[] DroneAimY = new float[3];
-        public readonly float[] DroneTimer = new float[3];
-        public readonly bool[] DiscActive = new bool[2];
-        public readonly float[] DiscX = new float[2];
-        public readonly float[] DiscY = new float[2];
-        public readonly float[] DiscPrevX = new float[2];
-        public readonly float[] DiscPrevY = new float[2];
-        public readonly bool[] DiscReturning = new bool[2];
-        public readonly float[] DiscDirX = new float[2];
-        public readonly float[] DiscDirY = new float[2];
-        public readonly float[] DiscTravel = new float[2];
-        public readonly int[] DiscStamp = new int[2];
+        public readonly float[] DroneX = new float[World.MaxDrones];
+        public readonly float[] DroneY = new float[World.MaxDrones];
+        public readonly float[] DronePrevX = new float[World.MaxDrones];
+        public readonly float[] DronePrevY = new float[World.MaxDrones];
+        public readonly float[] DroneAimX = new float[World.MaxDrones];
+        public readonly float[] DroneAimY = new float[World.MaxDrones];
+        public readonly float[] DroneTimer = new float[World.MaxDrones];
+        public readonly bool[] DiscActive = new bool[World.MaxDiscs];
+        public readonly float[] DiscX = new float[World.MaxDiscs];
+        public readonly float[] DiscY = new float[World.MaxDiscs];
+        public readonly float[] DiscPrevX = new float[World.MaxDiscs];
+        public readonly float[] DiscPrevY = new float[World.MaxDiscs];
+        public readonly bool[] DiscReturning = new bool[World.MaxDiscs];
+        public readonly float[] DiscDirX = new float[World.MaxDiscs];
+        public readonly float[] DiscDirY = new float[World.MaxDiscs];
+        public readonly float[] DiscTravel = new float[World.MaxDiscs];
+        public readonly int[] DiscStamp = new int[World.MaxDiscs];
         public int DiscSerial;
         /// <summary>
         /// One stamp array per disc, matching the two disc slots.

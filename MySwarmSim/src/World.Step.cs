@@ -11,9 +11,9 @@ namespace MySwarm.Sim
     public sealed partial class World
     {
         // Terrain.
-        public readonly float[] PillarX = new float[6];
-        public readonly float[] PillarY = new float[6];
-        public readonly bool[] PillarAlive = new bool[6];
+        public readonly float[] PillarX = new float[PillarCount];
+        public readonly float[] PillarY = new float[PillarCount];
+        public readonly bool[] PillarAlive = new bool[PillarCount];
 
         /// <summary>
         /// One slot per card, so drawing offers never allocates. Transient keeps these out of the
@@ -46,24 +46,24 @@ namespace MySwarm.Sim
         // ==== CAISSES ===============================================================
         // Pré-alloué, jamais de List : 3 emplacements.
 
-        public readonly float[] CrateX = new float[3];
-        public readonly float[] CrateY = new float[3];
-        public readonly BonusKind[] CrateBonus = new BonusKind[3];
-        public readonly int[] CrateTick = new int[3];
+        public readonly float[] CrateX = new float[MaxCrates];
+        public readonly float[] CrateY = new float[MaxCrates];
+        public readonly BonusKind[] CrateBonus = new BonusKind[MaxCrates];
+        public readonly int[] CrateTick = new int[MaxCrates];
         /// <summary>
         /// The first crate tick is mixed into the sync hash, so it is simulated state.
         /// </summary>
-        private int _nextCrateTick = 2400;
+        private int _nextCrateTick = CrateFirstTicks;
 
-        public readonly float[] ChestX = new float[16];
-        public readonly float[] ChestY = new float[16];
-        public readonly bool[] ChestBoss = new bool[16];
-        public readonly int[] ChestTick = new int[16];
+        public readonly float[] ChestX = new float[MaxChests];
+        public readonly float[] ChestY = new float[MaxChests];
+        public readonly bool[] ChestBoss = new bool[MaxChests];
+        public readonly int[] ChestTick = new int[MaxChests];
 
         // Divisions en attente, à faire naître en fin de mise à jour.
-        private readonly int[] _splitType = new int[96];
-        private readonly float[] _splitX = new float[96];
-        private readonly float[] _splitY = new float[96];
+        private readonly int[] _splitType = new int[MaxSplits];
+        private readonly float[] _splitX = new float[MaxSplits];
+        private readonly float[] _splitY = new float[MaxSplits];
         public readonly float[] EnemyX = new float[MaxEnemies];
         public readonly float[] EnemyY = new float[MaxEnemies];
         public readonly float[] EnemyPrevX = new float[MaxEnemies];
@@ -108,116 +108,116 @@ namespace MySwarm.Sim
         [Transient] private float _killXp = 1f;
 
         // Tirs ennemis, tableau à part des projectiles des joueurs.
-        public readonly float[] ShotX = new float[512];
-        public readonly float[] ShotY = new float[512];
-        public readonly float[] ShotPrevX = new float[512];
-        public readonly float[] ShotPrevY = new float[512];
-        public readonly float[] ShotVelX = new float[512];
-        public readonly float[] ShotVelY = new float[512];
-        public readonly float[] ShotRadius = new float[512];
-        public readonly float[] ShotDamage = new float[512];
-        public readonly float[] ShotRangeLeft = new float[512];
-        public readonly uint[] ShotOwner = new uint[512]; // EnemyId du tireur
+        public readonly float[] ShotX = new float[MaxEnemyShots];
+        public readonly float[] ShotY = new float[MaxEnemyShots];
+        public readonly float[] ShotPrevX = new float[MaxEnemyShots];
+        public readonly float[] ShotPrevY = new float[MaxEnemyShots];
+        public readonly float[] ShotVelX = new float[MaxEnemyShots];
+        public readonly float[] ShotVelY = new float[MaxEnemyShots];
+        public readonly float[] ShotRadius = new float[MaxEnemyShots];
+        public readonly float[] ShotDamage = new float[MaxEnemyShots];
+        public readonly float[] ShotRangeLeft = new float[MaxEnemyShots];
+        public readonly uint[] ShotOwner = new uint[MaxEnemyShots]; // EnemyId du tireur
 
         // Renards : un tableau à part.
-        public readonly float[] FoxX = new float[48];
-        public readonly float[] FoxY = new float[48];
-        public readonly float[] FoxPrevX = new float[48];
-        public readonly float[] FoxPrevY = new float[48];
-        public readonly float[] FoxDirX = new float[48];
-        public readonly float[] FoxDirY = new float[48];
-        public readonly byte[] FoxOwner = new byte[48]; // index joueur, pour le crédit des dégâts
-        public readonly uint[] FoxTarget = new uint[48]; // EnemyId visé, 0 = aucun
-        public readonly int[] FoxBiteReady = new int[48];
-        public readonly int[] FoxRushTicks = new int[48];
+        public readonly float[] FoxX = new float[MaxFoxes];
+        public readonly float[] FoxY = new float[MaxFoxes];
+        public readonly float[] FoxPrevX = new float[MaxFoxes];
+        public readonly float[] FoxPrevY = new float[MaxFoxes];
+        public readonly float[] FoxDirX = new float[MaxFoxes];
+        public readonly float[] FoxDirY = new float[MaxFoxes];
+        public readonly byte[] FoxOwner = new byte[MaxFoxes]; // index joueur, pour le crédit des dégâts
+        public readonly uint[] FoxTarget = new uint[MaxFoxes]; // EnemyId visé, 0 = aucun
+        public readonly int[] FoxBiteReady = new int[MaxFoxes];
+        public readonly int[] FoxRushTicks = new int[MaxFoxes];
 
         // Charge du renard.
-        public readonly float[] FoxRushX = new float[48];
-        public readonly float[] FoxRushY = new float[48];
-        public readonly int[] FoxBiteTick = new int[48];
-        public readonly float[] GemX = new float[4096];
-        public readonly float[] GemY = new float[4096];
-        public readonly float[] GemPrevX = new float[4096]; // rendu : aspiration glissée, pas d'épinglage brut
-        public readonly float[] GemPrevY = new float[4096];
-        public readonly float[] GemValue = new float[4096];
-        public readonly bool[] GemAttracted = new bool[4096];
-        public readonly byte[] GemOwner = new byte[4096];
+        public readonly float[] FoxRushX = new float[MaxFoxes];
+        public readonly float[] FoxRushY = new float[MaxFoxes];
+        public readonly int[] FoxBiteTick = new int[MaxFoxes];
+        public readonly float[] GemX = new float[MaxGems];
+        public readonly float[] GemY = new float[MaxGems];
+        public readonly float[] GemPrevX = new float[MaxGems]; // rendu : aspiration glissée, pas d'épinglage brut
+        public readonly float[] GemPrevY = new float[MaxGems];
+        public readonly float[] GemValue = new float[MaxGems];
+        public readonly bool[] GemAttracted = new bool[MaxGems];
+        public readonly byte[] GemOwner = new byte[MaxGems];
 
         // Dangers du terrain, tableaux pré-alloués.
-        public readonly Shape[] HazardShape = new Shape[24];
-        public readonly HazardKind[] HazardKinds = new HazardKind[24];
+        public readonly Shape[] HazardShape = new Shape[MaxHazards];
+        public readonly HazardKind[] HazardKinds = new HazardKind[MaxHazards];
         // Début et fin de vie, en ticks du monde.
-        public readonly int[] HazardStart = new int[24];
-        public readonly int[] HazardEnd = new int[24];
-        public readonly float[] HazardDamage = new float[24];
+        public readonly int[] HazardStart = new int[MaxHazards];
+        public readonly int[] HazardEnd = new int[MaxHazards];
+        public readonly float[] HazardDamage = new float[MaxHazards];
 
-        public readonly uint[] CrystalId = new uint[3];
+        public readonly uint[] CrystalId = new uint[CrystalCount];
 
         // Projectiles des joueurs.
-        public readonly float[] ProjX = new float[2048];
-        public readonly float[] ProjY = new float[2048];
-        public readonly float[] ProjPrevX = new float[2048];
-        public readonly float[] ProjPrevY = new float[2048];
-        public readonly float[] ProjVelX = new float[2048];
-        public readonly float[] ProjVelY = new float[2048];
-        public readonly float[] ProjRadius = new float[2048];
-        public readonly Hit[] ProjHit = new Hit[2048];
-        public readonly float[] ProjRangeLeft = new float[2048];
-        public readonly int[] ProjPierceLeft = new int[2048];
-        public readonly int[] ProjBounces = new int[2048];
-        public readonly ProjectileStyle[] ProjStyle = new ProjectileStyle[2048];
-        public readonly bool[] ProjReturning = new bool[2048];
-        public readonly int[] ProjHover = new int[2048];
-        public readonly byte[] ProjOwner = new byte[2048];
+        public readonly float[] ProjX = new float[MaxProjectiles];
+        public readonly float[] ProjY = new float[MaxProjectiles];
+        public readonly float[] ProjPrevX = new float[MaxProjectiles];
+        public readonly float[] ProjPrevY = new float[MaxProjectiles];
+        public readonly float[] ProjVelX = new float[MaxProjectiles];
+        public readonly float[] ProjVelY = new float[MaxProjectiles];
+        public readonly float[] ProjRadius = new float[MaxProjectiles];
+        public readonly Hit[] ProjHit = new Hit[MaxProjectiles];
+        public readonly float[] ProjRangeLeft = new float[MaxProjectiles];
+        public readonly int[] ProjPierceLeft = new int[MaxProjectiles];
+        public readonly int[] ProjBounces = new int[MaxProjectiles];
+        public readonly ProjectileStyle[] ProjStyle = new ProjectileStyle[MaxProjectiles];
+        public readonly bool[] ProjReturning = new bool[MaxProjectiles];
+        public readonly int[] ProjHover = new int[MaxProjectiles];
+        public readonly byte[] ProjOwner = new byte[MaxProjectiles];
         /// <summary>
         /// 32768 is 16 entries for each of the 2048 projectile slots, which _projHitCount also
         /// tracks.
         /// </summary>
         private readonly uint[] _projHits = new uint[32768];
-        private readonly int[] _projHitCount = new int[2048];
+        private readonly int[] _projHitCount = new int[MaxProjectiles];
 
         [Transient] private readonly StatSheet _sheetBefore = new StatSheet();
         [Transient] private readonly StatSheet _sheetAfter = new StatSheet();
-        [Transient] private readonly LineKind[] _lineKinds = new LineKind[24];
-        [Transient] private readonly int[] _lineBefore = new int[24];
+        [Transient] private readonly LineKind[] _lineKinds = new LineKind[StatSheet.MaxRows];
+        [Transient] private readonly int[] _lineBefore = new int[StatSheet.MaxRows];
 
         // ==== STRIKES ===========================================================
         // Capacité fixe, aucune allocation.
-        public readonly Shape[] StrikeShape = new Shape[256];
-        public readonly StrikeKind[] StrikeKinds = new StrikeKind[256];
-        public readonly StrikeState[] StrikeStates = new StrikeState[256];
-        public readonly int[] StrikeStart = new int[256];
-        public readonly int[] StrikeImpact = new int[256];
-        public readonly int[] StrikeEnd = new int[256];
-        public readonly float[] StrikeDamage = new float[256];
-        public readonly Hit[] StrikeHit = new Hit[256];
-        public readonly bool[] StrikeFromPlayer = new bool[256];
-        public readonly byte[] StrikeOwner = new byte[256];
-        public readonly uint[] StrikeSource = new uint[256];
+        public readonly Shape[] StrikeShape = new Shape[MaxStrikes];
+        public readonly StrikeKind[] StrikeKinds = new StrikeKind[MaxStrikes];
+        public readonly StrikeState[] StrikeStates = new StrikeState[MaxStrikes];
+        public readonly int[] StrikeStart = new int[MaxStrikes];
+        public readonly int[] StrikeImpact = new int[MaxStrikes];
+        public readonly int[] StrikeEnd = new int[MaxStrikes];
+        public readonly float[] StrikeDamage = new float[MaxStrikes];
+        public readonly Hit[] StrikeHit = new Hit[MaxStrikes];
+        public readonly bool[] StrikeFromPlayer = new bool[MaxStrikes];
+        public readonly byte[] StrikeOwner = new byte[MaxStrikes];
+        public readonly uint[] StrikeSource = new uint[MaxStrikes];
 
         /// <summary>
         /// -1 means no twin type. ComputeHash mixes it offset by one.
         /// </summary>
         public int TwinDownType = -1;
         private int _nextType = -1;
-        [Transient] private readonly uint[] _chain = new uint[24];
+        [Transient] private readonly uint[] _chain = new uint[Arsenal.ArcMaxTargets];
 
         // ==== ZONES =============================================================
         //
         // Une ZONE est un élément qui PERSISTE plusieurs ticks.
-        [Transient] private readonly int[] _missileTargets = new int[6];
-        [Transient] private readonly float[] _missileDistances = new float[6];
-        public readonly Shape[] ZoneShape = new Shape[128];
-        public readonly ZoneKind[] ZoneKinds = new ZoneKind[128];
-        public readonly int[] ZoneStart = new int[128];
-        public readonly int[] ZoneEnd = new int[128];
-        public readonly Hit[] ZoneHit = new Hit[128];
-        public readonly byte[] ZoneOwner = new byte[128];
+        [Transient] private readonly int[] _missileTargets = new int[Arsenal.SwarmMissiles];
+        [Transient] private readonly float[] _missileDistances = new float[Arsenal.SwarmMissiles];
+        public readonly Shape[] ZoneShape = new Shape[MaxZones];
+        public readonly ZoneKind[] ZoneKinds = new ZoneKind[MaxZones];
+        public readonly int[] ZoneStart = new int[MaxZones];
+        public readonly int[] ZoneEnd = new int[MaxZones];
+        public readonly Hit[] ZoneHit = new Hit[MaxZones];
+        public readonly byte[] ZoneOwner = new byte[MaxZones];
         public int Wave = 1;
 
         // Sorties de la frame en cours, jamais lues par la logique : c'est le contrat qui empêche
         // le rendu de devenir une règle du jeu.
-        [Transient] public readonly SimEvent[] Events = new SimEvent[4096];
+        [Transient] public readonly SimEvent[] Events = new SimEvent[MaxEvents];
         [Transient] private readonly int[] _scratch = new int[MaxEnemies];
 
         public World(SimConfig config, HeroStats hero = null)
@@ -225,7 +225,7 @@ namespace MySwarm.Sim
             // A null config falls back to defaults. At most 4 members are built, whatever
             // Config.TeamSize says.
             Config = config ?? new SimConfig();
-            TeamSize = Math.Min(Config.TeamSize, 4);
+            TeamSize = Math.Min(Config.TeamSize, Coop.MaxPlayers);
             Team = new Member[TeamSize];
             _inputs = new InputFrame[TeamSize];
             for (int i = 0; i < TeamSize; i++)
@@ -497,15 +497,15 @@ namespace MySwarm.Sim
             Mix(ref h, (uint)p.CooldownE);
             Mix(ref h, (uint)p.CooldownR);
             Mix(ref h, (uint)p.OverdriveTicks);
-            for (int w = 0; w < 8; w++) Mix(ref h, m.WeaponTimer[w]);
+            for (int w = 0; w < Weapons.Count; w++) Mix(ref h, m.WeaponTimer[w]);
             Mix(ref h, m.TrailDistance);
             Mix(ref h, m.TrailFrom.X); Mix(ref h, m.TrailFrom.Y);
             Mix(ref h, m.BladeAngle);
             Mix(ref h, m.DronePhase);
             Mix(ref h, (uint)m.MissileCount);
             for (int i = 0; i < m.MissileCount; i++) { Mix(ref h, m.MissileX[i]); Mix(ref h, m.MissileY[i]); }
-            for (int i = 0; i < 3; i++) { Mix(ref h, m.DroneX[i]); Mix(ref h, m.DroneY[i]); }
-            for (int i = 0; i < 2; i++)
+            for (int i = 0; i < MaxDrones; i++) { Mix(ref h, m.DroneX[i]); Mix(ref h, m.DroneY[i]); }
+            for (int i = 0; i < MaxDiscs; i++)
             {
                 Mix(ref h, (uint)(m.DiscActive[i] ? 1 : 0));
                 Mix(ref h, m.DiscX[i]); Mix(ref h, m.DiscY[i]);
