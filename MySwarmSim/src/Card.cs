@@ -154,8 +154,8 @@ public static class Card
     {
         // Eight slots, indexed by def.Weapon. Any card whose Weapon falls outside 0 to 7 makes
         // this constructor throw, and the whole type then fails to load.
-        Weapon = new int[8];
-        Evolutions = new int[8][];
+        Weapon = new int[Weapons.Count];
+        Evolutions = new int[Weapons.Count][];
         // Both recipe arrays run parallel to Cards.All and are indexed by card index, so every
         // card has an entry.
         RecipeA = new int[Cards.All.Length];
@@ -163,9 +163,9 @@ public static class Card
 
         // Counts the evolutions each weapon has taken so far, and doubles as the next free slot in
         // its row.
-        var found = new int[8];
-        for (int hero = 0; hero < 8; hero++)
-            Evolutions[hero] = new int[3];
+        var found = new int[Weapons.Count];
+        for (int hero = 0; hero < Weapons.Count; hero++)
+            Evolutions[hero] = new int[Weapons.EvolutionsPerWeapon];
 
         // Cards are walked in list order. Evolutions therefore land in that order, and a later
         // weapon card with the same Weapon replaces an earlier one.
@@ -182,7 +182,7 @@ public static class Card
             // silently.
             if (def.Family == CardFamily.Weapon)
                 Weapon[def.Weapon] = card;
-            else if (def.Family == CardFamily.Evolution && found[def.Weapon] < 3)
+            else if (def.Family == CardFamily.Evolution && found[def.Weapon] < Weapons.EvolutionsPerWeapon)
                 Evolutions[def.Weapon][found[def.Weapon]++] = card;
         }
     }

@@ -95,7 +95,7 @@ namespace MySwarm.Sim
                 Levels = levels,
                 Family = CardFamily.Weapon,
                 Rarity = Rarity.Rare,
-                MaxLevel = 5,
+                MaxLevel = Weapons.MaxLevel,
                 Tags = tags | Tag.Arme,
                 Weapon = weapon,
                 Locked = locked,
