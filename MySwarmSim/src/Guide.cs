@@ -99,7 +99,7 @@ public sealed class HeroGuide
 #pragma warning restore
         // Indexed by (int)HeroKind, with eight slots, all filled below. Of clamps larger kinds to
         // the last slot. A slot left unset would stay null, and Of would return it as is.
-        var all = new HeroGuide[8];
+        var all = new HeroGuide[HeroKits.Count];
 
         // Reach and the auto-attack range both come from stats.Range, so they always agree.
         all[(int)HeroKind.Huntsman] = new HeroGuide
@@ -113,11 +113,11 @@ public sealed class HeroGuide
                   F("DÉGÂTS", N(stats.Damage)), F("CADENCE", N(stats.FireRate) + " /s"),
                   F("PORTÉE", M(stats.Range))),
                 A("Un carreau géant part vers le curseur et traverse tout sur sa ligne.",
-                  F("DÉGÂTS", N(60)), F("LONGUEUR", M(16))),
+                  F("DÉGÂTS", N(Spells.LineDamage)), F("LONGUEUR", M(Spells.LineLength))),
                 A("Lancée au curseur, elle explose et ralentit les ennemis touchés.",
-                  F("DÉGÂTS", N(50)), F("ZONE", M(3)), F("RALENTI", P(0.4f))),
+                  F("DÉGÂTS", N(Spells.GrenadeDamage)), F("ZONE", M(Spells.GrenadeRadius)), F("RALENTI", P(Spells.GrenadeSlow))),
                 A("Elle tire bien plus vite, ses carreaux percent et elle court plus vite.",
-                  F("DURÉE", S(300)), F("CADENCE", "x" + N(2)), F("PERCE", 2.ToString()),
+                  F("DURÉE", S(Spells.OverdriveTicks)), F("CADENCE", "x" + N(Spells.OverdriveFireRate)), F("PERCE", Spells.OverdrivePierce.ToString()),
                   F("VITESSE", "+" + P(0.2f))),
             },
         };
@@ -203,17 +203,17 @@ public sealed class HeroGuide
         {
             Traits = new[] { "Combos de signes", "Quatre sceaux" },
             Tip = "A puis E en moins d'1 s, puis R : le sceau est parfait.",
-            Reach = 12f,
+            Reach = Callig.Range,
             Abilities = new[]
             {
                 A("Gouttes d'encre vers le curseur. Chaque goutte pose une marque d'Encre qui renforce le Sceau.",
-                  F("DÉGÂTS", N(9)), F("CADENCE", N(2.2f) + " /s"), F("ENCRE", 3 + " max")),
+                  F("DÉGÂTS", N(Callig.Damage)), F("CADENCE", N(Callig.Rate) + " /s"), F("ENCRE", Callig.InkMax + " max")),
                 A("Trace une ligne d'encre qui blesse tout ce qu'elle touche. Inscrit un trait.",
-                  F("DÉGÂTS", N(30)), F("LONGUEUR", M(9))),
+                  F("DÉGÂTS", N(Callig.TraitDamage)), F("LONGUEUR", M(Callig.TraitLength))),
                 A("Pose une tache au curseur qui blesse et ralentit. Inscrit un point.",
-                  F("DÉGÂTS", N(30)), F("ZONE", M(2.4f))),
+                  F("DÉGÂTS", N(Callig.PointDamage)), F("ZONE", M(Callig.PointRadius))),
                 A("Scelle les deux derniers signes. Trait trait : Lame. Point point : Averse. Trait point : Tourbillon. Point trait : Rempart.",
-                  F("ENCRE", "+" + P(0.25f) + " chacune"), F("PARFAIT", "x" + N(1.6f))),
+                  F("ENCRE", "+" + P(Callig.InkBonus) + " chacune"), F("PARFAIT", "x" + N(Callig.PerfectBonus))),
             },
         };
 
@@ -221,20 +221,20 @@ public sealed class HeroGuide
         {
             Traits = new[] { "Jeu en rythme", "Soigne et relève" },
             Tip = "Lance tes sorts sur le temps : ils sont parfaits et montent la Résonance.",
-            Reach = 12f,
+            Reach = Harmo.Range,
             Abilities = new[]
             {
                 A("Tire des notes qui rebondissent une fois vers un autre ennemi.",
-                  F("DÉGÂTS", N(10)), F("CADENCE", N(2f) + " /s"), F("PORTÉE", M(12))),
+                  F("DÉGÂTS", N(Harmo.Damage)), F("CADENCE", N(Harmo.Rate) + " /s"), F("PORTÉE", M(Harmo.Range))),
                 A("Une onde en cône repousse les ennemis et soigne les alliés touchés.",
-                  F("DÉGÂTS", N(35)), F("SOIN", N(8) + " PV"), F("PORTÉE", M(7)),
-                  F("PARFAIT", "x" + N(1.5f))),
+                  F("DÉGÂTS", N(Harmo.ChordDamage)), F("SOIN", N(Harmo.ChordHeal) + " PV"), F("PORTÉE", M(Harmo.ChordRange)),
+                  F("PARFAIT", "x" + N(Harmo.PerfectBonus))),
                 A("Change l'aura de l'équipe : Guerre (dégâts), Garde (armure, soin) ou Vent (vitesse).",
-                  F("AURA", M(9)), F("GUERRE", "+" + P(0.2f)), F("GARDE", "+" + N(25) + " armure"),
-                  F("VENT", "+" + P(0.15f))),
+                  F("AURA", M(Harmo.AuraRadius)), F("GUERRE", "+" + P(Harmo.WarDamage)), F("GARDE", "+" + N(Harmo.GuardArmor) + " armure"),
+                  F("VENT", "+" + P(Harmo.WindSpeed))),
                 A("Grande onde qui frappe, soigne et relève les alliés à terre. La Résonance la renforce.",
-                  F("DÉGÂTS", N(60)), F("PAR RÉSONANCE", "+" + N(25)),
-                  F("SOIN", P(0.15f) + " des PV"), F("ZONE", M(7))),
+                  F("DÉGÂTS", N(Harmo.CrescendoDamage)), F("PAR RÉSONANCE", "+" + N(Harmo.CrescendoPerRes)),
+                  F("SOIN", P(Harmo.CrescendoHeal) + " des PV"), F("ZONE", M(Harmo.CrescendoRadius))),
             },
         };
 
