@@ -92,7 +92,7 @@ public static class Bot
             Vec2 ep = new(w.EnemyX[i], w.EnemyY[i]);
             float gap = Vec2.Distance(p, ep) - w.EnemyRadius[i] - r;
             // The Oracle's crystals (enemy type 12) are neither the nearest foe nor a push.
-            bool crystal = w.EnemyType[i] == 12;
+            bool crystal = w.EnemyType[i] == EnemyDefs.Cristal;
             if (gap < nearestGap && !crystal) { nearestGap = gap; nearest = i; }
             if (gap < threat && !crystal)
             {
@@ -138,7 +138,7 @@ public static class Bot
         // Active beams push the bot away, harder the closer it stands.
         if (w.BeamsActive)
         {
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < World.BeamCount; i++)
             {
                 Shape shape = w.BeamShape(i);
                 float gap = Collision.Sdf(in shape, p) - r;
@@ -198,7 +198,7 @@ public static class Bot
             // Beyond 1.5 it walks in while keeping half the flee. Closer than that it holds with a
             // quarter of the flee. Between 1.5 and 2.5 it walks and revives in the same frame.
             move = gap > 1.5f ? flee * 0.5f + (at - p).NormalizedOr(Vec2.Zero) * 1.5f : flee * 0.25f;
-            frame.Revive = gap <= 2.5f;
+            frame.Revive = gap <= Coop.ReviveRadius;
         }
         else if (saber && target >= 0 && nearestGap > w.SlashReach * 0.6f && flee.LengthSq < 4f && w.Player.Hp > w.Hero.MaxHp * 0.35f)
         {
@@ -301,12 +301,12 @@ public static class Bot
                 // The seal is released only while one is pending.
                 if (ult && w.PendingSeal >= 0 && (boss || CountIn(w, Shape.Circle(look, 4f)) >= wanted))
                     f.Pressed |= Buttons.SpellR;
-                if (ready && gap < 9f)
+                if (ready && gap < Callig.TraitLength)
                 {
-                    Shape beam = Shape.Lane(p, dir, 9f, 2.4f);
+                    Shape beam = Shape.Lane(p, dir, Callig.TraitLength, 2.4f);
                     if (CountIn(w, in beam) >= wanted || BossIn(w, in beam)) f.Pressed |= Buttons.SpellA;
                 }
-                if (fan && gap < 10f)
+                if (fan && gap < Callig.PointRange)
                 {
                     Shape point = Shape.Circle(look, w.PointRadiusNow);
                     if (CountIn(w, in point) >= wanted || BossIn(w, in point)) f.Pressed |= Buttons.SpellE;
@@ -319,11 +319,11 @@ public static class Bot
                 if (ult && w.Player.Resonance >= 3 && (boss || w.EnemyCount >= 20 || health < 0.4f))
                     f.Pressed |= Buttons.SpellR;
                 // Switch hymns: any when none is set, hymn 2 when hurt, hymn 1 when healthy.
-                if (fan && (mark == 0 || health < 0.5f && mark != 2 || health > 0.85f && mark != 1)) f.Pressed |= Buttons.SpellE;
-                if (ready && gap < 7f)
+                if (fan && (mark == Harmo.HymnNone || health < 0.5f && mark != Harmo.HymnGuard || health > 0.85f && mark != Harmo.HymnWar)) f.Pressed |= Buttons.SpellE;
+                if (ready && gap < Harmo.ChordRange)
                 {
                     // 0.6109 rad is 35°.
-                    Shape read = Shape.Sector(p, dir, 7f, 0.61086524f);
+                    Shape read = Shape.Sector(p, dir, Harmo.ChordRange, Harmo.ChordHalfAngle);
                     // Below half HP it casts even with no foe in the sector.
                     if (CountIn(w, in read) >= wanted || BossIn(w, in read) || health < 0.5f) f.Pressed |= Buttons.SpellA;
                 }
@@ -389,7 +389,7 @@ public static class Bot
             // The nearest crystal dies first.
             int crystal = -1;
             float bestGap = float.MaxValue;
-            for (int k = 0; k < 3; k++)
+            for (int k = 0; k < World.CrystalCount; k++)
             {
                 // A negative result means that crystal is no longer present.
                 int c = w.FindEnemy(w.CrystalId[k]);
@@ -439,7 +439,7 @@ public static class Bot
         // Any chest or crate found means crystals and gems are skipped.
         if (best < float.MaxValue) return true;
         // A crystal (enemy type 12) beyond the hero's reach is hunted.
-        if (target >= 0 && w.EnemyType[target] == 12)
+        if (target >= 0 && w.EnemyType[target] == EnemyDefs.Cristal)
         {
             Vec2 crystal = new(w.EnemyX[target], w.EnemyY[target]);
             // The crystal is chased only past 70% of the hero's range.
@@ -462,14 +462,14 @@ public static class Bot
         if (w.SpellCooldownLeft(2) == 0 && (boss || w.EnemyCount >= 25)) f.Pressed |= Buttons.SpellR;
         int wanted = novice ? 1 : 3;
         // The shot along the line to the target, when enough foes stand in it.
-        if (w.SpellCooldownLeft(0) == 0 && gap < 16f)
+        if (w.SpellCooldownLeft(0) == 0 && gap < Spells.LineLength)
         {
             Vec2 dir = (target - p).NormalizedOr(w.Player.AimDir);
             Shape shot = w.LineShape(p, dir);
             if (CountIn(w, in shot) >= wanted || BossIn(w, in shot)) f.Pressed |= Buttons.SpellA;
         }
         // The grenade, judged where it will land.
-        if (w.SpellCooldownLeft(1) == 0 && gap < 10f)
+        if (w.SpellCooldownLeft(1) == 0 && gap < Spells.GrenadeRange)
         {
             Vec2 spot = w.GrenadeTarget(target);
             Shape blast = Shape.Circle(spot, w.GrenadeRadiusNow);
@@ -568,7 +568,7 @@ public static class Bot
         // A card already consumed by an evolution links nothing.
         if (w.EvolutionUsing(card) >= 0) return false;
         // Walks the 8 weapon slots, skipping unowned and already evolved weapons.
-        for (int s = 0; s < 8; s++)
+        for (int s = 0; s < Weapons.Count; s++)
             if (w.CardLevel[Card.Weapon[s]] > 0 && !w.Evolved(s) && Card.EvolutionBy(s, card) >= 0) return true;
         return false;
     }
