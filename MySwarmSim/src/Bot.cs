@@ -244,8 +244,8 @@ public static class Bot
         float health = w.Player.Hp / w.Hero.MaxHp;
         Vec2 dir = (look - p).NormalizedOr(w.Player.AimDir);
         // Slot 0 maps to SpellA, slot 1 to SpellE and slot 2 to SpellR.
-        bool ready = w.SpellCooldownLeft(0) == 0, fan = w.SpellCooldownLeft(1) == 0,
-            ult = w.SpellCooldownLeft(2) == 0;
+        bool ready = w.SpellCooldownLeft(Spells.A) == 0, fan = w.SpellCooldownLeft(Spells.E) == 0,
+            ult = w.SpellCooldownLeft(Spells.R) == 0;
         switch (w.Kind)
         {
             case HeroKind.Sabreur:
@@ -459,17 +459,17 @@ public static class Bot
     {
         bool boss = w.BossActive;
         // The ultimate on a boss or a big crowd.
-        if (w.SpellCooldownLeft(2) == 0 && (boss || w.EnemyCount >= 25)) f.Pressed |= Buttons.SpellR;
+        if (w.SpellCooldownLeft(Spells.R) == 0 && (boss || w.EnemyCount >= 25)) f.Pressed |= Buttons.SpellR;
         int wanted = novice ? 1 : 3;
         // The shot along the line to the target, when enough foes stand in it.
-        if (w.SpellCooldownLeft(0) == 0 && gap < Spells.LineLength)
+        if (w.SpellCooldownLeft(Spells.A) == 0 && gap < Spells.LineLength)
         {
             Vec2 dir = (target - p).NormalizedOr(w.Player.AimDir);
             Shape shot = w.LineShape(p, dir);
             if (CountIn(w, in shot) >= wanted || BossIn(w, in shot)) f.Pressed |= Buttons.SpellA;
         }
         // The grenade, judged where it will land.
-        if (w.SpellCooldownLeft(1) == 0 && gap < Spells.GrenadeRange)
+        if (w.SpellCooldownLeft(Spells.E) == 0 && gap < Spells.GrenadeRange)
         {
             Vec2 spot = w.GrenadeTarget(target);
             Shape blast = Shape.Circle(spot, w.GrenadeRadiusNow);

@@ -459,9 +459,9 @@ public sealed partial class World
     // read the same value.
     public int SpellCooldownTotal(int spell) => Hasted(HeroKits.Cooldown(Kind, spell));
 
-    public int SpellCooldownLeft(int spell) => spell == 0
+    public int SpellCooldownLeft(int spell) => spell == Spells.A
         ? Player.CooldownA
-        : spell == 1
+        : spell == Spells.E
             ? (Player.ChargesE > 0 ? 0 : Player.CooldownE)
             : Player.CooldownR;
 
@@ -491,7 +491,7 @@ public sealed partial class World
                 p.ChargesE++;
                 if (p.ChargesE < maxCharges)
                 {
-                    p.CooldownE = SpellCooldownTotal(1);
+                    p.CooldownE = SpellCooldownTotal(Spells.E);
                 }
             }
         }
@@ -513,14 +513,14 @@ public sealed partial class World
         // Spell A: cast with line behavior.
         if ((input.Pressed & Buttons.SpellA) != 0 && p.CooldownA == 0)
         {
-            p.CooldownA = SpellCooldownTotal(0);
+            p.CooldownA = SpellCooldownTotal(Spells.A);
             // CountSpell runs after the cooldown is set, so a Sablier reset of CooldownA to 0 is
             // not overwritten.
-            bool echo = CountSpell(0);
+            bool echo = CountSpell(Spells.A);
             CastLine(1f);
             if (echo)
             {
-                ScheduleEcho(0, input.AimPoint);
+                ScheduleEcho(Spells.A, input.AimPoint);
             }
         }
 
@@ -529,25 +529,25 @@ public sealed partial class World
         {
             if (p.ChargesE >= maxCharges)
             {
-                p.CooldownE = SpellCooldownTotal(1);
+                p.CooldownE = SpellCooldownTotal(Spells.E);
             }
             // The charge is spent before CountSpell so that a Sablier refund can give it back.
             // Casting from full charges starts the recharge; casting below full leaves the running
             // timer alone.
             p.ChargesE--;
-            bool echo = CountSpell(1);
+            bool echo = CountSpell(Spells.E);
             Vec2 at = CastGrenade(input.AimPoint, 1f);
             if (echo)
             {
-                ScheduleEcho(1, at);
+                ScheduleEcho(Spells.E, at);
             }
         }
 
         // Spell R, Overdrive: temporary power (no burst).
         if ((input.Pressed & Buttons.SpellR) != 0 && p.CooldownR == 0)
         {
-            p.CooldownR = SpellCooldownTotal(2);
-            bool echo = CountSpell(2);
+            p.CooldownR = SpellCooldownTotal(Spells.R);
+            bool echo = CountSpell(Spells.R);
             int ticks = Lasting(Spells.OverdriveTicks + (Has(Card.RDuree) ? Synergy.OverdriveExtraTicks : 0));
             if (echo)
             {
@@ -561,7 +561,7 @@ public sealed partial class World
             {
                 PlaceTurret();
             }
-            Emit(SimEventKind.SpellCast, p.Pos, echo ? 1f : 0f, 2, p.AimDir);
+            Emit(SimEventKind.SpellCast, p.Pos, echo ? 1f : 0f, Spells.R, p.AimDir);
         }
     }
 
@@ -581,10 +581,10 @@ public sealed partial class World
         }
         // Short-circuit: the counter advances only with the card held and only for spells 0 and 1,
         // and every third such cast triggers.
-        if (Has(Card.FusionSablier) && spell != 2 && ++p.SablierCasts % 3 == 0)
+        if (Has(Card.FusionSablier) && spell != Spells.R && ++p.SablierCasts % 3 == 0)
         {
             // Line spell cools off, impact spell regains a charge.
-            if (spell == 0)
+            if (spell == Spells.A)
             {
                 p.CooldownA = 0;
             }
@@ -637,11 +637,11 @@ public sealed partial class World
         }
         // EchoSpell 2 replays nothing here, since R's echo is applied at cast time. The line uses
         // the current position and aim; the grenade uses the stored target.
-        if (Player.EchoSpell == 0)
+        if (Player.EchoSpell == Spells.A)
         {
             CastLine(Synergy.EchoShare);
         }
-        else if (Player.EchoSpell == 1)
+        else if (Player.EchoSpell == Spells.E)
         {
             CastGrenade(Player.EchoAim, Synergy.EchoShare);
         }
@@ -692,7 +692,7 @@ public sealed partial class World
             var trail = Hit.Spell(dmg * Synergy.RailShare, DamageType.Zone, Element.Feu, 1, DamageSource.SortA);
             AddZone(ZoneKind.Rail, in line, Lasting(Synergy.RailTicks), in trail);
         }
-        Emit(SimEventKind.SpellCast, Player.Pos, share < 1f ? 1f : 0f, 0, Player.AimDir);
+        Emit(SimEventKind.SpellCast, Player.Pos, share < 1f ? 1f : 0f, Spells.A, Player.AimDir);
     }
 
     /// <summary>
@@ -716,7 +716,7 @@ public sealed partial class World
         // resolves 24 ticks later, from the owner's cards.
         AddPlayerStrike(StrikeKind.GrenadeBlast, Shape.Circle(target, GrenadeRadiusNow),
                         Spells.GrenadeFuseTicks, in hit, StrikeLingerTicks);
-        Emit(SimEventKind.SpellCast, Player.Pos, share < 1f ? 1f : 0f, 1, target);
+        Emit(SimEventKind.SpellCast, Player.Pos, share < 1f ? 1f : 0f, Spells.E, target);
         return target;
     }
 
