@@ -55,7 +55,7 @@ public sealed partial class Menus
         int xp = profile.HeroXp[(int)kind];
         int level = profile.HeroLevel(kind);
         // 10 is treated as the top level here and on the roster badges.
-        bool max = level >= 10;
+        bool max = level >= HeroLevels.Max;
         SetText(_heroLevelNum, level.ToString());
         SetText(_heroLevelCaption, max ? "NIVEAU MAX" : "NIVEAU " + level);
         // XP earned inside the current level, shown against the step to the next. 150 of 400 fills
@@ -177,13 +177,13 @@ public sealed partial class Menus
     {
         _heroRoster = Box(root, "hs-roster");
 
-        _heroItems = new Item[8];
-        _heroCards = new ArtPanel[8];
-        _heroCardStrips = new Plate[8];
-        _heroCardNames = new Label[8];
-        _heroCardLevels = new Plate[8];
-        _heroCardLevelTexts = new Label[8];
-        for (int k = 0; k < 8; k++)
+        _heroItems = new Item[HeroKits.Count];
+        _heroCards = new ArtPanel[HeroKits.Count];
+        _heroCardStrips = new Plate[HeroKits.Count];
+        _heroCardNames = new Label[HeroKits.Count];
+        _heroCardLevels = new Plate[HeroKits.Count];
+        _heroCardLevelTexts = new Label[HeroKits.Count];
+        for (int k = 0; k < HeroKits.Count; k++)
         {
             HeroKind kind = (HeroKind)k;
             Item item = new() { Quiet = true };
@@ -192,7 +192,7 @@ public sealed partial class Menus
 
             ArtPanel art = new();
             art.AddToClassList("hs-card-art");
-            art.Slant = 14f;
+            art.Slant = CardSlant;
             art.SetShade(Color.clear, 0f, Alpha(Night, 0.8f), SumXpFill);
             art.Show(HeroArtOf(k), HeroFaces[k], 2.5f, 0.4f);
             card.Add(art);
@@ -304,7 +304,7 @@ public sealed partial class Menus
         _heroNameRoom = Mathf.Max(300f, detailLeft - nameLeft - ArtBreathSeconds);
         _heroNameBlock.style.width = _heroNameRoom;
 
-        for (int i = 0; i < 8; i++)
+        for (int i = 0; i < HeroKits.Count; i++)
         {
             _heroItems[i].Root.style.width = cardW;
             // Assumes each letter is about 0.62 of the font size and caps it at 14. A 72-wide card
@@ -343,16 +343,16 @@ public sealed partial class Menus
         // -1 makes the next ShowHero count as the first render, so it shows whole with no
         // cross-fade.
         _heroShown = -1;
-        for (int i = 0; i < 8; i++)
+        for (int i = 0; i < HeroKits.Count; i++)
         {
             _heroCardLift[i] = 0f;
         }
 
-        for (int i = 0; i < 8; i++)
+        for (int i = 0; i < HeroKits.Count; i++)
         {
             int level = _loop.Profile.HeroLevel((HeroKind)i);
             SetText(_heroCardLevelTexts[i], level.ToString());
-            _heroCardLevels[i].EnableInClassList("hs-card-level--max", level >= 10);
+            _heroCardLevels[i].EnableInClassList("hs-card-level--max", level >= HeroLevels.Max);
         }
 
         _heroLevelShown = 0f;
@@ -387,13 +387,13 @@ public sealed partial class Menus
                 return;
             }
         }
-        else if (page.Shown && page.ByKeys && page.Focus < 8 && page.Focus != (byte)_heroPicked)
+        else if (page.Shown && page.ByKeys && page.Focus < HeroKits.Count && page.Focus != (byte)_heroPicked)
         {
             PickHero((HeroKind)page.Focus);
         }
 
         // On a hidden page, focus snaps back to the picked hero.
-        if (!page.Shown && page.Focus < 8 && page.Focus != (byte)_heroPicked)
+        if (!page.Shown && page.Focus < HeroKits.Count && page.Focus != (byte)_heroPicked)
         {
             page.Focus = (byte)_heroPicked;
         }
@@ -538,7 +538,7 @@ public sealed partial class Menus
     {
         float min = float.MaxValue;
         float max = float.MinValue;
-        for (int k = 0; k < 8; k++)
+        for (int k = 0; k < HeroKits.Count; k++)
         {
             HeroStats each = HeroKits.Stats((HeroKind)k);
             float n = stat == 0 ? each.MaxHp : stat == 1 ? each.MoveSpeed : HeroGuide.Of((HeroKind)k).Reach;
@@ -568,7 +568,7 @@ public sealed partial class Menus
         _heroPicked = kind;
         _loop.PreviewHero(kind);
         PlayHeroSound(Sfx.HeroSwap, Sfx.Menu);
-        _sparks?.Burst(_heroItems[k].Root.worldBound, HeroColors[k], 14f);
+        _sparks?.Burst(_heroItems[k].Root.worldBound, HeroColors[k], CardSlant);
     }
 
     private void ConfirmHero(HeroKind kind)
@@ -591,7 +591,7 @@ public sealed partial class Menus
         {
             Color color = HeroColors[(int)kind];
             _sparks.Burst(_heroPlay.Root.worldBound, color, TitleStagger);
-            _sparks.Burst(_heroItems[(int)kind].Root.worldBound, color, 14f);
+            _sparks.Burst(_heroItems[(int)kind].Root.worldBound, color, CardSlant);
         }
     }
 

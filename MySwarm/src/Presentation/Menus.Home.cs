@@ -87,7 +87,7 @@ namespace MySwarm.Presentation
                 // A faster rate than the stats, so cards react within about 0.07 s.
                 float card = 1f - Mathf.Exp(-14f * dt);
                 // Eight cards are assumed; the card arrays must hold at least eight.
-                for (int i = 0; i < 8; i++)
+                for (int i = 0; i < HeroKits.Count; i++)
                 {
                     bool picked = i == (int)_heroPicked;
                     bool focusing = !picked && page.Shown && page.Focus == i;
@@ -200,7 +200,7 @@ namespace MySwarm.Presentation
             AddButton(p, col, "Options", () => Open(View.Options));
             AddButton(p, col, "Quitter", () => _loop.Quit());
             // The list steps left going down the page.
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < HomeButtons; i++)
                 p.Items[i].Root.style.marginLeft = (StyleLength)((5 - i) * TitleStagger);
             _titleNotice = Text(_homeLeft, "menu-notice hidden", "");
             _homeFoot = Box(root, "menu-foot");
@@ -226,8 +226,8 @@ namespace MySwarm.Presentation
             Box(head, "missions-space");
             _missionTimer = Text(head, "missions-timer semi-i", "");
             Panel(_missionCard, "missions-streak");
-            _missionRows = new MissionRow[3];
-            for (int i = 0; i < 3; i++)
+            _missionRows = new MissionRow[Missions.Count];
+            for (int i = 0; i < Missions.Count; i++)
             {
                 var m = new MissionRow();
                 m.Root = Panel(_missionCard, "mission");
@@ -367,16 +367,16 @@ namespace MySwarm.Presentation
             // The stamp folds the day, each progress count and each claim flag into one number so
             // the rows are rebuilt only when one of them moves. It may wrap on overflow; it is
             // only compared for change.
-            for (int i = 0; i < 3; i++) stamp = stamp * 131 + d.Progress[i] * 2 + (d.Claimed[i] ? 1 : 0);
+            for (int i = 0; i < Missions.Count; i++) stamp = stamp * 131 + d.Progress[i] * 2 + (d.Claimed[i] ? 1 : 0);
             if (stamp != _missionStamp)
             {
                 _missionStamp = stamp;
-                for (int i = 0; i < 3; i++) FillMission(i, d);
+                for (int i = 0; i < Missions.Count; i++) FillMission(i, d);
             }
 
             // The claimable cards pulse their reward and the focused one is lit.
             float pulse = 0.5f + 0.5f * Mathf.Sin(now * 4f);
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < Missions.Count; i++)
             {
                 var r = _missionRows[i];
                 if (r.State != 1) continue;

@@ -350,7 +350,7 @@ public sealed partial class Menus : MonoBehaviour
 	{
 		// Level 10 is the cap: past it there is no next level to divide by, so the bar reads full.
 		int level = HeroLevels.LevelOf(xp);
-		if (level >= 10)
+		if (level >= HeroLevels.Max)
 			return 1f;
 		// For example, if Total(3)=100 and ToNext(3)=50, then 125 XP gives 0.5. The clamp keeps a
 		// total outside the level's span inside 0..1.
@@ -380,7 +380,7 @@ public sealed partial class Menus : MonoBehaviour
 		_sumHeroName.style.color = hue;
 		// The cap is judged on the level before the run: a hero already at 10 shows no gain and a
 		// gold bar from the start.
-		bool atCap = s.HeroLevelBefore >= 10;
+		bool atCap = s.HeroLevelBefore >= HeroLevels.Max;
 		SetText(_sumHeroXp, atCap ? "NIVEAU MAX" : "+" + s.HeroXp + " XP");
 		_sumHeroBadge.SetTint(hue);
 		_sumHeroFill.SetFill(atCap ? UltGold : hue);
@@ -434,7 +434,7 @@ public sealed partial class Menus : MonoBehaviour
 				LevelReached(true);
 			// After the wrap the bar refills from empty to the new share over another 0.6 s, or
 			// stays full at level 10.
-			fill = _sumHeroRun.HeroLevelAfter >= 10 ? 1f : Mathf.Lerp(0f, _sumHeroTo, Ease((t - SumXpFill) / SumXpFill));
+			fill = _sumHeroRun.HeroLevelAfter >= HeroLevels.Max ? 1f : Mathf.Lerp(0f, _sumHeroTo, Ease((t - SumXpFill) / SumXpFill));
 		}
 		_sumHeroFill.style.width = Length.Percent(fill * 100f);
 		// The badge pulse starts at the level-up and fades over 0.35 s. grow = 1 + 0.35·pop², so
@@ -451,7 +451,7 @@ public sealed partial class Menus : MonoBehaviour
 		foreach (int at in HeroLevels.UnlockLevels)
 			yield return "NIV. " + at;
 		// This covers HeroKind values 0 through 7.
-		for (int i = 0; i < 8; i++)
+		for (int i = 0; i < HeroKits.Count; i++)
 		{
 			var kind = (HeroKind)i;
 			yield return HeroLevels.GrowthText(kind, 1) + HeroLevels.GrowthText(kind, 9);
@@ -476,7 +476,7 @@ public sealed partial class Menus : MonoBehaviour
 		_sumHeroNews.EnableInClassList("hidden", false);
 		// Reaching level 10 switches the fill to gold, matching the look of a hero already at the
 		// cap.
-		if (s.HeroLevelAfter >= 10)
+		if (s.HeroLevelAfter >= HeroLevels.Max)
 			_sumHeroFill.SetFill(UltGold);
 		if (!loud)
 			return;
