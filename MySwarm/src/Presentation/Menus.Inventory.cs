@@ -79,8 +79,8 @@ namespace MySwarm.Presentation
             _invCombo = Box(bd, "inv-combo");
             var head2 = Box(_invCombo, "lib-section");
             _invComboHead = Text(head2, "caption");
-            _invRows = new InvRow[4];
-            for (int k = 0; k < 4; k++)
+            _invRows = new InvRow[InvRows];
+            for (int k = 0; k < InvRows; k++)
             {
                 var row = new InvRow();
                 row.Root = Box(_invCombo, "inv-row");
@@ -274,12 +274,12 @@ namespace MySwarm.Presentation
                     head = "FAIT ÉVOLUER, FUSIONNE AVEC";
                     // used < 4 keeps within the four rows built in BuildInventory. Evolutions that
                     // use this stat are listed before fusions.
-                    for (int a = 0; a < Card.Weapon.Length && used < 4; a++)
+                    for (int a = 0; a < Card.Weapon.Length && used < InvRows; a++)
                     {
                         int e = Card.EvolutionBy(a, k);
                         if (e >= 0) FillInvRow(w, used++, Card.Weapon[a], e);
                     }
-                    for (int r = 0; r < Cards.All.Length && used < 4; r++)
+                    for (int r = 0; r < Cards.All.Length && used < InvRows; r++)
                     {
                         if (Cards.All[r].Family != CardFamily.Fusion) continue;
                         // This picks the other ingredient of fusion r, or -1 when this card is in
@@ -326,9 +326,9 @@ namespace MySwarm.Presentation
             row.Chip.EnableInClassList("card-chip--ready", full);
             SetText(row.Result, result >= 0 ? Cards.All[result].Name : "");
             SetText(row.State, result >= 0 ? InvStateNames[state] : "");
-            row.Root.EnableInClassList("inv-row--taken", result >= 0 && state == 2);
-            row.Root.EnableInClassList("inv-row--ready", result >= 0 && state == 1);
-            row.Root.EnableInClassList("inv-row--blocked", result >= 0 && state == 3);
+            row.Root.EnableInClassList("inv-row--taken", result >= 0 && state == InvTaken);
+            row.Root.EnableInClassList("inv-row--ready", result >= 0 && state == InvReady);
+            row.Root.EnableInClassList("inv-row--blocked", result >= 0 && state == InvBlocked);
         }
 
         /// <summary>
@@ -340,12 +340,12 @@ namespace MySwarm.Presentation
             // Priority: 2 means already taken, and 3 means blocked. An evolution is blocked when
             // its weapon has evolved or its stat already feeds another evolution. Then 1 means the
             // recipe is ready, and 0 means none of these. The value indexes InvStateNames.
-            if (w.Has(result)) return 2;
+            if (w.Has(result)) return InvTaken;
             var def = Cards.All[result];
             // Deux évolutions du même type ne peuvent coexister
             if (def.Family == CardFamily.Evolution
-                && (w.Evolved(def.Weapon) || w.EvolutionUsing(Card.StatOf(result)) >= 0)) return 3;
-            return w.RecipeReady(result) ? 1 : 0;
+                && (w.Evolved(def.Weapon) || w.EvolutionUsing(Card.StatOf(result)) >= 0)) return InvBlocked;
+            return w.RecipeReady(result) ? InvReady : InvOpen;
         }
 
         /// <summary>Effet sans les chiffres par niveau quand une ligne les donne déjà.</summary>
@@ -393,7 +393,7 @@ namespace MySwarm.Presentation
                 int family = k;
                 var chip = new Item
                 {
-                    Root = Panel(famBar, k == 6 ? "lib-chip lib-chip--guide" : "lib-chip"),
+                    Root = Panel(famBar, k == LibGuide ? "lib-chip lib-chip--guide" : "lib-chip"),
                 };
                 Text(chip.Root, "lib-chip-text bold-i", LibFamilyNames[k].ToUpperInvariant());
                 // A family chip keeps the current hero filter, and a hero chip keeps the current
@@ -411,7 +411,7 @@ namespace MySwarm.Presentation
                 ShortenLibHeroChips(g.newRect.width < LibShortChipsBelow));
             // -1 is the "TOUS" chip, which clears the hero filter. Chips are stored at h + 1,
             // giving nine slots for all plus eight heroes.
-            for (int h = -1; h < 8; h++)
+            for (int h = -1; h < HeroKits.Count; h++)
             {
                 int hero = h;
                 var chip = new Item { Root = Panel(heroBar, "lib-chip lib-chip--hero") };
@@ -538,12 +538,12 @@ namespace MySwarm.Presentation
                 if (state != tile.State)
                 {
                     tile.State = state;
-                    tile.Root.EnableInClassList("lib-tile--locked", state == 2);
+                    tile.Root.EnableInClassList("lib-tile--locked", state == LibLocked);
                     for (int s = 0; s < LibStateClasses.Length; s++)
                     {
                         tile.Mark.EnableInClassList(LibStateClasses[s], s == state);
                     }
-                    tile.Glyph.Tint = state == 2 ? LibLockedTint : Color.white;
+                    tile.Glyph.Tint = state == LibLocked ? LibLockedTint : Color.white;
                 }
             }
             ApplyLibFilter();
@@ -569,7 +569,7 @@ namespace MySwarm.Presentation
         {
             if (shortName == _libShortChips) return;
             _libShortChips = shortName;
-            for (int h = -1; h < 8; h++)
+            for (int h = -1; h < HeroKits.Count; h++)
                 SetText(_libHeroChipTexts[h + 1], LibHeroChipText(h, shortName));
         }
 
@@ -601,11 +601,11 @@ namespace MySwarm.Presentation
                 tile.Item.Off = !on;
                 if (!on) continue;
                 shown++;
-                if (tile.State == 0) found++;
+                if (tile.State == LibSeen) found++;
             }
 
             // Le guide prend la place de la grille sous la même entête
-            bool guide = _libFamily == 6;
+            bool guide = _libFamily == LibGuide;
             SetText(_libCount, guide
                 ? "Une arme au niveau " + 5
                     + " et une stat au niveau " + 5 + " : son évolution"
@@ -628,7 +628,7 @@ namespace MySwarm.Presentation
         int FirstLibTile()
         {
             // The guide opens on the first evolution of the first weapon.
-            if (_libFamily == 6) return Card.Evolutions[0][0];
+            if (_libFamily == LibGuide) return Card.Evolutions[0][0];
             for (int k = 0; k < _libTiles.Length; k++)
                 if (_libTiles[k].Visible) return k;
             return -1;

@@ -37,7 +37,7 @@ public sealed partial class Menus : MonoBehaviour
 
         _libIcon.Show(_libCard, kind);
         // A locked card is shown greyed.
-        _libIcon.Tint = _libTiles[_libCard].State == 2 ? LibLockedTint : Color.white;
+        _libIcon.Tint = _libTiles[_libCard].State == LibLocked ? LibLockedTint : Color.white;
         var family = Hud.FamilyNames[(int)def.Family];
         // Families with an empty name show the rarity alone.
         SetText(_libRarity, family.Length > 0 ? Hud.RarityNames[(int)def.Rarity] + "   " + family
@@ -48,8 +48,8 @@ public sealed partial class Menus : MonoBehaviour
         // What this is and how it behaves.
         var state = _libTiles[_libCard].State;
         SetText(_libState, LibStateNames[state].ToUpperInvariant());
-        _libState.EnableInClassList("lib-state--seen", state == 0);
-        _libState.EnableInClassList("lib-state--locked", state == 2);
+        _libState.EnableInClassList("lib-state--seen", state == LibSeen);
+        _libState.EnableInClassList("lib-state--locked", state == LibLocked);
         SetText(_libText, def.TextAt(1));
         SetText(_libOrient, "Orientation : " + Cards.OrientationNames[(int)Cards.OrientationOf(def)]);
         SetText(_libLevel, LibLevelText(def));
@@ -87,7 +87,7 @@ public sealed partial class Menus : MonoBehaviour
         // How to come by it, and what the try shows.
         var node = LibNode(def);
         // The skill tree step is only mentioned for a locked card that some node unlocks.
-        var gated = state == 2 && node >= 0;
+        var gated = state == LibLocked && node >= 0;
         var parent = node >= 0 ? SkillTree.All[node].Parent : -1;
         // A missing parent is reported only when the node has a parent and that parent still has
         // rank 0.
@@ -137,14 +137,14 @@ public sealed partial class Menus : MonoBehaviour
         var owner = default(HeroKind);
         // A reserved card with an unlock level stays locked until its owner reaches that level. An
         // unlock level on a card for every hero doesn't gate it here.
-        if (def.UnlockLevel > 0 && def.OnlyFor(out owner) && p.HeroLevel(owner) < def.UnlockLevel) return 2;
+        if (def.UnlockLevel > 0 && def.OnlyFor(out owner) && p.HeroLevel(owner) < def.UnlockLevel) return LibLocked;
         if (def.Locked)
         {
             var node = LibNode(def);
             // A Locked card that no node unlocks always stays locked.
-            if (node < 0 || p.Ranks[node] == 0) return 2;
+            if (node < 0 || p.Ranks[node] == 0) return LibLocked;
         }
-        return p.Seen.Contains(def.Id) ? 0 : 1;
+        return p.Seen.Contains(def.Id) ? LibSeen : LibNever;
     }
 
     private static string LibLevelText(CardDef def)
@@ -402,7 +402,7 @@ public sealed partial class Menus : MonoBehaviour
         var lines = new CardLine[4];
         // Worlds are opened lazily as the sequence is enumerated. Like the cache in LibLines,
         // there is one shared world per kind and a fresh one for each recipe card.
-        var worlds = new World[8];
+        var worlds = new World[HeroKits.Count];
         for (var c = 0; c < Cards.All.Length; c++)
         {
             var def = Cards.All[c];
@@ -411,7 +411,7 @@ public sealed partial class Menus : MonoBehaviour
             var node = LibNode(def);
             if (node >= 0) yield return HowToGet(def, node, SkillTree.All[node].Parent >= 0);
             // Eight hero kinds are walked here, and each one the card is for gets its own texts.
-            for (var k = 0; k < 8; k++)
+            for (var k = 0; k < HeroKits.Count; k++)
             {
                 var kind = (HeroKind)(byte)k;
                 if (!def.For(kind)) continue;
@@ -471,7 +471,7 @@ public sealed partial class Menus : MonoBehaviour
         _lobbyHint = Text(root, "lb-hint hint", "");
 
         _lobbySeats = Box(root, "lb-seats");
-        _seats = new SeatCard[4];
+        _seats = new SeatCard[NetSession.MaxPlayers];
         for (var i = 0; i < _seats.Length; i++) _seats[i] = BuildSeat(page);
 
         // Seat sizes depend on the panel width, which is only known once layout has run, so they
@@ -548,7 +548,7 @@ public sealed partial class Menus : MonoBehaviour
         var n = _seats.Length;
         // With a span of 1600 and a gap of 24, each of the four seats is (1600 - 112 - 72) / 4 =
         // 354 wide, clamped to 240..420. The row is then centred.
-        _seatWidth = Mathf.Clamp((span - 112 - SeatGap * (n - 1)) / n, 240, 420);
+        _seatWidth = Mathf.Clamp((span - 112 - SeatGap * (n - 1)) / n, 240, SeatWidthMax);
         var row = _seatWidth * n + SeatGap * (n - 1);
         _lobbySeats.style.left = (width - row) * 0.5f;
         for (var i = 0; i < n; i++)
@@ -594,7 +594,7 @@ public sealed partial class Menus : MonoBehaviour
         // A press inside the window leaves and returns to the multiplayer view. Any other press
         // arms the window for three seconds.
         if (Time.unscaledTime < _leaveArmedUntil) { _loop.LeaveGame(); _sub = View.Multi; }
-        else _leaveArmedUntil = Time.unscaledTime + 3f;
+        else _leaveArmedUntil = Time.unscaledTime + ConfirmSeconds;
     }
 
     private void RefreshLobby(Page page)
