@@ -166,7 +166,7 @@ public sealed partial class Menus : MonoBehaviour
         c = char.ToUpperInvariant(c);
         // No vowel: six random letters must never be able to spell something
         // rude, and matches made over voice chat are still made aloud.
-        return "BCDFGHJKLMNPQRSTVWXZ".IndexOf(c) < 0 ? '\0' : c;
+        return RoomCode.Alphabet.IndexOf(c) < 0 ? '\0' : c;
     }
     /// <summary>
     /// ASCII letters, digits and '.', ':' and '-' only. That is enough for a host name or an
@@ -184,7 +184,7 @@ public sealed partial class Menus : MonoBehaviour
         VisualElement col = Box(panel, "menu-col net-col");
 
         _pseudo = new Field { Max = 16, Placeholder = "Joueur", Filter = PseudoChar, Changed = () => _loop.SetPseudo(_pseudo.Text) };
-        _code = new Field { Max = 6, Placeholder = "6 lettres", Filter = CodeChar, Enter = Join };
+        _code = new Field { Max = RoomCode.Length, Placeholder = "6 lettres", Filter = CodeChar, Enter = Join };
         _relay = new Field { Max = 64, Placeholder = "aucun", Filter = RelayChar, Changed = () => _loop.SetRelay(_relay.Text) };
         // These focus indices follow the order items are added below: 0 pseudo, 1 host, 2 code, 3
         // join, 4 relay, 5 back. Reordering the fields means updating them.
@@ -227,7 +227,7 @@ public sealed partial class Menus : MonoBehaviour
     {
         // A press after the three seconds have run out only re-arms the button; it does not leave.
         if (Time.unscaledTime < _netLeaveArmedUntil) _loop.LeaveNetRun();
-        else _netLeaveArmedUntil = Time.unscaledTime + 3f;
+        else _netLeaveArmedUntil = Time.unscaledTime + ConfirmSeconds;
     }
 
     /// <summary>
@@ -442,7 +442,7 @@ public sealed partial class Menus : MonoBehaviour
         float w = Mathf.Min(PatchWidthMax, width - 96f);
         _patchBody.style.left = (width - w) * 0.5f;
         _patchBody.style.width = w;
-        _patchList.style.width = width < HomeCompactBelow ? PatchListCompact : 420f;
+        _patchList.style.width = width < HomeCompactBelow ? PatchListCompact : PatchListWidth;
     }
 
     private void ShowPatch(Page page)
@@ -576,7 +576,7 @@ public sealed partial class Menus : MonoBehaviour
         if (open == "arbre") _sub = View.Tree;
         else if (open == "options") _sub = View.Options;
         else if (open == "inventaire") _sub = View.Inventory;
-        else if (open == "guide") { _sub = View.Library; _libFamily = 6; }
+        else if (open == "guide") { _sub = View.Library; _libFamily = LibGuide; }
     }
 
     private void OnDestroy()

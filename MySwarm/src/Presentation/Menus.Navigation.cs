@@ -24,7 +24,7 @@ namespace MySwarm.Presentation
             page.Root.Add(_lines);
 
             // Each tag's branch index in `userData` is how `RefreshTree` finds and places it.
-            for (int branch = 0; branch < 3; branch++)                                                      // The three branch tags.
+            for (int branch = 0; branch < SkillTree.BranchCount; branch++)                                                      // The three branch tags.
             {
                 Plate tag = Panel(page.Root, "branch-tag");
                 tag.userData = branch;
@@ -68,13 +68,13 @@ namespace MySwarm.Presentation
             _detailState = Text(detailMain, "detail-state", "");
 
             _preview = Panel(_detail, "preview");
-            _preview.style.width = 600;
+            _preview.style.width = TreeLayout.PreviewWidth;
             VisualElement previewHead = Box(_preview, "preview-head");
             _previewTitle = Text(previewHead, "preview-title bold-i", "");
             _previewNow = Text(previewHead, "preview-column semi-i", "ACTUEL");
             _previewNext = Text(previewHead, "preview-column preview-column--next semi-i", "SUIVANT");
             _previewText = Text(_preview, "preview-text regular", "");
-            _previewLines = new PreviewLine[4];
+            _previewLines = new PreviewLine[TreePreview.MaxLines];
             for (int line = 0; line < _previewLines.Length; line++)
             {
                 PreviewLine view = new PreviewLine();
@@ -515,8 +515,8 @@ namespace MySwarm.Presentation
                 if (i == page.Focus && page.Shown)                                                          // The focused item's bound reaches a little further.
                 {
                     // The grown margin is on the left and bottom only, 14 units each.
-                    bound.xMin -= 14;
-                    bound.yMax += 14;
+                    bound.xMin -= FocusShift;
+                    bound.yMax += FocusShift;
                 }
 
                 if (bound.Contains(mouse))
@@ -790,7 +790,7 @@ namespace MySwarm.Presentation
                 return;
             }
 
-            _abandonArmedUntil = Time.unscaledTime + 3f;
+            _abandonArmedUntil = Time.unscaledTime + ConfirmSeconds;
         }
 
         void FillSummary()
@@ -821,7 +821,7 @@ namespace MySwarm.Presentation
             _sumRecord.EnableInClassList("hidden", !r.NewBestWave);
             int done = 0;
             // Only the three low bits are counted as missions.
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < Missions.Count; i++)
             {
                 if ((r.MissionsDone & (1 << i)) != 0)
                 {
@@ -981,7 +981,7 @@ namespace MySwarm.Presentation
             }
             else
             {
-                _resetArmedUntil = Time.unscaledTime + 3f;
+                _resetArmedUntil = Time.unscaledTime + ConfirmSeconds;
             }
         }
 
@@ -991,7 +991,7 @@ namespace MySwarm.Presentation
             // This is the panel width at a 1080-high reference. At 2560×1080 it is 2560; at
             // 1280×1024 it is 1350. The layout is placed again only when this moves by more than
             // half a unit.
-            float width = Screen.width * 1080f / Screen.height;
+            float width = Screen.width * CardPanelLayout.RefHeight / Screen.height;
             if (Mathf.Abs(width - _treeWidth) > 0.5f)                                                       // Centred on whatever width the panel really has.
             {
                 _treeWidth = width;
@@ -1006,15 +1006,15 @@ namespace MySwarm.Presentation
                     // page given an int `userData` would be moved as a tag.
                     if (child.userData is int branch)
                     {
-                        Place(child, new Rect(TreeLayout.BranchLeft(branch, width), 178, 410, 40));
+                        Place(child, new Rect(TreeLayout.BranchLeft(branch, width), TreeLayout.HeaderTop, TreeLayout.BranchWidth, 40));
                     }
                 }
 
                 // The 1310-wide detail card is centred: at width 1920, left = 305. The shards box
                 // is right-aligned to the card's right edge.
-                float left = (width - 1310f) * 0.5f;
-                Place(_detail, new Rect(left, 752, 1310, 204));
-                Place(_shards, new Rect(left + 1310 - PatchListCompact, 84, PatchListCompact, 60));
+                float left = (width - TreeLayout.TotalWidth) * 0.5f;
+                Place(_detail, new Rect(left, TreeLayout.DetailTop, TreeLayout.TotalWidth, TreeLayout.DetailHeight));
+                Place(_shards, new Rect(left + TreeLayout.TotalWidth - PatchListCompact, 84, PatchListCompact, 60));
                 _lines.Set(width, pr.Ranks);
             }
 
