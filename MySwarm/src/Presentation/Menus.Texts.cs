@@ -93,7 +93,7 @@ namespace MySwarm.Presentation
             // Eight heroes. The same index reads HeroKits.All and HeroGuide.All, and the per-hero
             // arrays below (colors, faces, short names, card lifts, worlds) all hold eight entries
             // in that order.
-            for (int k = 0; k < 8; k++)
+            for (int k = 0; k < HeroKits.Count; k++)
             {
                 HeroInfo info = HeroKits.All[k];
                 // Name, its upper-case form and the upper-case role go in one string, because only
@@ -123,7 +123,7 @@ namespace MySwarm.Presentation
             foreach (string name in HeroShortNames)
                 yield return name.ToUpperInvariant();
             // Only the first three branch names are read.
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < SkillTree.BranchCount; i++)
                 yield return SkillTree.BranchNames[i].ToUpperInvariant();
             for (int i = 0; i < SkillTree.All.Length; i++)
             {
@@ -157,7 +157,7 @@ namespace MySwarm.Presentation
         static IEnumerable<string> PreviewTexts()
         {
             // Everything the preview can print, for every node and every rank.
-            CardLine[] lines = new CardLine[4];
+            CardLine[] lines = new CardLine[TreePreview.MaxLines];
             // Every other node stays at rank 0 while one node is walked. After the walk its entry
             // goes back to 0 so it does not leak into the next node's lines.
             int[] ranks = new int[SkillTree.All.Length];
@@ -184,7 +184,7 @@ namespace MySwarm.Presentation
         float _heroNameRoom = 860f;
         readonly float[] _heroStatShown = new float[3];
         readonly float[] _heroStatTarget = new float[3];
-        readonly float[] _heroCardLift = new float[8];
+        readonly float[] _heroCardLift = new float[HeroKits.Count];
         int _heroShown = -1;
         float _homeOpenAt = -10f;
         float _homeWidth = -1f;
@@ -210,7 +210,7 @@ namespace MySwarm.Presentation
         float _libScrollShown = -1f;
         float _libMaxShown = -1f;
         readonly List<int> _libGuideCards = new List<int>();
-        readonly World[] _libWorlds = new World[8];
+        readonly World[] _libWorlds = new World[HeroKits.Count];
         // The sidebar text is plain data per card, so hovering back and forth
         // does not rebuild the strings.
         readonly CardLine[][] _libLineCache = new CardLine[Cards.All.Length][];
@@ -529,7 +529,7 @@ namespace MySwarm.Presentation
                 // Each node's buffer is created the first time it is needed and then reused on
                 // every later pass.
                 if (_previewCache[node] == null)
-                    _previewCache[node] = new CardLine[4];
+                    _previewCache[node] = new CardLine[TreePreview.MaxLines];
                 // Lines are built from the live ranks at the moment the node is first hovered in a
                 // pass. Later hovers in the same pass reuse that result.
                 _previewCount[node] = TreePreview.Lines(p.Ranks, node, _previewCache[node]);

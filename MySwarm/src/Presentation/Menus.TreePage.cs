@@ -93,7 +93,7 @@ namespace MySwarm.Presentation
                         // An edge between offset nodes leaves its parent
                         // shifted a quarter node width toward the child.
                         if (Mathf.Abs(from.x - to.x) > 1f)
-                            from.x += Mathf.Sign(to.x - from.x) * 196f * 0.25f;
+                            from.x += Mathf.Sign(to.x - from.x) * TreeLayout.NodeWidth * 0.25f;
 
                         // Each edge is an elbow: down to the midpoint height, across to the
                         // child's centre, then down into its top.
