@@ -25,7 +25,7 @@ namespace MySwarm.App
             var cameraObject = new GameObject("Camera") { tag = "MainCamera" };
             var camera = cameraObject.AddComponent<Camera>();
             // A narrow 30° field of view.
-            camera.fieldOfView = 30f;
+            camera.fieldOfView = CameraRig.FieldOfView;
             camera.nearClipPlane = 1f;
             camera.farClipPlane = 200f;
             camera.clearFlags = CameraClearFlags.SolidColor;

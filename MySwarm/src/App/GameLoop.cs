@@ -820,7 +820,7 @@ namespace MySwarm.App
 
             InputFrame frame = new();
             // A scripted pick fires once, 2 seconds after the offer shows, then is spent.
-            if (Launch != null && Launch.Pick > 0 && Time.unscaledTime - _offerShownAt >= 2f)
+            if (Launch != null && Launch.Pick > 0 && Time.unscaledTime - _offerShownAt >= LaunchOptions.PickAfter)
             { frame.Pick = (byte)Launch.Pick; Launch.Pick = 0; Launch.PickedAt = Time.unscaledTime; }
             else if (_input.RerollPressed) frame.Reroll = true;
             else if (_input.PickPressed > 0) frame.Pick = (byte)_input.PickPressed;

@@ -104,7 +104,7 @@ namespace MySwarm.App
             // Kept so Sample can read the held state for MapHeld, while the same key latches a
             // reroll.
             _tab = Button("Relance", BitReroll, "<Keyboard>/tab");
-            Button("Stats", BitStats, "<Keyboard>/c");
+            Button("Stats", BitStats, KeyMap.StatsKey);
             Button("Menu haut", BitUp, "<Keyboard>/upArrow");
             Button("Menu bas", BitDown, "<Keyboard>/downArrow");
             Button("Menu gauche", BitLeft, "<Keyboard>/leftArrow");
