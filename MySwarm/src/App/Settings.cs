@@ -48,7 +48,7 @@ namespace MySwarm.App
         public void ApplyComfort()
         {
             Palette.Mode = O.Palette;
-            Comfort.Flash = O.Flashes ? 1f : 0.3f;
+            Comfort.Flash = O.Flashes ? 1f : Comfort.SoftFlash;
             Comfort.DamageNumbers = O.DamageNumbers;
         }
 
@@ -177,17 +177,17 @@ namespace MySwarm.App
         /// <summary>
         /// Volume, effects and music clamp at 0 and 10 rather than wrapping.
         /// </summary>
-        public void StepVolume(int dir) { O.Volume = Mathf.Clamp(O.Volume + dir, 0, 10); ApplyVolume(); }
-        public void StepEffects(int dir) { O.Effects = Mathf.Clamp(O.Effects + dir, 0, 10); ApplyVolume(); }
-        public void StepMusic(int dir) { O.Music = Mathf.Clamp(O.Music + dir, 0, 10); ApplyVolume(); }
+        public void StepVolume(int dir) { O.Volume = Mathf.Clamp(O.Volume + dir, 0, Options.VolumeSteps); ApplyVolume(); }
+        public void StepEffects(int dir) { O.Effects = Mathf.Clamp(O.Effects + dir, 0, Options.VolumeSteps); ApplyVolume(); }
+        public void StepMusic(int dir) { O.Music = Mathf.Clamp(O.Music + dir, 0, Options.VolumeSteps); ApplyVolume(); }
         /// <summary>
         /// Shake has no apply step; only the option changes.
         /// </summary>
         public void ToggleShake() => O.Shake = !O.Shake;
         public void ToggleFlashes() { O.Flashes = !O.Flashes; ApplyComfort(); }
         public void ToggleDamageNumbers() { O.DamageNumbers = !O.DamageNumbers; ApplyComfort(); }
-        public void StepPalette(int dir) { O.Palette = Wrap(O.Palette + dir, 2); ApplyComfort(); }
-        public void StepQuality(int dir) { O.Quality = Wrap(O.Quality + dir, 2); ApplyQuality(); }
+        public void StepPalette(int dir) { O.Palette = Wrap(O.Palette + dir, Options.PaletteCount); ApplyComfort(); }
+        public void StepQuality(int dir) { O.Quality = Wrap(O.Quality + dir, Options.QualityCount); ApplyQuality(); }
 
         /// <summary>
         /// Handles negative i: Wrap(-1, 3) is 2. count must be positive.
