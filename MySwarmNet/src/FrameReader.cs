@@ -77,7 +77,7 @@ namespace MySwarm.Net
 
             // Doubles, but never beyond MaxLength + 2 = 32770, the largest whole frame: 1024 with
             // a 1500-byte frame grows to 2048.
-            byte[] grown = new byte[Math.Min(Math.Max(frameSize, buffer.Length * 2), RelayFrame.MaxLength + 2)];
+            byte[] grown = new byte[Math.Min(Math.Max(frameSize, buffer.Length * 2), RelayFrame.MaxLength + RelayFrame.HeaderSize)];
             Buffer.BlockCopy(buffer, 0, grown, 0, end);
             buffer = grown;
         }

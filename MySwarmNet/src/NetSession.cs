@@ -194,7 +194,7 @@ namespace MySwarm.Net
         /// Only 0..7 map to a hero kind; anything else becomes the default.
         /// </summary>
         static HeroKind KindOf(int value)
-            => value >= 0 && value < 8 ? (HeroKind)value : default(HeroKind);
+            => value >= 0 && value < HeroKits.Count ? (HeroKind)value : default(HeroKind);
 
         /// <summary>La <see cref="SimConfig"/> d'une partie — construite
         /// <b>de la même façon par l'hôte et par l'invité</b>. L'emplacement
@@ -663,14 +663,14 @@ namespace MySwarm.Net
             if (Stalled)
             {
                 // While running, a stalled guest waits until two steps are buffered.
-                if (held < 2 && Phase == SessionPhase.Running) return;
+                if (held < Reserve && Phase == SessionPhase.Running) return;
                 Stalled = false;
             }
             if (held == 0) { Stalled = true; return; }
 
             // Catch-up rate depends only on how many steps are held. Above 30, all but two are
             // applied (40 held gives 38). From 7 to 30, two are applied. Otherwise one.
-            int n = held > 30 ? held - 2 : held > 6 ? 2 : 1;
+            int n = held > 30 ? held - Reserve : held > 6 ? 2 : 1;
             for (int i = 0; i < n && _steps.Count > 0; i++) Apply(_steps.Dequeue());
         }
 

@@ -132,7 +132,7 @@ namespace MySwarm.Net
                 if (rooms.Count >= Limits.MaxRooms) return RelayError.ServerBusy;
                 // MaxGuests is clamped to 1..3, so 0 becomes 1 and 200 becomes 3. The host always
                 // holds peer 0.
-                var room = new Room { Code = code, Host = host, MaxGuests = Math.Max(1, Math.Min(3, maxGuests)) };
+                var room = new Room { Code = code, Host = host, MaxGuests = Math.Max(1, Math.Min(RelayFrame.MaxGuests, maxGuests)) };
                 rooms.Add(code, room);
                 host.Room = room;
                 host.Peer = 0;
@@ -168,7 +168,7 @@ namespace MySwarm.Net
         {
             // Any peer outside 1..3 yields null, so a guest number taken from a host payload byte
             // can never index past the seats.
-            lock (gate) return peer >= 1 && peer <= 3 ? room.Guests[peer] : null;
+            lock (gate) return peer >= 1 && peer <= RelayFrame.MaxGuests ? room.Guests[peer] : null;
         }
 
         internal Connection[] Guests(Room room)
@@ -176,8 +176,8 @@ namespace MySwarm.Net
             lock (gate)
             {
                 // Returns a copy, so callers can send to each guest without holding the lock.
-                var list = new List<Connection>(3);
-                for (int i = 1; i <= 3; i++) if (room.Guests[i] != null) list.Add(room.Guests[i]);
+                var list = new List<Connection>(RelayFrame.MaxGuests);
+                for (int i = 1; i <= RelayFrame.MaxGuests; i++) if (room.Guests[i] != null) list.Add(room.Guests[i]);
                 return list.ToArray();
             }
         }
@@ -211,7 +211,7 @@ namespace MySwarm.Net
                 {
                     rooms.Remove(room.Code);
                     var remaining = new List<Connection>();
-                    for (int i = 1; i <= 3; i++)
+                    for (int i = 1; i <= RelayFrame.MaxGuests; i++)
                     {
                         if (room.Guests[i] != null) remaining.Add(room.Guests[i]);
                         room.Guests[i] = null;
