@@ -23,10 +23,10 @@ namespace MySwarm.Net
             this.socket = socket;
             this.code = code;
             // Reply: "MSWR", six code bytes, then the TCP port low byte first, 12 bytes in all.
-            answer = new byte[Reply.Length + 6 + 2];
+            answer = new byte[Reply.Length + RoomCode.Length + 2];
             Encoding.ASCII.GetBytes(Reply, 0, Reply.Length, answer, 0);
             // Takes exactly six characters of the code; a shorter code throws.
-            Encoding.ASCII.GetBytes(code, 0, 6, answer, Reply.Length);
+            Encoding.ASCII.GetBytes(code, 0, RoomCode.Length, answer, Reply.Length);
             // Same byte order as the decoding in Find.
             answer[answer.Length - 2] = (byte)tcpPort;
             answer[answer.Length - 1] = (byte)(tcpPort >> 8);
@@ -72,7 +72,7 @@ namespace MySwarm.Net
 
                 // Only an exact 10-byte query for this room's code gets a reply; other rooms stay
                 // silent.
-                if (count != Query.Length + 6 || Encoding.ASCII.GetString(query, 0, count) != Query + code) continue;
+                if (count != Query.Length + RoomCode.Length || Encoding.ASCII.GetString(query, 0, count) != Query + code) continue;
 
                 try { socket.SendTo(answer, from); }
                 catch (SocketException) { }

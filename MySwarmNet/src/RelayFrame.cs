@@ -59,16 +59,16 @@ namespace MySwarm.Net
 
         public static byte[] Host(string code, int maxGuests)
         {
-            byte[] frame = Build(FrameType.Host, 6 + 1);
+            byte[] frame = Build(FrameType.Host, RoomCode.Length + 1);
             WriteCode(code, frame, HeaderSize + 1);
             // maxGuests is truncated to one byte.
-            frame[HeaderSize + 1 + 6] = (byte)maxGuests;
+            frame[HeaderSize + 1 + RoomCode.Length] = (byte)maxGuests;
             return frame;
         }
 
         public static byte[] Join(string code)
         {
-            byte[] frame = Build(FrameType.Join, 6);
+            byte[] frame = Build(FrameType.Join, RoomCode.Length);
             WriteCode(code, frame, HeaderSize + 1);
             return frame;
         }
@@ -122,7 +122,7 @@ namespace MySwarm.Net
 
         public static string ReadCode(byte[] buffer, int offset)
         {
-            char[] chars = new char[6];
+            char[] chars = new char[RoomCode.Length];
             // One character per byte; an invalid code yields null.
             for (int i = 0; i < chars.Length; i++) chars[i] = (char)buffer[offset + i];
 
@@ -134,7 +134,7 @@ namespace MySwarm.Net
         {
             if (!RoomCode.IsValid(code)) throw new ArgumentException("Code de salon invalide", "code");
             // Each character is cast to a byte, after the code has been validated.
-            for (int i = 0; i < 6; i++) buffer[offset + i] = (byte)code[i];
+            for (int i = 0; i < RoomCode.Length; i++) buffer[offset + i] = (byte)code[i];
         }
 
         public static CloseReason ToCloseReason(RelayError error)
