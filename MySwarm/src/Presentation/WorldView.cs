@@ -134,8 +134,8 @@ namespace MySwarm.Presentation
         /// <summary>
         /// One entry per zone, so ZoneCount must stay at or below 128.
         /// </summary>
-        readonly int[] _zoneOrder = new int[128];
-        readonly float[] _zoneOpacity = new float[128];
+        readonly int[] _zoneOrder = new int[World.MaxZones];
+        readonly float[] _zoneOpacity = new float[World.MaxZones];
         MaterialPropertyBlock _decoyProps;
         /// <summary>
         /// The seed is fixed, so effect randomness starts from the same state each time the view is
@@ -171,7 +171,7 @@ namespace MySwarm.Presentation
         /// <summary>
         /// One link per crystal; DrawCrystals visits at most three.
         /// </summary>
-        readonly Matrix4x4[] _linkBatch = new Matrix4x4[3];
+        readonly Matrix4x4[] _linkBatch = new Matrix4x4[World.CrystalCount];
         const float MarkHeight = 0.025f;
         const float HazardHeight = 0.045f;
         // Each shield plate spans 40 degrees.
@@ -238,7 +238,7 @@ namespace MySwarm.Presentation
         readonly float[] _beamWidth = new float[MaxBeams];
         readonly Vector4[] _grenade = new Vector4[MaxGrenades];
         readonly float[] _grenadeAge = new float[MaxGrenades];
-        readonly Shape[] _preview = new Shape[12];
+        readonly Shape[] _preview = new Shape[World.MaxPreviewShapes];
 
         // Per-hero state, read through the focused hero.
         float TrailDebt { get => _trailDebts[_cur]; set => _trailDebts[_cur] = value; }
@@ -297,8 +297,8 @@ namespace MySwarm.Presentation
                         if (e.Aux.X > 0.5f)
                         {
                             var shape = Shape.Circle(e.Pos, e.Value);
-                            AddFlash(in shape, 0.28f, false, 20);
-                            Burst(e.Pos, e.Value * 0.9f, 14, 0.5f, ShotHeight, ThornPulse, 20);
+                            AddFlash(in shape, 0.28f, false, FxDrawer.TintThorn);
+                            Burst(e.Pos, e.Value * 0.9f, 14, 0.5f, ShotHeight, ThornPulse, FxDrawer.TintThorn);
                         }
                         break;
                     }
@@ -342,11 +342,11 @@ namespace MySwarm.Presentation
                         var shape = Shape.Circle(e.Pos, e.Value);
                         AddFlash(in shape, 0.26f, false, TintFire);
                         Burst(e.Pos, e.Value * ShotHeight, 12, 0.5f, 1f, 0.22f, TintFire);
-                        AddSpark(GroundMath.ToWorld(e.Pos, 0.7f), 2.4f, 0.16f, 3);
+                        AddSpark(GroundMath.ToWorld(e.Pos, 0.7f), 2.4f, 0.16f, TintShock);
                         break;
                     }
                 default:
-                    Burst(e.Pos, 0.7f, 8, ShotHeight, 0.55f, 0.2f, 3);
+                    Burst(e.Pos, 0.7f, 8, ShotHeight, 0.55f, 0.2f, TintShock);
                     AddSpark(GroundMath.ToWorld(e.Pos, ShotHeight), 1.3f, 0.12f, TintFrost);
                     break;
             }
@@ -385,7 +385,7 @@ namespace MySwarm.Presentation
             _arcNext = (_arcNext + 1) % MaxArcs;
             _arc[i] = new Vector4(from.X, from.Y, to.X, to.Y);
             _arcAge[i] = 0f;
-            AddSpark(GroundMath.ToWorld(to, ShotHeight), 0.7f, 0.10f, 3);
+            AddSpark(GroundMath.ToWorld(to, ShotHeight), 0.7f, 0.10f, TintShock);
         }
 
         /// <summary>
@@ -602,7 +602,7 @@ namespace MySwarm.Presentation
             if (w.WeaponLevel(Weapons.Lames) == 0) return;
             // Rewinds from this tick's blade angle by the part of a tick not yet shown. Alpha 1
             // shows the current angle and alpha 0 the previous one.
-            float angle = w.BladeAngle - (1f - alpha) * 3.4906585f * (1f / 60f) * w.WeaponRate * w.BladeSpin;
+            float angle = w.BladeAngle - (1f - alpha) * Arsenal.BladeTurnRate * (1f / 60f) * w.WeaponRate * w.BladeSpin;
 
             // The crown replaces the blades entirely. It returns before the blade echoes and
             // shadows are drawn.
@@ -635,7 +635,7 @@ namespace MySwarm.Presentation
             int count = w.BladeCountNow;
             float radius = w.BladeRadiusNow * PlayerVisual;
             // The angular gap between echoes: 1.2 ticks' worth of spin at WeaponRate.
-            float dt = 3.4906585f / 60f * w.WeaponRate * 1.2f;
+            float dt = Arsenal.BladeTurnRate / 60f * w.WeaponRate * 1.2f;
             // Trailing echoes behind each blade.
             for (int j = 0; j < count; j++)
                 for (int trail = 2; trail >= 0; trail--)
@@ -659,7 +659,7 @@ namespace MySwarm.Presentation
             if (inter <= 0f) return;
             // 1 right after a Thorns shot, falling to 0 over ThornPulse seconds.
             float pulse = Mathf.Clamp01(1f - ThornAge / ThornPulse);
-            _fx.MotifNow(EffectMotif.Ward, GroundMath.ToWorld(hero, 0.06f), inter, 0f, 20,
+            _fx.MotifNow(EffectMotif.Ward, GroundMath.ToWorld(hero, 0.06f), inter, 0f, FxDrawer.TintThorn,
                 0.3f, pulse);
             // Ageing stops once past ThornPulse, so the value stays bounded.
             if (ThornAge < ThornPulse) ThornAge += dt;
@@ -797,7 +797,7 @@ namespace MySwarm.Presentation
 
                 if (emit)
                 {
-                    _fx.AddSmoke(at - dir * bodyLength, Vector3.up * 0.6f, 0.38f, 0.45f, 9);
+                    _fx.AddSmoke(at - dir * bodyLength, Vector3.up * 0.6f, 0.38f, 0.45f, FxDrawer.TintSmoke);
                     _fx.AddStreak(at - dir * bodyLength, -dir * 3f + Vector3.up, 0.16f, 0.2f,
                         TintFire, 5f, 0f);
                 }
@@ -813,7 +813,7 @@ namespace MySwarm.Presentation
             float radius = w.DiscRadiusNow * PlayerVisual;
             if (radius <= 0f) return;
             int live = 0;
-            for (int i = 0; i < 2; i++)
+            for (int i = 0; i < World.MaxDiscs; i++)
             {
                 if (!w.DiscActive[i]) continue;
                 live++;
@@ -837,7 +837,7 @@ namespace MySwarm.Presentation
             }
             // With no active disc there are no shadows to push.
             if (live == 0) return;
-            for (int i = 0; i < 2; i++)
+            for (int i = 0; i < World.MaxDiscs; i++)
             {
                 if (!w.DiscActive[i]) continue;
                 PushShadow(MathUtil.Lerp(w.DiscPrevX[i], w.DiscX[i], alpha),
@@ -925,7 +925,7 @@ namespace MySwarm.Presentation
 
         void DrawArsenalHitboxes(World w, Vec2 hero, float alpha)
         {
-            float angle = w.BladeAngle - (1f - alpha) * 3.4906585f * (1f / 60f) * w.WeaponRate;
+            float angle = w.BladeAngle - (1f - alpha) * Arsenal.BladeTurnRate * (1f / 60f) * w.WeaponRate;
             for (int i = 0; i < w.BladeCountNow; i++)
             {
                 Vec2 p = w.BladePos(i, hero, angle);
@@ -933,8 +933,8 @@ namespace MySwarm.Presentation
             }
             for (int i = 0; i < w.MissileCount; i++)
                 PushDisc(MathUtil.Lerp(w.MissilePrevX[i], w.MissileX[i], alpha),
-                    MathUtil.Lerp(w.MissilePrevY[i], w.MissileY[i], alpha), ThornPulse);
-            for (int i = 0; i < 2; i++)
+                    MathUtil.Lerp(w.MissilePrevY[i], w.MissileY[i], alpha), Arsenal.MissileRadius);
+            for (int i = 0; i < World.MaxDiscs; i++)
                 if (w.DiscActive[i])
                     PushDisc(MathUtil.Lerp(w.DiscPrevX[i], w.DiscX[i], alpha),
                         MathUtil.Lerp(w.DiscPrevY[i], w.DiscY[i], alpha), w.DiscRadiusNow);
@@ -948,8 +948,8 @@ namespace MySwarm.Presentation
             switch (hymn)
             {
                 case Harmo.HymnWar: return TintFire;
-                case Harmo.HymnGuard: return 11;
-                case Harmo.HymnWind: return 12;
+                case Harmo.HymnGuard: return FxDrawer.TintSteel;
+                case Harmo.HymnWind: return FxDrawer.TintWind;
                 default: return TintSong;
             }
         }
@@ -1084,9 +1084,9 @@ namespace MySwarm.Presentation
                     _fx.AddGlint(GroundMath.ToWorld(e.Pos, 2.1f), 0.9f, 0.2f, TintGold);
                     return true;
                 case HeroAct.Resonance:
-                    _fx.AddSmoke(GroundMath.ToWorld(e.Pos, 1.8f), Vector3.up * 0.6f, 0.45f, 0.35f, 9);
+                    _fx.AddSmoke(GroundMath.ToWorld(e.Pos, 1.8f), Vector3.up * 0.6f, 0.45f, 0.35f, FxDrawer.TintSmoke);
                     _fx.AddBit(FxSprite.Note, GroundMath.ToWorld(e.Pos, 2.1f), new Vector3(0.6f, 1.5f, 0f),
-                        0.45f, 0.5f, 9, 5f, 1f, 9f);
+                        0.45f, 0.5f, FxDrawer.TintSmoke, 5f, 1f, 9f);
                     return true;
                 case HeroAct.LeashSnap:
                     {
@@ -1097,7 +1097,7 @@ namespace MySwarm.Presentation
                         bool flip = _slashFlip[_cur] = !_slashFlip[_cur];
                         var lash = new Vector3(Mathf.Cos(_time * 7f), 0f, Mathf.Sin(_time * 7f));
                         _fx.AddSlash(p, lash, e.Value, 1.4f, 0.2f, TintThread, flip);
-                        _fx.AddSlash(p, -lash, e.Value * 0.8f, 1.2f, 0.18f, 11, !flip);
+                        _fx.AddSlash(p, -lash, e.Value * 0.8f, 1.2f, 0.18f, FxDrawer.TintSteel, !flip);
                         return true;
                     }
                 case HeroAct.Snare:
@@ -1123,8 +1123,8 @@ namespace MySwarm.Presentation
                         Vector3 lureAt = GroundMath.ToWorld(e.Aux, 0.9f);
                         _fx.AddGlint(heroAt, 2f, 0.3f, TintThread);
                         _fx.AddGlint(lureAt, 2.2f, 0.3f, TintThread);
-                        _fx.AddRing(GroundMath.ToWorld(e.Pos, 0.07f), e.Value * 2f, 0.35f, 11, true);
-                        _fx.AddRing(GroundMath.ToWorld(e.Aux, 0.07f), e.Value * 2f, 0.35f, 11, true);
+                        _fx.AddRing(GroundMath.ToWorld(e.Pos, 0.07f), e.Value * 2f, 0.35f, FxDrawer.TintSteel, true);
+                        _fx.AddRing(GroundMath.ToWorld(e.Aux, 0.07f), e.Value * 2f, 0.35f, FxDrawer.TintSteel, true);
                         _shake = Mathf.Max(_shake, 0.06f);
                         _hero.OnCast();
                         return true;
@@ -1157,8 +1157,8 @@ namespace MySwarm.Presentation
                     }
                     return true;
                 case HeroAct.LoopTurn:
-                    _fx.AddImpact(p, 1.2f, 0.15f, 7);
-                    _fx.Spray(p, 5, 5f, ThornPulse, 0.3f, 10, 0.4f);
+                    _fx.AddImpact(p, 1.2f, 0.15f, FxDrawer.TintWhite);
+                    _fx.Spray(p, 5, 5f, ThornPulse, 0.3f, FxDrawer.TintDust, 0.4f);
                     return true;
             }
             // Actions no case handles report false.
@@ -1227,7 +1227,7 @@ namespace MySwarm.Presentation
                         float beat = w.Tick % 45f / 45f;
                         // beat runs from 0 to 1 over every 45 ticks. Its cube keeps the aura near
                         // 0.3 for most of the beat and lifts it to 1 at the end.
-                        if (p.Hymn != 0)
+                        if (p.Hymn != Harmo.HymnNone)
                             _fx.MotifNow(EffectMotif.Hearth, feet, w.AuraRadiusNow, 0f,
                                 HymnTint(p.Hymn), 0.1f, 0.3f + 0.7f * beat * beat * beat);
                         _fx.MotifNow(EffectMotif.OnBeat, feet + Vector3.up * 0.01f, 2.6f, 0f,
@@ -1340,7 +1340,7 @@ namespace MySwarm.Presentation
             Vector3 muzzle = _hero.Muzzle.sqrMagnitude > 1e-4f ? _hero.Muzzle : shown + Vector3.up * 1.4f;
             Vector3 chest = puppet.Chest != null ? puppet.Chest.position : shown + Vector3.up * 0.9f;
 
-            int boost = w.UltActive ? 11 : TintThread;
+            int boost = w.UltActive ? FxDrawer.TintSteel : TintThread;
             _fx.BeamNow(muzzle, chest, w.ThreadWidthNow * 0.5f, 0.2f, boost, 0.3f);
             if (puppet.Head != null)
                 _fx.BeamNow(muzzle, puppet.Head.position + Vector3.up * 0.35f, EnemyStrikeHeight, 0.5f,
@@ -1403,7 +1403,7 @@ namespace MySwarm.Presentation
             }
             else
             {
-                _fx.Explosion(GroundMath.ToWorld(e.Pos, 0.6f), e.Aux.X, 7, 0.6f);
+                _fx.Explosion(GroundMath.ToWorld(e.Pos, 0.6f), e.Aux.X, FxDrawer.TintWhite, 0.6f);
                 _shake = Mathf.Max(_shake, 0.12f);
             }
         }
@@ -1551,10 +1551,10 @@ namespace MySwarm.Presentation
 
         static int HeroTint(HeroKind kind) => kind switch
         {
-            HeroKind.Frost => 11,
+            HeroKind.Frost => FxDrawer.TintSteel,
             HeroKind.Cinder => TintGold,
-            HeroKind.Storm => 13,
-            HeroKind.Bulwark => 12,
+            HeroKind.Storm => FxDrawer.TintSpirit,
+            HeroKind.Bulwark => FxDrawer.TintWind,
             HeroKind.Champion => TintInk,
             HeroKind.Violin => TintSong,
             HeroKind.Archer => TintThread,
@@ -1585,7 +1585,7 @@ namespace MySwarm.Presentation
                         bool flip = _slashFlip[_cur] = !_slashFlip[_cur];
                         _fx.AddSlash(at, dir, e.Value, 1.3344641f, 0.24f, tint, flip);
                         _fx.AddSlash(at + Vector3.up * EnemyStrikeHeight, dir, e.Value * 0.72f,
-                            1.134464f, 0.2f, 7, flip);
+                            1.134464f, 0.2f, FxDrawer.TintWhite, flip);
                         // Three streaks along the sweep's leading edge.
                         Vector3 edge = new Vector3(-dir.z, 0f, dir.x) * (flip ? -1f : 1f);
                         for (int k = 0; k < 3; k++)
@@ -1601,7 +1601,7 @@ namespace MySwarm.Presentation
                 case HeroAct.CrossCut:
                     // Reads the current flip without toggling it, unlike SliceArc.
                     _fx.AddSlash(at, dir, e.Value, Mathf.PI, 0.32f, tint, _slashFlip[_cur]);
-                    _fx.AddSlash(at + Vector3.up * EnemyStrikeHeight, dir, e.Value * 0.7f, Mathf.PI, 0.26f, 7, _slashFlip[_cur]);
+                    _fx.AddSlash(at + Vector3.up * EnemyStrikeHeight, dir, e.Value * 0.7f, Mathf.PI, 0.26f, FxDrawer.TintWhite, _slashFlip[_cur]);
                     _fx.AddRing(ground, e.Value * 2.1f, 0.32f, tint, true);
                     _fx.AddImpact(at, e.Value * 0.7f, 0.18f, tint);
                     _shake = Mathf.Max(_shake, 0.08f);
@@ -1609,7 +1609,7 @@ namespace MySwarm.Presentation
                     break;
                 case HeroAct.Overrun:
                     _fx.AddFlare(at, 1.6f, 0.15f, tint);
-                    _fx.AddSlash(at + dir * 0.6f, dir, 1.3f, 0.7f, ArcLife, 7, _slashFlip[_cur]);
+                    _fx.AddSlash(at + dir * 0.6f, dir, 1.3f, 0.7f, ArcLife, FxDrawer.TintWhite, _slashFlip[_cur]);
                     _fx.AddStreak(at + dir * 0.4f, dir * 22f, 0.45f, ArcLife, tint, 8f, 0f);
                     break;
                 case HeroAct.IceLance:
@@ -1638,7 +1638,7 @@ namespace MySwarm.Presentation
                         {
                             for (int k = 0; k < 5; k++)
                                 _fx.AddSmoke(Vector3.Lerp(from, to, k / 4f) - Vector3.up * 0.4f,
-                                    -chord * 2f + Vector3.up, 0.7f, 0.5f, 9);
+                                    -chord * 2f + Vector3.up, 0.7f, 0.5f, FxDrawer.TintSmoke);
                         }
                         _hero.OnCast();
                         break;
@@ -1652,14 +1652,14 @@ namespace MySwarm.Presentation
                         float a = k * Mathf.PI * 2f / 6f + _fx.Chance();
                         var out2 = new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a));
                         _fx.AddSmoke(ground + out2 * e.Value * 0.7f, new Vector3(-out2.z, 0.4f, out2.x) * 4f,
-                            0.5f, 0.45f, 10);
+                            0.5f, 0.45f, FxDrawer.TintDust);
                     }
                     _hero.OnCast();
                     break;
                 case HeroAct.ChainShot:
-                    _fx.AddImpact(at, e.Value * 1.1f, 0.2f, 4);
-                    _fx.AddRing(ground, e.Value * 2f, 0.28f, 4, true);
-                    _fx.AddGlint(at + Vector3.up * 0.3f, 1.2f, ThornPulse, 4);
+                    _fx.AddImpact(at, e.Value * 1.1f, 0.2f, TintGold);
+                    _fx.AddRing(ground, e.Value * 2f, 0.28f, TintGold, true);
+                    _fx.AddGlint(at + Vector3.up * 0.3f, 1.2f, ThornPulse, TintGold);
                     break;
                 case HeroAct.StormArc:
                     {
@@ -1667,38 +1667,38 @@ namespace MySwarm.Presentation
                         Vector3 p1 = GroundMath.ToWorld(e.Aux, 0.9f);
                         Vector3 chord = p1 - p0;
                         float len = chord.magnitude;
-                        _fx.AddGlint(p0, 2f, 0.3f, 14);
-                        _fx.AddGlint(p1, 2.4f, 0.3f, 14);
-                        _fx.AddRing(GroundMath.ToWorld(e.Aux, 0.07f), 3f, 0.3f, 14, true);
+                        _fx.AddGlint(p0, 2f, 0.3f, FxDrawer.TintAstral);
+                        _fx.AddGlint(p1, 2.4f, 0.3f, FxDrawer.TintAstral);
+                        _fx.AddRing(GroundMath.ToWorld(e.Aux, 0.07f), 3f, 0.3f, FxDrawer.TintAstral, true);
                         if (len > 1e-3f)
                         {
                             chord /= len;
                             for (int k = 0; k < 7; k++)
                             {
                                 Vector3 q = Vector3.Lerp(p0, p1, k / 6f);
-                                _fx.AddStreak(q, chord * 20f, 0.4f, 0.22f, 14, 7f, 0f);
+                                _fx.AddStreak(q, chord * 20f, 0.4f, 0.22f, FxDrawer.TintAstral, 7f, 0f);
                                 _fx.AddGlint(q + Vector3.up * (_fx.Chance() - 0.5f), 0.6f,
-                                    0.35f + 0.2f * _fx.Chance(), 4);
+                                    0.35f + 0.2f * _fx.Chance(), TintGold);
                             }
                         }
                         _hero.OnCast();
                         break;
                     }
                 case HeroAct.AftershockSnap:
-                    _fx.AddImpact(at, e.Value * 1.1f, 0.22f, 14);
-                    _fx.AddRing(ground, e.Value * 2f, 0.3f, 14, true);
+                    _fx.AddImpact(at, e.Value * 1.1f, 0.22f, FxDrawer.TintAstral);
+                    _fx.AddRing(ground, e.Value * 2f, 0.3f, FxDrawer.TintAstral, true);
                     _shake = Mathf.Max(_shake, 0.06f);
                     break;
                 case HeroAct.ArcBrand:
-                    _fx.AddFlare(at, 1.4f, 0.3f, 13);
-                    _fx.AddRing(ground, 1.6f, 0.3f, 13, true);
+                    _fx.AddFlare(at, 1.4f, 0.3f, FxDrawer.TintSpirit);
+                    _fx.AddRing(ground, 1.6f, 0.3f, FxDrawer.TintSpirit, true);
                     for (int k = 0; k < 4; k++)
                     {
                         float a = k * Mathf.PI * 2f / 4f + _fx.Chance();
                         var dir3 = new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a));
                         _fx.AddBit(FxSprite.Rune, at + Vector3.up * 0.3f,
                             dir3 * 2.5f + Vector3.up * (2.5f + _fx.Chance()), 0.32f, 0.8f,
-                            19, (_fx.Chance() - 0.5f) * 8f, 2.5f, 3f);
+                            FxDrawer.TintPaper, (_fx.Chance() - 0.5f) * 8f, 2.5f, 3f);
                     }
                     break;
                 case HeroAct.ReapingSweep:
@@ -1708,7 +1708,7 @@ namespace MySwarm.Presentation
                         // Falls back to forward when the target sits on the hero.
                         if (outward.sqrMagnitude < 1e-6f) outward = Vector3.forward;
                         _fx.AddSlash(c - outward.normalized * 0.4f, outward, 0.75f, 0.9f,
-                            ArcLife, 13, (e.Value + _time) % 2f > 1f);
+                            ArcLife, FxDrawer.TintSpirit, (e.Value + _time) % 2f > 1f);
                         break;
                     }
                 case HeroAct.NettleLine:
@@ -1718,17 +1718,17 @@ namespace MySwarm.Presentation
                         Vector3 along = (p1 - p0).normalized;
                         for (int k = 0; k < 5; k++)
                             _fx.AddStreak(Vector3.Lerp(p0, p1, k / 4f), along * 18f,
-                                0.35f, 0.25f, 13, 6f, 0f);
+                                0.35f, 0.25f, FxDrawer.TintSpirit, 6f, 0f);
                         break;
                     }
                 case HeroAct.CurtainFall:
-                    _fx.AddRing(ground, e.Value * 2f, 0.28f, 12, true);
+                    _fx.AddRing(ground, e.Value * 2f, 0.28f, FxDrawer.TintWind, true);
                     for (int k = 0; k < 6; k++)
                     {
                         float a = k * Mathf.PI * 2f / 6f + _fx.Chance();
                         var d3 = new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a));
                         _fx.AddStreak(at + d3 * 0.4f, new Vector3(-d3.z, 0.1f, d3.x) * 12f + d3 * 5f,
-                            0.35f, 0.25f, 12, 6f, 0f);
+                            0.35f, 0.25f, FxDrawer.TintWind, 6f, 0f);
                     }
                     break;
                 default:
@@ -1777,7 +1777,7 @@ namespace MySwarm.Presentation
                         Vector3 o = GroundMath.ToWorld(pos.X + Mathf.Cos(a) * 2.2f,
                             pos.Y + Mathf.Sin(a) * 2.2f, 6f + _fx.Chance());
                         _fx.AddStreak(o, Vector3.down * 30f, 0.7f,
-                            ThornPulse, k % 2 == 0 ? tint : 7, 1f, 0f);
+                            ThornPulse, k % 2 == 0 ? tint : FxDrawer.TintWhite, 1f, 0f);
                     }
                     _fx.AddRing(at, 6f, 0.4f, tint, true);
                     break;
@@ -1792,13 +1792,13 @@ namespace MySwarm.Presentation
                     }
                     break;
                 case HeroKind.Storm:
-                    _fx.AddMotif(EffectMotif.Script, at, 3f, 0.8f, 13, 0f);
+                    _fx.AddMotif(EffectMotif.Script, at, 3f, 0.8f, FxDrawer.TintSpirit, 0f);
                     for (int k = 0; k < 10; k++)
                     {
                         float a = k * Mathf.PI * 2f / 10f + _fx.Chance() * 0.5f;
                         var d = new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a));
                         _fx.AddBit(FxSprite.Rune, above + d * 0.4f, d * (4f + 2f * _fx.Chance()) + Vector3.up * 3f,
-                            0.34f, 0.9f, 19, (_fx.Chance() - 0.5f) * 8f, 2f, 3f);
+                            0.34f, 0.9f, FxDrawer.TintPaper, (_fx.Chance() - 0.5f) * 8f, 2f, 3f);
                     }
                     break;
                 case HeroKind.Bulwark:
@@ -1853,18 +1853,18 @@ namespace MySwarm.Presentation
             switch (kind)
             {
                 case StrikeKind.Fall:
-                    _fx.Explosion(at, e.Aux.X, 4, 1f);
-                    _fx.AddRing(GroundMath.ToWorld(e.Pos, 0.08f), e.Aux.X * 2.6f, 0.5f, 14, true);
+                    _fx.Explosion(at, e.Aux.X, TintGold, 1f);
+                    _fx.AddRing(GroundMath.ToWorld(e.Pos, 0.08f), e.Aux.X * 2.6f, 0.5f, FxDrawer.TintAstral, true);
                     for (int k = 0; k < 8; k++)
                     {
                         float a = k * Mathf.PI * 2f / 8f + _fx.Chance() * 0.5f;
-                        _fx.AddStreak(at, new Vector3(Mathf.Cos(a) * 9f, 6f + 4f * _fx.Chance(), Mathf.Sin(a) * 9f), 0.45f, 0.5f, 4, 2f, 14f);
+                        _fx.AddStreak(at, new Vector3(Mathf.Cos(a) * 9f, 6f + 4f * _fx.Chance(), Mathf.Sin(a) * 9f), 0.45f, 0.5f, TintGold, 2f, 14f);
                     }
                     _shake = Mathf.Max(_shake, 0.22f);
                     break;
                 default:
-                    _fx.Explosion(at, e.Aux.X, 4, 0.3f);
-                    _fx.AddGlint(at + Vector3.up * 0.4f, 1.6f, ThornPulse, 4);
+                    _fx.Explosion(at, e.Aux.X, TintGold, 0.3f);
+                    _fx.AddGlint(at + Vector3.up * 0.4f, 1.6f, ThornPulse, TintGold);
                     break;
             }
         }
@@ -1888,10 +1888,10 @@ namespace MySwarm.Presentation
                         for (int k = 0; k < 2; k++)
                         {
                             float a = ang + k * Mathf.PI;
-                            _fx.SlashNow(o, new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a)), radius, 1.5f, 0.3f, 11);
+                            _fx.SlashNow(o, new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a)), radius, 1.5f, 0.3f, FxDrawer.TintSteel);
                         }
                         _fx.GroundNow(FxSprite.RingSoft, GroundMath.ToWorld(at, 0.08f),
-                            radius * 2f, 0.55f, 11, 0.3f, 0f);
+                            radius * 2f, 0.55f, FxDrawer.TintSteel, 0.3f, 0f);
                     }
                     break;
                 case HeroKind.Cinder:
@@ -1902,14 +1902,14 @@ namespace MySwarm.Presentation
                 case HeroKind.Bulwark:
                     if (w.UltActive)
                     {
-                        _fx.GroundNow(FxSprite.RingSoft, GroundMath.ToWorld(at, 0.07f), 4.8f, 0.45f, 12, 0.6f, 0f);
+                        _fx.GroundNow(FxSprite.RingSoft, GroundMath.ToWorld(at, 0.07f), 4.8f, 0.45f, FxDrawer.TintWind, 0.6f, 0f);
                         // About ten needles a second while the ultimate runs.
                         if (Chance() < Time.deltaTime * 10f)
                         {
                             float a = Chance() * 6.2831855f;
                             var d = new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a));
                             _fx.AddBit(FxSprite.Needle, GroundMath.ToWorld(at, 0.4f) + d * 2.4f * ShotHeight,
-                                new Vector3(-d.z, 0.3f, d.x) * 7f + Vector3.up, 0.28f, 0.7f, 12,
+                                new Vector3(-d.z, 0.3f, d.x) * 7f + Vector3.up, 0.28f, 0.7f, FxDrawer.TintWind,
                                 (Chance() - 0.5f) * 12f, 1f, 0f);
                         }
                     }
@@ -1958,22 +1958,22 @@ namespace MySwarm.Presentation
                 Vector3 ctr = GroundMath.ToWorld(s.Center, 0.06f);
                 if (kind == ZoneKind.Curtain)
                 {
-                    _fx.MotifNow(EffectMotif.Script, ctr, s.Radius, 1f - op, 13, phase, 0f);
+                    _fx.MotifNow(EffectMotif.Script, ctr, s.Radius, 1f - op, FxDrawer.TintSpirit, phase, 0f);
                     // Glyphs drifting up.
                     if (Chance() < dt * 10f)
                     {
                         var q = PointIn(in s);
-                        _fx.AddStreak(GroundMath.ToWorld(q, 0.2f), new Vector3(0f, 2.5f + Chance(), 0f), 0.22f, 0.6f, 6, 1f, 0f);
+                        _fx.AddStreak(GroundMath.ToWorld(q, 0.2f), new Vector3(0f, 2.5f + Chance(), 0f), 0.22f, 0.6f, TintHeal, 1f, 0f);
                     }
                     // An occasional glyph that holds still.
                     if (Chance() < dt * 3f)
                         _fx.AddGlint(GroundMath.ToWorld(PointIn(in s), 0.6f + Chance()), 0.5f,
-                            0.5f, 13);
+                            0.5f, FxDrawer.TintSpirit);
                 }
                 else
                 {
-                    _fx.GroundNow(FxSprite.RingSoft, ctr, s.Radius * 2f, 1f - 0.45f * op, 12, phase, 0f);
-                    _fx.ColumnNow(FxSprite.Column, ctr, 4.2f, 4.2f, 1f - op, 12, phase);
+                    _fx.GroundNow(FxSprite.RingSoft, ctr, s.Radius * 2f, 1f - 0.45f * op, FxDrawer.TintWind, phase, 0f);
+                    _fx.ColumnNow(FxSprite.Column, ctr, 4.2f, 4.2f, 1f - op, FxDrawer.TintWind, phase);
                     // Needles flung off the ring, and smoke drawn toward its centre.
                     if (Chance() < dt * 16f)
                     {
@@ -1983,13 +1983,13 @@ namespace MySwarm.Presentation
                         Vector3 from = ctr + d * r + Vector3.up * 0.3f;
                         Vector3 dir = new Vector3(-d.z, 0f, d.x) * 7f - d * 3f
                             + Vector3.up * (2f + 2f * Chance());
-                        _fx.AddBit(FxSprite.Needle, from, dir, 0.26f + 0.1f * Chance(), ShotHeight, 12, (Chance() - 0.5f) * 14f, ShotHeight, 0f);
+                        _fx.AddBit(FxSprite.Needle, from, dir, 0.26f + 0.1f * Chance(), ShotHeight, FxDrawer.TintWind, (Chance() - 0.5f) * 14f, ShotHeight, 0f);
                     }
                     if (Chance() < dt * 6f)
                     {
                         Vector3 pt = GroundMath.ToWorld(PointIn(in s), 0.3f);
                         Vector3 dirToCenter = ctr - pt; dirToCenter.y = 0f;
-                        _fx.AddSmoke(pt, dirToCenter * 1.2f + Vector3.up * 1.5f, 0.4f, 0.5f, 10);
+                        _fx.AddSmoke(pt, dirToCenter * 1.2f + Vector3.up * 1.5f, 0.4f, 0.5f, FxDrawer.TintDust);
                     }
                 }
             }
@@ -2053,7 +2053,7 @@ namespace MySwarm.Presentation
                     }
                 case ProjectileStyle.Scatter:
                     {
-                        int tint = ElementOr(element, 12);
+                        int tint = ElementOr(element, FxDrawer.TintWind);
                         // Pellets: short and bright, with no aura at all.
                         _fx.FanNow(p, h * 2f / 0.84f, tint, phase);
                         _fx.FlareNow(p, h * 3f, tint, 0f);
@@ -2061,11 +2061,11 @@ namespace MySwarm.Presentation
                     }
                 default:
                     {
-                        int tint = ElementOr(element, 11);
+                        int tint = ElementOr(element, FxDrawer.TintSteel);
                         // 0.4 of the radius behind the shot, at height 0.5.
                         Vector3 ahead = GroundMath.ToWorld(x - dir.X * h * 0.4f, y - dir.Y * h * 0.4f, 0.5f);
                         _fx.SlashNow(ahead, flat, h * 1.5f, 1.15f, 0.25f, tint);
-                        _fx.SlashNow(ahead + Vector3.up * PlayerStrikeHeight, flat, h * 1.15f, 1f, 0.3f, 7);
+                        _fx.SlashNow(ahead + Vector3.up * PlayerStrikeHeight, flat, h * 1.15f, 1f, 0.3f, FxDrawer.TintWhite);
                         break;
                     }
             }
@@ -2120,10 +2120,10 @@ namespace MySwarm.Presentation
                 }
                 float pulse = DroneScale + 0.15f * Mathf.Sin(_time * 21f + i * 2.3f);
                 _fx.FlareNow(at - flat * 0.28f + Vector3.up * 0.55f,
-                    0.8f * pulse, 13, 0f);
+                    0.8f * pulse, FxDrawer.TintSpirit, 0f);
                 // Without the mesh, only the flare and this glint mark the fox.
                 if (mesh == null)
-                    _fx.GlintNow(at + Vector3.up * 0.35f, 0.9f, 13, 0.2f, i * 0.3f % 1f);
+                    _fx.GlintNow(at + Vector3.up * 0.35f, 0.9f, FxDrawer.TintSpirit, 0.2f, i * 0.3f % 1f);
             }
         }
 
@@ -2136,25 +2136,25 @@ namespace MySwarm.Presentation
             switch (e.Kind)
             {
                 case SimEventKind.WallShatter:
-                    Burst(e.Pos, 1.0f, 10, 0.6f, 0.7f, 0.35f, 4);
+                    Burst(e.Pos, 1.0f, 10, 0.6f, 0.7f, 0.35f, TintGold);
                     break;
                 case SimEventKind.BrandClears:
                     for (int k = 0; k < 6; k++)
                     {
                         float a = Chance() * 6.2831855f, r = 0.6f * Chance();
                         AddSpark(GroundMath.ToWorld(e.Pos.X + Mathf.Cos(a) * r,
-                            e.Pos.Y + Mathf.Sin(a) * r, 0.4f + Chance()), 0.3f, 0.5f, 6, 2.2f);
+                            e.Pos.Y + Mathf.Sin(a) * r, 0.4f + Chance()), 0.3f, 0.5f, TintHeal, 2.2f);
                     }
                     break;
                 case SimEventKind.OccurrenceCue:
-                    Burst(e.Pos, 0.6f, e.Data == 1 ? 16 : 10, 0.4f, 0.6f, 0.4f, 4);
+                    Burst(e.Pos, 0.6f, e.Data == 1 ? 16 : 10, 0.4f, 0.6f, 0.4f, TintGold);
                     break;
                 case SimEventKind.OccurrenceResolve:
                     for (int k = 0; k < 14; k++)
                     {
                         float a = Mathf.PI * 2f * k / 14f;
                         AddSpark(GroundMath.ToWorld(e.Pos.X + Mathf.Cos(a) * 0.5f,
-                            e.Pos.Y + Mathf.Sin(a) * 0.5f, 0.3f), 0.5f, 0.55f, 4, 3.5f);
+                            e.Pos.Y + Mathf.Sin(a) * 0.5f, 0.3f), 0.5f, 0.55f, TintGold, 3.5f);
                     }
                     break;
                 case SimEventKind.PunishmentStroke:
@@ -2168,16 +2168,16 @@ namespace MySwarm.Presentation
                 case SimEventKind.MutableSettle:
                     if ((SettleKind)(byte)e.Data == SettleKind.Redirect)
                     {
-                        Burst(e.Pos, 1.0f, 12, 1.4f, ShotHeight, 0.3f, 5);
-                        Burst(e.Aux, 1.0f, 12, 1.4f, ShotHeight, 0.3f, 5);
+                        Burst(e.Pos, 1.0f, 12, 1.4f, ShotHeight, 0.3f, TintBoss);
+                        Burst(e.Aux, 1.0f, 12, 1.4f, ShotHeight, 0.3f, TintBoss);
                     }
                     break;
                 case SimEventKind.CrystalRaised:
-                    Burst(e.Pos, EnemyDefs.All[12].Radius, 12, 0.3f, 0.7f, 0.5f, 5);
+                    Burst(e.Pos, EnemyDefs.All[EnemyDefs.Cristal].Radius, 12, 0.3f, 0.7f, 0.5f, TintBoss);
                     break;
                 case SimEventKind.TwinDown:
-                    Burst(e.Pos, 0.9f, 14, 1.4f, 1.0f, 0.35f, 5);
-                    Burst(e.Pos, 0.4f, 8, 2.4f, 0.7f, 0.3f, 5);
+                    Burst(e.Pos, 0.9f, 14, 1.4f, 1.0f, 0.35f, TintBoss);
+                    Burst(e.Pos, 0.4f, 8, 2.4f, 0.7f, 0.3f, TintBoss);
                     _shake = Mathf.Max(_shake, 0.2f);
                     break;
                 case SimEventKind.TwinRevived:
@@ -2189,7 +2189,7 @@ namespace MySwarm.Presentation
                     _shake = Mathf.Max(_shake, 0.15f);
                     break;
                 case SimEventKind.WardBroken:
-                    Burst(e.Pos, 1.4f, 16, ShotHeight, 1.2f, 0.4f, 5);
+                    Burst(e.Pos, 1.4f, 16, ShotHeight, 1.2f, 0.4f, TintBoss);
                     _shake = Mathf.Max(_shake, 0.3f);
                     break;
                 case SimEventKind.BeamsStart:
@@ -2197,7 +2197,7 @@ namespace MySwarm.Presentation
                     {
                         float a = Mathf.PI * 2f * k / 16f;
                         AddSpark(GroundMath.ToWorld(e.Pos.X + Mathf.Cos(a) * 1.1f,
-                            e.Pos.Y + Mathf.Sin(a) * 1.1f, 0.2f), 0.7f, 0.6f, 5, 4f);
+                            e.Pos.Y + Mathf.Sin(a) * 1.1f, 0.2f), 0.7f, 0.6f, TintBoss, 4f);
                     }
                     break;
             }
@@ -2239,7 +2239,7 @@ namespace MySwarm.Presentation
                     if (Chance() >= dt * 1.5f * (area + 1f)) continue;
                     AddSpark(GroundMath.ToWorld(RandomPointIn(in s), 0.15f + 0.3f * Chance()),
                         0.2f + 0.1f * Chance(),
-                        0.7f, 2, 0.35f);
+                        0.7f, TintFrost, 0.35f);
                     continue;
                 }
                 // Flames average 7 times (size + 1) per second. Each loop step adds one flame with
@@ -2250,10 +2250,10 @@ namespace MySwarm.Presentation
                         Vec2 hot = RandomPointIn(in s);
                         _fx.AddFlame(GroundMath.ToWorld(hot, ShadowHeight),
                             (0.65f + 0.5f * Chance()) * fade,
-                            0.45f + 0.3f * Chance(), 1);
+                            0.45f + 0.3f * Chance(), TintFire);
                         if (Chance() < 0.3f)
                             AddSpark(GroundMath.ToWorld(hot, 0.4f),
-                                0.2f + 0.12f * Chance(), 0.45f, 1, 1.9f);
+                                0.2f + 0.12f * Chance(), 0.45f, TintFire, 1.9f);
                     }
             }
         }
@@ -2282,7 +2282,7 @@ namespace MySwarm.Presentation
             // Rewinds by the part of a tick not yet shown. BeamTurn is per second, hence the 1/60.
             float angle = w.BeamAngle - (1f - alpha) * w.BeamTurn * (1f / 60f);
             float lit = 0.5f + 0.5f * Mathf.Sin(_time * 18f);
-            for (int e = 0; e < 4; e++)
+            for (int e = 0; e < World.BeamCount; e++)
             {
                 var s = w.BeamShape(e, angle);
                 DrawShape(in s, DangerColor, 1f, ThornPulse + 0.15f * lit, 1f, EnemyStrikeHeight);
@@ -2318,7 +2318,7 @@ namespace MySwarm.Presentation
             {
                 float a = Chance() * 6.2831855f, rr = r * Mathf.Sqrt(Chance());
                 AddSpark(GroundMath.ToWorld(c.X + Mathf.Cos(a) * rr, c.Y + Mathf.Sin(a) * rr,
-                    0.2f), 0.3f, 0.7f, 5, 1.6f);
+                    0.2f), 0.3f, 0.7f, TintBoss, 1.6f);
             }
         }
 
@@ -2351,7 +2351,7 @@ namespace MySwarm.Presentation
                 {
                     float a = Chance() * 6.2831855f, r = 0.6f * Chance();
                     AddSpark(GroundMath.ToWorld(x + Mathf.Cos(a) * r, y + Mathf.Sin(a) * r,
-                        0.5f + 0.4f * Chance()), 0.22f, 0.7f, 4, 1.6f);
+                        0.5f + 0.4f * Chance()), 0.22f, 0.7f, TintGold, 1.6f);
                 }
             }
             FlushMarks(_goldMarks, ref _goldCount, _assets.MarkGold);
@@ -2391,11 +2391,11 @@ namespace MySwarm.Presentation
                 receiveShadows = false,
             };
             int linkCount = 0;
-            for (int k = 0; k < 3; k++)
+            for (int k = 0; k < World.CrystalCount; k++)
             {
                 int j = w.FindEnemy(w.CrystalId[k]);
                 // Slots whose crystal is gone, or now holds another enemy type, are skipped.
-                if (j < 0 || w.EnemyType[j] != 12) continue;
+                if (j < 0 || w.EnemyType[j] != EnemyDefs.Cristal) continue;
                 float x = w.EnemyX[j], y = w.EnemyY[j];
                 float r = w.EnemyRadius[j];
                 // For HitFlashTicks after a hit, the shards switch to the spark material.
@@ -2472,10 +2472,10 @@ namespace MySwarm.Presentation
                 // Any affix marks an elite.
                 bool warn = (byte)w.EnemyAffix[i] != 0;
                 bool haste = w.EnemyHasted[i];
-                bool shielded = type == 13 || type == 14;
+                bool shielded = type == EnemyDefs.JumeauFeu || type == EnemyDefs.JumeauGivre;
                 // Only enemies that get a mark, a ring or plates continue; types 13 and 14 count
                 // as shielded, and types 7 and 8 have their own cases below.
-                if (!warn && !haste && !shielded && type != 7 && type != 8) continue;
+                if (!warn && !haste && !shielded && type != EnemyDefs.Chaman && type != EnemyDefs.PorteBouclier) continue;
                 // Airborne enemies get no ground marks.
                 if (w.EnemyAirborne[i]) continue;
                 float x = MathUtil.Lerp(w.EnemyPrevX[i], w.EnemyX[i], alpha);
@@ -2489,21 +2489,21 @@ namespace MySwarm.Presentation
                     {
                         float a = Chance() * 6.2831855f;
                         AddSpark(GroundMath.ToWorld(x + Mathf.Cos(a) * r, y + Mathf.Sin(a) * r,
-                            0.3f + Chance()), 0.2f, 0.6f, 4, 1.4f);
+                            0.3f + Chance()), 0.2f, 0.6f, TintGold, 1.4f);
                     }
                 }
                 else if (haste)
                 {
                     PushMark(_hasteMarks, ref _hasteCount, _assets.MarkHaste, x, y, r + 0.14f);
                 }
-                if (type == 7 && !w.IsFrozen(i))
+                if (type == EnemyDefs.Chaman && !w.IsFrozen(i))
                 {
-                    float range = EnemyDefs.All[7].AttackRadius;
+                    float range = EnemyDefs.All[EnemyDefs.Chaman].AttackRadius;
                     var plan = Shape.Ring(new Vec2(x, y), range - 0.1f, range);
                     DrawShape(in plan, DangerColor, 1f, 0.1f + 0.08f * Mathf.Sin(_time * 3f + i),
                         0.28f, OverlayHeight);
                 }
-                else if (type == 8 && !w.IsArmorBroken(i))
+                else if (type == EnemyDefs.PorteBouclier && !w.IsArmorBroken(i))
                 {
                     PushShieldPlates(x, y, w.EnemyDirX[i], w.EnemyDirY[i], r);
                     // Each enemy pushes three plates. Flushing above 1020 keeps the next three
@@ -2570,7 +2570,7 @@ namespace MySwarm.Presentation
         void DrawThreatHitboxes(World w)
         {
             for (int i = 0; i < w.ChestCount; i++)
-                PushDisc(w.ChestX[i], w.ChestY[i], 0.6f);
+                PushDisc(w.ChestX[i], w.ChestY[i], World.ChestRadius);
             Flush(_slab, _assets.HitboxPickup, false);
         }
 
@@ -2797,7 +2797,7 @@ namespace MySwarm.Presentation
             int hits = 0;
             // Counted first, so every spark in the frame gets the same scale.
             for (int i = 0; i < w.EventCount; i++)
-                if (w.Events[i].Kind == SimEventKind.Hit && (w.Events[i].Data & 8) == 0) hits++;
+                if (w.Events[i].Kind == SimEventKind.Hit && (w.Events[i].Data & HitData.Status) == 0) hits++;
             // Beyond three non-chip hits, each spark shrinks to 3/hits, floored at 0.45. Six hits
             // give 0.5; ten give 0.45.
             float stagger = hits <= 3 ? 1f : Mathf.Max(0.45f, 3f / hits);
@@ -2809,7 +2809,7 @@ namespace MySwarm.Presentation
                 switch (e.Kind)
                 {
                     case SimEventKind.Hit:
-                        if ((e.Data & 8) == 0) HitSpark(in e, stagger);
+                        if ((e.Data & HitData.Status) == 0) HitSpark(in e, stagger);
                         // Damage numbers show only for the local hero.
                         if (e.Hero == local && Comfort.DamageNumbers) _numbers.Add(e.Pos, e.Value, e.Data);
                         break;
@@ -2821,7 +2821,7 @@ namespace MySwarm.Presentation
                         bool elite = e.Data >> 8 != 0;
                         bool boss = EnemyDefs.All[type].Behavior == EnemyBehavior.Boss;
                         DeathBurst(e.Pos, boss ? 4f : elite ? 2.2f : 1.1f,
-                            elite ? 4 : 0);
+                            elite ? TintGold : 0);
                         // A Value above 0.5 asks for the death clip.
                         if (e.Value > 0.5f) AddGhost(type, e.Pos, e.Aux, elite);
                         break;
@@ -2893,8 +2893,8 @@ namespace MySwarm.Presentation
                     case SimEventKind.SealTaken:
                         {
                             var snap = Shape.Circle(e.Pos, 3f);
-                            AddFlash(in snap, 0.4f, true, 4);
-                            Burst(e.Pos, 1.6f, 18, 1.1f, 1.1f, 0.45f, 4);
+                            AddFlash(in snap, 0.4f, true, TintGold);
+                            Burst(e.Pos, 1.6f, 18, 1.1f, 1.1f, 0.45f, TintGold);
                             break;
                         }
                     case SimEventKind.ReedCrack:
@@ -2905,11 +2905,11 @@ namespace MySwarm.Presentation
                         CrateOpened(e.Pos, (BonusKind)(byte)e.Data);
                         break;
                     case SimEventKind.SealCue:
-                        Burst(e.Pos, 0.9f, 10, 0.3f, 0.4f, 0.5f, 4);
+                        Burst(e.Pos, 0.9f, 10, 0.3f, 0.4f, 0.5f, TintGold);
                         break;
                     case SimEventKind.BossCrowned:
                         Burst(e.Pos, 2.5f, 18, 1.4f, 1.6f, 0.45f, 0);
-                        _fx.Explosion(GroundMath.ToWorld(e.Pos, 1.4f), 3.5f, 4, 1.6f);
+                        _fx.Explosion(GroundMath.ToWorld(e.Pos, 1.4f), 3.5f, TintGold, 1.6f);
                         _shake = Mathf.Max(_shake, 0.4f);
                         break;
                     default:
@@ -3003,18 +3003,18 @@ namespace MySwarm.Presentation
                     break;
 
                 case StrikeKind.Mortar:
-                    _fx.Explosion(GroundMath.ToWorld(e.Pos, 0.6f), 1.8f, 8, 1f);
+                    _fx.Explosion(GroundMath.ToWorld(e.Pos, 0.6f), 1.8f, FxDrawer.TintEnemy, 1f);
                     break;
 
                 case StrikeKind.Pincer:
-                    _fx.Explosion(GroundMath.ToWorld(e.Pos, 0.4f), 2.8f, 8, 0f);
+                    _fx.Explosion(GroundMath.ToWorld(e.Pos, 0.4f), 2.8f, FxDrawer.TintEnemy, 0f);
                     for (int k = 0; k < 10; k++)
                     {
                         float a = k * 6.2831855f / 10f;
                         var p = new Vec2(e.Pos.X + Mathf.Cos(a) * 2.4f, e.Pos.Y + Mathf.Sin(a) * 2.4f);
                         _fx.AddSmoke(GroundMath.ToWorld(p, 0.3f),
                             new Vector3(Mathf.Cos(a) * 4f, 1f, Mathf.Sin(a) * 4f),
-                            1.4f, 0.8f, 10);
+                            1.4f, 0.8f, FxDrawer.TintDust);
                     }
                     _shake = Mathf.Max(_shake, 0.3f);
                     break;
@@ -3027,7 +3027,7 @@ namespace MySwarm.Presentation
                     break;
 
                 case StrikeKind.Blast:
-                    _fx.Explosion(GroundMath.ToWorld(e.Pos, 0.6f), e.Aux.X, 8, 1f);
+                    _fx.Explosion(GroundMath.ToWorld(e.Pos, 0.6f), e.Aux.X, FxDrawer.TintEnemy, 1f);
                     _shake = Mathf.Max(_shake, 0.12f);
                     break;
             }
@@ -3069,7 +3069,7 @@ namespace MySwarm.Presentation
         void HitSpark(in SimEvent e, float scale)
         {
             // Bit 1 of Data marks a critical hit.
-            bool crit = (e.Data & 1) != 0;
+            bool crit = (e.Data & HitData.Crit) != 0;
             int tint = (int)HitData.ElementOf(e.Data);
             Vector3 at = GroundMath.ToWorld(e.Pos, ShotHeight);
             float size = (crit ? 2.3f : 1.35f) * scale;
@@ -3092,7 +3092,7 @@ namespace MySwarm.Presentation
             _fx.AddRing(GroundMath.ToWorld(at, 0.07f), size * 1.8f, 0.3f, tint, true);
             // Bursts larger than size 2 spray 10 bits, the others 5.
             _fx.Spray(w, size > 2f ? 10 : 5, 6f + size * 2f, 0.2f + size * 0.1f, 0.28f, tint, 0.35f);
-            _fx.AddSmoke(w, Vector3.up * 1.2f, size * 0.7f, 0.5f, 9);
+            _fx.AddSmoke(w, Vector3.up * 1.2f, size * 0.7f, 0.5f, FxDrawer.TintSmoke);
         }
 
         void MuzzleFlash(World w, in SimEvent e)
@@ -3133,7 +3133,7 @@ namespace MySwarm.Presentation
             for (int k = 0; k < 16; k++)
             {
                 // Streaks spread over the first 16 units, the same length as the beam lane.
-                float t = _fx.Chance() * 16f;
+                float t = _fx.Chance() * Spells.LineLength;
                 float s = _fx.Chance() < 0.5f ? -1f : 1f;
                 var from = muzzle + fwd * t + side * (s * width * 0.3f);
                 _fx.AddStreak(from, side * (s * (6f + 6f * _fx.Chance())) + fwd * 4f + Vector3.up * (2f * _fx.Chance()),
@@ -3165,7 +3165,7 @@ namespace MySwarm.Presentation
                     shadowCastingMode = ShadowCastingMode.Off,
                 };
                 Graphics.RenderMesh(in rp, _slab, 0,
-                    Matrix4x4.TRS(new Vector3(0f, -24f, 0f),
+                    Matrix4x4.TRS(new Vector3(0f, DecorLayout.CloudSea, 0f),
                         Quaternion.identity, new Vector3(size, 1f, size)));
             }
             if (_grass != null) _grass.Draw(_camera);
@@ -3179,7 +3179,7 @@ namespace MySwarm.Presentation
             DrawShape(in halo, BossColor, 1f, 0.35f + 0.15f * Mathf.Sin(_time * 3f), 1f,
                 OverlayHeight);
             var pillar = Lit(_assets.Pillar);
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < World.PillarCount; i++)
             {
                 if (!w.PillarAlive[i]) continue;
                 // Diameter 2, matching the radius-1 pillar discs in DrawHitboxes.
@@ -3240,7 +3240,7 @@ namespace MySwarm.Presentation
         {
             StrikeKind.Fall or StrikeKind.Shards => TintGold,
             StrikeKind.Seal => TintInk,
-            StrikeKind.Hard => 17,
+            StrikeKind.Hard => FxDrawer.TintEmber,
             StrikeKind.Arc => TintThread,
             StrikeKind.Hand or StrikeKind.RedRain
                 => w.Has(Card.Cryo) ? TintFrost : TintWhite,
@@ -3312,10 +3312,10 @@ namespace MySwarm.Presentation
                 var from = new Vec2(_beam[i].x, _beam[i].y);
                 var dir = new Vec2(_beam[i].z, _beam[i].w);
                 // The same 16-unit lane the cast streaks cover.
-                var s = Shape.Lane(from, dir, 16f, _beamWidth[i]);
+                var s = Shape.Lane(from, dir, Spells.LineLength, _beamWidth[i]);
                 DrawShape(in s, PlayerColor, 1f, life, life, PlayerStrikeHeight, true);
                 _fx.BeamNow(GroundMath.ToWorld(from, ShotHeight),
-                    GroundMath.ToWorld(from + dir * 16f, ShotHeight),
+                    GroundMath.ToWorld(from + dir * Spells.LineLength, ShotHeight),
                     _beamWidth[i] * 1.5f, 1f - life, 0, i * 0.13f);
                 _beamAge[i] += dt;
             }
@@ -3409,7 +3409,7 @@ namespace MySwarm.Presentation
                 DrawShape(in span, color, 1f, 0.2f, DroneScale, PlayerStrikeHeight, false);
                 return;
             }
-            float radius = 2.5f;
+            float radius = Coop.ReviveRadius;
             if (!w.CanBeRevived(h))
             {
                 // Cannot be revived: a faint hollow ring.
@@ -3512,13 +3512,13 @@ namespace MySwarm.Presentation
             {
                 float a = Chance() * 6.2831855f, r = radius * Chance();
                 AddSpark(GroundMath.ToWorld(x + Mathf.Cos(a) * r, y + Mathf.Sin(a) * r,
-                    0.5f + Chance() * ShotHeight), 0.24f + 0.12f * Chance(), 0.4f, 1, 1.8f);
+                    0.5f + Chance() * ShotHeight), 0.24f + 0.12f * Chance(), 0.4f, TintFire, 1.8f);
             }
             if (shock > 0 && Chance() < dt * (1f + shock))
             {
                 float a = Chance() * 6.2831855f;
                 AddSpark(GroundMath.ToWorld(x + Mathf.Cos(a) * radius, y + Mathf.Sin(a) * radius,
-                    0.4f + Chance() * 1.1f), 0.22f, 0.09f, 3);
+                    0.4f + Chance() * 1.1f), 0.22f, 0.09f, TintShock);
             }
         }
 
@@ -3677,7 +3677,7 @@ namespace MySwarm.Presentation
                         new Vector4(color.r, color.g, color.b, fade));
 
                     // The shadow shrinks as the body rises.
-                    PushShadow(x, y, r * (1f - 0.5f * Mathf.Clamp01(hop / 7f)));
+                    PushShadow(x, y, r * (1f - 0.5f * Mathf.Clamp01(hop / LeapHeight)));
 
                     // Each enemy pushes one shadow. Flushing when the batch is full keeps the next
                     // Push in range.
@@ -3800,7 +3800,7 @@ namespace MySwarm.Presentation
                 // A shot that did not move gets no direction.
                 fwd = speed > 1e-5f ? fwd / speed : Vector3.zero;
                 float size = w.ShotRadius[i];
-                _fx.OrbNow(at, fwd, size * 2f, 8, i * 0.37f % 1f);
+                _fx.OrbNow(at, fwd, size * 2f, FxDrawer.TintEnemy, i * 0.37f % 1f);
 
                 // No trail while frozen, or for a shot that did not move.
                 if (dt <= 0f || speed <= 1e-5f) continue;
@@ -3809,7 +3809,7 @@ namespace MySwarm.Presentation
                 {
                     var side = new Vector3(-fwd.z, 0f, fwd.x) * ((Chance() - 0.5f) * size * 1.4f);
                     _fx.AddStreak(at - fwd * size + side, -fwd * (2f + 2f * Chance())
-                        + Vector3.up * (0.6f * Chance()), 0.2f + 0.12f * Chance(), 0.22f + 0.12f * Chance(), 8, 6f, 0f);
+                        + Vector3.up * (0.6f * Chance()), 0.2f + 0.12f * Chance(), 0.22f + 0.12f * Chance(), FxDrawer.TintEnemy, 6f, 0f);
                 }
             }
 
@@ -3862,9 +3862,9 @@ namespace MySwarm.Presentation
             }
             // The arena's pillars count as obstacles.
             if (w.ArenaActive)
-                for (int i = 0; i < 6; i++)
+                for (int i = 0; i < World.PillarCount; i++)
                     if (w.PillarAlive[i])
-                        PushDisc(w.PillarX[i], w.PillarY[i], 1f);
+                        PushDisc(w.PillarX[i], w.PillarY[i], World.PillarRadius);
             // Enemies, enemy shots and pillars share one hitbox material.
             Flush(_slab, _assets.HitboxEnemy, false);
 
