@@ -83,8 +83,8 @@ namespace MySwarm.Presentation
         int _tipState = -1;
         int _hoverSlot = NoSlot;
 
-        readonly int[] _weaponOrder = new int[4];
-        readonly CardLine[] _cardLines = new CardLine[4];
+        readonly int[] _weaponOrder = new int[Weapons.MaxOwned];
+        readonly CardLine[] _cardLines = new CardLine[World.MaxCardLines];
         readonly StatSheet _statSheet = new();
         int _statsShown = -1;
         readonly StatSheet _partSheet = new();
@@ -429,7 +429,7 @@ namespace MySwarm.Presentation
             // The mouse pixel is converted to panel coordinates before bounds are tested.
             var p = CardPanelLayout.ToPanel(_loop.MousePixel, Screen.height);
             if (_dash.Root.worldBound.Contains(p)) return DashSlot;
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < Spells.Count; i++)
                 if (_spells[i].Root.worldBound.Contains(p)) return i;
             return NoSlot;
         }
@@ -451,7 +451,7 @@ namespace MySwarm.Presentation
             }
 
             int aim = _loop.TargetSpell;
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < Spells.Count; i++)
                 _spells[i].Root.EnableInClassList("slot--aim", i == aim);
 
             int slot = hover;
@@ -514,7 +514,7 @@ namespace MySwarm.Presentation
             else
             {
                 _tipGlyph.Kind = HeroGlyphs.Of(w.Kind, slot + 1);
-                SetText(_tipKind, slot == 2 ? "ULTIME" : "SORT");
+                SetText(_tipKind, slot == Spells.R ? "ULTIME" : "SORT");
                 SetText(_tipName, info.AbilityNames[slot + 1]);
                 SetText(_tipKey, _spells[slot].Key.text);
                 SetText(_tipText, info.AbilityTexts[slot + 1]);
@@ -635,7 +635,7 @@ namespace MySwarm.Presentation
             // 1200 ticks is the 20 s countdown the Downed banner announces. The result is rounded
             // up, so 61 ticks left shows 2 s and 1 tick shows 1 s. A result of 0 means the
             // countdown is over, and callers then show "À RELEVER" instead of a number.
-            int left = 1200 - (w.Tick - w.Team[hero].Player.DownSince);
+            int left = Coop.ReviveDelayTicks - (w.Tick - w.Team[hero].Player.DownSince);
             if (left <= 0) return 0;
             return (left + 60 - 1) / 60;
         }
@@ -912,9 +912,9 @@ namespace MySwarm.Presentation
         int _shownHp;
         int _shownMaxHp;
 
-        readonly VisualElement[] _statRows = new VisualElement[24];
-        readonly Label[] _statLabels = new Label[24];
-        readonly Label[] _statValues = new Label[24];
+        readonly VisualElement[] _statRows = new VisualElement[StatSheet.MaxRows];
+        readonly Label[] _statLabels = new Label[StatSheet.MaxRows];
+        readonly Label[] _statValues = new Label[StatSheet.MaxRows];
         float _statsAt;
         readonly ArsenalRow[] _arsenalRows = new ArsenalRow[ArsenalRows];
         int _shownBossState;
@@ -1007,14 +1007,14 @@ namespace MySwarm.Presentation
             _revive = Panel(build, "weapon weapon--revive hidden");
             Text(_revive, "weapon-name semi-i", "Seconde chance");
             Text(_revive, "weapon-ready", "Prête");
-            _weapons = new WeaponRow[4];
+            _weapons = new WeaponRow[Weapons.MaxOwned];
             for (int i = 0; i < _weapons.Length; i++)
             {
                 var row = new WeaponRow();
                 row.Root = Panel(build, "weapon hidden");
                 row.Name = Text(row.Root, "weapon-name semi-i", "");
                 var pips = Box(row.Root, "weapon-pips");
-                row.Pips = new VisualElement[5];
+                row.Pips = new VisualElement[Weapons.MaxLevel];
                 for (int s = 0; s < row.Pips.Length; s++) row.Pips[s] = Panel(pips, "pip");
                 _weapons[i] = row;
             }
@@ -1039,7 +1039,7 @@ namespace MySwarm.Presentation
             var bar = _bar = Box(_barHome, "skills");
             _dash = BuildSlot(bar, GlyphKind.Dash);
             _dash.Root.AddToClassList("slot--dash");
-            _spells = new Slot[3];
+            _spells = new Slot[Spells.Count];
             for (int i = 0; i < _spells.Length; i++) _spells[i] = BuildSlot(bar, SpellGlyphs[i]);
             BuildSpellTip();
 
@@ -1068,7 +1068,7 @@ namespace MySwarm.Presentation
             _stats = Panel(_root, "stats");
             Text(_stats, "stats-title bold-i", "STATS");
             Panel(_stats, "stats-streak");
-            for (int i = 0; i < 24; i++)
+            for (int i = 0; i < StatSheet.MaxRows; i++)
             {
                 _statRows[i] = Box(_stats, "stats-row hidden");
                 _statLabels[i] = Text(_statRows[i], "stats-label regular", "");
@@ -1116,7 +1116,7 @@ namespace MySwarm.Presentation
             _cards = Box(_root, "overlay hidden");
             Panel(_cards, "cards-streak");
             _cardsTitle = Text(_cards, "cards-title bold-i", "");
-            _cardViews = new CardView[4];
+            _cardViews = new CardView[World.MaxOfferSize];
             for (int i = 0; i < _cardViews.Length; i++)
             {
                 var view = new CardView();
@@ -1138,7 +1138,7 @@ namespace MySwarm.Presentation
                 view.Text = Text(body, "card-text regular", "");
                 // Une ligne par désignation, avec l'avant-après à côté de l'effet.
                 var lines = Box(body, "card-lines");
-                view.Lines = new LineView[4];
+                view.Lines = new LineView[World.MaxCardLines];
                 for (int l = 0; l < view.Lines.Length; l++)
                 {
                     var line = new LineView();
@@ -1191,7 +1191,7 @@ namespace MySwarm.Presentation
 
             // This is the ratio of the 1080 reference height to the screen height, for example 0.5
             // on a 2160-high screen. Max(1, ...) guards against a zero height.
-            Ink.Pixel = 1080f / Mathf.Max(1, Screen.height);
+            Ink.Pixel = CardPanelLayout.RefHeight / Mathf.Max(1, Screen.height);
 
             // A new World means a new run, so cached displays are cleared and meters snapped.
             if (w != _world)
@@ -1278,8 +1278,8 @@ namespace MySwarm.Presentation
             var o = _loop.Profile.Options;
             _dash.Key.text = InputReader.KeyLabel(KeyMap.PathOf(o, KeyAction.Dash));
             // The stats key label is fixed to C and is not taken from the key map.
-            _statsKey.text = InputReader.KeyLabel("<Keyboard>/c");
-            for (int i = 0; i < 3; i++)
+            _statsKey.text = InputReader.KeyLabel(KeyMap.StatsKey);
+            for (int i = 0; i < Spells.Count; i++)
                 _spells[i].Key.text = InputReader.KeyLabel(KeyMap.PathOf(o, SpellActions[i]));
         }
 
@@ -1552,20 +1552,20 @@ namespace MySwarm.Presentation
             UpdateSlot(_dash, dash, SecondsLeft(w.Player.DashRechargeTicks), false, now);
             // Charge badges appear only for a dash or second spell with more than one charge.
             UpdateCharges(_dash, w.Hero.DashMaxCharges > 1 ? w.Player.DashCharges : -1);
-            UpdateCharges(_spells[1], w.MaxChargesE > 1 ? w.Player.ChargesE : -1);
+            UpdateCharges(_spells[Spells.E], w.MaxChargesE > 1 ? w.Player.ChargesE : -1);
 
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < Spells.Count; i++)
             {
                 _spells[i].Glyph.Kind = HeroGlyphs.Of(w.Kind, i + 1);
                 int left = w.SpellCooldownLeft(i);
-                bool active = i == 2 && w.UltActive;
+                bool active = i == Spells.R && w.UltActive;
                 UpdateSlot(_spells[i], left / (float)w.SpellCooldownTotal(i), SecondsLeft(left), active, now);
             }
             // The ultimate's badge shows Resonance for one hero, a pending seal for another, and
             // nothing for the rest.
-            if (w.Kind == HeroKind.Technomancer) UpdateCharges(_spells[2], w.Player.Resonance);
-            else if (w.Kind == HeroKind.Calligrapher) UpdateSeal(_spells[2], w.PendingSeal);
-            else UpdateCharges(_spells[2], -1);
+            if (w.Kind == HeroKind.Technomancer) UpdateCharges(_spells[Spells.R], w.Player.Resonance);
+            else if (w.Kind == HeroKind.Calligrapher) UpdateSeal(_spells[Spells.R], w.PendingSeal);
+            else UpdateCharges(_spells[Spells.R], -1);
         }
 
         /// <summary>Sceau en attente : son initiale dans la pastille des charges.</summary>
@@ -1599,7 +1599,7 @@ namespace MySwarm.Presentation
             {
                 // Weapons gained without a card pick are appended in weapon id order, 0 to 7. Ids
                 // already listed are skipped, and appending stops once the four rows are filled.
-                for (int i = 0; i < 8 && _weaponCount < _weaponOrder.Length; i++)
+                for (int i = 0; i < Weapons.Count && _weaponCount < _weaponOrder.Length; i++)
                 {
                     if (w.WeaponLevel(i) == 0 || System.Array.IndexOf(_weaponOrder, i, 0, _weaponCount) >= 0) continue;
                     _weaponOrder[_weaponCount++] = i;
@@ -2002,7 +2002,7 @@ namespace MySwarm.Presentation
             if (_cardsFrames < 2 && ++_cardsFrames == 2) _cards.AddToClassList("cards--in");
             // This is the panel width at its 1080-unit reference height: a 2560 by 1440 screen
             // gives 1920.
-            float panelWidth = Screen.width * 1080f / Screen.height;
+            float panelWidth = Screen.width * CardPanelLayout.RefHeight / Screen.height;
             var zone = CardPanelLayout.Locate(_loop.MousePixel, w.OfferCount, Screen.width, Screen.height, out int hover);
             int hoverCard = zone == CardZone.Card ? hover : -1;
             bool hoverBanish = zone == CardZone.Banish && w.CanBanish(hover);
@@ -2330,7 +2330,7 @@ namespace MySwarm.Presentation
         {
             // Unlimited cards are caught first. Otherwise level is the current level, so the card
             // shows the level it would reach.
-            if (def.MaxLevel == int.MaxValue) return "Sans limite";
+            if (def.MaxLevel == Cards.Endless) return "Sans limite";
             if (def.Family == CardFamily.Focus) return "Une mutation par capacité";
             if (def.Family == CardFamily.Evolution) return "Évolution " + Of(Cards.All[Card.Weapon[def.Weapon]].Name);
             if (def.Family == CardFamily.Fusion) return "Fusion de deux stats";
