@@ -182,29 +182,29 @@ namespace MySwarm.Presentation
         }
 
         public void AddGlint(Vector3 pos, float size, float life, int tint)
-        { Spawn(0, pos, Vector3.zero, size, life, tint, FaceCamera); }
+        { Spawn(Glint, pos, Vector3.zero, size, life, tint, FaceCamera); }
 
         public void AddStreak(Vector3 pos, Vector3 vel, float size, float life, int tint,
                               float drag = 5f, float gravity = 0f)
-        { Spawn(1, pos, vel, size, life, tint, FaceVelocity, drag, gravity); }
+        { Spawn(Streak, pos, vel, size, life, tint, FaceVelocity, drag, gravity); }
 
         public void AddImpact(Vector3 pos, float size, float life, int tint)
-        { Spawn(2, pos, Vector3.zero, size, life, tint, FaceCamera); }
+        { Spawn(Impact, pos, Vector3.zero, size, life, tint, FaceCamera); }
 
         /// <summary>
         /// A ground ring lies flat. Otherwise it faces the camera.
         /// </summary>
         public void AddRing(Vector3 pos, float diameter, float life, int tint, bool ground)
-        { Spawn(3, pos, Vector3.zero, diameter, life, tint, ground ? FaceGround : FaceCamera); }
+        { Spawn(Ring, pos, Vector3.zero, diameter, life, tint, ground ? FaceGround : FaceCamera); }
 
         public void AddSmoke(Vector3 pos, Vector3 vel, float size, float life, int tint = TintSmoke)
-        { Spawn(7, pos, vel, size, life, tint, FaceCamera, 2.5f, -0.6f); }
+        { Spawn(Smoke, pos, vel, size, life, tint, FaceCamera, 2.5f, -0.6f); }
 
         public void AddFlare(Vector3 pos, float size, float life, int tint)
-        { Spawn(9, pos, Vector3.zero, size, life, tint, FaceCamera); }
+        { Spawn(Flare, pos, Vector3.zero, size, life, tint, FaceCamera); }
 
         public void AddFlame(Vector3 foot, float height, float life, int tint)
-        { Spawn(15, foot, Vector3.up * 0.12f, height, life, tint, FaceCamera); }
+        { Spawn(Flame, foot, Vector3.up * 0.12f, height, life, tint, FaceCamera); }
 
         public void AddMotif(int mode, Vector3 pos, float radius, float life, int tint, float param = 0f)
         {
@@ -217,7 +217,7 @@ namespace MySwarm.Presentation
         // Un souffle orienté dans le plan, ouvert d'un demi-angle autour de sa direction.
         public void AddWave(Vector3 pos, Vector3 dir, float radius, float halfAngle, float life, int tint)
         {
-            int s = Spawn(27, pos, Vector3.zero, radius, life, tint, FaceGround);
+            int s = Spawn(SoundWave, pos, Vector3.zero, radius, life, tint, FaceGround);
             // The half-angle travels as a fraction of π. For example, π/4 becomes 0.25, clamped to
             // [0.05, 1].
             _seed[s] = Mathf.Clamp(halfAngle / Mathf.PI, 0.05f, 1f);
@@ -268,13 +268,13 @@ namespace MySwarm.Presentation
         public void BoltNow(Vector3 head, Vector3 dir, float length, float width, int tint, float seed)
         {
             Vector3 c = head - dir * (length * 0.5f);
-            AddLight(Along(c, dir, length, width, 0, seed, 5, tint));
+            AddLight(Along(c, dir, length, width, 0, seed, Bolt, tint));
         }
 
         public void NeedleNow(Vector3 head, Vector3 dir, float length, float width, int tint, float seed)
         {
             Vector3 c = head - dir * (length * 0.5f);
-            AddLight(Along(c, dir, length, width, 0, seed, 31, tint));
+            AddLight(Along(c, dir, length, width, 0, seed, Needle, tint));
         }
 
         public void BeamNow(Vector3 from, Vector3 to, float width, float age, int tint, float seed)
@@ -283,7 +283,7 @@ namespace MySwarm.Presentation
             float d = v.magnitude; if (d < 1e-4f) return;
             // The zero-length check avoids dividing by d. The length gains half a width so the
             // ends overlap the endpoints.
-            AddLight(Along((from + to) * 0.5f, v / d, d + width * 0.5f, width, age, seed, 8, tint));
+            AddLight(Along((from + to) * 0.5f, v / d, d + width * 0.5f, width, age, seed, Beam, tint));
         }
 
         public void OrbNow(Vector3 pos, Vector3 dir, float diameter, int tint, float seed)
@@ -291,18 +291,18 @@ namespace MySwarm.Presentation
             float m = diameter / 0.6f;
             // An orb always goes to the covering pass, whatever its tint. A zero direction falls
             // back to the camera's right.
-            if (_coverCount < Max) _cover[_coverCount++] = Along(pos, dir.sqrMagnitude > 1e-8f ? dir : _right, m, m, 0, seed, 6, tint);
+            if (_coverCount < Max) _cover[_coverCount++] = Along(pos, dir.sqrMagnitude > 1e-8f ? dir : _right, m, m, 0, seed, Orb, tint);
         }
 
         public void FlareNow(Vector3 pos, float size, int tint, float age = 0)
         {
-            AddLight(Make(_right * size, _up * size, pos, age, 0.5f, 9, tint));
+            AddLight(Make(_right * size, _up * size, pos, age, 0.5f, Flare, tint));
         }
 
         /// <summary>Un seul quad en billboard caméra, mode 0.</summary>
         public void GlintNow(Vector3 pos, float size, int tint, float age, float seed)
         {
-            AddLight(Make(_right * size, _up * size, pos, age, seed, 0, tint));
+            AddLight(Make(_right * size, _up * size, pos, age, seed, Glint, tint));
         }
 
         public void BitNow(int mode, Vector3 pos, float size, int tint, float angle, float seed, float age = 0)
@@ -315,7 +315,7 @@ namespace MySwarm.Presentation
 
         public void AddSlash(Vector3 pos, Vector3 dir, float radius, float halfAngle, float life, int tint, bool mirror)
         {
-            int s = Spawn(10, pos, Vector3.zero, radius, life, tint, FaceGround);
+            int s = Spawn(SlashArc, pos, Vector3.zero, radius, life, tint, FaceGround);
             _seed[s] = Mathf.Clamp(halfAngle / Mathf.PI, 0.05f, 1f);
             _dir[s] = new Vector3(dir.x, 0f, dir.z).normalized;
             _flip[s] = mirror;
@@ -332,12 +332,12 @@ namespace MySwarm.Presentation
 
         public void StarNow(Vector3 pos, float size, int tint, float seed)
         {
-            AddLight(Make(_right * size, _up * size, pos, 0f, seed, 11, tint));
+            AddLight(Make(_right * size, _up * size, pos, 0f, seed, StarShot, tint));
         }
 
         public void FanNow(Vector3 pos, float size, int tint, float seed)
         {
-            AddLight(Make(new Vector3(size, 0, 0), new Vector3(0, 0, size), pos, 0f, seed, 12, tint));
+            AddLight(Make(new Vector3(size, 0, 0), new Vector3(0, 0, size), pos, 0f, seed, FanShot, tint));
         }
 
         public void SpinnerNow(int mode, Vector3 pos, float radius, int tint, float angle, float fade, float seed)
@@ -443,35 +443,35 @@ namespace MySwarm.Presentation
 
                 // Ground quads keep their exact position. Smoke is pulled 0.4 toward the camera
                 // and other effects 1.2.
-                var c = _face[i] == FaceGround ? _pos[i] : Lift(_pos[i], _mode[i] == 7 ? 0.4f : 1.2f);
+                var c = _face[i] == FaceGround ? _pos[i] : Lift(_pos[i], _mode[i] == Smoke ? 0.4f : 1.2f);
 
                 Matrix4x4 m;
                 switch (_mode[i])
                 {
-                    case 1:   // streak : allongé le long de sa vitesse
+                    case Streak:   // streak : allongé le long de sa vitesse
                         float s = _vel[i].magnitude, la = 1f - t;
                         // The streak shrinks with age. With size 0.5 and speed 20, the length is
                         // max(0.7, 1.4) = 1.4 at t = 0 and 0.7 at t = 0.5.
                         float len = Mathf.Max(_size[i] * 1.4f, s * 0.07f) * la;
                         Vector3 dir = s > 1e-3f ? _vel[i] / s : Vector3.up;
-                        m = Along(c, dir, len, _size[i] * 0.42f * la, t, _seed[i], 1, _tint[i]);
+                        m = Along(c, dir, len, _size[i] * 0.42f * la, t, _seed[i], Streak, _tint[i]);
                         break;
-                    case 0:   // glint
-                    case 9:   // flare
+                    case Glint:   // glint
+                    case Flare:   // flare
                         // With size * (1 - t²), a glint keeps 75% of its size at t = 0.5 and
                         // vanishes at t = 1.
                         float g = _size[i] * (1f - t * t);
                         m = Make(_right * g, _up * g, c, t, _seed[i], _mode[i], _tint[i]);
                         break;
-                    case 15:  // flamme : un rectangle ancré à ses pieds
+                    case Flame:  // flamme : un rectangle ancré à ses pieds
                         float fh = _size[i];
-                        m = Make(_right * (fh * 0.62f), _up * fh, Lift(_pos[i] + _up * (fh * 0.5f), 0.8f), t, _seed[i], 15, _tint[i]);
+                        m = Make(_right * (fh * 0.62f), _up * fh, Lift(_pos[i] + _up * (fh * 0.5f), 0.8f), t, _seed[i], Flame, _tint[i]);
                         break;
-                    case 7:   // fumée : s'élargit en vieillissant
+                    case Smoke:   // fumée : s'élargit en vieillissant
                         // Smoke grows from 0.65 to 1.2 times its size, most of that early: it is
                         // 0.925 times at t = 0.25.
                         float h = _size[i] * (0.65f + 0.55f * Mathf.Sqrt(t));
-                        m = Make(_right * h, _up * h, c, t, _seed[i], 7, _tint[i]);
+                        m = Make(_right * h, _up * h, c, t, _seed[i], Smoke, _tint[i]);
                         break;
                     default:
                         float sz = _size[i];
