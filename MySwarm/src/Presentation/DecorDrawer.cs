@@ -58,8 +58,8 @@ namespace MySwarm.Presentation
                 if (piece == null || piece.Parts == null) { Missing++; continue; }
                 // The +160 offset shifts cells to start at zero. The key below packs cx and cy
                 // into 10 bits each, so distinct cells need 0 to 1023.
-                int cx = Mathf.FloorToInt((p.X + 160f) / ChunkSize);
-                int cy = Mathf.FloorToInt((p.Y + 160f) / ChunkSize);
+                int cx = Mathf.FloorToInt((p.X + DecorLayout.Extent) / ChunkSize);
+                int cy = Mathf.FloorToInt((p.Y + DecorLayout.Extent) / ChunkSize);
                 // A ScaleY of zero or less means uniform scaling.
                 float sy = p.ScaleY > 0f ? p.ScaleY : p.Scale;
                 var owner = GroundMath.ToWorld(p.X, p.Y) + Vector3.up * p.Z;
