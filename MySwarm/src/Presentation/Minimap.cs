@@ -34,9 +34,9 @@ namespace MySwarm.Presentation
 
         static readonly Color ArenaRing = new Color(0.8f, 0.52f, 1.0f, 0.9f);
         // Scratch paths for shapes and clipping, used within a single paint.
-        static readonly Vector2[] Points = new Vector2[96];
-        static readonly Vector2[] Clipped = new Vector2[96];
-        static readonly Vector2[] Swap = new Vector2[96];
+        static readonly Vector2[] Points = new Vector2[Ink.MaxPoints];
+        static readonly Vector2[] Clipped = new Vector2[Ink.MaxPoints];
+        static readonly Vector2[] Swap = new Vector2[Ink.MaxPoints];
 
         World _world;
         Camera _camera;
@@ -124,7 +124,7 @@ namespace MySwarm.Presentation
                 ink.Stroke(Points, ring, 2f * stroke, ArenaRing);
                 // Only the six pillar slots are read, and dead pillars are skipped. A pillar dot
                 // is never smaller than 3 px.
-                for (int i = 0; i < 6; i++)
+                for (int i = 0; i < World.PillarCount; i++)
                 {
                     if (!w.PillarAlive[i]) continue;
                     Vector2 at = ToMap(w.PillarX[i], w.PillarY[i], center, scale);
@@ -272,12 +272,12 @@ namespace MySwarm.Presentation
             // keeps its own pass.
             switch (w.EnemyType[i])
             {
-                case 5:
-                case 11:
-                case 13:
-                case 14:
+                case EnemyDefs.Colosse:
+                case EnemyDefs.Oracle:
+                case EnemyDefs.JumeauFeu:
+                case EnemyDefs.JumeauGivre:
                     return 3;
-                case 12:
+                case EnemyDefs.Cristal:
                     return 1;
             }
 

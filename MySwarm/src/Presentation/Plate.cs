@@ -33,9 +33,9 @@ namespace MySwarm.Presentation
 
         // Static scratch shared by every instance, never one per instance: many of
         // these surfaces are drawn in a single frame.
-        protected static readonly Vector2[] Shape = new Vector2[96];
-        protected static readonly Vector2[] Part = new Vector2[96];
-        protected static readonly Vector2[] Part2 = new Vector2[96];
+        protected static readonly Vector2[] Shape = new Vector2[Ink.MaxPoints];
+        protected static readonly Vector2[] Part = new Vector2[Ink.MaxPoints];
+        protected static readonly Vector2[] Part2 = new Vector2[Ink.MaxPoints];
 
         int _shape, _fade;
         float _slant, _cut, _lineWidth, _innerInset, _shadowOffset, _sheenAt, _edgeWidth, _underHeight, _glowWidth;
@@ -262,7 +262,7 @@ namespace MySwarm.Presentation
         static readonly CustomStyleProperty<float> TipProp = new CustomStyleProperty<float>("--tip");
 
         // One shared scratch, like Plate's: a list can show dozens of these in a frame.
-        static readonly Vector2[] Inside = new Vector2[96];
+        static readonly Vector2[] Inside = new Vector2[Ink.MaxPoints];
 
         Color _bar, _barBottom, _trailColor, _gloss, _spark, _tick;
         int _ticks;
