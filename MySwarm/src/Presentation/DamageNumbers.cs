@@ -144,9 +144,9 @@ namespace MySwarm.Presentation
             // Amounts below 0.5 round to 0 in Format and would draw nothing.
             if (_font == null || amount < 0.5f) return;
             // Bit 8 marks a status effect and takes precedence over the critical bit 1.
-            bool effect = (data & 8) != 0;
+            bool effect = (data & HitData.Status) != 0;
             byte kind = effect ? (byte)(2 + (int)HitData.ElementOf(data))
-                        : (data & 1) != 0 ? (byte)1 : (byte)0;
+                        : (data & HitData.Crit) != 0 ? (byte)1 : (byte)0;
             float merge = effect ? StatusMergeAge : MergeAge;
             var p = new Vector2(pos.X, pos.Y);
             int free = -1, oldest = -1;

@@ -232,8 +232,8 @@ namespace MySwarm.Presentation
             // Stone is the union of these shapes: a central disc, two cross paths 6 wide along the
             // axes, an outer ring, and a Span-wide rim at the platform edge.
             Add(Kind.Circle, 0f, 0f, 0f, 0f, 12.6f);
-            Add(Kind.Box, 0f, 0f, 3f, half + 3f);
-            Add(Kind.Box, 0f, 0f, half + 3f, 3f);
+            Add(Kind.Box, 0f, 0f, MySwarm.Sim.MapLayout.PathHalfWidth, half + 3f);
+            Add(Kind.Box, 0f, 0f, half + 3f, MySwarm.Sim.MapLayout.PathHalfWidth);
             Add(Kind.Frame, 0f, 0f, half + 3f, half - 1.6f);
             Add(Kind.Frame, 0f, 0f, Platform, Platform - Span);
             if (!_garden) return;

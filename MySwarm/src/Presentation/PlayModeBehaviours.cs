@@ -121,7 +121,7 @@ namespace MySwarm.Presentation
                         break;
                     case SimEventKind.EnemyHit:
                         // Contact damage gets no hit crack.
-                        if ((ev.Data & 8) != 0) break;
+                        if ((ev.Data & HitData.Status) != 0) break;
                         _player.Play(Sfx.EnemyHit, pan);
                         break;
                     case SimEventKind.EnemyDied:
@@ -267,14 +267,14 @@ namespace MySwarm.Presentation
             // Weapon ids without a case play nothing here.
             switch (e.Data)
             {
-                case 1: _player.Play(Sfx.WeaponArc); break;
-                case 2: _player.Play(Sfx.WeaponNova); break;
-                case 4: _player.Play(Sfx.WeaponMissiles); break;
-                case 5: _player.Play(Sfx.WeaponDrone, pan); break;
-                case 6: _player.Play(Sfx.WeaponChakram); break;
+                case Weapons.Arc: _player.Play(Sfx.WeaponArc); break;
+                case Weapons.Nova: _player.Play(Sfx.WeaponNova); break;
+                case Weapons.Missiles: _player.Play(Sfx.WeaponMissiles); break;
+                case Weapons.Drone: _player.Play(Sfx.WeaponDrone, pan); break;
+                case Weapons.Chakram: _player.Play(Sfx.WeaponChakram); break;
                 // A pulse that hit stings at full volume; an idle pulse plays
                 // quietly, at most once per interval.
-                case 7:
+                case Weapons.Epines:
                     // Unscaled time keeps the idle-pulse interval in real seconds, so slowing or
                     // pausing time does not change how often it sounds.
                     if (e.Aux.X > 0.5f) _player.Play(Sfx.WeaponThorns);
