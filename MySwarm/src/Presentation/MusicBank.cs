@@ -93,7 +93,7 @@ namespace MySwarm.Presentation
             if (wave >= WaveHeavy || enemies >= CrowdHeavy || eliteAlive)
                 layers = 4;
             if (enemies >= CrowdSwarm || hpShare < LowHp)
-                layers = 5;
+                layers = MaxLayers;
             return layers;
         }
     }
