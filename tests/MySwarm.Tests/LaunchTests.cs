@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Xunit;
 
 namespace MySwarm.Tests
@@ -11,12 +12,15 @@ namespace MySwarm.Tests
     /// </summary>
     public class LaunchTests
     {
-        /// <summary>Lance une capture vers home/capture.png, joue `input`, attend qu'elle quitte
-        /// d'elle-même ; l'image doit exister à la taille de l'écran et le journal la citer.</summary>
+        /// <summary>Lance une capture vers home/capture.png, joue `input` une fois l'image prise,
+        /// attend qu'elle quitte d'elle-même ; l'image doit exister à la taille de l'écran et le
+        /// journal la citer.</summary>
         static string Capture(string home, string input, params string[] args)
         {
             string png = Path.Combine(home, "capture.png");
             var game = new Game(home, new[] { "-capture", png }.Concat(args).ToArray());
+            // Les lignes partent une fois l'image prise : le jeu reste encore 1,5 s.
+            Assert.True(SpinWait.SpinUntil(() => game.Output.Contains("Capture : "), TimeSpan.FromSeconds(45)), game.Output);
             game.Send(input.Split('|'));
             string output = game.Finish(TimeSpan.FromSeconds(60));
             Assert.True(game.ExitCode == 0, output);
@@ -33,7 +37,7 @@ namespace MySwarm.Tests
             string home = Game.Home();
             string profile = Path.Combine(home, "profil.json");
             File.WriteAllText(profile, "{\"version\": 1, \"heros\": \"calligraphe\"}");
-            string screen = Game.Screen(Capture(home, "wait 1|screen", "-ecran", "heros", "-profil", profile, "-delai", "2"));
+            string screen = Game.Screen(Capture(home, "screen", "-ecran", "heros", "-profil", profile, "-delai", "2"));
             Assert.Contains("  CHOIX DU HÉROS\n", screen);
             Assert.Contains("  LA CALLIGRAPHE\n", screen);
             // Ni le profil, ni sauvegarde, ni PlayerPrefs : rien d'autre que l'image n'est écrit.
@@ -44,8 +48,8 @@ namespace MySwarm.Tests
         [Fact]
         public void CaptureWaitsForTheCardPickedOnTheSeededOffer()
         {
-            string screen = Game.Screen(Capture(Game.Home(), "wait 3.5|screen",
-                "-ecran", "evolution", "-graine", "42", "-vague", "5", "-choix", "2", "-delai", "3"));
+            string screen = Game.Screen(Capture(Game.Home(), "screen",
+                "-ecran", "evolution", "-graine", "42", "-vague", "5", "-choix", "2", "-delai", "1"));
             Assert.Contains("  VAGUE 5\n", screen);
             Assert.Contains("  RAFALE INFINIE\n", screen);
         }
@@ -55,7 +59,7 @@ namespace MySwarm.Tests
         {
             // Écran inconnu : le titre ; graine, vague, choix et délai illisibles : leurs défauts,
             // donc la capture à 5 s sans attendre de carte.
-            string screen = Game.Screen(Capture(Game.Home(), "wait 1|screen",
+            string screen = Game.Screen(Capture(Game.Home(), "screen",
                 "-ecran", "nulle-part", "-graine", "-5", "-vague", "sept", "-choix", "x", "-delai", "abc"));
             Assert.Contains("  MYSWARM\n", screen);
             Assert.Contains("  VAGUE MAX\n", screen);
@@ -87,7 +91,7 @@ namespace MySwarm.Tests
             [Fact]
             public void CaptureOfTheHostedLobby()
             {
-                string output = Capture(Game.Home(), "wait 1.5|screen", "-heberger", "-reseau-local", "-delai", "3");
+                string output = Capture(Game.Home(), "screen", "-heberger", "-reseau-local", "-delai", "3");
                 Assert.Contains("Multijoueur : partie ouverte, code ", output);
                 Assert.Contains("  SALON\n", Game.Screen(output));
             }
