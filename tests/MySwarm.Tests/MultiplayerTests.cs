@@ -144,12 +144,13 @@ namespace MySwarm.Tests
             var host = new Game(Game.Home(), "-heberger", "-code", "BCDFGH", "-reseau-local");
             bool up = HostIsUp();
             var guest = new Game(Game.Home(), "-relais", "127.0.0.1:47777", "-rejoindre", "BCDFGH");
-            guest.Send("wait 3", "screen", "quit");
+            bool found = Until(() => guest.Output.Contains("Multijoueur : partie trouvée"));
+            guest.Send("wait 1", "screen", "quit");
             string g = guest.Finish(Patience);
             host.Send("quit");
             host.Finish(Patience);
 
-            Assert.True(up);
+            Assert.True(up && found, g);
             Assert.Contains("Multijoueur : partie trouvée, code BCDFGH, Internet", g);
             Assert.Contains("  Partie sur Internet : donne ce code à tes amis.\n", Game.Screen(g));
             Assert.Contains("  2 / 4 JOUEURS\n", Game.Screen(g));
