@@ -150,7 +150,7 @@ namespace MySwarm.Tests
             host.Send("quit");
             host.Finish(Patience);
 
-            Assert.True(up && found, g);
+            Assert.True(up && found);
             Assert.Contains("Multijoueur : partie trouvée, code BCDFGH, Internet", g);
             Assert.Contains("  Partie sur Internet : donne ce code à tes amis.\n", Game.Screen(g));
             Assert.Contains("  2 / 4 JOUEURS\n", Game.Screen(g));
